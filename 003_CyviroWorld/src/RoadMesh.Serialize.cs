@@ -1,0 +1,4 @@
+namespace Cyviro.World;
+
+public sealed partial class RoadMesh {
+}
