@@ -4,15 +4,6 @@ using System.Numerics;
 
 namespace Cyviro.Core;
 
-/// <summary>What to drive at, and how close to the edge of it to drive.</summary>
-public struct BallAim
-{
-	public Vector3 Target;
-	public float Speed;
-	public bool Boost, Jump, Dodge;
-	public BallRole Role;
-}
-
 /// <summary>
 /// The flaggers that can play ball. Logic only.
 /// </summary>

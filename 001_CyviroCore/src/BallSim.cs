@@ -4,26 +4,6 @@ using System.Numerics;
 
 namespace Cyviro.Core;
 
-/// <summary>Something the ball can be hit by this tick: a flagger's car, wherever the brain put it.</summary>
-public readonly struct BallCar
-{
-	public readonly int Id, Team;
-	public readonly Vector3 Position, Velocity, Spin, HalfSize;
-	public readonly Quaternion Rotation;
-	public readonly float Mass;
-
-	public BallCar(int id, int team, Vector3 position, Quaternion rotation, Vector3 velocity, Vector3 spin, Vector3 halfSize, float mass)
-	{ Id = id; Team = team; Position = position; Rotation = rotation; Velocity = velocity; Spin = spin; HalfSize = halfSize; Mass = mass; }
-}
-
-/// <summary>What one tick did to a car and to the ball, for the show to play back. Logic never reads it.</summary>
-public struct BallContact
-{
-	public bool Touched;
-	public Vector3 Point;     // where on the ball, in the world going into the tick
-	public Vector3 Impulse;   // the impulse the car put on the ball, N·s
-}
-
 /// <summary>
 /// The ball a match is played with, and nothing that knows about a flag or a goal being judged.
 /// Logic only — it keeps no time of its own, and the same cars always meet it the same way.

@@ -15,10 +15,10 @@ public readonly struct HitOutcome
     }
 
     /// <summary>
-    /// True for Nudged and every HitResult declared after it, so enum member order defines which
+    /// True for NoFlag and every HitResult declared after it, so enum member order defines which
     /// outcomes count.
     /// </summary>
-    public bool Meaningful => Result >= HitResult.Nudged;
+    public bool Meaningful => Result >= HitResult.NoFlag;
     public bool Stolen     => Result == HitResult.Stolen;
     public bool Blocked    => Result == HitResult.Blocked;
     public bool Reflected  => Result == HitResult.Reflected;

@@ -7,10 +7,10 @@ namespace Cyviro.Core {
         public static bool IsThrowdown(GameMode mode) => mode == GameMode.Throwdown || mode == GameMode.ThrowdownCity;
         public bool Races => IsRace(Mode);
         /// <summary>
-        /// Relies on the race modes being declared in one run from ClassicRace to Drift; a mode
+        /// Relies on the race modes being declared in one run from Sprint to Drag; a mode
         /// added inside that run becomes a race.
         /// </summary>
-        public static bool IsRace(GameMode mode) => mode >= GameMode.ClassicRace && mode <= GameMode.Drift;
+        public static bool IsRace(GameMode mode) => mode >= GameMode.Sprint && mode <= GameMode.Drag;
         public bool Hunts => Mode == GameMode.Zombies;
         public bool Balls => IsBall(Mode);
         public static bool IsBall(GameMode mode) => mode == GameMode.Hitball;

@@ -251,7 +251,7 @@ namespace Cyviro.Core
             if (IsMirror || !InPlay || !Rules.Balls
                 || !MatchRules.IsFinite(pause) || pause <= 0 || !scores.ContainsKey(team)) return false;
             scores[team]++;
-            Record(MatchEventKind.ScoreChanged, scorer, value: team);
+            Record(MatchEventKind.GoalScored, scorer, value: team);
             // In sudden death the goal decides the match, so no new countdown starts.
             if (Phase == MatchPhase.SuddenDeath) { EndMatch(); return true; }
             Phase = MatchPhase.Countdown;
@@ -278,7 +278,7 @@ namespace Cyviro.Core
                 && Flag != FlagPhase.Dropped) || (blockedPickup == id && Elapsed < blockedUntil))
                 return false;
             SetCarrier(id);
-            Record(MatchEventKind.FlagTaken, id);
+            Record(MatchEventKind.FlagAcquired, id);
             return true;
         }
 
@@ -345,7 +345,7 @@ namespace Cyviro.Core
                 return new HitOutcome(HitResult.Blocked, threshold, impulse);
             }
             SetCarrier(hit.Attacker, isSteal: true);
-            Record(MatchEventKind.FlagStolen, hit.Attacker, value: hit.Victim);
+            Record(MatchEventKind.FlagStolen, hit.Attacker, other: hit.Victim);
             return new HitOutcome(HitResult.Stolen, threshold, impulse);
         }
 
