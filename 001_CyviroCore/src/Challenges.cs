@@ -43,6 +43,9 @@ public static class WeeklyChallenges
 	/// </summary>
 	public static int WeekOf(DateTime now) => (int)Math.Floor((now - WeekZero).TotalDays / 7);
 
+	/// <summary>The Monday midnight, in UTC, on which the given week begins; the inverse of WeekOf.</summary>
+	public static DateTime WeekStart(int week) => WeekZero.AddDays(7.0 * week);
+
 	private static readonly Challenge[] Easy =
 	[
 		new(Counts.Matches, null, 5, Loc.N("Play 5 online matches")),

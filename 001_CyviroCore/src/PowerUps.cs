@@ -261,6 +261,12 @@ namespace Cyviro.Core
 
     public sealed class PowerUpDefinition
     {
+        /// <summary>The tag of an effect that shuts a car down; such effects are what the
+        /// Disrupter, Shield, Pulse and Mirror clear on their user.</summary>
+        public const EffectTags IncapacitatedTag = EffectTags.PoweredDown;
+        /// <summary>The tag of an effect that spins a car out.</summary>
+        public const EffectTags SpunOutTag = EffectTags.Spinning;
+
         public string Id { get; }
         public IReadOnlyList<EffectDefinition> Effects { get; }
         public IReadOnlyList<EffectDefinition> ReachEffects { get; }

@@ -89,7 +89,7 @@ namespace Cyviro
                     if (!StreetsMeet(surfaces, arms) || (arms.Count >= 3) != crossing) continue;
                     // The street table height is used when it has one. Without it a crossing is
                     // skipped, and a pair takes the height of its first arm's path point.
-                    if (profile.OnTable(centre.x, centre.z, centre.x, centre.z, ref height))
+                    if (profile.OnTable(centre.x, centre.z, centre.x, centre.z, out height))
                         centre.y = height;
                     else
                     {
@@ -296,6 +296,41 @@ namespace Cyviro
 
             var plate = new JunctionPlate { Centre = centre };
             var ends = new List<bool>();
+            float Roof(Vector3 p) => Blend(surfaces, arms, centre, p);
+            bool Closes(Vector3 p, Vector3 q)
+            {
+                // A turn of nearly 180 degrees or more means the point went back past the centre,
+                // which would fold the outline.
+                return Turn(p - centre, q - centre) < 179.999f && Flat(q - p).sqrMagnitude > 0.0004f;
+            }
+            void DropLast()
+            {
+                // All five lists are kept the same length; removing from one without the others
+                // would misalign outline data.
+                int last = plate.Outline.Count - 1;
+                plate.Outline.RemoveAt(last);
+                plate.Feet.RemoveAt(last);
+                plate.Aproned.RemoveAt(last);
+                plate.Roads.RemoveAt(last);
+                ends.RemoveAt(last);
+            }
+            void Rim(Vector3 point, Vector3 foot, bool aproned, bool end, ArenaRoad road = null)
+            {
+                // Points that fail to advance around the centre are rejected; only an end point may
+                // pop earlier non-end points to make room, and it stops at the last end point so
+                // ends are never removed.
+                while (plate.Outline.Count > 0 && !Closes(plate.Outline[plate.Outline.Count - 1], point))
+                {
+                    if (!end) return;
+                    if (ends[ends.Count - 1]) break;
+                    DropLast();
+                }
+                plate.Outline.Add(point);
+                plate.Feet.Add(foot);
+                plate.Aproned.Add(aproned);
+                plate.Roads.Add(road);
+                ends.Add(end);
+            }
             for (int n = 0; n < arms.Count; n++)
             {
                 var a = arms[n];
@@ -407,6 +442,7 @@ namespace Cyviro
             while (depth < extent - 1.5f)
             {
                 float share = 1f - depth / extent;
+                Vector3 Shrunk(int i) => centre + Flat(plate.Outline[i % count] - centre) * share;
                 // Points are spaced 0.6 to 2.5 m apart, wider further in.
                 float spacing = Mathf.Clamp(depth * 0.8f + 0.3f, 0.6f, 2.5f);
                 float length = 0f;

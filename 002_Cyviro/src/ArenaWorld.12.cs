@@ -216,7 +216,7 @@ public static partial class ArenaWorld
 	static WallProjection ProjectionOf(ArenaData arena, int index, int wall, Facade facade, City city, SegmentGrid streets, float sidewalk)
 	{
 		// Glass or blank facades and cities without a style never get a projection.
-		if (city == City.None || facade.Glass || facade.Blank) return null;
+		if (city == City.Other || facade.Glass || facade.Blank) return null;
 		var building = arena.Buildings[index];
 		var kind = building.Kind;
 		var civic = kind == BuildingKind.Plaza || kind == BuildingKind.Courtyard || kind == BuildingKind.Stoa;
@@ -455,8 +455,8 @@ public static partial class ArenaWorld
 			for (int k = 0; k < bays; k++)
 			{
 				// Guards span the window opening plus 0.12 each side, 0.08 proud of the wall.
-				var from = facade.Pier + (k + 0.5f - facade.Window.inset) * width - 0.12f;
-				var to = facade.Pier + (k + 0.5f + facade.Window.inset) * width + 0.12f;
+				var from = facade.Pier + (k + 0.5f - facade.Window.jamb) * width - 0.12f;
+				var to = facade.Pier + (k + 0.5f + facade.Window.jamb) * width + 0.12f;
 				Railing(part.Railings, wallStart + along * from + outward * 0.08f,
 					wallStart + along * to + outward * 0.08f, sill, 0.5f, 1);
 			}
@@ -557,7 +557,7 @@ public static partial class ArenaWorld
 				{
 					// Non-through segments and zero-length segments still advance the interval, so
 					// those stretches get no posts without shifting later ones.
-					if (road.Segments[k] != RoadStructure.Through || seg < 0.001f) continue;
+					if (road.Segments[k] != RoadStructure.Surface || seg < 0.001f) continue;
 					var at = Vector3.Lerp(from, end, (interval - traversed) / seg);
 					var along = Flat(end - from).normalized;
 					// The side flips on every candidate, even ones later skipped, and carries
@@ -577,7 +577,7 @@ public static partial class ArenaWorld
 			// Generated posts within half a spacing of a mapped point make room for it before the
 			// mapped points are added.
 			MakeRoom(spots, spot => spot.foot, spots.Count, marks, spacing * 0.5f);
-			spots.AddRange(marks.Select(spot => (spot.foot, spot.placed ? spot.arm : Vector3.forward)));
+			spots.AddRange(marks.Select(spot => (spot.At, spot.OnRoad ? spot.Face : Vector3.forward)));
 		}
 		// Runs last, so mapped points that land within a roadway are also dropped.
 		spots.RemoveAll(spot => InRoadway(arena, spot.foot, SlabLift));

@@ -90,7 +90,7 @@ namespace Cyviro
             ArenaData arena, float spacing, float sidewalk, float openShare,
             GroundCover cover = null, bool mapped = false)
         {
-            var spots = new List<(Vector3, float)>();
+            var spots = new List<(Vector3 At, float Size)>();
             var grid = new SegmentGrid(arena.Roads, 32f);
             var random = new System.Random(4127);
             foreach (var road in arena.Roads)
@@ -110,7 +110,7 @@ namespace Cyviro
                     {
                         // A junction stretch's end square sits on the
                         // kerb a tree would stand on.
-                        if (road.Segments[i] != RoadStructure.Road || run < 0.001f) continue;
+                        if (road.Segments[i] != RoadStructure.Surface || run < 0.001f) continue;
                         Vector3 at = Vector3.Lerp(a, b, (next - along) / run);
                         Vector3 tangent = Flat(b - a).normalized;
                         if (grid.Crossed(at, tangent, road, 8f)) continue;
@@ -249,7 +249,7 @@ namespace Cyviro
                 {
                     Vector3 a = Position(road.Points[i]), b = Position(road.Points[i + 1]);
                     float run = Flat(b - a).magnitude;
-                    if (road.Segments[i] != RoadStructure.Road || run < 0.001f)
+                    if (road.Segments[i] != RoadStructure.Surface || run < 0.001f)
                     {
                         along += run;
                         continue;

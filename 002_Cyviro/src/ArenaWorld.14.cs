@@ -246,6 +246,81 @@ namespace Cyviro
             float miter = next.sqrMagnitude > 1e-8f ? Mathf.Min(2f, 1 / Mathf.Max(0.5f, Vector3.Dot(direction, next.normalized))) : 1f;
             outer[i] = points[i] + new Vector3(-direction.z, 0, direction.x) * (span * miter) + Vector3.up * 0.15f;
         }
+        int Next(int i) => (i + 1) % count;
+        int Previous(int i) => (i + count - 1) % count;
+        bool Overlaps(int i)
+        {
+            Vector3 step = Flat(points[Next(i)] - points[i]);
+            // The strip folds when its outer edge runs against the inner edge's direction between
+            // consecutive points.
+            return step.sqrMagnitude > 1e-6f && Vector3.Dot(Flat(outer[Next(i)] - outer[i]), step) < 0f;
+        }
+        bool Pinned(int i)
+        {
+            float run = Flat(points[Next(i)] - points[i]).magnitude;
+            float drift = Flat(outer[Next(i)] - outer[i]).magnitude;
+            // Pinched when the outer edge moves less than a quarter of the inner run, or under
+            // 0.03 units in absolute terms.
+            return run > 0.001f && (drift < 0.25f * run || drift < 0.03f);
+        }
+        (float surface, Vector3 outward) Reference(int i, Vector3 at)
+        {
+            double w = 0.0, cx = 0.0, cy = 0.0, cz = 0.0;
+            var near = new List<(Vector3 point, float weight)>();
+            void Gather(int k)
+            {
+                // Gaussian falloff on flat distance: a point 4 units away gets weight exp(-16/8),
+                // about 0.135.
+                float weight = Mathf.Exp(-Flat(points[k] - at).sqrMagnitude / 8f);
+                near.Add((points[k], weight));
+                w += weight;
+                cx += weight * points[k].x;
+                cy += weight * points[k].y;
+                cz += weight * points[k].z;
+            }
+            Gather(i);
+            foreach (int sign in new[] { -1, 1 })
+            {
+                int k = i;
+                float run = 0f;
+                for (int n = 1; n < count; n++)
+                {
+                    int next = sign > 0 ? Next(k) : Previous(k);
+                    // On an open curb the walk must not wrap from one end to the other, so it
+                    // stops at index 0 or at the last point.
+                    if (!closed && (sign > 0 ? k + 1 >= count : k == 0)) break;
+                    run += Flat(points[next] - points[k]).magnitude;
+                    // The walk stops after 6 units of flat run, on wrapping back to the start, or,
+                    // going backwards, once past half the points, so the two directions of a
+                    // closed loop never gather the same points twice.
+                    if (run > 6f || next == i || sign < 0 && n + n > count) break;
+                    k = next;
+                    Gather(k);
+                }
+            }
+            // The weighted centroid is divided by the total weight, which is never zero because
+            // the point at i always contributes weight 1.
+            Vector3 centre = new Vector3((float)(cx / w), (float)(cy / w), (float)(cz / w));
+            // Seeding both diagonal sums with a quarter of the total weight keeps the 2x2 system
+            // solvable when the gathered points lie on a line or coincide, and pulls the slopes
+            // toward flat.
+            float sxx = (float)w * 0.25f, szz = sxx, sxz = 0f, sx = 0f, sz = 0f;
+            foreach (var (point, weight) in near)
+            {
+                Vector3 relative = point - centre;
+                sxx += weight * relative.x * relative.x;
+                sxz += weight * relative.x * relative.z;
+                szz += weight * relative.z * relative.z;
+                sx += weight * relative.x * relative.y;
+                sz += weight * relative.z * relative.y;
+            }
+            // The weighted least-squares plane y = c + a x + b z, its two slopes by Cramer's rule
+            // on the 2x2 normal equations; the normal is the plane's upward one.
+            float det = sxx * szz - sxz * sxz;
+            float xSlope = (sx * szz - sz * sxz) / det;
+            float zSlope = (sz * sxx - sx * sxz) / det;
+            return (centre.y + xSlope * (at.x - centre.x) + zSlope * (at.z - centre.z), new Vector3(-xSlope, 1f, -zSlope).normalized);
+        }
         int edges = closed ? count : count - 1;
         // Repeats at most eight times, since flattening one overlapping run can make its
         // neighbours overlap. The loop stops early once a pass moves nothing.
@@ -378,6 +453,7 @@ namespace Cyviro
             Vector3 inner = points[i] + Vector3.up * 0.15f;
             var road = from.Item1?.Road;
             Vector3 full = outer[i];
+            bool Clear(float share) => !set.Cover.Covers(Vector3.Lerp(inner, full, share), road, from.Item4);
             if (!walked || !Clear(0.1f)) continue;
             // A point clear at full width is kept as it is. Otherwise a six-step bisection finds
             // how far toward the outer point it stays clear of the roadway. The point is kept only
@@ -410,6 +486,18 @@ namespace Cyviro
         List<(Vector3, Vector3, Vector3, Vector3, float)> strip = null;
         List<(Vector3, Vector3)> stripNormals = null;
         float along = 0f;
+        void Lay(int i)
+        {
+            drawn[i] = true;
+            strip.Add((points[i], points[i] + Vector3.up * 0.15f, outer[i], outer[i] + Vector3.down * 0.3f, along));
+            stripNormals.Add(normals[i]);
+            var source = curb.From[i];
+            // The street section the point came from is marked walked on its side, and a plate
+            // corner is recorded, so the ground and the collider know where sidewalk stands.
+            if (source.surface != null && set.Walked.TryGetValue(source.surface, out var walked))
+                (source.side < 0 ? walked.First : walked.Last)[source.section] = true;
+            if (source.plate != null) set.Corners.Add((source.plate, source.index));
+        }
         foreach (List<int> indices in runs)
         {
             float arc = 0f;
@@ -442,6 +530,11 @@ namespace Cyviro
         Vector3 raise = Vector3.up * lift;
         Vector3 sink = Vector3.down * 0.3f;
         float seams = 1f;
+        void Vertex(Vector3 point, float across, float along, Vector3 normal)
+        {
+            mesh.Vertices.Add(point);
+            mesh.Coordinates(new Vector4(across, along, set.Width, seams), new Vector4(1f, normal.x, normal.y, normal.z));
+        }
         for (int i = 0; i < set.Strips.Count; i++)
         {
             List<(Vector3, Vector3, Vector3, Vector3, float)> strip = set.Strips[i];

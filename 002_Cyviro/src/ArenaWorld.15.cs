@@ -40,7 +40,7 @@ namespace Cyviro
             if (mesh.Vertices.Count == 0) return;
 
             // The mesh is not welded, so each face keeps its own vertices.
-            var data = mesh.Build("Sidewalks", weld: false);
+            var data = mesh.Build("Sidewalks", smooth: false);
             var walls = new GameObject("Sidewalks");
             walls.transform.SetParent(parent, false);
             walls.isStatic = true;
@@ -90,7 +90,7 @@ namespace Cyviro
             Spawn("Roads", parent, mesh,
                 bichrome
                     ? new[] { palette.Asphalt, palette.Lines, palette.Edges }
-                    : new[] { palette.Asphalt, palette.Lines });
+                    : new[] { palette.Asphalt, palette.Lines }, false);
         }
 
         private static void BuildStreets(ArenaData arena, Transform parent, Palette palette,
@@ -274,7 +274,7 @@ namespace Cyviro
                 if (!JunctionPlan.TryFind(arena, path[i].x, path[i].z, out var junction)) continue;
 
                 // Whether the arm this road meets the junction by, on the given side, stops traffic.
-                bool Controlled(Junction at, int side)
+                bool Controlled(Cyviro.World.Junction at, int side)
                 {
                     // This walks along the path at least eight metres away, or to its end, to find
                     // which arm the road approaches by. If the walk cannot move at all, there is
@@ -287,7 +287,7 @@ namespace Cyviro
 
                     var arm = JunctionPlan.ArmTowards(at, path[neighbour].x, path[neighbour].z);
                     return arm != null && arm.Road == surface.Road
-                                       && (arm.Rule == ArmRule.Signals || arm.Rule == ArmRule.Stop);
+                                       && (arm.Rule == ArmRule.Signal || arm.Rule == ArmRule.Stop);
                 }
                 // Each junction vertex records whether the arm behind it (Before) and the arm
                 // ahead of it (After) stop this road's traffic.
@@ -476,8 +476,8 @@ namespace Cyviro
                         new Vector3(between.x, 0f, between.z));
                 }
             }
-            Spawn("Roundabout islands", parent, mesh, new[] { planted, kerb },
-                zWeld: true);
+            Spawn("Roundabout islands", parent, mesh, new[] { planted, kerb }, true,
+                smooth: true);
         }
 
         /// <summary>
@@ -494,7 +494,7 @@ namespace Cyviro
                 for (var i = 0; i + 1 < road.Points.Count; i++)
                 {
                     // Only plain road segments get curbs. Bridge and tunnel segments are skipped.
-                    if (road.Segments[i] != RoadStructure.Road) continue;
+                    if (road.Segments[i] != RoadStructure.Surface) continue;
 
                     var start = Position(road.Points[i]);
                     var end = Position(road.Points[i + 1]);
@@ -528,13 +528,13 @@ namespace Cyviro
                             u0.y = terrain.Sample(u0.x, u0.z);
                             u1.y = terrain.Sample(u1.x, u1.z);
                             Slab(mesh, new List<Vector3> { u0, u1 },
-                                side < 0f ? -0.5f : 0f, side < 0f ? 0f : 0.5f, rise: 0f,
-                                half: 0.55f, 0f, 0f, null);
+                                side < 0f ? -0.5f : 0f, side < 0f ? 0f : 0.5f, bottom: 0f,
+                                top: 0.55f, 0f, 0f, null);
                         }
                 }
             }
             if (mesh.Vertices.Count > 0)
-                Spawn("Road edges", parent, mesh, new[] { material }, zWeld: true);
+                Spawn("Road edges", parent, mesh, new[] { material }, true, smooth: true);
         }
 
         /// <summary>
@@ -553,8 +553,8 @@ namespace Cyviro
                 {
                     // Only points that start or end a non-road segment are ends of a bridge or
                     // tunnel.
-                    if (!(i < road.Segments.Count && road.Segments[i] != RoadStructure.Road
-                          || i > 0 && road.Segments[i - 1] != RoadStructure.Road)) continue;
+                    if (!(i < road.Segments.Count && road.Segments[i] != RoadStructure.Surface
+                          || i > 0 && road.Segments[i - 1] != RoadStructure.Surface)) continue;
                     var exit = new Vector2(road.Points[i].X, road.Points[i].Z);
                     // Only ends within reach of the span.
                     var t = Mathf.Clamp01(Vector2.Dot(exit - from, span) / squared);
@@ -666,7 +666,7 @@ namespace Cyviro
             }
 
             if (mesh.Vertices.Count > 0)
-                Spawn("Opening floors", parent, mesh, new[] { material }, zWeld: true);
+                Spawn("Opening floors", parent, mesh, new[] { material }, true, smooth: true);
         }
 
         /// <summary>

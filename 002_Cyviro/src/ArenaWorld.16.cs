@@ -27,7 +27,7 @@ namespace Cyviro
                 for (int start = 0; start < road.Segments.Count;)
                 {
                     RoadStructure kind = road.Segments[start];
-                    if (kind == RoadStructure.Ground) { start++; continue; }
+                    if (kind == RoadStructure.Surface) { start++; continue; }
 
                     int end = start;
                     while (end < road.Segments.Count && road.Segments[end] == kind) end++;
@@ -81,7 +81,7 @@ namespace Cyviro
             }
 
             if (roadwork.Vertices.Count > 0)
-                Spawn("Bridges and tunnels", parent, roadwork, new[] { concrete });
+                Spawn("Bridges and tunnels", parent, roadwork, new[] { concrete }, true);
         }
 
         /// <summary>How far a tunnel's top slab drops to find ground under it.</summary>
@@ -449,7 +449,7 @@ namespace Cyviro
                 Vector2 join = new Vector2(where.x, where.z);
                 for (int s = Mathf.Max(0, segment - 1); s <= Mathf.Min(road.Segments.Count - 1, segment + 1); s++)
                 {
-                    if (road.Segments[s] != RoadStructure.Ground) continue;
+                    if (road.Segments[s] != RoadStructure.Surface) continue;
                     StreetField.Piece piece = new StreetField.Piece(road, s);
                     float distance = piece.Distance(where.x, where.z, out float t);
                     if (distance >= bestDistance) continue;
@@ -666,7 +666,7 @@ namespace Cyviro
         /// nearly parallel to <paramref name="heading"/>.
         /// </summary>
         static bool Alongside(Vector3 aWorld, Vector3 bWorld, RoadStructure kind, Vector3 heading)
-            => kind == RoadStructure.Ground && Flat(bWorld - aWorld).sqrMagnitude > .0001f &&
+            => kind == RoadStructure.Surface && Flat(bWorld - aWorld).sqrMagnitude > .0001f &&
                Mathf.Abs(Vector3.Dot(Flat(bWorld - aWorld).normalized, heading)) >= .9f;
 
         /// <summary>

@@ -200,6 +200,9 @@ namespace Cyviro
             /// </summary>
             public Vector3 Point(int index) => index < Outline.Count ? Outline[index] : Inside[index - Outline.Count];
 
+            /// <summary>The plate's own level, at its centre.</summary>
+            public float Y => Centre.y;
+
             /// <summary>The bearing of a point, from <see cref="Outline"/>[0]'s.</summary>
             public float Bearing(Vector3 point)
             {

@@ -33,7 +33,7 @@ namespace Cyviro
                 for (int s = 0; s < road.Segments.Count; s++)
                 {
                     RoadStructure structure = road.Segments[s];
-                    if (structure == RoadStructure.Ground)
+                    if (structure == RoadStructure.Surface)
                         continue;
                     bool[] mask = structure == RoadStructure.Tunnel ? tunnels : bridges;
                     Point3 from = road.Points[s];

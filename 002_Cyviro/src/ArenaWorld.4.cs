@@ -523,7 +523,7 @@ namespace Cyviro
                         // plain segments form arms.
                         var neighbour = forward < 0 ? index - 1 : index;
                         if (neighbour < 0 || neighbour >= road.Segments.Count
-                            || road.Segments[neighbour] != RoadStructure.Plain) continue;
+                            || road.Segments[neighbour] != RoadStructure.Surface) continue;
                         // Judge the arm's course by where it stands 8 metres
                         // along rather than on the adjacent span alone.
                         var at = index;

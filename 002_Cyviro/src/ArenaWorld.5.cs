@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Breakables;
 using Cyviro.World;
-using StreetFurniture;
 using UnityEngine;
 
 namespace Cyviro
@@ -19,19 +17,74 @@ namespace Cyviro
             bool newYork = InNewYork(arena);
             bool berlin = InBerlin(arena);
             bool tokyo = InTokyo(arena);
-            spots = new List<CityProp>();
+            var spots = new List<CityProp>();
             // The seed depends on the city alone, so an arena gets the same furniture every time
             // for a given city.
-            random = new System.Random(7717 + (int)city);
-            grid = new SegmentGrid(arena.Roads, 32f);
-            occupied = new Dictionary<(int, int), List<(Vector3 At, float Radius)>>();
+            var random = new System.Random(7717 + (int)city);
+            var grid = new SegmentGrid(arena.Roads, 32f);
+            var occupied = new Dictionary<(int, int), List<(Vector3 At, float Radius)>>();
+            var lastOf = new Dictionary<string, List<Vector3>>();
+            // The spacing each protected model keeps, recorded as it is asked for.
+            var protect = new Dictionary<string, float>();
+            float Unit() => (float)random.NextDouble();
+            // Cells are 8 units wide.
+            (int, int) CellOf(Vector3 at) => (Mathf.FloorToInt(at.x / 8f), Mathf.FloorToInt(at.z / 8f));
+            void Protect(Vector3 at, float room)
+            {
+                if (!occupied.TryGetValue(CellOf(at), out var taken)) occupied[CellOf(at)] = taken = new List<(Vector3 At, float Radius)>();
+                taken.Add((at, room));
+            }
+            // True when no prop already placed stands within its own room plus this one's of the spot.
+            bool Free(Vector3 at, float room)
+            {
+                // The extra 4 on each side reaches neighbours whose own room can stretch into this
+                // spot, so a stored prop with a larger radius isn't missed.
+                for (int x = Mathf.FloorToInt((at.x - room - 4f) / 8f); x <= Mathf.FloorToInt((at.x + room + 4f) / 8f); x++)
+                    for (int z = Mathf.FloorToInt((at.z - room - 4f) / 8f); z <= Mathf.FloorToInt((at.z + room + 4f) / 8f); z++)
+                    {
+                        // Empty cells hold no list and are skipped rather than created.
+                        if (!occupied.TryGetValue((x, z), out var taken)) continue;
+                        foreach ((Vector3 position, float radius) in taken)
+                        {
+                            // Distances are taken flat, ignoring height. Touching exactly at the
+                            // sum of both rooms counts as free.
+                            if (Flat(position - at).sqrMagnitude < (room + radius) * (room + radius)) return false;
+                        }
+                    }
+                return true;
+            }
+            // True when every earlier copy of the model is at least the given distance away; the
+            // distance is kept for the final pass.
+            bool Protected(string model, Vector3 at, float distance)
+            {
+                protect[model] = distance;
+                // A model never placed before is far from everything.
+                return !lastOf.TryGetValue(model, out var placed) || placed.TrueForAll(p => Flat(p - at).magnitude >= distance);
+            }
+            bool Put(string model, Vector3 at, Vector3 facing, Breakables.Kind? kind, float room, ArenaRoad road = null, int run = -1)
+            {
+                // The spot must keep 0.6 clear of the given road, must not be inside any road edge
+                // (the -0.05 lets it sit just at the kerb), and must not crowd earlier props.
+                if (grid.Near(at, road, 0.6f) || grid.Near(at, null, -0.05f) || !Free(at, room)) return false;
+                // The spot is occupied before the copy is recorded, so a later copy of any model
+                // sees it.
+                Protect(at, room);
+                if (!lastOf.TryGetValue(model, out var placed)) lastOf[model] = placed = new List<Vector3>();
+                placed.Add(at);
+                spots.Add(new CityProp(model, at, facing, kind, run));
+                return true;
+            }
+            // A fire alarm post just off the corner, spaced like the hydrants.
+            void FireBox(Vector3 corner, Vector3 away)
+            {
+                if (Protected("FireBox", corner, 40)) Put("FireBox", corner + away * 0.2f, away, Breakables.Kind.Post, 0.5f);
+            }
             // Taken points are protected first, so nothing protected can crowd them.
             foreach (Vector3 point in taken) Protect(point, 1.1f);
             // Corners sit 55% of the way across the sidewalk, but no closer than 0.6. With no
             // sidewalk they sit 1.1 out from the kerb line.
             float inner = sidewalk > 0 ? Mathf.Max(0.6f, sidewalk * 0.55f) : 1.1f;
             float outer = sidewalk > 0 ? 0.45f : 0.7f;
-            lastOf = new Dictionary<string, List<Vector3>>();
             // Left-hand traffic puts a junction's signs on the other kerb.
             bool drivesLeft = city == City.London;
             foreach (Junction junction in Junctions(arena))
@@ -39,7 +92,7 @@ namespace Cyviro
                 bool namedCorner = false;
                 foreach ((Vector3 corner, Vector3 away, int quadrant) in Corners(junction, inner))
                 {
-                    if (!namedCorner && (city == City.SanFrancisco || city == City.Istanbul || city == City.Tokyo))
+                    if (!namedCorner && (city == City.SanFrancisco || city == City.Istanbul || tokyo))
                     {
                         // One street-name sign per junction, on the first corner that takes it.
                         namedCorner = Put(city == City.Istanbul ? "NameSignBlue" : "NameSignGreen", corner, away, Breakables.Kind.Post, 0.5f);
@@ -140,7 +193,7 @@ namespace Cyviro
                         var probe = junction.At + arm * 10f;
                         // Planned signs replace the rolled ones entirely. A junction absent from
                         // the plan gets no sign.
-                        installation = JunctionPlan.TryFind(arena, junction.At.x, junction.At.z, ref plannedAt)
+                        installation = JunctionPlan.TryFind(arena, junction.At.x, junction.At.z, out plannedAt)
                             ? JunctionPlan.ArmTowards(plannedAt, probe.x, probe.z)?.Rule switch
                             {
                                 ArmRule.Stop => "SignStop",
@@ -179,7 +232,7 @@ namespace Cyviro
                     var b = Position(road.Points[p + 1]);
                     var length = Flat(b - a).magnitude;
                     // A curved segment carries nothing and breaks the pole line.
-                    if (road.Segments[p] != RoadStructure.Straight || length < 0.001f) { walked += length; last = null; continue; }
+                    if (road.Segments[p] != RoadStructure.Surface || length < 0.001f) { walked += length; last = null; continue; }
                     var along = Flat(b - a) / length;
                     var facing = new Vector3(-along.z, 0, along.x);
                     // Utility poles every fifty metres along one kerb, not across a crossing road.
@@ -248,7 +301,7 @@ namespace Cyviro
             // Protected kinds were only recorded as they were placed. This final pass drops any
             // that sit closer to an occupied point than the larger of the two radii.
             spots.RemoveAll(spot => protect.TryGetValue(spot.Model, out var radius)
-                && occupied[CellOf(spot.Position)].Exists(other => Flat(other.At - spot.Position).magnitude < Mathf.Max(radius, other.Radius)));
+                && occupied[CellOf(spot.Position)].Exists(other => other.At != spot.Position && Flat(other.At - spot.Position).magnitude < Mathf.Max(radius, other.Radius)));
             return spots;
         }
 
@@ -256,7 +309,10 @@ namespace Cyviro
         public static List<CityProp> RoofPropSpots(ArenaData arena, City city, bool crowns)
         {
             var spots = new List<CityProp>();
-            if (city == City.Tokyo) return spots;
+            if (InTokyo(arena)) return spots;
+            // Each building rolls from its own seed.
+            System.Random random = null;
+            float Unit() => (float)random.NextDouble();
             for (var i = 0; i < arena.Buildings.Count; i++)
             {
                 var building = arena.Buildings[i];
@@ -437,10 +493,10 @@ namespace Cyviro
                 % 1000) < 33);
 
         // The sites an arena's renovated street walls are covered at, and the pose each cover stands at.
-        public static List<(Vector3 At, Vector3 Outward, Piece Piece, bool AskingPrice)> RenovationSpots(ArenaData arena, float sidewalk, IEnumerable<Vector3> taken = null)
+        public static List<(Vector3 At, Vector3 Outward, StreetFurniture.Piece Piece, bool AskingPrice)> RenovationSpots(ArenaData arena, float sidewalk, IEnumerable<Vector3> taken = null)
         {
             var placed = taken != null ? new List<Vector3>(taken) : new List<Vector3>();
-            var spots = new List<(Vector3 At, Vector3 Outward, Piece Piece, bool AskingPrice)>();
+            var spots = new List<(Vector3 At, Vector3 Outward, StreetFurniture.Piece Piece, bool AskingPrice)>();
             // Narrower sidewalks leave no room for the covers, so nothing is placed.
             if (sidewalk < 2.2f) return spots;
             var grid = new SegmentGrid(arena.Roads, 32f);
@@ -485,8 +541,8 @@ namespace Cyviro
                     {
                         // Each section gets a scaffold out from the wall and a hoarding in front of it.
                         var center = start + along * (first + s * 4);
-                        spots.Add((center + outward * 1.02f, outward, Piece.Scaffold, false));
-                        spots.Add((center + outward * 0.4f, outward, Piece.Hoarding, false));
+                        spots.Add((center + outward * 1.02f, outward, StreetFurniture.Piece.Scaffold, false));
+                        spots.Add((center + outward * 0.4f, outward, StreetFurniture.Piece.Hoarding, false));
                     }
                 }
             }

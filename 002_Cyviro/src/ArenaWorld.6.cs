@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Breakables;
 using Cyviro.World;
 using UnityEngine;
 
@@ -38,11 +37,11 @@ namespace Cyviro
                         if (sidewalk >= 2.2f && Renovated(building, identity, i, length))
                             continue;
                         var facade = style == null ? default : FacadeOf(arena, index, style, city);
-                        if (style != null && facade.Ground != Ground.Storefronts)
+                        if (style != null && facade.Ground != Shopfronts)
                             continue;
-                        var plane = style != null && facade.Ground == Ground.Storefronts
+                        var plane = style != null && facade.Ground == Shopfronts
                             ? ProjectionOf(arena, index, i, facade, city, streets, sidewalk) : null;
-                        int run = style != null && facade.Ground == Ground.Storefronts
+                        int run = style != null && facade.Ground == Shopfronts
                                 ? (Doors(arena, index, facade, streets, sidewalk)?[i] ?? -1) : -1;
                         var measured = style != null ? facade
                                    : FacadeOf(building, identity, DefaultStyle, City.Other, Era.City);
@@ -50,15 +49,29 @@ namespace Cyviro
                         float cellWidth = StreetCell(measured, length);
                         var floors = StreetFloors(arena.Terrain, new(start.x, start.z), new(start.x + along.x * length, start.z + along.z * length),
                             building.Base, measured);
+                        // How far the shop floor at a place on the wall stands above the base: the
+                        // land there, on a seam the higher of the cells either side, never below
+                        // the base.
+                        float StorefrontRise(Vector3 at, float offset, bool between)
+                        {
+                            float land = arena.Terrain.Sample(at.x, at.z);
+                            if (between)
+                                foreach (int side in new[] { -1, 1 })
+                                {
+                                    var beside = at + along * (side * Facade.ShopCell / 2f);
+                                    land = Mathf.Max(land, arena.Terrain.Sample(beside.x, beside.z));
+                                }
+                            return Mathf.Max(0f, land - building.Base);
+                        }
                         for (int shop = 0; shop < cells; shop++)
                         {
                             float offset = measured.Pier + (shop + 0.5f) * cellWidth;
                             var point = start + along * offset;
                             bool ground = AtStreetLevel(streets, point + Vector3.up * Mathf.Max(0, arena.Terrain.Sample(point.x, point.z) - building.Base), outward, sidewalk);
-                            point.y += StorefrontRise(point, offset, false, ref arena, ref building, ref measured);
+                            point.y += StorefrontRise(point, offset, false);
                             // The awning roll is drawn before the street-level and door tests so
                             // the stream does not depend on them.
-                            if (rng.Next01() < chance && ground && shop != run)
+                            if (rng.NextSingle() < chance && ground && shop != run)
                             {
                                 float width = Mathf.Min(cellWidth * 0.85f, 4.8f);
                                 // Awnings sit 0.02 out from the wall to keep them off its surface.
@@ -68,12 +81,12 @@ namespace Cyviro
                             }
                             // The sign roll is drawn only when a next cell exists, so the last
                             // cell takes no draw from the stream.
-                            if (shop + 1 >= cells || !(rng.Next01() < signs) || !ground)
+                            if (shop + 1 >= cells || !(rng.NextSingle() < signs) || !ground)
                                 continue;
                             float lintel = measured.Pier + (shop + 1) * cellWidth;
                             // Signs hang at the seam after this cell, and the variant falls in 3
                             // to 5.
-                            var sign = start + along * lintel; sign.y += StorefrontRise(sign, lintel, true, ref arena, ref building, ref measured); int curve = 3 + rng.Next(3); float rise = measured.StoreHeight + 0.3f;
+                            var sign = start + along * lintel; sign.y += StorefrontRise(sign, lintel, true); int curve = 3 + rng.Next(3); float rise = measured.StoreHeight + 0.3f;
                             // A sign that would run into the facade projection above is dropped
                             // rather than moved.
                             if (SignCrosses(plane, facade, length, lintel, sign.y - building.Base + rise + 2.4f))
@@ -105,17 +118,17 @@ namespace Cyviro
                     bool residential = building.Kind == BuildingKind.ResidentialTraditional || building.Kind == BuildingKind.ResidentialModern;
                     // The first roll decides whether any are placed at all. Residential buildings
                     // get at most one, and others up to three by plot size.
-                    int capped = plot < Fabric || rng.Next01() > (residential ? 0.2f : 0.7f) ? 0
+                    int capped = plot < Fabric || rng.NextSingle() > (residential ? 0.2f : 0.7f) ? 0
                                : residential ? 1 : 1 + (plot > 300 ? 1 : 0) + (plot > LargestOld ? 1 : 0);
                     var motifs = new List<(int model, float reach)>();
                     for (int i = 0; i < capped; i++) motifs.Add((6, 1.05f));
-                    if (plot >= 250 && height >= 14 && rng.Next01() < 0.15f) motifs.Add((7, 2.2f));
+                    if (plot >= 250 && height >= 14 && rng.NextSingle() < 0.15f) motifs.Add((7, 2.2f));
                     foreach (var motif in motifs)
                     {
                         // After eight failed tries the motif is dropped rather than forced in.
                         for (int attempt = 0; attempt < 8; attempt++)
                         {
-                            var c = new Vector2(Mathf.Lerp(x0, x1, rng.Next01()), Mathf.Lerp(z0, z1, rng.Next01()));
+                            var c = new Vector2(Mathf.Lerp(x0, x1, rng.NextSingle()), Mathf.Lerp(z0, z1, rng.NextSingle()));
                             bool fits = Inside(span, new(c.x, c.y));
                             // The centre and eight points on a circle 0.4 beyond the reach must
                             // all fall inside the outline.
@@ -184,19 +197,19 @@ namespace Cyviro
         {
             // Any ground other than storefronts always counts. Storefronts count only for these
             // kinds.
-            return facade.Ground != Ground.Storefronts
+            return facade.Ground != Shopfronts
                 || building.Kind == BuildingKind.ResidentialModern || building.Kind == BuildingKind.ResidentialTraditional
                 || building.Kind == BuildingKind.Commercial || building.Kind == BuildingKind.MiddleEastMixed;
         }
 
         public static int StreetCells(Facade facade, float length)
         {
-            return facade.Ground != Ground.Storefronts ? facade.Bays(length) : facade.Shops(length);
+            return facade.Ground != Shopfronts ? facade.Bays(length) : facade.Shops(length);
         }
 
         public static float StreetCell(Facade facade, float length)
         {
-            return facade.Ground != Ground.Storefronts ? facade.BayWidth(length) : facade.ShopWidth(length);
+            return facade.Ground != Shopfronts ? facade.BayWidth(length) : facade.ShopWidth(length);
         }
 
         public static float[] StreetFloors(HeightField terrain, Vector2 a, Vector2 b, float foot, Facade facade)
@@ -296,7 +309,7 @@ namespace Cyviro
             // Hashing with the wall number gives each wall its own fixed roll, so doors stay put
             // from run to run.
             float roll = Hash(identity, 6007 + wall);
-            if (facade.Ground == Ground.Storefronts)
+            if (facade.Ground == Shopfronts)
             {
                 int shops = facade.Shops(length);
                 // The door falls between 30% and 70% along the row of shops; e.g. 5 shops and a
@@ -305,7 +318,7 @@ namespace Cyviro
                 return Mathf.Clamp(Mathf.FloorToInt(shops * (0.3f + 0.4f * roll)), 0, shops - 1);
             }
             int bays = facade.Bays(length);
-            if (facade.Ground == Ground.Arcade)
+            if (facade.Ground == Garages)
                 return roll < 0.5f || (bays - 1) % 2 == 1 ? 0 : bays - 1;
             return roll < 0.5f ? 0 : bays - 1;
         }
@@ -427,7 +440,7 @@ namespace Cyviro
                 return;
             var building = arena.Buildings[index];
             var facade = part.Facade;
-            bool shops = facade.Ground == Ground.Storefronts && DrawnStreet(building, facade);
+            bool shops = facade.Ground == Shopfronts && DrawnStreet(building, facade);
             var shared = PartyWalls(arena)[index];
             for (int i = 0; i < outline.Count; i++)
             {
@@ -444,6 +457,14 @@ namespace Cyviro
                 // One reading of the land at every cell's sill keeps doors, shopfronts and
                 // facade bands agreeing on the line they meet.
                 float[] floors = StreetFloors(arena.Terrain, a, b, building.Base, facade);
+                // The floor under a place on the wall, and the land there, above the base. A wall
+                // too short to measure stands on the base.
+                float Floor(float x, bool between) => floors == null ? 0f : StreetFloor(floors, facade, span, x, between);
+                float Land(float x)
+                {
+                    var p = a + along * x;
+                    return arena.Terrain.Sample(p.x, p.y) - building.Base;
+                }
                 if (shopFront)
                 {
                     // A thin pier between shopfronts.
@@ -459,7 +480,7 @@ namespace Cyviro
                 }
                 if (door >= 0 && facade.Material != 1)
                 {
-                    float bay = facade.Ground == Ground.Storefronts ? facade.ShopWidth(span) : facade.BayWidth(span);
+                    float bay = facade.Ground == Shopfronts ? facade.ShopWidth(span) : facade.BayWidth(span);
                     float x = facade.Pier + (door + 0.5f) * bay;
                     var leaf = DoorSize(facade, span);
                     float width = leaf.width, height = leaf.height, margin = leaf.jamb;

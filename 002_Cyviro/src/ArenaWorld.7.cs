@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Breakables;
 using UnityEngine;
 using Cyviro.World;
 using Object = UnityEngine.Object;

@@ -23,6 +23,36 @@ public static partial class ArenaWorld
         List<(Vector3 Position, Vector3 Forward, StreetFurniture.Piece Kind, bool Rear)> spots = new();
         SegmentGrid segments = new(arena.Roads, 32f);
         Dictionary<(int, int), List<(Vector3, float)>> occupied = new();
+        // Cells are 8 units wide.
+        void Occupy(Vector3 at, float room)
+        {
+            (int, int) cell = (Mathf.FloorToInt(at.x / 8f), Mathf.FloorToInt(at.z / 8f));
+            if (!occupied.TryGetValue(cell, out List<(Vector3, float)> here)) occupied[cell] = here = new();
+            here.Add((at, room));
+        }
+        // True when nothing reserved stands within its own room plus this one's of the spot; the
+        // extra 4 reaches neighbours whose room stretches into this cell.
+        bool Free(Vector3 at, float room)
+        {
+            for (int x = Mathf.FloorToInt((at.x - room - 4f) / 8f); x <= Mathf.FloorToInt((at.x + room + 4f) / 8f); x++)
+                for (int z = Mathf.FloorToInt((at.z - room - 4f) / 8f); z <= Mathf.FloorToInt((at.z + room + 4f) / 8f); z++)
+                    if (occupied.TryGetValue((x, z), out List<(Vector3, float)> here))
+                        foreach ((Vector3 position, float radius) in here)
+                            if (Flat(position - at).sqrMagnitude < (room + radius) * (room + radius)) return false;
+            return true;
+        }
+        // A piece is placed only clear of its own road's edge, off every road and away from
+        // what is already reserved; its spot is reserved as it is placed.
+        void Place(Vector3 at, Vector3 forward, StreetFurniture.Piece kind, float room, ArenaRoad road, bool rear)
+        {
+            if (segments.Near(at, road, 0.6f) || segments.Near(at, null, -0.05f) || !Free(at, room)) return;
+            Occupy(at, room);
+            spots.Add((at, forward, kind, rear));
+        }
+        // Where the road model is known, a piece must stand on its sidewalk with its own reach
+        // clear of the asphalt.
+        bool Unlicensed((Vector3 Position, Vector3 Forward, StreetFurniture.Piece Kind, bool Rear) spot)
+            => walks != null && !walks.Stands(spot.Position, ArenaWorld.Reach(spot.Kind));
         // Reserved spots get a 1.1 radius before any furniture is placed, so later pieces must
         // keep clear of them.
         foreach (Vector3 point in taken) Occupy(point, 1.1f);
@@ -30,6 +60,9 @@ public static partial class ArenaWorld
         // Chance calls is unchanged.
         Random random = new(5113);
         float signal = sidewalk > 0f ? 0.45f : 0.7f;
+        float Chance() => (float)random.NextDouble();
+        // A piece this deep stands with its middle half its depth behind the kerb clearance.
+        float Reach(float depth) => signal + depth / 2f;
         List<Vector3> owners = new();
         foreach (ArenaRoad road in arena.Roads)
         {
@@ -54,7 +87,7 @@ public static partial class ArenaWorld
                 float length = Flat(p2 - p1).magnitude;
                 // Bridges, tunnels and degenerate segments still advance the distance, but break
                 // the cross-street tracking so no signal pairs across them.
-                if (road.Segments[i] != RoadStructure.Ground || length < 0.001f)
+                if (road.Segments[i] != RoadStructure.Surface || length < 0.001f)
                 {
                     cursor += length;
                     seed = null;
@@ -289,7 +322,7 @@ public static partial class ArenaWorld
         {
             float reach = road.Width / 2f + beyond;
             for (int i = 0; i + 1 < road.Points.Count; i++)
-                if (i >= road.Segments.Count || road.Segments[i] == RoadStructure.Ground)
+                if (i >= road.Segments.Count || road.Segments[i] == RoadStructure.Surface)
                 {
                     Vector3 p1 = Position(road.Points[i]), p2 = Position(road.Points[i + 1]);
                     // The search box is the segment's bounding box grown by reach and clamped to
@@ -502,6 +535,7 @@ public static partial class ArenaWorld
         Random random, List<GroundPiece> pieces)
     {
         (string Model, float Share)[] boundaries = Boundaries(city);
+        float Roll() => (float)random.NextDouble();
 
         foreach (StreetSurface surface in StreetSurfaces(arena))
         {

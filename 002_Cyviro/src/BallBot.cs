@@ -69,16 +69,16 @@ namespace Cyviro
             // Close to the target, ease off in proportion to the distance left.
             var planar = new Vector2(local.x, local.z).magnitude;
             // For example, at 4 m left the wanted speed is at most 6.
-            if (aim.Role != BallRole.GetOnMyWay && planar < 8f) wanted = Mathf.Min(wanted, planar * 1.5f);
+            if (aim.Role != BallRole.Attack && planar < 8f) wanted = Mathf.Min(wanted, planar * 1.5f);
             // For example, wanting 20 while moving at 16 gives 2, which clamps to full throttle.
             commands.Throttle = Mathf.Clamp((wanted - speed) * 0.5f, -1, 1);
 
             commands.Handbrake = Mathf.Abs(bearing) > SlideAngle && speed > 12;
-            commands.Boost = aim.Boost && ((level != BotDriver.Level.Casual)
-                || arena.Session.Phase == MatchPhase.Overtime) && Mathf.Abs(bearing) < 20;
+            commands.Boost = aim.Boost && ((level != BotDriver.Level.Easy)
+                || arena.Session.Phase == MatchPhase.SuddenDeath) && Mathf.Abs(bearing) < 20;
 
             // Jump when the aim asks for it; dodging needs more than the casual level.
-            var dodgeNow = level >= BotDriver.Level.Face && aim.Dodge;
+            var dodgeNow = level >= BotDriver.Level.Normal && aim.Dodge;
             // Only one jump per arming. jumpedAt goes back to -1 after 2.5 s.
             if ((aim.Jump || dodgeNow) && jumpedAt < 0) { jumpedAt = now; flipAsked = dodgeNow; commands.Jump = true; }
             Unstick(motor, ref commands, speed, now);

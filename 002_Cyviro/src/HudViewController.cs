@@ -48,15 +48,15 @@ Cyviro
             if(title != null) return title;
             switch(mode)
             {
-                case GameMode.LastCar: return Loc.T("LAST CAR RUNNING");
+                case GameMode.LastCarRunning: return Loc.T("LAST CAR RUNNING");
                 case GameMode.Wreck: return Loc.T("WRECK");
                 case GameMode.Teams: return Loc.T("TEAMS");
             }
             if(MatchRules.IsThrowdown(mode)) return Loc.T("THROWDOWN");
             switch(mode)
             {
-                case GameMode.HitBall: return Loc.T("HITBALL");
-                case GameMode.Horde: return Loc.T("HITZOM");
+                case GameMode.Hitball: return Loc.T("HITBALL");
+                case GameMode.Zombies: return Loc.T("HITZOM");
                 default: return Loc.T("FREE-FOR-ALL");
             }
         }
@@ -270,7 +270,7 @@ Cyviro
             if(signGoesAt > 0f && now >= signGoesAt)
             {
                 signGoesAt = 0f;
-                slotSign?.SetSign(null);
+                slotSign?.SetSign(null, NeonPowerUps.Box);
             }
             var level = slotFlicker.Level(0, now, false);
             if(slotSign != null)
@@ -335,7 +335,7 @@ Cyviro
             var colour = ColourOf(powerUp);
             if(slotSign != null)
             {
-                slotSign.SetSign(NeonPowerUps.Sign(powerUp.Id));
+                slotSign.SetSign(NeonPowerUps.Sign(powerUp.Id), NeonPowerUps.Box);
                 slotSign.Tint = colour;
             }
             // It has its own clock now; cancelling the hand-back lets it run out of words
@@ -370,7 +370,7 @@ Cyviro
             var colour = held != null ? ColourOf(held) : Color.white;
             if(slotSign != null && held != null)
             {
-                slotSign.SetSign(NeonPowerUps.Sign(held.Id));
+                slotSign.SetSign(NeonPowerUps.Sign(held.Id), NeonPowerUps.Box);
                 slotSign.Tint = colour;
                 signGoesAt = 0f;
             }
@@ -908,12 +908,12 @@ Cyviro
             if(countdownWrapper == null || countdownNumber == null) return;
             var holding = session.Phase == MatchPhase.Countdown;
             // GO stays up for the first second of running time.
-            var visible = holding || (session.Phase == MatchPhase.Running && session.Elapsed < 1.0);
+            var visible = holding || (session.Phase == MatchPhase.Playing && session.Elapsed < 1.0);
             // The remaining time is rounded up, so 2.3 s shows 3. int.MinValue stands for hidden.
             var value = visible ? (holding ? Mathf.CeilToInt((float)session.CountdownRemaining) : 0) : int.MinValue;
             // Launch state: 0 means not shown (not counting down, no external motor, or Ball
             // mode), 1 means no charge yet (below 0.05), 2 means charging, and 3 means full.
-            var launch = holding && motor != null && motor.External && session.Rules.Mode != GameMode.Ball
+            var launch = holding && motor != null && motor.External && session.Rules.Mode != GameMode.Hitball
                          ? (motor.LaunchCharge < 0.05f ? 1 : motor.LaunchCharge < 1f ? 2 : 3) : 0;
             if(value == countdownShown && launch == countdownLaunch) return;
             var changed = value != countdownShown;
@@ -1145,7 +1145,7 @@ Cyviro
             var seconds = Mathf.CeilToInt(hud != null && hud.ArenaComponent != null && hud.ArenaComponent.Racing != null
                         ? hud.ArenaComponent.RaceTimeLeft : (float)session.Remaining);
             // -1 and -2 are markers for overtime and live flag. Otherwise 125 s gives 02:05.
-            var min = session.Phase == MatchPhase.Overtime ? -1 : session.LiveFlag ? -2 : seconds / 60;
+            var min = session.Phase == MatchPhase.SuddenDeath ? -1 : session.LiveFlag ? -2 : seconds / 60;
             var sec = seconds % 60;
             if(min != cachedMinutes || sec != cachedSeconds)
             {

@@ -86,7 +86,7 @@ namespace Cyviro
             if (tipLabel != null)
             {
                 var arena = GetComponentInParent<PrototypeArena>();
-                var mode = PrototypeArena.ModeOverride ?? (arena != null ? arena.Settings.Mode : Cyviro.Core.GameMode.Roam);
+                var mode = PrototypeArena.ModeOverride ?? (arena != null ? arena.Settings.Mode : Cyviro.Core.GameMode.FreeForAll);
                 // _tipsShown carries over from the last screen: the tips are a sequence, not a lottery.
                 // One tip per thing the player handles, in the controls they hold.
                 var tips = TouchUi.On ? TouchTips(Cyviro.Core.MatchRules.IsBall(mode))
@@ -175,7 +175,7 @@ namespace Cyviro
             var now = Time.unscaledTime;
             if (frame != null)
             {
-                var level = flicker.Level(0, now);
+                var level = flicker.Level(0, now, false);
                 var unrest = flicker.Unrest(now);
                 // Redraws the frame only when the flicker moves by more than a hundredth or its
                 // unrest changes, so a steady frame is not rendered again every frame.
@@ -218,7 +218,7 @@ namespace Cyviro
 
         // The streets list's own caps for a place in Turkey, the world map's upper case for any other.
         private static string Caps(string text, StreetSketch sketch) => sketch is { InTurkey: true }
-            ? StreetTracker.Caps(text ?? "", roster: true) : WorldMap.WorldMapViewController.Upper(text);
+            ? StreetTracker.Caps(text ?? "", turkish: true) : WorldMap.WorldMapViewController.Upper(text);
 
         private void OnDestroy()
         {

@@ -52,7 +52,7 @@ namespace Cyviro
 
         public void Initialize(PrototypeHud hud)
         {
-            Load(hud, "LobbyOverlay", sorting: 95);
+            Load(hud, "LobbyOverlay", sortingOrder: 95);
             Safe("lobby-root", "lobby-tags", "lobby-veil");
 
             mode = Root.Q<Label>("lobby-mode");

@@ -113,10 +113,10 @@ namespace Cyviro
                 if (launch.TryFloat("-carry", out float carry) && carry >= 0f) DeliveryCarryOverride = carry;
                 if (launch.TryFloat("-liveflag", out float liveFlag) && liveFlag >= 0f) LiveFlagOverride = liveFlag;
                 if (launch.Value("-traffic") != null) TrafficOn = !launch.Says("-traffic", "off");
-                WeatherMode = (Weather.Mode)Mathf.Clamp(Preferences.Number("Cyviro.Weather", (int)Weather.Mode.Clear), (int)Weather.Mode.Clear, (int)Weather.Mode.Thunder);
-                // On this flag's own logic, "off" chooses Storm and anything else Clear. A
-                // -weather flag, read next, overrides it.
-                if (launch.Value("-rain") != null) WeatherMode = launch.Says("-rain", "off") ? Weather.Mode.Storm : Weather.Mode.Clear;
+                WeatherMode = (Weather.Mode)Mathf.Clamp(Preferences.Number("Cyviro.Weather", (int)Weather.Mode.Changing), (int)Weather.Mode.Changing, (int)Weather.Mode.Mist);
+                // "off" is a dry spell and anything else the storm. A -weather flag, read next,
+                // overrides it.
+                if (launch.Value("-rain") != null) WeatherMode = launch.Says("-rain", "off") ? Weather.Mode.Dry : Weather.Mode.Storm;
                 if (Enum.TryParse(launch.Value("-weather") ?? "", true, out Weather.Mode weatherMode)) WeatherMode = weatherMode;
                 string wynn = launch.Value("-look");
                 if (wynn != null && Looks != null)
@@ -140,10 +140,10 @@ namespace Cyviro
                 {
                     // A plain launch runs the last player's menu, not the project defaults.
                     if (!carsFlagAsked && Preferences.Has("Cyviro.Cars")) ParticipantOverride = Mathf.Clamp(Preferences.Number("Cyviro.Cars", 4), 1, 8);
-                    if (mode == null && Preferences.Has("Cyviro.Mode")) ModeOverride = (GameMode)Mathf.Clamp(Preferences.Number("Cyviro.Mode", (int)GameMode.StreetTakedown), 0, (int)GameMode.BlackoutChallenge);
+                    if (mode == null && Preferences.Has("Cyviro.Mode")) ModeOverride = (GameMode)Mathf.Clamp(Preferences.Number("Cyviro.Mode", (int)GameMode.FreeForAll), 0, (int)GameMode.Hitball);
                     if (Preferences.Has("Cyviro.TrafficLevel")) TrafficLevel = Mathf.Clamp(Preferences.Number("Cyviro.TrafficLevel", 2), 1, 3);
                     else if (SteamDeck.Running) TrafficLevel = 1;
-                    if (Preferences.Has("Cyviro.Archetype")) { ArchetypeChoice = (VehicleArchetype)Mathf.Clamp(Preferences.Number("Cyviro.Archetype", (int)VehicleArchetype.Racer), 0, (int)VehicleArchetype.Interceptor); ArchetypeOverride = ArchetypeChoice; }
+                    if (Preferences.Has("Cyviro.Archetype")) { ArchetypeChoice = (VehicleArchetype)Mathf.Clamp(Preferences.Number("Cyviro.Archetype", (int)VehicleArchetype.Tuner), 0, (int)VehicleArchetype.Interceptor); ArchetypeOverride = ArchetypeChoice; }
                     if (wynn == null && Looks != null)
                     {
                         string saved = Preferences.Text("Cyviro.Look", "");
@@ -241,7 +241,7 @@ namespace Cyviro
             steps++;
             // With HoldStart on, time stops only while waiting; once play begins the session runs
             // at full time.
-            Session.Tick(HoldStart && Session.Phase == MatchPhase.Waiting ? 0 : Time.fixedDeltaTime);
+            Session.Tick(HoldStart && Session.Phase == MatchPhase.Countdown ? 0 : Time.fixedDeltaTime);
             // Only the host's own session decides when a round begins.
             if (!Session.IsMirror && Session.InPlay && RoundDue())
             {
@@ -268,14 +268,14 @@ namespace Cyviro
                 actor.Motor.AccelerationMultiplier = (float)Session.Multiplier(id, Stat.Acceleration) * HordeDrag(id) * BallPull;
                 actor.Motor.GripMultiplier = BallGrip;
                 actor.Motor.RechargeMultiplier = (float)Session.Multiplier(id, Stat.BoostRecharge) * BallRecharge;
-                actor.Motor.PowerCut = Session.Has(id, EffectTags.PowerCut);
+                actor.Motor.PowerCut = Session.Has(id, EffectTags.PoweredDown);
                 Defend(actor.Motor, id);
-                actor.Motor.SpinOut = Session.Has(id, EffectTags.SpinOut);
-                actor.Motor.EndlessBoost = Session.Has(id, EffectTags.UnlimitedBoost);
+                actor.Motor.SpinOut = Session.Has(id, EffectTags.Spinning);
+                actor.Motor.EndlessBoost = Session.Has(id, EffectTags.EndlessBoost);
                 var position = actor.Motor.Body.position;
                 // In Waiting and FinalResults every car is held with empty commands, and no
                 // pickup, carry or recovery runs.
-                if (Session.Phase == MatchPhase.FinalResults || Session.Phase == MatchPhase.Waiting)
+                if (Session.Phase == MatchPhase.MatchEnded || Session.Phase == MatchPhase.Countdown)
                 {
                     actor.Motor.Commands = default;
                     continue;
@@ -412,7 +412,7 @@ namespace Cyviro
             var actor = item.Car >= 0 && item.Car < vehicles.Count ? vehicles[item.Car] : null;
             var at = new Vector3(item.X, item.Height, item.Z);
             bool mine = actor != null && actor.ParticipantId == LocalParticipant;
-            if (item.Kind == HordeEventKind.Grabbed)
+            if (item.Kind == HordeEventKind.Latched)
             {
                 Feedback?.PlayCueAt(at, ProceduralSounds.Threat, mine ? 0.9f : ScrumAtEdge, 0.8f);
                 if (mine && !warnedLatch)
@@ -427,7 +427,7 @@ namespace Cyviro
             }
             // Every kind from Crashed upward belongs to the elite path. Any new kind placed after
             // Crashed in the enum lands there too.
-            if (item.Kind >= HordeEventKind.Crashed)
+            if (item.Kind >= HordeEventKind.Bumped)
             {
                 EliteHappened(item, actor, at, mine);
                 return;
@@ -446,7 +446,7 @@ namespace Cyviro
                 }
                 else
                 {
-                    entry = Hunting.Kill(item.Car, item.Of, Session.Elapsed, item.Kind == HordeEventKind.Ripped);
+                    entry = Hunting.Kill(item.Car, item.Of, Session.Elapsed, item.Kind == HordeEventKind.ThrownOff);
                     Counted(actor, item.Kind, item.Of, entry.Points);
                     // A milestone is the first kill that lifts the multiplier to a new level of 3
                     // or more. The chain of one less gives the level before this kill.
@@ -458,9 +458,9 @@ namespace Cyviro
 
             // Camera punch, shake and hit stop are only for a local car a human drives, not for a
             // bot in the local slot.
-            if (mine && ChaseCamera != null && Session.Participants[LocalParticipant].Controller == ControllerType.Human)
+            if (mine && ChaseCamera != null && Session.Participants[LocalParticipant].Controller == ControllerType.LocalHuman)
             {
-                bool ripped = item.Kind == HordeEventKind.Ripped;
+                bool ripped = item.Kind == HordeEventKind.ThrownOff;
                 // The punch grows with the chain and stops growing after 12 links.
                 ChaseCamera.Punch(actor.transform.forward, ripped ? BounceBack : GrabberDrag + 0.010f * Mathf.Min(chain, 12));
                 ChaseCamera.Shake(ripped ? 0.25f : 0.06f);
@@ -489,20 +489,20 @@ namespace Cyviro
                 from.y = 0f;
                 carVelocity = (from.sqrMagnitude > 0.0001f ? from.normalized : Vector3.forward) * 12f;
             }
-            if (item.Of != WalkerKind.Elite)
+            if (item.Of != WalkerKind.Behemoth)
             {
                 hordeView.Burst(at, sliver, carVelocity, 22);
                 hordeView.Fall(at, item.Of, item.Walker, carVelocity, away, sliver);
             }
 
-            if (item.Of == WalkerKind.Boss)
+            if (item.Of == WalkerKind.Behemoth)
             {
                 BossDown(actor, at, mine);
             }
 
             // Pitch climbs 0.03 per chain link and stops climbing after 25.
             Feedback?.PlayCueAt(at, ProceduralSounds.SeekerBurst, mine ? RepairShare : BounceBack, 1.25f + 0.03f * Mathf.Min(chain, 25));
-            if (actor != null && item.Kind == HordeEventKind.Tagged && !knocked && !actor.Remote)
+            if (actor != null && item.Kind == HordeEventKind.Hit && !knocked && !actor.Remote)
             {
                 var body = actor.Motor.Body;
                 // Only a plain tag by a local car takes a small bite out of its speed and gives it
@@ -605,7 +605,7 @@ namespace Cyviro
 
             switch (kind)
             {
-                case HordeEventKind.Tagged:
+                case HordeEventKind.Hit:
                     // A remote tag at under 2 m/s, by the pre-physics velocity, is refused.
                     if (vehicles[id].Motor.PrePhysicsVelocity.magnitude < 2f)
                     {
@@ -613,15 +613,15 @@ namespace Cyviro
                     }
                     Session.AddPoints(id, Hunting.Kill(id, of, time, false).Points);
                     return true;
-                case HordeEventKind.Ripped:
+                case HordeEventKind.ThrownOff:
                     Session.AddPoints(id, Hunting.Kill(id, of, time, true).Points);
                     return true;
                 case HordeEventKind.Wounded:
                     Session.AddPoints(id, Hunting.Wound(id, time).Points);
                     return true;
-                case HordeEventKind.Crashed:
-                case HordeEventKind.Deployed:
-                case HordeEventKind.Wrecked:
+                case HordeEventKind.Bumped:
+                case HordeEventKind.Blasted:
+                case HordeEventKind.Stomped:
                     Hunting.Break(id);
                     return true;
                 default:
@@ -637,9 +637,9 @@ namespace Cyviro
             int id = bot.ParticipantId;
             // Each bot's goal is cached until a set time, so the costly search below does not run
             // every step.
-            if (hordeGoals.TryGetValue(id, out var cached) && Time.time < cached.at)
+            if (hordeGoals.TryGetValue(id, out var cached) && Time.time < cached.Time)
             {
-                return cached.point;
+                return cached.At;
             }
 
             var body = bot.Motor.Body.position;
@@ -660,7 +660,7 @@ namespace Cyviro
                 // These are 48 spread samples that shift with id and time, so bots seldom pick the
                 // same walker. The index stays in range only while the sum is non-negative.
                 int i = (id * 97 + tries * 61 + (int)(Time.time * 7f)) % walkers.Length;
-                if (!walkers[i].Alive || walkers[i].State == WalkerState.Downed)
+                if (!walkers[i].Alive || walkers[i].State == WalkerState.Latched)
                 {
                     continue;
                 }

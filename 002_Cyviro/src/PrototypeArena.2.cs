@@ -25,7 +25,7 @@ namespace Cyviro
             bool victimCarried = Session.CarrierId == victim.ParticipantId;
             // Same-team carrier hits are allowed to transfer the flag through normal collision math.
             if (victimCarried && Session.InPlay
-                && Session.Rules.Mode == GameMode.Team && !Session.CarrierImmune
+                && Session.Rules.Mode == GameMode.Teams && !Session.CarrierImmune
                 && Session.AreTeammates(attacker.ParticipantId, victim.ParticipantId)
                 && closingSpeed > 2f && Session.DropFlag(victim.ParticipantId) && Session.TryAcquire(attacker.ParticipantId))
             {
@@ -44,7 +44,7 @@ namespace Cyviro
             HitOutcome outcome = Session.ReportHit(new VehicleCollisionData(attacker.ParticipantId, victim.ParticipantId, closingSpeed));
             // A locked steal shows the attacker's own lockout; any other result shows the
             // session-wide immunity still left.
-            double immunity = outcome.Result == HitResult.StealLocked
+            double immunity = outcome.Result == HitResult.Immune
                 ? Session.StealLockFor(attacker.ParticipantId) : Session.ImmunityRemaining;
             var presentation = new HitReport(attacker, victim, closingSpeed, outcome, point, (float)immunity, victimCarried);
             HitReported?.Invoke(presentation);
@@ -57,7 +57,7 @@ namespace Cyviro
             // Vector3.Angle gives 0 to 180 degrees. Near 0 the cars face the same way, near 90
             // they are side-on, and near 180 they are head-on.
             float oppose = Vector3.Angle(attackerNose, victimNose);
-            if (outcome.Result == HitResult.FlagStolen)
+            if (outcome.Result == HitResult.Stolen)
             {
                 if (Settings != null && Settings.StealBoost > 0) attacker.Motor.AddBoost(Settings.StealBoost);
                 // Flattened onto the ground so the knock never lifts or buries the victim.
@@ -99,7 +99,7 @@ namespace Cyviro
                         GetComponent<PrototypeHud>()?.ShowCallout(Loc.T("SPUN OUT!"), new Color(1f, BounceBack, 0.2f), true, Loc.T("P.I.T. STRIKE"));
                 }
             }
-            else if (outcome.Result == HitResult.Parried)
+            else if (outcome.Result == HitResult.Reflected)
             {
                 // Only the attacker is flung. The victim is rewarded with a boost and a parry
                 // count.
@@ -112,7 +112,7 @@ namespace Cyviro
                 else if (attacker.ParticipantId == LocalParticipant)
                     GetComponent<PrototypeHud>()?.ShowCallout(Loc.T("DEFLECTED!"), new Color(1f, BounceBack, 0.25f), true, Loc.T("SHIELD BLOCKED"));
             }
-            else if (outcome.Result == HitResult.Resisted)
+            else if (outcome.Result == HitResult.Blocked)
             {
                 // A resisted hit throws the attacker harder than a parry (24 against 14), but
                 // shows no callout.
@@ -123,7 +123,7 @@ namespace Cyviro
 
             // Impact is a multiplier, and only the part above 1 pushes the victim. For example,
             // Impact 1.5 with impulse 800 on a 1000 kg car gives a knock of 0.4.
-            if (outcome.Result is HitResult.Parried or HitResult.Resisted || outcome.Impact <= 1) return;
+            if (outcome.Result is HitResult.Reflected or HitResult.Blocked || outcome.Impact <= 1) return;
             float knock = (float)(outcome.Impact - 1) * impulse / victim.Motor.Body.mass;
             Vector3 flat = Vector3.ProjectOnPlane(direction, Vector3.up).normalized;
             // The upward part is 20% of the knock, capped at 2, so hard hits cannot launch a car.
@@ -142,7 +142,7 @@ namespace Cyviro
             // changes no session state and applies no physics.
             var report = new HitReport(attacker, victim, closingSpeed, outcome, point,
                 (float)Session.ImmunityRemaining,
-                Session.CarrierId == victim.ParticipantId || outcome.Result == HitResult.FlagStolen);
+                Session.CarrierId == victim.ParticipantId || outcome.Result == HitResult.Stolen);
             HitReported?.Invoke(report);
             Remember(report);
         }
@@ -284,7 +284,7 @@ namespace Cyviro
 
         private float Toughness => LastCar ? 5 : 1;
 
-        public bool LastCar => Wrecking != null && Session.Rules.Mode == GameMode.LastCar;
+        public bool LastCar => Wrecking != null && Session.Rules.Mode == GameMode.LastCarRunning;
 
         public float ClosingRadius
         {
@@ -321,7 +321,7 @@ namespace Cyviro
             }
             // The check uses two fixed steps as a margin so the final tick before time runs out is
             // never missed.
-            if (!timeAwarded && Session.Phase == MatchPhase.Overtime && Session.Remaining < Time.fixedDeltaTime * 2f)
+            if (!timeAwarded && Session.Phase == MatchPhase.SuddenDeath && Session.Remaining < Time.fixedDeltaTime * 2f)
             {
                 timeAwarded = true;                                // credited once, at the limit
                 VehicleActor best = null;
@@ -435,7 +435,7 @@ namespace Cyviro
             // anywhere else. The build itself only reads memory, so it runs on a worker thread and the
             // bar underneath moves while the streets are put together.
             string text = ArenaFile.text;
-            bool ground = Stage != ArenaWorld.BuildStage.StreetsOnly;
+            bool ground = Stage != ArenaWorld.BuildStage.Roads;
             string kept = PlaceStore.KeptFolder;
             string shipped = PlaceStore.ShippedPath;
             string stamp = PlaceStore.Stamp;
@@ -490,7 +490,7 @@ namespace Cyviro
                 at = warmed;
             }
             ShaderWarmup.Finish();
-            yield return SetUpUnder(screen, setUp, at);
+            yield return SetUpBehind(at, screen, setUp);
         }
 
         private IEnumerator Hold(ArenaData place, Func<IEnumerator<string>> setUp)
@@ -501,7 +501,7 @@ namespace Cyviro
             screen.Show(Loc.T("building the city"));
             screen.Place = place.Name;
             Sketch(place, screen);
-            yield return SetUpUnder(screen, setUp, 0f);
+            yield return SetUpBehind(0f, screen, setUp);
         }
         private void ReleaseHeldWorld()
         {

@@ -106,7 +106,7 @@ namespace Cyviro
         {
             // Cruising never takes the cooperative look. The mode comes from the online setup
             // first, then the override, then the settings.
-            var coop = !Cruising && (online?.Mode ?? ModeOverride ?? Settings.Mode) == GameMode.Cooperative;
+            var coop = !Cruising && (online?.Mode ?? ModeOverride ?? Settings.Mode) == GameMode.Zombies;
             var mood = coop && ZombieLook != null ? ZombieLook : Look;
             // Names the look that will be used, so its shaders can be warmed before the arena
             // draws.

@@ -9,7 +9,7 @@ namespace Cyviro
 {
     public sealed partial class PrototypeArena : MonoBehaviour
     {
-        GameObject Primitive(string title, PrimitiveType type, Vector3 position, Vector3 scale, Material material, bool solid)
+        GameObject Primitive(string title, PrimitiveType type, Vector3 position, Vector3 scale, Material material, bool solid = true)
         {
             var go = GameObject.CreatePrimitive(type);
             go.name = title;
@@ -230,7 +230,7 @@ namespace Cyviro
             // The position is filled in even when the method returns false, so a caller must check
             // the result before using it.
             at = Session.CarrierId != null ? Vehicles[Session.CarrierId.Value].Motor.Body.position : FlagPosition;
-            return Session.InPlay && (Session.Flag == FlagPhase.OnField || Session.Flag == FlagPhase.Carried || Session.Flag == FlagPhase.Dropped);
+            return Session.InPlay && (Session.Flag == FlagPhase.Available || Session.Flag == FlagPhase.Carried || Session.Flag == FlagPhase.Dropped);
         }
 
         /// <summary>Horizontal cylinder, so a car up a ramp still counts as covering the road point — y is checked on its own.</summary>
@@ -258,7 +258,7 @@ namespace Cyviro
             {
                 return NearestNode(vehicles[Session.CarrierId.Value].Motor.Body.position);
             }
-            return Session.Flag == FlagPhase.OnField || Session.Flag == FlagPhase.Dropped
+            return Session.Flag == FlagPhase.Available || Session.Flag == FlagPhase.Dropped
                 ? NearestNode(FlagPosition)
                 : -1;
         }
@@ -305,7 +305,7 @@ namespace Cyviro
             CarsInReach(actor, centre, reach, inReach);
             // The scaled strength is passed as the charge, so the session sees the same value the
             // reach was scaled by.
-            var powerUp = Session.TryActivate(actor.ParticipantId, slot, charge: strength);
+            var powerUp = Session.TryActivate(actor.ParticipantId, slot, strength: strength);
             if (powerUp == null)
             {
                 return false;
@@ -479,17 +479,17 @@ namespace Cyviro
                 // Each car gets its own verdict. Only Done is knocked back, and Agreed sends the
                 // effect back to the user.
                 var result = Session.TryReach(user.ParticipantId, participant, powerUp, strength);
-                if (result == ReachResult.Done && push > 0)
+                if (result == ReachResult.Hit && push > 0)
                 {
                     Thrown(user, vehicles[participant].Motor, powerUp, centre, reach, push);
                 }
-                else if (result == ReachResult.Agreed)
+                else if (result == ReachResult.Reflected)
                 {
                     // Turned back: the user takes it instead, pushed away from the car that turned it.
                     var origin = vehicles[participant].Motor.Body.position;
                     // The turned-back verdict is asked for again with the roles swapped. Only if
                     // that lands as Done is the user flung from the turning car's position.
-                    if (Session.TryReach(participant, user.ParticipantId, powerUp, strength, turnedBack: true) == ReachResult.Done && push > 0)
+                    if (Session.TryReach(participant, user.ParticipantId, powerUp, strength, turnedBack: true) == ReachResult.Hit && push > 0)
                     {
                         Fling(user.Motor, origin, reach, push);
                     }
@@ -502,7 +502,7 @@ namespace Cyviro
             {
                 // Bit test against the power-cut tag. The longest matching duration wins, and 0
                 // means traffic gets no cut.
-                if (((int)effect.Tags & (int)EffectTags.PowerCut) != 0) { cut = Mathf.Max(cut, (float)effect.Duration); }
+                if (((int)effect.Tags & (int)EffectTags.PoweredDown) != 0) { cut = Mathf.Max(cut, (float)effect.Duration); }
             }
             if (Traffic != null && Traffic.On)
             {
@@ -524,7 +524,7 @@ namespace Cyviro
         void Thrown(VehicleActor user, VehicleMotor car, PowerUpDefinition powerUp, Vector3 centre, float reach, float push)
         {
             var struck = car.GetComponent<VehicleActor>().ParticipantId;
-            var rammer = Session.Has(struck, EffectTags.Rammer);
+            var rammer = Session.Has(struck, EffectTags.SpentOnHit);
             // Already driving hard into the centre of the push.
             var turned = Vector3.Dot(car.Body.linearVelocity, (centre - car.Body.position).normalized) > 8;
             // The pulse also drains most of the struck car's boost.
@@ -541,7 +541,7 @@ namespace Cyviro
             {
                 if (rammer)
                 {
-                    Session.CancelEffect(struck, EffectTags.Rammer);
+                    Session.CancelEffect(struck, EffectTags.SpentOnHit);
                 }
                 // Ramming or a rammer effect gives one and a half times the push. The rammer
                 // effect itself is cancelled only when it was present.
@@ -566,7 +566,7 @@ namespace Cyviro
         public bool ThrownHit(int user, VehicleActor car, PowerUpDefinition powerUp, Vector3 along)
         {
             // Any verdict other than None counts as a hit, including a turned-back one.
-            return ThrownReach(user, car, powerUp, along) != ReachResult.None;
+            return ThrownReach(user, car, powerUp, along) != ReachResult.Missed;
         }
 
         /// <summary>
@@ -577,7 +577,7 @@ namespace Cyviro
         {
             // Thrown hits always use strength 1, whatever charge the throw had.
             var result = Session.TryReach(user, car.ParticipantId, powerUp, 1, turnedBack);
-            if (result != ReachResult.Done)
+            if (result != ReachResult.Hit)
             {
                 return result;
             }
@@ -586,7 +586,7 @@ namespace Cyviro
             {
                 MineHit(user, car);
             }
-            if (Session.Has(car.ParticipantId, EffectTags.SpinOut))
+            if (Session.Has(car.ParticipantId, EffectTags.Spinning))
             {
                 // The direction of the throw decides which way the car comes round.
                 var side = Vector3.Dot(Vector3.Cross(car.Motor.Body.rotation * Vector3.forward, along), Vector3.up);
@@ -696,7 +696,7 @@ namespace Cyviro
                 FeelWreckPowerUp(e, powerUp);
             }
 
-            if (e.Kind == MatchEventKind.PowerUpSpent)
+            if (e.Kind == MatchEventKind.PowerUpReflected)
             {
                 // Only the mirror acts here: it flings the local car away from the participant.
                 if (powerUp.Id == "Mirror" && e.OtherParticipantId == LocalParticipant)
@@ -711,7 +711,7 @@ namespace Cyviro
 
             // A relayed value of 0 or less means strength 1.
             var strength = e.Value > 0 ? (float)e.Value : relayedHitStrength;
-            if (e.Kind == MatchEventKind.PowerUpCollected)
+            if (e.Kind == MatchEventKind.PowerUpActivated)
             {
                 var relayEntry = EntryFor(powerUp);
                 if (participant == LocalParticipant && powerUp.RefillsBoost)
@@ -739,7 +739,7 @@ namespace Cyviro
             }
             // A hit is only felt by the local participant, who takes the push away from the other
             // car's position.
-            if (e.Kind != MatchEventKind.Hit || participant != LocalParticipant || e.OtherParticipantId == null || e.OtherParticipantId.Value < 0 || e.OtherParticipantId.Value >= vehicles.Count)
+            if (e.Kind != MatchEventKind.PowerUpHit || participant != LocalParticipant || e.OtherParticipantId == null || e.OtherParticipantId.Value < 0 || e.OtherParticipantId.Value >= vehicles.Count)
             {
                 return;
             }
@@ -756,7 +756,7 @@ namespace Cyviro
             var spinsOut = false;
             foreach (var effect in powerUp.ReachEffects)
             {
-                spinsOut |= ((int)effect.Tags & (int)EffectTags.SpinOut) != 0;
+                spinsOut |= ((int)effect.Tags & (int)EffectTags.Spinning) != 0;
             }
             if (!spinsOut)
             {
@@ -765,7 +765,7 @@ namespace Cyviro
 
             // A shockwave spins by the car's own velocity; other power-ups spin by the direction
             // away from the hit.
-            var along = powerUp.Throws == PowerUpThrow.Shockwave
+            var along = powerUp.Throws == PowerUpThrow.Trap
                 ? body.Body.linearVelocity
                 : body.Body.position - centre;
             var side = Vector3.Dot(Vector3.Cross(body.Body.rotation * Vector3.forward, along), Vector3.up);

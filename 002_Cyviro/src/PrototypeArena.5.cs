@@ -74,17 +74,17 @@ namespace Cyviro
             {
                 case "teams": return GameMode.Teams;
                 case "wreck": return GameMode.Wreck;
-                case "lastcar": return GameMode.LastCar;
-                case "throwdown": return GameMode.ThrowdownOfficial;
+                case "lastcar": return GameMode.LastCarRunning;
+                case "throwdown": return GameMode.Throwdown;
                 case "throwdowncity": return GameMode.ThrowdownCity;
                 case "sprint": return GameMode.Sprint;
                 case "circuit": return GameMode.Circuit;
                 case "drift": return GameMode.Drift;
                 case "drag": return GameMode.Drag;
                 case "zombies": return GameMode.Zombies;
-                case "hitball": return GameMode.HitBall;
-                case "ffa": return GameMode.Ffa;
-                default: Debug.LogWarning("[Cyviro] -mode " + mode + " is not ffa, teams, wreck, lastcar, sprint, circuit, drift, drag, zombies or hitball; playing ffa."); return GameMode.Ffa;
+                case "hitball": return GameMode.Hitball;
+                case "ffa": return GameMode.FreeForAll;
+                default: Debug.LogWarning("[Cyviro] -mode " + mode + " is not ffa, teams, wreck, lastcar, sprint, circuit, drift, drag, zombies or hitball; playing ffa."); return GameMode.FreeForAll;
             }
         }
 
@@ -102,7 +102,7 @@ namespace Cyviro
             switch (mode)
             {
                 // Hit Ball plays with six cars when six or more were chosen, otherwise four.
-                case GameMode.HitBall: return chosen >= 6 ? 6 : 4;
+                case GameMode.Hitball: return chosen >= 6 ? 6 : 4;
                 // A drag is a duel.
                 case GameMode.Drag: return 2;
                 // A drift is a solo run.
@@ -228,7 +228,12 @@ namespace Cyviro
 
         private void TickRace()
         {
-            if (!Session.Rules.Races || !Session.InPlay) return;
+            if (!Session.Rules.Races || !Session.InPlay)
+            {
+                // The drag watches its line through the countdown, where a start can be jumped.
+                if (Session.Phase == MatchPhase.Countdown) TickDrag();
+                return;
+            }
             if (Racing == null)
             {
                 // A mirror waits for the host's route; only the host calls the race off.
@@ -518,7 +523,7 @@ namespace Cyviro
 
         private void KeepRecord()
         {
-            if (Session.Participants[LocalParticipant].Controller != ControllerType.Human) return;   // the bot's own lap is not a record
+            if (Session.Participants[LocalParticipant].Controller != ControllerType.LocalHuman) return;   // the bot's own lap is not a record
             // Drift's record is a score to top, every other race's is a time to under-run.
             bool score = Drifting != null;
             float at = score ? (float)Drifting.Total : (float)Racing.FinishTime(LocalParticipant);
@@ -539,7 +544,7 @@ namespace Cyviro
             if (!Net.NetSession.InMatch) return Racing.Finished(LocalParticipant);
             foreach (Participant entry in Session.Participants)
             {
-                if (entry.Controller == ControllerType.Remote) continue;
+                if (entry.Controller == ControllerType.RemoteHuman) continue;
                 if (!Racing.Finished(entry.ParticipantId)) return false;
             }
             return true;

@@ -55,7 +55,7 @@ namespace Cyviro
         {
             // Recovery is refused within 3 s of the last one; the same cooldown gates WentUnder,
             // so one sinking car is not rescued and splashed again every frame.
-            if (Session.Phase == MatchPhase.Finished || Clock - actor.LastRecovery < 3f)
+            if (Session.Phase == MatchPhase.MatchEnded || Clock - actor.LastRecovery < 3f)
             {
                 return false;
             }

@@ -141,7 +141,7 @@ namespace Cyviro
                 // recording is being made. Every other seat starts as a bot.
                 var controller = id == LocalParticipant && !serverCopy && !Settings.AllBots
                     && PrototypeBenchmark.Seconds <= 0f && PrototypeRecorder.Folder == null
-                        ? ControllerType.Human
+                        ? ControllerType.LocalHuman
                         : ControllerType.Bot;
                 if (online != null && (id != LocalParticipant || serverCopy))
                 {
@@ -150,7 +150,7 @@ namespace Cyviro
                     var occupied = NetSession.IsJoiner || (id < online.People.Length && online.People[id]);
                     if (occupied)
                     {
-                        controller = ControllerType.Remote;
+                        controller = ControllerType.RemoteHuman;
                     }
                 }
                 // Teams alternate by seat: seats 0, 2 and 4 are team 0, and seats 1, 3 and 5 are
@@ -162,7 +162,7 @@ namespace Cyviro
             {
                 // Cruising ignores the match overrides: one participant in the rules, and 86400
                 // seconds, a full day, so the clock never meaningfully runs out.
-                Session = new MatchSession(Settings.CreateRules(GameMode.Cruising, 1, 86400f, 0f),
+                Session = new MatchSession(Settings.CreateRules(GameMode.FreeForAll, 1, 86400f, 0f),
                     roster);
             }
             else
@@ -263,11 +263,11 @@ namespace Cyviro
                     Look.SidewalkWidth > 0f ? 0.6f : 0.8f, districtSpots);
                 // Lights are dropped anywhere on the road, while trees below are dropped only on
                 // asphalt. The two rules are not the same test.
-                spots.RemoveAll(spot => OnRoad(spot.Position));
+                spots.RemoveAll(spot => OnRoad(spot.foot));
                 // standing collects every foot already placed, so each later placer avoids the
                 // ones before it. The order of the steps from here to the parked cars decides
                 // which piece wins a contested spot.
-                standing.AddRange(spots.Select(spot => spot.Position));
+                standing.AddRange(spots.Select(spot => spot.foot));
                 StreetLights.Build(this, Look, spots, cameraObject.transform, roadTops);
             }
             if (Dressed && Look.Trees != null && Look.Trees.Length > 0)
@@ -276,8 +276,8 @@ namespace Cyviro
                 Trees.transform.SetParent(transform);
                 var spots = ArenaWorld.TreeSpots(Arena, Look.StreetTreeSpacing, Look.SidewalkWidth,
                      Look.OpenGroundTrees, cover, districtSpots);
-                spots.RemoveAll(spot => OnAsphalt(spot.Position));
-                standing.AddRange(spots.Select(spot => spot.Position));
+                spots.RemoveAll(spot => OnAsphalt(spot.At));
+                standing.AddRange(spots.Select(spot => spot.At));
                 Trees.Build(this, Look, spots);
             }
             if (Dressed)
@@ -292,9 +292,9 @@ namespace Cyviro
                 var spots = ArenaWorld.RoadsideClutterSpots(Arena, 36f, Look.SidewalkWidth);
                 // A clutter spot closer than 1.5 m to anything already standing is dropped. The
                 // comparison is on squared distance, against 2.25.
-                spots.RemoveAll(spot => OnRoad(spot.Position)
-                    || standing.Any(foot => (foot - spot.Position).sqrMagnitude < 1.5f * 1.5f));
-                standing.AddRange(spots.Select(spot => spot.Position));
+                spots.RemoveAll(spot => OnRoad(spot.At)
+                    || standing.Any(foot => (foot - spot.At).sqrMagnitude < 1.5f * 1.5f));
+                standing.AddRange(spots.Select(spot => spot.At));
                 Clutter.Build(this, Look, spots);
                 var dressFacades = GraphicsLayers.On(GraphicsLayers.Layer.Facades)
                     && Look.Buildings != null && !Look.DecoCrowns;
@@ -320,13 +320,13 @@ namespace Cyviro
                         {
                             continue;
                         }
-                        var aside = Vector3.Cross(Vector3.up, site.Heading);
+                        var aside = Vector3.Cross(Vector3.up, site.Outward);
                         for (var side = -1; side <= 1; side++)
                         {
                             // A scaffold reserves three points across its heading: its centre and
                             // one point each side, WideSightHeight away. This keeps later
                             // furniture out of its width.
-                            standing.Add(site.Position + aside * (WideSightHeight * side));
+                            standing.Add(site.At + aside * (WideSightHeight * side));
                         }
                     }
                     var modelDeclines = roadMesh == null ? null : new ArenaWorld.ModelWalks(roadMesh);
@@ -350,7 +350,7 @@ namespace Cyviro
                     {
                         // Column 3 of each placement matrix is its translation, so this records
                         // where each furniture piece stands.
-                        standing.AddRange(Furniture.Placed.Select(placed => (Vector3)placed.Matrix.GetColumn(3)));
+                        standing.AddRange(Furniture.Placed.Select(placed => (Vector3)placed.placement.GetColumn(3)));
                     }
                     CityProps = new GameObject("City props").AddComponent<CityProps>();
                     CityProps.transform.SetParent(transform);
@@ -386,7 +386,7 @@ namespace Cyviro
                     {
                         // City props are added to standing only now, so the parked cars and ground
                         // pieces avoid them.
-                        standing.AddRange(CityProps.Placed.Select(placed => (Vector3)placed.Matrix.GetColumn(3)));
+                        standing.AddRange(CityProps.Placed.Select(placed => (Vector3)placed.pose.GetColumn(3)));
                     }
                     var (pieces, cars) = ArenaWorld.GroundSpots(
                         Arena, cover, Look.SidewalkWidth, standing, ArenaWorld.CityOf(Arena),
@@ -509,7 +509,7 @@ namespace Cyviro
             {
                 News = NewsRadio.Join(this, Chopper);
             }
-            if (Session.Participants[LocalParticipant].Controller == ControllerType.Human)
+            if (Session.Participants[LocalParticipant].Controller == ControllerType.LocalHuman)
             {
                 gameObject.AddComponent<PadRumble>();
             }
@@ -589,7 +589,7 @@ namespace Cyviro
             FinishBall();
             // The round starts here only if the session is still in prematch and a round is due.
             // Otherwise it is left for whoever starts it later.
-            if (Session.Phase == MatchPhase.Prematch && RoundDue())
+            if (Session.Phase == MatchPhase.Countdown && RoundDue())
             {
                 StartRound();
             }

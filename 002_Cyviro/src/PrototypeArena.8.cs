@@ -26,7 +26,7 @@ namespace Cyviro
         /// <summary>The map file for the mode that plays on its own island; null where the built-in
         /// island is used.</summary>
         private TextAsset IslandFile(NetSession.MatchSetup online)
-            => IslandMatch(online) && (online?.Mode ?? ModeOverride ?? Settings.Mode) == GameMode.Keepaway
+            => IslandMatch(online) && (online?.Mode ?? ModeOverride ?? Settings.Mode) == GameMode.ThrowdownCity
                 ? Resources.Load<TextAsset>("Places/NeonIsland") : null;
 
         private bool SetUpIsland(NetSession.MatchSetup online)
@@ -465,7 +465,7 @@ namespace Cyviro
             for (var i = history.Count - fresh; i < history.Count; i++)
             {
                 var hit = history[i];
-                if (hit.Kind == MatchEventKind.WreckerCollision && hit.ParticipantId.HasValue && hit.OtherParticipantId.HasValue)
+                if (hit.Kind == MatchEventKind.PowerUpHit && hit.ParticipantId.HasValue && hit.OtherParticipantId.HasValue)
                     Wrecking.Hit(hit.OtherParticipantId.Value, hit.ParticipantId.Value, 0, Session.Elapsed, 1);
             }
             // Stored after crediting, so each collision is credited exactly once.

@@ -128,7 +128,7 @@ namespace Cyviro
         }
 
         public Cyviro.World.RoadSurface SurfaceAt(Vector3 at) =>
-            roadMesh != null ? roadMesh.SurfaceAt(at.x, at.y, at.z) : RoadSurface.Tarmac;
+            roadMesh != null ? roadMesh.SurfaceAt(at.x, at.y, at.z) : RoadSurface.Asphalt;
 
         void LevelStreets()
         {
@@ -370,8 +370,8 @@ namespace Cyviro
             int alive = Wrecking.Running;
             // Turns the warning fraction into whole seconds of a four second warning: eta 0.3
             // gives ceil(2.8) = 3.
-            int seconds = melt.eta > 0 && melt.eta < 1 ? Mathf.CeilToInt((float)((1 - melt.eta) * 4d)) : 0;
-            bool meltClose = !Wrecking.IsWrecked(id) && melt.eta > 0 && Away(vehicles[id].Motor.Body.position) > melt.safeAfter + 1.5f;
+            int seconds = melt.t > 0 && melt.t < 1 ? Mathf.CeilToInt((float)((1 - melt.t) * 4d)) : 0;
+            bool meltClose = !Wrecking.IsWrecked(id) && melt.t > 0 && Away(vehicles[id].Motor.Body.position) > melt.now + 1.5f;
             bool lastLife = fallsOf != null && id < fallsOf.Length && fallsOf[id] >= 1;
             // The key changes whenever the shown text would, so the caller can tell when to
             // redraw; wrecked players get negative keys by spectated id, and the language version
@@ -450,7 +450,7 @@ namespace Cyviro
 
             // The custom local car is only used offline, with no ball, and falls back to the
             // generated car when the maker returns null.
-            if (participant.Controller == ControllerType.Local && LocalCarMaker != null && NetSession.Setup == null && !NetSpike.Active && Ball == null)
+            if (participant.Controller == ControllerType.LocalHuman && LocalCarMaker != null && NetSession.Setup == null && !NetSpike.Active && Ball == null)
             {
                 GameObject kart = LocalCarMaker(this, participant, position, rotation);
                 if (kart != null) { AdoptCar(kart, participant, tuning); return; }
@@ -473,7 +473,7 @@ namespace Cyviro
             var actor = vehicle.AddComponent<VehicleActor>();
             actor.Initialize(participant.ParticipantId, this);
 
-            var teamMarker = Session.Rules.Mode == GameMode.Hockey;
+            var teamMarker = Session.Rules.Mode == GameMode.Hitball;
             Color teamColour = ColorOf(participant.ParticipantId);
 
             var chassis = Primitive("Body", PrimitiveType.Cube, vehicle.transform.position, size, Material(teamColour));
@@ -503,7 +503,7 @@ namespace Cyviro
             }
 
             AddStatusIcons(actor);
-            if (participant.Controller == ControllerType.Local)
+            if (participant.Controller == ControllerType.LocalHuman)
             {
                 vehicle.AddComponent<HumanDriver>();
                 vehicle.AddComponent<VoicePriority>();

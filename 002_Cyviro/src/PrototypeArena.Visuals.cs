@@ -167,7 +167,7 @@ namespace Cyviro
             foreach (Participant participant in Session.Participants) names.Add(participant.ParticipantId);
             // Everyone and Throwdown modes are passed as the tally's second setting; other modes
             // are not.
-            Wrecking = new WreckTally(names, Session.Rules.Mode == GameMode.Everyone || MatchRules.IsThrowdown(Session.Rules.Mode));
+            Wrecking = new WreckTally(names, Session.Rules.Mode == GameMode.LastCarRunning || MatchRules.IsThrowdown(Session.Rules.Mode));
             SetUpMelt();
             Session.Know(WreckedEffect);
             Session.Know(GhostEffect);
@@ -199,7 +199,7 @@ namespace Cyviro
             if (Cruising || Session.Rules.Races || Session.Rules.Hunts || Session.Rules.Balls) return false;
             // Without wrecking, a round is due whenever the flag is waiting; with wrecking, the
             // single round is placed once and Throwdown never places one.
-            if (Wrecking == null) return Session.Flag == FlagPhase.Awaiting;
+            if (Wrecking == null) return Session.Flag == FlagPhase.Unavailable;
             if (wreckPlaced || Throwdown) return false;
             wreckPlaced = true;
             return true;
@@ -229,11 +229,11 @@ namespace Cyviro
             // = 30 if the attacker arrived, 15 if not; an impact of zero counts as 1.
             float damage = CarWear.Amount(closingSpeed) * (arrived ? 1f : 0.5f) * HealthPerWear
                            * (outcome.Impact > 0 ? (float)outcome.Impact : 1f) / Toughness;
-            if (outcome.Result == HitResult.Assassinate)
+            if (outcome.Result == HitResult.Reflected)
             {
                 // An assassination turns the hit around: the victim is credited and the attacker
                 // wears damage, unless the attacker is hidden.
-                float wear = Session.Has(attacker.ParticipantId, EffectTags.Hidden) ? 0f
+                float wear = Session.Has(attacker.ParticipantId, EffectTags.Ghost) ? 0f
                     : CarWear.Amount(closingSpeed) * HealthPerWear * (float)outcome.Impact / Toughness;
                 Score(Wrecking.Hit(victim.ParticipantId, attacker.ParticipantId, wear, Session.Elapsed, InHotZone(point) ? 2 : 1), attacker);
                 Fling(attacker.Motor, victim.Motor.Body.position, 10f, 24f);
@@ -242,13 +242,13 @@ namespace Cyviro
             }
             // Reverse makes a front-on strike four times as hard; on the victim it makes a
             // front-on hit harmless.
-            if (Session.Has(attacker.ParticipantId, EffectTags.Reverse) &&
+            if (Session.Has(attacker.ParticipantId, EffectTags.Sledgehammer) &&
                 Front(attacker, point))
                 damage *= 4f;
             // Hidden or reverse-guarded victims still credit the hit with zero damage, so scoring
             // and callouts still run.
-            if (Session.Has(victim.ParticipantId, EffectTags.Hidden) ||
-                Session.Has(victim.ParticipantId, EffectTags.Reverse) && Front(victim, point))
+            if (Session.Has(victim.ParticipantId, EffectTags.Ghost) ||
+                Session.Has(victim.ParticipantId, EffectTags.Sledgehammer) && Front(victim, point))
                 damage = 0f;
             Score(Wrecking.Hit(attacker.ParticipantId, victim.ParticipantId, damage, Session.Elapsed, InHotZone(point) ? 2 : 1), victim);
             Remember(new HitReport(attacker, victim, closingSpeed, outcome, point, 0f, false));
@@ -282,7 +282,7 @@ namespace Cyviro
         public void WreckWall(VehicleActor car, float closing, Vector3 point)
         {
             if (Wrecking == null || Session.IsMirror || !Session.InPlay) return;
-            if (Session.Has(car.ParticipantId, EffectTags.Hidden)) return;   // no outline, no wall wear
+            if (Session.Has(car.ParticipantId, EffectTags.Ghost)) return;   // no outline, no wall wear
             // Wall wear is 0.6 of what a car-to-car hit of the same closing speed would do.
             Score(Wrecking.Hurt(car.ParticipantId, CarWear.Amount(closing) * 0.6f * HealthPerWear / Toughness,
                                 Session.Elapsed, InHotZone(point) ? 2 : 1), car);
@@ -384,17 +384,17 @@ namespace Cyviro
         {
             int id = e.ParticipantId.Value;
             VehicleActor local = vehicles[LocalParticipant];
-            if (e.Kind == MatchEventKind.PowerUpUsed && id == LocalParticipant && powerUp.Id == "Repair")
+            if (e.Kind == MatchEventKind.PowerUpActivated && id == LocalParticipant && powerUp.Id == "Repair")
             {
                 Repaired(); return;
             }
             // A remote driver's magnet pulls the local car here because each machine moves its own
             // car.
-            if (e.Kind == MatchEventKind.PowerUpUsed && id != LocalParticipant && powerUp.Id == "Magnet" &&
+            if (e.Kind == MatchEventKind.PowerUpActivated && id != LocalParticipant && powerUp.Id == "Magnet" &&
                 InReach(vehicles[id].Motor.Body.position, local.Motor.Body.position, (float)powerUp.Reach) &&
                 Session.CanAffect(id, LocalParticipant))
                 Pull(local.Motor, vehicles[id].Motor.Body.position, (float)powerUp.Reach);
-            else if (e.Kind == MatchEventKind.TimedEffectExpired && id == LocalParticipant && powerUp.Id == "Mine")
+            else if (e.Kind == MatchEventKind.PowerUpHit && id == LocalParticipant && powerUp.Id == "Mine")
                 local.Motor.Knock(Vector3.up * 9f);
         }
 
@@ -411,7 +411,7 @@ namespace Cyviro
                 GetComponent<MatchFeedback>()?.BurstAt(at, 6f, new Color(1f, 0.15f, 0.1f));
                 return;
             }
-            if (!Session.Has(car.ParticipantId, EffectTags.Hidden))
+            if (!Session.Has(car.ParticipantId, EffectTags.Ghost))
                 Score(Wrecking.Hit(user, car.ParticipantId, 60f / Toughness, Session.Elapsed, InHotZone(at) ? 2 : 1), car);
             car.Motor.Knock(Vector3.up * 9f);
             GetComponent<MatchFeedback>()?.BurstAt(at, 6f, new Color(1f, 0.15f, 0.1f));
@@ -438,7 +438,7 @@ namespace Cyviro
                     if (!Recover(car, RespawnNode(car))) continue;
                 }
                 Wrecking.Respawned(name, Session.Elapsed);
-                Session.CancelEffect(name, EffectTags.Immune);
+                Session.CancelEffect(name, EffectTags.BlocksSteal);
                 if (name == LocalParticipant)
                     GetComponent<MatchFeedback>()?.PlayCueAt(car.Motor.Body.position, ProceduralSounds.PowerRestored, 0.8f);
             }

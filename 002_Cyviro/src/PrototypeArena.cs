@@ -34,7 +34,7 @@ namespace Cyviro
         /// </summary>
         PrototypeHud HuntHud => GetComponent<PrototypeHud>();
 
-        bool AtTheWheel => Session.Participants[LocalParticipant].Controller == ControllerType.Human;
+        bool AtTheWheel => Session.Participants[LocalParticipant].Controller == ControllerType.LocalHuman;
 
         /// <summary>
         /// Reacts to one horde event for one car. The local flag picks full or half volume and is
@@ -45,7 +45,7 @@ namespace Cyviro
         {
             switch (e.Kind)
             {
-                case HordeEventKind.Struck:
+                case HordeEventKind.Bumped:
                     if (car == null) { return; }
                     Bounce(car, at);
                     // A wall that hits what was about to hit the walker knocks the chain loose.
@@ -75,17 +75,17 @@ namespace Cyviro
                         HuntHud?.ShowCallout(Cyviro.Core.Loc.F("{0, plural, one {ONE MORE HIT} other {# MORE HITS}}", left), BossColor, false, Cyviro.Core.Loc.T("COME ROUND AND BOOST INTO IT AGAIN"));
                     }
                     break;
-                case HordeEventKind.Seeking:
+                case HordeEventKind.Lit:
                     Feedback?.PlayCueAt(at + Vector3.up * LookAhead, ProceduralSounds.TurboBlowOff, local ? 0.8f : ScrumAtEdge, 0.7f);
                     if (local) { First(e.Kind, Cyviro.Core.Loc.T("BOMBER"), BomberColor, Cyviro.Core.Loc.T("RUN IT DOWN FAST · ITS BLAST IS YOURS")); }
                     break;
-                case HordeEventKind.Exploding:
+                case HordeEventKind.Blasted:
                     Blast(e, car, at);
                     break;
-                case HordeEventKind.Stomping:
+                case HordeEventKind.Stomped:
                     Stomp(at);
                     break;
-                case HordeEventKind.Landed:
+                case HordeEventKind.Emerged:
                     hordeView.Burst(at, 1f, Vector3.zero, PathSteps);
                     hordeView.Ring(at, 8f, new Color(2.8f, 0.07f, 0.66f));
                     Feedback?.PlayCueAt(at, ProceduralSounds.Explosion, 0.8f, ScrumAtEdge);
@@ -152,7 +152,7 @@ namespace Cyviro
                 if (local)
                 {
                     Felt(car, 0.45f, 0.6f);
-                    First(HordeEventKind.Exploding, Cyviro.Core.Loc.T("BLOWN UP"), BomberColor, Cyviro.Core.Loc.T("RUN BOMBERS DOWN BEFORE THEY REACH YOU"));
+                    First(HordeEventKind.Blasted, Cyviro.Core.Loc.T("BLOWN UP"), BomberColor, Cyviro.Core.Loc.T("RUN BOMBERS DOWN BEFORE THEY REACH YOU"));
                 }
             }
         }
@@ -195,7 +195,7 @@ namespace Cyviro
                 float up = away.y; away.y = 0f;
                 if (away.sqrMagnitude > reach * reach || Mathf.Abs(up) > 4f) { continue; }
                 // Always reported as a Behemoth stomp, even when a Brute made it.
-                ChainBroken(car, HordeEventKind.Stomping, WalkerKind.Behemoth);
+                ChainBroken(car, HordeEventKind.Stomped, WalkerKind.Behemoth);
                 if (!car.Remote)
                 {
                     Vector3 from = away.sqrMagnitude > 0.0001f ? away.normalized : car.transform.forward;
@@ -205,7 +205,7 @@ namespace Cyviro
                 }
                 if (car.ParticipantId != LocalParticipant) { continue; }
                 Felt(car, 0.45f, 0.5f);
-                First(HordeEventKind.Stomping, Cyviro.Core.Loc.T("STOMPED"), BossColor, Cyviro.Core.Loc.T("KEEP CLEAR OF ITS FEET · BOOST IN AND OUT"));
+                First(HordeEventKind.Stomped, Cyviro.Core.Loc.T("STOMPED"), BossColor, Cyviro.Core.Loc.T("KEEP CLEAR OF ITS FEET · BOOST IN AND OUT"));
             }
         }
 
@@ -240,7 +240,7 @@ namespace Cyviro
             {
                 // A Brute is never a target: pressing on one is the same mistake as letting a seeker
                 // run it down.
-                if (!walker.Alive || walker.Kind != WalkerKind.Seeker && walker.Kind != WalkerKind.Behemoth) { continue; }
+                if (!walker.Alive || walker.Kind != WalkerKind.Bomber && walker.Kind != WalkerKind.Behemoth) { continue; }
                 float dx = walker.X - body.position.x, dz = walker.Z - body.position.z;
                 float range = Mathf.Sqrt(dx * dx + dz * dz);
                 // Within 25 metres, and the dot product must exceed 0.9 of the range, which means
@@ -470,7 +470,7 @@ namespace Cyviro
                     GoalScored?.Invoke(team, scorer, assist);
                 }
             }
-            else if (Session.Phase == MatchPhase.Overtime && Session.Elapsed > Session.Rules.Duration + 180d)
+            else if (Session.Phase == MatchPhase.SuddenDeath && Session.Elapsed > Session.Rules.Duration + 180d)
             {
                 Session.Finish();
             }

@@ -160,7 +160,7 @@ namespace Cyviro
                 multiplayerValues.Add(MultiplayerValue(kind, index, session));
             }
             // The hint follows the focused row, and the name row gets its own hint.
-            string hint = FocusedMultiplayerRow.kind == MultiplayerRow.Name ? NameHint() : OnlineHint();
+            string hint = FocusedMultiplayerRow.Kind == MultiplayerRow.Name ? NameHint() : OnlineHint();
             settingsViewController.Refresh(
                 multiplayerNames, multiplayerValues, multiplayerFocus, PlayerDevice.Pad, hint,
                 false, null, false, null, multiplayerIcons, null, -1, null);
@@ -443,7 +443,7 @@ namespace Cyviro
             if (arena.Hunting != null) return (Goal.None, default);
             if (!session.CarrierId.HasValue)
             {
-                if (session.Flag != Cyviro.Core.FlagPhase.Loose && session.Flag != Cyviro.Core.FlagPhase.InTransit) return (Goal.None, default);
+                if (session.Flag != Cyviro.Core.FlagPhase.Dropped && session.Flag != Cyviro.Core.FlagPhase.Available) return (Goal.None, default);
                 return (Goal.Flag, arena.FlagPosition);
             }
             int id = session.CarrierId.Value;

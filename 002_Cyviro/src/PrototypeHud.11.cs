@@ -33,7 +33,7 @@ namespace Cyviro
             // values are reset here so a stale carrier distance never outlives a Chase or Protect
             // goal.
             this.routeDistance = this.carrierToZone = -1f;
-            if (this.goal != PrototypeHud.Goal.Nothing)
+            if (this.goal != PrototypeHud.Goal.None)
             {
                 // Only the player's own start uses ReachableNode, through the true argument below.
                 // The carrier leg uses NearestNode.

@@ -29,7 +29,7 @@ namespace Cyviro
 			// + 6 = 144 pixels tall.
 			var panel = new Rect(left, top, width, head + RatingCard.Questions.Length * rowHeight + bottom);
 			Panel(panel, TelemetryAmber, 0.95f, true);
-			Shadowed(new Rect(panel.x, top + 6, width, BallKeysSeconds), "TELEMETRY FEEDBACK  ·  saved with match log", centredSmall, TelemetryAmberGlow);
+			Shadowed(new Rect(panel.x, top + 6, width, 20f), "TELEMETRY FEEDBACK  ·  saved with match log", centredSmall, TelemetryAmberGlow);
 			for (int q = 0; q < RatingCard.Questions.Length; q++)
 			{
 				float y = top + head + q * rowHeight;
@@ -46,7 +46,7 @@ namespace Cyviro
 		}
 
 		/// <summary>The numbers the left-hand part of the results board reads off — each screen decides which make a good showing of its own kind of win.</summary>
-		void YourStats(params (string What, string Value)[] stats) { yourStats.Clear(); yourStats.AddRange(stats); StatsLine(); }
+		void YourStats(params (string Value, string What)[] stats) { yourStats.Clear(); yourStats.AddRange(stats); StatsLine(); }
 
 		/// <summary>The single strip of career, league and match numbers under the results.</summary>
 		void StatsLine()
@@ -65,17 +65,17 @@ namespace Cyviro
 			return mode switch
 			{
 				GameMode.LastCarRunning => L.T("LAST CAR RUNNING"),
-				GameMode.Demolition => L.T("DEMOLITION"),
-				GameMode.TeamCapture => L.T("FLAG CAPTURE · TEAMS"),
-				_ => MatchRules.IsThrowdown(mode) ? L.T("DEMOLITION · THROWDOWN") : mode == GameMode.Hitball ? L.T("HITBALL") : mode == GameMode.Hitzom ? L.T("HITZOM") : L.T("FLAG CAPTURE"),
+				GameMode.Wreck => L.T("DEMOLITION"),
+				GameMode.Teams => L.T("FLAG CAPTURE · TEAMS"),
+				_ => MatchRules.IsThrowdown(mode) ? L.T("DEMOLITION · THROWDOWN") : mode == GameMode.Hitball ? L.T("HITBALL") : mode == GameMode.Zombies ? L.T("HITZOM") : L.T("FLAG CAPTURE"),
 			};
 		}
 
 		static string ResultsArt(GameMode mode)
 		{
 			if (MatchRules.IsRace(mode)) return "race";
-			if (mode == GameMode.Hitzom) return "zombie";
-			return mode == GameMode.Demolition || mode == GameMode.LastCarRunning || MatchRules.IsThrowdown(mode) ? "wreck" : "flag";
+			if (mode == GameMode.Zombies) return "zombie";
+			return mode == GameMode.Wreck || mode == GameMode.LastCarRunning || MatchRules.IsThrowdown(mode) ? "wreck" : "flag";
 		}
 
 		internal void ChooseRating(int question, int answer)
@@ -90,7 +90,7 @@ namespace Cyviro
 			// The stale key changes whenever the match history grows. The team-capture bit makes
 			// the key differ by mode even for the same history length. For example, 5 events in
 			// TeamCapture gives 11, and in another mode gives 10.
-			if (resultsTitle.Stale(session.History.Count * 2 + (session.Rules.Mode == GameMode.TeamCapture ? 1 : 0)))
+			if (resultsTitle.Stale(session.History.Count * 2 + (session.Rules.Mode == GameMode.Teams ? 1 : 0)))
 			{
 				BuildResults(session);
 				resultsViewController?.Show(new ResultsViewController.Sheet
@@ -132,7 +132,7 @@ namespace Cyviro
 			Shadowed(new Rect(panel.x, panel.y + 28, width, 40), resultsTitle.Text, callout, resultsColor, 1, 2);
 
 			GUI.color = new Color(NeonCyan.r, NeonCyan.g, NeonCyan.b, 0.4f);
-			GUI.DrawTexture(new Rect(panel.x + BallKeysSeconds, panel.y + 70, width - 40, MapEase), Texture2D.whiteTexture);
+			GUI.DrawTexture(new Rect(panel.x + 20f, panel.y + 70, width - 40, MapEase), Texture2D.whiteTexture);
 			GUI.color = Color.white;
 
 			/// Wide left column for name, narrow columns hugging the right edge.
@@ -141,23 +141,23 @@ namespace Cyviro
 			float columnLeft(int i) => panel.x + ResultColumns[i] - 40f;
 
 			float y = panel.y + 76;
-			GUI.Label(new Rect(panel.x + FooterHeight, y, 220, BallKeysSeconds), L.T("DRIVER / CALLSIGN"), telemetryCardHeader);
-			GUI.Label(new Rect(columnLeft(0), y, colWidth, BallKeysSeconds), L.T("CAPTURES"), telemetryCardHeader);
-			GUI.Label(new Rect(columnLeft(1), y, colWidth, BallKeysSeconds), L.T("STEALS"), telemetryCardHeader);
-			GUI.Label(new Rect(columnLeft(2), y, colWidth, BallKeysSeconds), L.T("POSSESSION"), telemetryCardHeader);
+			GUI.Label(new Rect(panel.x + 24f, y, 220, 20f), L.T("DRIVER / CALLSIGN"), telemetryCardHeader);
+			GUI.Label(new Rect(columnLeft(0), y, colWidth, 20f), L.T("CAPTURES"), telemetryCardHeader);
+			GUI.Label(new Rect(columnLeft(1), y, colWidth, 20f), L.T("STEALS"), telemetryCardHeader);
+			GUI.Label(new Rect(columnLeft(2), y, colWidth, 20f), L.T("POSSESSION"), telemetryCardHeader);
 
 			y += 24;
 			for (int i = 0; i < resultRows.Count; i++)
 			{
 				var row = resultRows[i];
 				var rowRect = new Rect(panel.x + 14, y - 2, width - 28, 26);
-				if (row.IsYou) GUI.Box(rowRect, GUIContent.none, activeRowStyle);
+				if (row.mine) GUI.Box(rowRect, GUIContent.none, activeRowStyle);
 
 				// The row number is the sorted position plus one, so the list reads from 1.
-				Shadowed(new Rect(panel.x + FooterHeight, y, 220, FooterHeight), string.Format("{0}.  <b>{1}</b>", i + 1, row.Name), text, row.IsYou ? NeonCyanGlow : Color.white);
-				Shadowed(new Rect(columnLeft(0), y, colWidth, FooterHeight), row.Captures, centred, row.IsYou ? NeonCyanGlow : Color.white);
-				Shadowed(new Rect(columnLeft(1), y, colWidth, FooterHeight), row.Steals, centred, row.IsYou ? NeonCyanGlow : Color.white);
-				Shadowed(new Rect(columnLeft(2), y, colWidth, FooterHeight), row.Possession, centred, row.IsYou ? NeonCyanGlow : Color.white);
+				Shadowed(new Rect(panel.x + 24f, y, 220, 24f), string.Format("{0}.  <b>{1}</b>", i + 1, row.title), text, row.mine ? NeonCyanGlow : Color.white);
+				Shadowed(new Rect(columnLeft(0), y, colWidth, 24f), row.column1, centred, row.mine ? NeonCyanGlow : Color.white);
+				Shadowed(new Rect(columnLeft(1), y, colWidth, 24f), row.column2, centred, row.mine ? NeonCyanGlow : Color.white);
+				Shadowed(new Rect(columnLeft(2), y, colWidth, 24f), row.column3, centred, row.mine ? NeonCyanGlow : Color.white);
 				y += 28;
 			}
 
@@ -167,7 +167,7 @@ namespace Cyviro
 				y += 6;
 				var statPill = new Rect(panel.x + 16, y, width - 32, 26);
 				MicroPill(statPill, NeonCyan, 0.85f);
-				Shadowed(new Rect(statPill.x, statPill.y + 4, statPill.width, BallKeysSeconds), combatStatsLine.Text, telemetrySub, NeonCyanGlow);
+				Shadowed(new Rect(statPill.x, statPill.y + 4, statPill.width, 20f), combatStatsLine.Text, telemetrySub, NeonCyanGlow);
 				y += 32;
 			}
 
@@ -186,8 +186,8 @@ namespace Cyviro
 					var acc = accolades[i];
 					var tile = new Rect(tileLeft, tileTop, tileWidth, rowHeight);
 					Pill(tile, acc.Color, 0.92f);
-					Shadowed(new Rect(tileLeft + 10, tileTop + 5, tileWidth - BallKeysSeconds, 18), acc.Title, badgeStyle, acc.Color);
-					Shadowed(new Rect(tileLeft + 10, tileTop + 23, tileWidth - BallKeysSeconds, 18), acc.Winner + "  ·  " + acc.Detail, small, Color.white, 0.9f);
+					Shadowed(new Rect(tileLeft + 10, tileTop + 5, tileWidth - 20f, 18), acc.Title, badgeStyle, acc.Color);
+					Shadowed(new Rect(tileLeft + 10, tileTop + 23, tileWidth - 20f, 18), acc.Winner + "  ·  " + acc.Detail, small, Color.white, 0.9f);
 				}
 				// This advances by whole rows, so an odd last tile still takes a full row.
 				y += accoladeRows * (rowHeight + 6);
@@ -200,7 +200,7 @@ namespace Cyviro
 			string hint = pad_
 				? L.T("PRESS <b>A</b> FOR HOME")
 				: L.T("PRESS <b>ENTER</b> FOR HOME");
-			Shadowed(new Rect(homeRect.x, homeRect.y + 4, homeRect.width, BallKeysSeconds), hint, centredSmall, NeonCyanGlow);
+			Shadowed(new Rect(homeRect.x, homeRect.y + 4, homeRect.width, 20f), hint, centredSmall, NeonCyanGlow);
 		}
 
 		internal void GoHome()
@@ -233,7 +233,7 @@ namespace Cyviro
 			awarded = true;
 			var session = arena.Session;
 			// Only a local, player-controlled participant earns counts, achievements or XP.
-			if (session.Participants.Count <= LocalPlayer || session.Participants[LocalPlayer].Controller != ControllerType.Player) return;
+			if (session.Participants.Count <= LocalPlayer || session.Participants[LocalPlayer].Controller != ControllerType.LocalHuman) return;
 			Preferences.Set("Cyviro.Matches", Preferences.Number("Cyviro.Matches", 0) + 1);
 			if (won) Preferences.Set("Cyviro.Wins", Preferences.Number("Cyviro.Wins", 0) + 1);
 			var setup = NetSession.Setup;
@@ -244,7 +244,7 @@ namespace Cyviro
 				People = setup != null && setup.People.Length > 0 ? setup.People.Count(person => person) : 1,
 				Seconds = playedSeconds, ActiveSeconds = movingSeconds, Won = won,
 				/// Captures and steals come straight from the match's own history, wrecks from its tally.
-				Deliveries = session.History.Count(e => e.Kind == MatchEventKind.CaptureDelivered && e.ParticipantId == LocalPlayer),
+				Deliveries = session.History.Count(e => e.Kind == MatchEventKind.FlagCaptured && e.ParticipantId == LocalPlayer),
 				Steals = session.History.Count(e => e.Kind == MatchEventKind.FlagStolen && e.ParticipantId == LocalPlayer),
 				Knockouts = arena.Wrecking != null ? arena.Wrecking.WrecksBy(LocalPlayer) : 0,
 			};
@@ -277,8 +277,8 @@ namespace Cyviro
 			{
 				Walkers = arena.Hunting?.KillsOf(LocalPlayer) ?? 0,
 				BestChain = arena.Hunting?.BestChainOf(LocalPlayer) ?? 0,
-				Reflected = session.History.Count(e => e.Kind == MatchEventKind.ShotReflected && e.ParticipantId == LocalPlayer),
-				Dodged = session.History.Count(e => e.Kind == MatchEventKind.ArrowDodged && e.ParticipantId == LocalPlayer),
+				Reflected = session.History.Count(e => e.Kind == MatchEventKind.PowerUpReflected && e.ParticipantId == LocalPlayer),
+				Dodged = session.History.Count(e => e.Kind == MatchEventKind.PowerUpDodged && e.ParticipantId == LocalPlayer),
 				Robbed = session.History.Any(e => e.Kind == MatchEventKind.FlagStolen && e.OtherParticipantId == LocalPlayer),
 				Metres = movedMetres, LongestAir = longestAir,
 				PickedPlace = picked != null,
@@ -397,7 +397,7 @@ namespace Cyviro
 			int winners = rows.FindAll(row => row.Score == topScore).Count;
 			resultsTitle.Set(winners > 1 ? L.T("DRAW") : rows[0].Id == LocalPlayer ? L.T("YOU WIN") : L.F("{0} WINS", L.Upper(Name(rows[0].Id))));
 			resultsColor = winners > 1 ? Color.white : rows[0].Id == LocalPlayer ? NeonCyan : NeonMagenta;
-			resultsMood = winners > 1 ? ResultsViewController.Mood.Draw : rows[0].Id == LocalPlayer ? ResultsViewController.Mood.Win : ResultsViewController.Mood.Loss;
+			resultsMood = winners > 1 ? ResultsViewController.Mood.Drawn : rows[0].Id == LocalPlayer ? ResultsViewController.Mood.Won : ResultsViewController.Mood.Lost;
 
 			resultRows.Clear();
 			foreach (var row in rows)

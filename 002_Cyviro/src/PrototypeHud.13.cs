@@ -30,9 +30,9 @@ namespace Cyviro
                 : rows[0].id == LocalPlayer ? Loc.T("YOU WIN") : Loc.F("{0} WINS", Loc.Upper(Name(rows[0].id))));
             resultsColor = top > 1 ? Color.white
                 : rows[0].id == LocalPlayer ? NeonCyan : NeonMagenta;
-            resultsMood = top > 1 ? ResultsViewController.Mood.Draw
-                : rows[0].id == LocalPlayer ? ResultsViewController.Mood.Win
-                : ResultsViewController.Mood.Loss;
+            resultsMood = top > 1 ? ResultsViewController.Mood.Drawn
+                : rows[0].id == LocalPlayer ? ResultsViewController.Mood.Won
+                : ResultsViewController.Mood.Lost;
 
             resultRows.Clear();
             for (int i = 0; i < rows.Count; i++)
@@ -68,7 +68,7 @@ namespace Cyviro
             if (BuildWreckResults(session) || BuildRaceResults(session) || BuildHordeResults(session)
                 || BuildBallResults(session)) return;
 
-            bool teams = session.Rules.Mode == GameMode.TeamFlagRelay;
+            bool teams = session.Rules.Mode == GameMode.Teams;
 
             // Steals per person, and how long each person really had the flag, both
             // read out of the match history.
@@ -81,15 +81,15 @@ namespace Cyviro
             // total.
             foreach (MatchEvent e in session.History)
             {
-                bool lost = e.Kind == MatchEventKind.FlagStolen || e.Kind == MatchEventKind.FlagLost
-                         || e.Kind == MatchEventKind.FlagScored || e.Kind == MatchEventKind.MatchEnded;
+                bool lost = e.Kind == MatchEventKind.FlagStolen || e.Kind == MatchEventKind.FlagDropped
+                         || e.Kind == MatchEventKind.FlagCaptured || e.Kind == MatchEventKind.MatchEnded;
                 // Time is credited before the carrier is cleared. A FlagStolen both closes the old
                 // carry here and opens the thief's carry below.
                 if (lost && carrying.HasValue) held[carrying.Value] = held.GetValueOrDefault(carrying.Value) + e.Time - since;
                 if (lost) carrying = null;
                 if (e.Kind == MatchEventKind.FlagStolen && e.ParticipantId.HasValue)
                     steals[e.ParticipantId.Value] = steals.GetValueOrDefault(e.ParticipantId.Value) + 1;
-                if ((e.Kind == MatchEventKind.FlagTaken || e.Kind == MatchEventKind.FlagStolen) && e.ParticipantId.HasValue)
+                if ((e.Kind == MatchEventKind.FlagAcquired || e.Kind == MatchEventKind.FlagStolen) && e.ParticipantId.HasValue)
                 {
                     carrying = e.ParticipantId;
                     since = e.Time;
@@ -125,8 +125,8 @@ namespace Cyviro
             bool youWon = leaders == 1 && rows[0].You;
             resultsTitle.Set(leaders > 1 ? Loc.T("DRAW") : youWon ? Loc.T("YOU WIN") : Loc.F("{0} WINS", Loc.Upper(rows[0].Name)));
             resultsColor = leaders > 1 ? Color.white : youWon ? NeonCyan : NeonMagenta;
-            resultsMood = leaders > 1 ? ResultsViewController.Mood.Draw
-                : youWon ? ResultsViewController.Mood.Win : ResultsViewController.Mood.Loss;
+            resultsMood = leaders > 1 ? ResultsViewController.Mood.Drawn
+                : youWon ? ResultsViewController.Mood.Won : ResultsViewController.Mood.Lost;
 
             resultRows.Clear();
             for (int i = 0; i < rows.Count; i++)

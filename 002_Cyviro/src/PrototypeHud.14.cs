@@ -296,7 +296,7 @@ namespace Cyviro
             for (int row = 0; row < menu.Items.Count; row++)
                 if (OnScreen(menu.Items[row], listScreen) && (listScreen != ListScreen.Custom ||
                         CustomShows(menu.Items[row], menu.Mode)) &&
-                    !(menu.Items[row] == PauseMenu.Item.Laps && menu.Mode != GameMode.Zombie) &&
+                    !(menu.Items[row] == PauseMenu.Item.Laps && menu.Mode != GameMode.Circuit) &&
                     !IslandHides(menu.Items[row]))
                     settingsRows.Add(row);
             // A mode's own panel lists the start first, then the picks, then the rules.

@@ -160,7 +160,7 @@ namespace Cyviro
             if (row == PauseMenu.Item.Drive) { answer = GarageShop.CanBuyCar(record, car.Id); shopPrice = GarageShop.PricesOf(car.Id)?.Price ?? 0; }
             else
             {
-                var part = UpgradeOf(row);
+                var part = (GarageShop.Part)UpgradeOf(row);
                 // The asked level is always one above the stored one: a car at engine level 3 is
                 // offered level 4, and its price and check use 4.
                 shopLevel = GarageShop.LevelOf(record, car.Id, part) + 1;
@@ -172,7 +172,7 @@ namespace Cyviro
             (shopCar, shopRow) = (car, row);
             // The shop's own answer is checked before sign-in, so a refusal such as not enough
             // credits shows even offline; the question only opens when both pass.
-            if (answer != GarageShop.Answer.Granted) ShopSays(Words(answer, record));
+            if (answer != GarageShop.Answer.Bought) ShopSays(Words(answer, record));
             else if (!PlayerProgress.SignedIn) ShopSays(Loc.T("Offline: the shop is on Unity's servers. Sign in from Settings · Account"));
             else { shopState = ShopState.Asking; PlayUi(ProceduralSounds.UiSelect, PopupStack); }
             // Every path through the ask ends by touching the menu, whether it opened the question
@@ -226,9 +226,9 @@ namespace Cyviro
             // The answer may come once the menu is closed and this hud no longer exists.
             if (this == null) return;
             shopState = ShopState.None;
-            // A null answer means the shop never replied; a non-null answer other than Granted is
+            // A null answer means the shop never replied; a non-null answer other than Bought is
             // a refusal and is worded like one from AskPurchase.
-            if (answer == GarageShop.Answer.Granted)
+            if (answer == GarageShop.Answer.Bought)
             {
                 if (row == PauseMenu.Item.Drive)
                 {
@@ -275,15 +275,15 @@ namespace Cyviro
             {
                 // Shows the shortfall, for example a price of 5000 with 3200 credits gives "1,800
                 // CR more". This relies on shopPrice being set by the same AskPurchase.
-                case GarageShop.Answer.NotEnough: return Loc.F("Not enough credits: {0:N0} CR more", shopPrice - record.Credits);
+                case GarageShop.Answer.NotEnoughCredits: return Loc.F("Not enough credits: {0:N0} CR more", shopPrice - record.Credits);
                 // Falls back to level 1 when the car has no price entry or no car is stored.
-                case GarageShop.Answer.NeedsLevel: return Loc.F("Sold from level {0}", GarageShop.PricesOf(shopCar?.Id)?.UnlockLevel ?? 1);
-                case GarageShop.Answer.Reward: return Loc.T("Not for sale: this one is won, not bought");
+                case GarageShop.Answer.TooEarly: return Loc.F("Sold from level {0}", GarageShop.PricesOf(shopCar?.Id)?.UnlockLevel ?? 1);
+                case GarageShop.Answer.NotForSale: return Loc.T("Not for sale: this one is won, not bought");
                 case GarageShop.Answer.AlreadyOwned: return Loc.T("It is yours already");
-                case GarageShop.Answer.NoCar: return Loc.T("Buy the car first, then its upgrades");
+                case GarageShop.Answer.NotOwned: return Loc.T("Buy the car first, then its upgrades");
                 // When shopLevel is above 10, the stored level was already 10, so there is nothing
-                // left to buy. Any other MaxLevel means a level was skipped.
-                case GarageShop.Answer.MaxLevel: return shopLevel > 10 ? Loc.T("Fully upgraded") : Loc.T("One level at a time");
+                // left to buy. Any other NotNextLevel means a level was skipped.
+                case GarageShop.Answer.NotNextLevel: return shopLevel > 10 ? Loc.T("Fully upgraded") : Loc.T("One level at a time");
                 default: return Loc.T("The shop does not sell it");
             }
         }
@@ -348,7 +348,7 @@ namespace Cyviro
             // next is the level the player would buy; past 10 there is none.
             var next = PlayerProgress.LevelsOf(car.Id)[UpgradeOf(row)] + 1;
             if (next > 10) return Loc.T("Fully upgraded");
-            var price = GarageShop.UpgradePrice(car.Id, UpgradeOf(row), next);
+            var price = GarageShop.UpgradePrice(car.Id, (GarageShop.Part)UpgradeOf(row), next);
             var words = row == PauseMenu.Item.Brakes ? Loc.T("more stopping")
                 : row == PauseMenu.Item.Engine ? Loc.T("more torque and top speed") : Loc.T("more lock and grip");
             // The price is only shown inside the shop; elsewhere the row points to the main menu's

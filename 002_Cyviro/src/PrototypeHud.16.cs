@@ -516,7 +516,7 @@ namespace Cyviro
                 GUI.color = new Color(c.r, c.g, c.b, c.a * alpha * 0.9f);
                 GUI.DrawTexture(new Rect(rect.x + 8f, rect.y, rect.width - 16f, MapEase), Texture2D.whiteTexture);
                 GUI.color = new Color(c.r, c.g, c.b, c.a * alpha * 0.25f);
-                GUI.DrawTexture(new Rect(rect.x + 12f, rect.y + MapEase, rect.width - FooterHeight, MapEase), Texture2D.whiteTexture);
+                GUI.DrawTexture(new Rect(rect.x + 12f, rect.y + MapEase, rect.width - 24f, MapEase), Texture2D.whiteTexture);
             }
 
             // Every call leaves GUI.color at opaque white for the controls that follow.

@@ -18,7 +18,7 @@ namespace Cyviro
                 GUI.color = new Color(col.r, col.g, col.b, col.a * alpha * 0.9f);
                 // The accent line at the top is inset 10 px on the left. Line 25 places a fainter
                 // one-pixel line just below it, inset 14 px on each side.
-                GUI.DrawTexture(new Rect(rect.x + 10f, rect.y, rect.width - BallKeysSeconds, MapEase), Texture2D.whiteTexture);
+                GUI.DrawTexture(new Rect(rect.x + 10f, rect.y, rect.width - 20f, MapEase), Texture2D.whiteTexture);
                 GUI.color = new Color(col.r, col.g, col.b, col.a * alpha * 0.25f);
                 GUI.DrawTexture(new Rect(rect.x + 14f, rect.y + MapEase, rect.width - 28f, 1f), Texture2D.whiteTexture);
             }
@@ -264,7 +264,7 @@ namespace Cyviro
             var pixels = new Color[w * h];
             for (int y = 0; y < h; y++)
             {
-                float r = FooterHeight * (y / (float)h);
+                float r = 24f * (y / (float)h);
                 for (int x = 0; x < w; x++)
                 {
                     float dx = x - r;
@@ -391,28 +391,28 @@ namespace Cyviro
             const int rows = 4; // top 4, or fewer
             int shown = Mathf.Min(count, rows);
             const float RowHeight = 26f;
-            float height = 36f + shown * FooterHeight;
+            float height = 36f + shown * 24f;
             float width = 260f;
-            float x = screenWidth - width - FooterHeight;
+            float x = screenWidth - width - 24f;
             float y = screenHeight - height - 180f;
             Rect board = new Rect(x, y, width, height);
-            Panel(board, session.Phase == MatchPhase.Overtime ? NeonMagenta : NeonCyan, 0.9f, true);
+            Panel(board, session.Phase == MatchPhase.SuddenDeath ? NeonMagenta : NeonCyan, 0.9f, true);
 
             bool team = session.Rules.TeamPlay;
             // The key packs rank (times 100) and count into the low digits and adds 50000 for
             // overtime and 100000 for team play, so the header text is rebuilt only when one of
             // those changes; with at most 16 rows, rank 3 of 8 in team overtime gives 150308.
-            int standingsKey = rank * 100 + count + (session.Phase == MatchPhase.Overtime ? 50000 : 0) + (team ? 100000 : 0);
+            int standingsKey = rank * 100 + count + (session.Phase == MatchPhase.SuddenDeath ? 50000 : 0) + (team ? 100000 : 0);
             if (standingsHeaderLine.Stale(standingsKey))
             {
-                standingsHeaderLine.Set(session.Phase == MatchPhase.Overtime
+                standingsHeaderLine.Set(session.Phase == MatchPhase.SuddenDeath
                     ? Loc.T("RACE POSITIONS · OVERTIME")
                     : team
                         ? Loc.F("TEAM STANDINGS   P{0} / {1}", rank, count)
                         : Loc.F("RACE POSITIONS   P{0} / {1}", rank, count));
             }
             Shadowed(new Rect(x + 14f, y + 8f, 232f, 16f), standingsHeaderLine.Text, telemetryCardHeader,
-                session.Phase == MatchPhase.Overtime ? NeonMagenta : NeonCyan, 1f, 1f);
+                session.Phase == MatchPhase.SuddenDeath ? NeonMagenta : NeonCyan, 1f, 1f);
 
             float rowTop = y + 28f;
             // After sorting in descending order, entry 0 holds the highest score, and every row's
@@ -426,7 +426,7 @@ namespace Cyviro
                 if (mine) GUI.Box(row, GUIContent.none, activeRowStyle);
 
                 string posStr = (i + 1).ToString();
-                Shadowed(new Rect(row.x + 6f, row.y + 3f, BallKeysSeconds, 16f), posStr, standingsRank, mine ? NeonCyanGlow : SoftColor, 0.95f, 1f);
+                Shadowed(new Rect(row.x + 6f, row.y + 3f, 20f, 16f), posStr, standingsRank, mine ? NeonCyanGlow : SoftColor, 0.95f, 1f);
 
                 string rowName = Name(entry.Id);
                 string teamTag = team ? " [" + TeamLetter(entry.TeamId) + "]" : "";
@@ -454,7 +454,7 @@ namespace Cyviro
 
         void DrawTopRightDropZoneGauge(MatchSession session)
         {
-            float x = screenWidth - 220f - BallKeysSeconds;
+            float x = screenWidth - 220f - 20f;
             Rect board = new Rect(x, 16f, 220f, 120f);
             Panel(board, NeonCyan, 0.9f, true);
 
@@ -467,7 +467,7 @@ namespace Cyviro
                     : goal == Goal.Chase
                         ? Loc.T("DISTANCE TO CARRIER")
                         : Loc.T("OBJECTIVE TARGET");
-            Shadowed(new Rect(x + 12f, FooterHeight, 196f, 16f), label, telemetryCardHeader, NeonCyan, 1f, 1f);
+            Shadowed(new Rect(x + 12f, 24f, 196f, 16f), label, telemetryCardHeader, NeonCyan, 1f, 1f);
 
             // Speedometer over an arc centered inside the panel.
             Vector2 speedPivot = new Vector2(x + 44f, 78f);
@@ -490,7 +490,7 @@ namespace Cyviro
             // Goal glyph inside the speed circle.
             Texture2D icon = goal == Goal.Deliver ? diamond : flagIcon;
             GUI.color = GoalColor(goal);
-            if (icon != null) GUI.DrawTexture(new Rect(speedPivot.x - 10f, speedPivot.y - 10f, BallKeysSeconds, BallKeysSeconds), icon);
+            if (icon != null) GUI.DrawTexture(new Rect(speedPivot.x - 10f, speedPivot.y - 10f, 20f, 20f), icon);
             GUI.color = Color.white;
 
             if (arena.Vehicles != null && arena.Vehicles.Count > LocalPlayer && arena.Vehicles[LocalPlayer] != null && goal != Goal.None)
@@ -560,7 +560,7 @@ namespace Cyviro
             }
             else
             {
-                status = session.Phase == MatchPhase.Overtime ? Loc.T("NEXT SCORE WINS") : Loc.T("STAND BY");
+                status = session.Phase == MatchPhase.SuddenDeath ? Loc.T("NEXT SCORE WINS") : Loc.T("STAND BY");
             }
             // The status string's hash is the cache key; two different statuses with the same hash
             // would leave stale text on screen.
@@ -699,9 +699,9 @@ namespace Cyviro
         void DrawMinimapStreetPill()
         {
             if (streetTracker == null) return;
-            Rect rect = new Rect(16f, 329f, 252f, FooterHeight);
+            Rect rect = new Rect(16f, 329f, 252f, 24f);
             Pill(rect, NeonCyan, 0.88f);
-            Shadowed(new Rect(rect.x + 8f, rect.y + 2f, 28f, BallKeysSeconds), streetTracker.CompassHeading, streetCompass, NeonCyan, 0.95f, 1f);
+            Shadowed(new Rect(rect.x + 8f, rect.y + 2f, 28f, 20f), streetTracker.CompassHeading, streetCompass, NeonCyan, 0.95f, 1f);
             Shadowed(new Rect(rect.x + 38f, rect.y + 3f, rect.width - 44f, 18f), streetTracker.NavLine, streetPill, Color.white, 0.92f, 1f);
         }
 

@@ -233,7 +233,7 @@ namespace Cyviro
             for (int level = 1; level <= 10; level++)
             {
                 int price = level > owned && car != null
-                    ? GarageShop.UpgradePrice(car.Id, UpgradeOf(item), level)
+                    ? GarageShop.UpgradePrice(car.Id, (GarageShop.Part)UpgradeOf(item), level)
                     : 0;
 
                 Tile(
@@ -251,7 +251,7 @@ namespace Cyviro
                 // Slots without a colour of their own get no swatch.
                 Color swatch = slot switch
                 {
-                    GarageDecor.Slot.Shell => GarageDecor.Styles[i].Shell,
+                    GarageDecor.Slot.Style => GarageDecor.Styles[i].Shell,
                     GarageDecor.Slot.Tint  => GarageDecor.Tints[i].Arch,
                     GarageDecor.Slot.Floor => GarageDecor.Floors[i].Item2,
                     _                      => default,
@@ -296,7 +296,7 @@ namespace Cyviro
                     return;
             }
 
-            NavigateSettings(0, 0, interacted: true);
+            NavigateSettings(0, 0, select: true);
         }
 
         /// <summary>A swatch under the car — move to it and take it, asking first when there is a price.</summary>
@@ -324,7 +324,7 @@ namespace Cyviro
             // A strip is a list, so a screen with no dropdown has nothing to move toward
             if (!Steps(item))
             {
-                NavigateSettings(0, 0, interacted: true);
+                NavigateSettings(0, 0, select: true);
                 return;
             }
 
@@ -366,7 +366,7 @@ namespace Cyviro
 
             // Created on first use and then reused, so the preview is built only once.
             studio = gameObject.AddComponent<GaragePreview>();
-            studio.Initialize(arena, interior: true);
+            studio.Initialize(arena, inStudio: true);
             return studio;
         }
 
@@ -382,8 +382,8 @@ namespace Cyviro
             studioView.Initialize(this);
             studioView.Dragged += drag =>
             {
-                // Horizontal drag turns by FlashSeconds per unit and vertical drag by 0.006.
-                studio?.Turn(drag.x * FlashSeconds, drag.y * 0.006f);
+                // Horizontal drag turns by 0.45 per unit and vertical drag by 0.006.
+                studio?.Turn(drag.x * 0.45f, drag.y * 0.006f);
             };
             studioView.Zoomed += steps =>
             {
@@ -824,7 +824,7 @@ namespace Cyviro
             Pill(pill, NeonCyan, 0.92f);
 
             // LEFT inside pill: match mode
-            string modeLabel = session.Rules.Mode == GameMode.Team
+            string modeLabel = session.Rules.Mode == GameMode.Teams
                 ? Loc.T("MATCH: TEAMS")
                 : Loc.T("MATCH: PURSUIT");
             Shadowed(new Rect(pillLeft + 10f, 30f, 120f, 18f), modeLabel, matchPillStyle, NeonCyanGlow, 1f, 1f);
@@ -832,7 +832,7 @@ namespace Cyviro
             // CENTER inside pill: match timer & score
             int  remaining   = Mathf.CeilToInt((float)session.Remaining);
             string timeText;
-            if (session.Phase == MatchPhase.Overtime)      timeText = Loc.T("OVERTIME");
+            if (session.Phase == MatchPhase.SuddenDeath)      timeText = Loc.T("OVERTIME");
             else if (session.LiveFlag)                     timeText = Loc.T("LIVE FLAG");
             else                                           timeText = $"{remaining / 60:00}:{remaining % 60:00}";
 
@@ -845,8 +845,8 @@ namespace Cyviro
                 scoreText = Loc.F("SCORE {0} · {1}", playerScore, timeText);
             }
             // The last 30 seconds and overtime are drawn in magenta.
-            Color timeColor = session.Phase == MatchPhase.Overtime || remaining <= 30 ? NeonMagenta : Color.white;
-            Shadowed(new Rect(pillLeft + 130f, 29f, 210f, BallKeysSeconds), scoreText, telemetryVal, timeColor, 1f, 1f);
+            Color timeColor = session.Phase == MatchPhase.SuddenDeath || remaining <= 30 ? NeonMagenta : Color.white;
+            Shadowed(new Rect(pillLeft + 130f, 29f, 210f, 20f), scoreText, telemetryVal, timeColor, 1f, 1f);
 
             // RIGHT inside pill: flag status
             string flagText;

@@ -70,7 +70,7 @@ namespace Cyviro
             seenEvents = arena.Session.RecordedEvents;
             // Only a human-controlled local participant counts as a beginner. For bots or an
             // out-of-range index, the rules are treated as seen.
-            bool beginner = arena.Session.Participants.Count > LocalPlayer && arena.Session.Participants[LocalPlayer].Controller == ControllerType.Human;
+            bool beginner = arena.Session.Participants.Count > LocalPlayer && arena.Session.Participants[LocalPlayer].Controller == ControllerType.LocalHuman;
             rulesKey = RulesKey(arena.Session.Rules.Mode);
             rulesSeen = !beginner || Preferences.Flag(rulesKey);
             // A first match requires unseen rules, no matches played and no difficulty ever saved.
@@ -83,7 +83,7 @@ namespace Cyviro
             lastRecovery = arena.Vehicles[LocalPlayer].LastRecovery;
             // The style callout fires once after a style switch, and the flag is reset just below
             // so a later Start does not repeat it.
-            if (styleSwitched && arena.Look != null) Callout(Loc.Upper(Loc.T(arena.Look.Title)), Color.white, false, PlayerDevice.Pad ? Loc.T("Chosen in the menu") : Loc.F("{0} switches style", PlayerDevice.Initiate));
+            if (styleSwitched && arena.Look != null) Callout(Loc.Upper(Loc.T(arena.Look.Title)), Color.white, false, PlayerDevice.Pad ? Loc.T("Chosen in the menu") : Loc.F("{0} switches style", "L"));
             styleSwitched = false;
             matchLog = GetComponent<MatchLog>();
             string origin = arena.Arena != null ? arena.Arena.Attribution : "";
@@ -172,7 +172,7 @@ namespace Cyviro
             if (m == null) return;
 
             float w = 340f, h = 138f;
-            float x = screenWidth - w - FooterHeight;
+            float x = screenWidth - w - 24f;
             float y = screenHeight - h - 18f;
             Rect cluster = new Rect(x, y, w, h);
 
@@ -196,12 +196,12 @@ namespace Cyviro
             bool boosting = m.Boosting;
 
             // Draw RPM Ball-key needle indicator
-            int liveKeys = Mathf.RoundToInt(topFraction * BallKeysSeconds);
-            for (int i = 0; i < BallKeysSeconds; i++)
+            int liveKeys = Mathf.RoundToInt(topFraction * 20f);
+            for (int i = 0; i < 20f; i++)
             {
                 // f is the key's position along the strip. Keys from 0.8 of the way up draw in the
                 // redline colour.
-                float f = i / BallKeysSeconds;
+                float f = i / 20f;
                 bool lit = i < liveKeys;
                 bool redline = f >= 0.8f;
                 Color segCol;

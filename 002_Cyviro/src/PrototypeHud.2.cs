@@ -19,8 +19,8 @@ namespace Cyviro
 				return;
 
 			// White-hot once the combo is deep: pink at the 20-kill cap.
-			float heat = Mathf.Clamp01((kill.Chain - 1) / BallKeysSeconds);
-			// heat runs from 0 at the first kill to 1 once Chain - 1 reaches BallKeysSeconds, and
+			float heat = Mathf.Clamp01((kill.Chain - 1) / 20f);
+			// heat runs from 0 at the first kill to 1 once Chain - 1 reaches 20, and
 			// it is clamped there, so deeper chains stay at the far colour.
 			var colour = Color.Lerp(new Color(0.45f, 1f, 0.35f), new Color(1f, 0.2f, 0.65f), heat);
 			if (kill.Multiplier > 1)
@@ -57,7 +57,7 @@ namespace Cyviro
 
 			switch (hit.Outcome.Result)
 			{
-				case HitResult.CarryChange:
+				case HitResult.Stolen:
 					// The attacker sees the steal with its speed, the victim sees the loss in the
 					// loss colour, and anyone else nearby sees a plain steal. The popup is only
 					// big when the local player is in the hit.
@@ -72,7 +72,7 @@ namespace Cyviro
 						AddPopup(Loc.T("SHIELD BLOCKED") + ram, ShieldColor, hit.Point, mine);
 					break;
 
-				case HitResult.StunIgnored:
+				case HitResult.Immune:
 					// Immunity is only reported to the two cars in the hit; bystanders get
 					// nothing.
 					if (mine)
@@ -91,7 +91,7 @@ namespace Cyviro
 							SoftColor, hit.Point, true);
 					break;
 
-				case HitResult.Stun:
+				case HitResult.NoFlag:
 					// Throttled, so a horde piling onto one car does not flood the screen.
 					if (client && mine && arena.Wrecking == null
 						&& Time.unscaledTime >= nextHitPopup)
@@ -103,7 +103,7 @@ namespace Cyviro
 					}
 					break;
 
-				case HitResult.Delivered:
+				case HitResult.Ignored:
 					if (client && mine && hit.VictimCarried
 						&& arena.Session.AreTeammates(hit.Attacker.ParticipantId, hit.Victim.ParticipantId))
 						AddPopup(Loc.T("TEAMMATE"), SoftColor, hit.Point);
@@ -379,7 +379,7 @@ namespace Cyviro
 		/// <summary>Whether a custom row fits the mode it is about to start under.</summary>
 		public static bool CustomShows(PauseMenu.Item item, GameMode mode)
 		{
-			bool race = MatchRules.IsRace(mode), free = mode == GameMode.Cyviro;
+			bool race = MatchRules.IsRace(mode), free = mode == GameMode.Drift;
 			switch (item)
 			{
 				case PauseMenu.Item.Route: return race;

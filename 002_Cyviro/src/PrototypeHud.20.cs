@@ -83,7 +83,7 @@ namespace Cyviro
 
             if (hudViewController != null)
             {
-                var showLiveView = !paused && !worldMapOpen && (!PrototypeArena.AtFrontDoor || !paused) && !PrototypeArena.Cruising && (arena.Session == null || arena.Session.Phase != MatchPhase.Results);
+                var showLiveView = !paused && !worldMapOpen && (!PrototypeArena.AtFrontDoor || !paused) && !PrototypeArena.Cruising && (arena.Session == null || arena.Session.Phase != MatchPhase.MatchEnded);
                 hudViewController.SetVisible(showLiveView);
 
                 if (showLiveView && arena.Session != null)
@@ -103,13 +103,13 @@ namespace Cyviro
 
                     var session = arena.Session;
                     hudViewController.ShowBriefing(
-                        firstMatch && BotDriver.Difficulty == BotDifficulty.Easy
+                        firstMatch && BotDriver.Difficulty == BotDriver.Level.Easy
                             ? Loc.T("FIRST MATCH · EASY BOTS")
                             : Loc.T("HOW IT WORKS"),
                         HudViewController.ModeName(session.Rules.Mode),
                         ShowsRules(rulesSeen, session.Phase, session.Elapsed) ? RulesLines() : null);
                     hudViewController.ShowBallKeys(
-                        arena.Ball != null && session.Elapsed < 20 && session.Phase != MatchPhase.Results
+                        arena.Ball != null && session.Elapsed < BallKeysSeconds && session.Phase != MatchPhase.MatchEnded
                             ? BallKeys(PlayerDevice.Pad)
                             : null);
                     hudViewController.ShowFeed(feedLines, 9f);
@@ -154,7 +154,7 @@ namespace Cyviro
 
             if (resultsViewController != null)
             {
-                resultsViewController.SetVisible(!paused && !worldMapOpen && arena.Session != null && arena.Session.Phase == MatchPhase.Results);
+                resultsViewController.SetVisible(!paused && !worldMapOpen && arena.Session != null && arena.Session.Phase == MatchPhase.MatchEnded);
             }
 
             if (Time.unscaledTime >= nextVersionShown)
@@ -226,7 +226,7 @@ namespace Cyviro
 
             if (arena.Session != null
                 && arena.Session.Participants.Count > LocalPlayer
-                && arena.Session.Participants[LocalPlayer].Controller == ControllerType.Human)
+                && arena.Session.Participants[LocalPlayer].Controller == ControllerType.LocalHuman)
             {
                 var local = arena.Vehicles[LocalPlayer].Motor;
                 CountPlayTime(local);
@@ -256,7 +256,7 @@ namespace Cyviro
                 SetPaused(true);
                 OpenWorldMap();
             }
-            else if (menuOnStart && arena.Session != null && arena.Session.Phase == MatchPhase.Intro)
+            else if (menuOnStart && arena.Session != null && arena.Session.Phase == MatchPhase.Countdown)
             {
                 menuOnStart = false;
                 SetPaused(true);
@@ -338,7 +338,7 @@ namespace Cyviro
             {
                 NavigateMenu();
             }
-            else if (arena.Session != null && arena.Session.Phase == MatchPhase.Results)
+            else if (arena.Session != null && arena.Session.Phase == MatchPhase.MatchEnded)
             {
                 NavigateRating();
                 HomeFromResults();
@@ -347,7 +347,7 @@ namespace Cyviro
             // Back and forth between cars without opening the menu.
             if (!paused && Gamepad.current != null && Gamepad.current.selectButton.wasPressedThisFrame)
             {
-                NextView();
+                NextView(true);
             }
 
             SongKeys();
@@ -441,7 +441,7 @@ namespace Cyviro
             }
             if (keyboard.cKey.wasPressedThisFrame && !StudioShown)
             {
-                NextView();
+                NextView(true);
             }
             if (keyboard.oKey.wasPressedThisFrame && arena.News != null)
             {
@@ -458,7 +458,7 @@ namespace Cyviro
 
             if (keyboard.uKey.wasPressedThisFrame && arena.Weather != null)
             {
-                NextWeather();
+                NextWeather(true);
             }
 
             if (!paused && !NetSession.InMatch && keyboard.lKey.wasPressedThisFrame)
@@ -530,8 +530,8 @@ namespace Cyviro
             // Bots, spectators and finished matches have nothing to protect, so they are not
             // paused.
             if (session.Participants.Count <= LocalPlayer
-                || session.Participants[LocalPlayer].Controller != ControllerType.Human
-                || session.Phase == MatchPhase.Results)
+                || session.Participants[LocalPlayer].Controller != ControllerType.LocalHuman
+                || session.Phase == MatchPhase.MatchEnded)
             {
                 return;
             }
@@ -547,7 +547,7 @@ namespace Cyviro
         {
             // Shown while waiting, and for the first 10 seconds of the intro, until it has been
             // seen.
-            return !seen && (phase == MatchPhase.Waiting || (phase == MatchPhase.Intro && elapsed < 10));
+            return !seen && (phase == MatchPhase.CapturePause || (phase == MatchPhase.Countdown && elapsed < 10));
         }
 
         /// <summary>
@@ -594,8 +594,8 @@ namespace Cyviro
             var session = arena.Session;
 
             if (session.Participants.Count <= LocalPlayer
-                || session.Participants[LocalPlayer].Controller != ControllerType.Human
-                || session.Phase == MatchPhase.Results)
+                || session.Participants[LocalPlayer].Controller != ControllerType.LocalHuman
+                || session.Phase == MatchPhase.MatchEnded)
             {
                 return;
             }
@@ -665,7 +665,7 @@ namespace Cyviro
                 return;
             }
 
-            if (session.Phase == MatchPhase.Results)
+            if (session.Phase == MatchPhase.MatchEnded)
             {
                 // Results buttons sit 50 units above the bottom of the results block centred on
                 // screen.

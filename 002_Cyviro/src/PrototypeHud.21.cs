@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Cyviro.Core;
-using Cyviro.Core.Telemetry;
 using Cyviro.Net;
 using Cyviro.World;
 using UnityEngine;
@@ -16,13 +15,13 @@ namespace Cyviro
 {
     public sealed partial class PrototypeHud : MonoBehaviour
     {
-        public static readonly GameMode[] CustomModes = { GameMode.FlagCapture, GameMode.BallPossession, GameMode.AnimalPossession, GameMode.Arms, GameMode.SplitPoint, GameMode.TimeHold, GameMode.TotalControl, GameMode.Survival, GameMode.AreaClaim };
+        public static readonly GameMode[] CustomModes = { GameMode.FreeForAll, GameMode.Teams, GameMode.Wreck, GameMode.LastCarRunning, GameMode.Sprint, GameMode.Circuit, GameMode.Drift, GameMode.Drag, GameMode.Zombies };
 
         /// <summary>
         /// Each entry maps a menu header item to the list page it opens and the page that Back
         /// returns to. Decor returns to Home, not Garage, because it sits inside the Home group.
         /// </summary>
-        private static readonly (PauseMenu.Item Header, ListScreen Page, ListScreen Back)[] Groups =
+        private static readonly (PauseMenu.Item Item, ListScreen Screen, ListScreen BackTo)[] Groups =
         {
             (PauseMenu.Item.PaintGroup, ListScreen.Paint, ListScreen.Garage), (PauseMenu.Item.Body, ListScreen.Body, ListScreen.Garage),
             (PauseMenu.Item.Lights, ListScreen.Lights, ListScreen.Garage), (PauseMenu.Item.Performance, ListScreen.Performance, ListScreen.Garage),
@@ -52,7 +51,7 @@ namespace Cyviro
         private readonly List<(string text, float remaining)> feedLines = new List<(string text, float remaining)>();
         public static readonly GameMode[] PickModes =
         {
-            GameMode.AreaClaim, GameMode.SplitPoint, GameMode.FlagCapture
+            GameMode.Zombies, GameMode.Sprint, GameMode.FreeForAll
         };
         private readonly List<string> jukeboxNames = new List<string>();
         private readonly List<string> jukeboxValues = new List<string>();
@@ -176,7 +175,7 @@ namespace Cyviro
         private readonly List<Accolade> accolades = new List<Accolade>();
         private static readonly UnityEngine.GUIContent measure = new UnityEngine.GUIContent();
         private readonly Cached combatStatsLine = new Cached();
-        private readonly List<(string name, string value)> yourStats = new List<(string, string)>();
+        private readonly List<(string Value, string What)> yourStats = new List<(string, string)>();
         private readonly Dictionary<int, (string url, RenderTexture artwork)> seasonPictures = new();
         private readonly HashSet<int> seasonPicturesShown = new();
         private int volume = 4;
@@ -252,14 +251,14 @@ namespace Cyviro
         /// partial text.
         /// </summary>
         private static readonly StringBuilder strip = new StringBuilder(128);
-        internal static string JoinPresent(string none, params (int value, string text)[] parts)
+        internal static string Named(string none, params (int value, string text)[] parts)
         {
             // Keeps only the parts whose value is nonzero, in the order given, joined by " · "; if
             // every value is zero, or no parts are passed, returns none. For example (2,"2
             // wins"),(0,"0 losses"),(1,"1 draw") gives "2 wins · 1 draw".
             return parts.Any(p => p.value != 0) ? string.Join(" · ", parts.Where(p => p.value != 0).Select(p => p.text)) : none;
         }
-        internal static string DecorLine() { return GarageDecor.NameOf(GarageDecor.Slot.Style, Garage.Data.Decor.Style) + " · " + GarageDecor.NameOf(GarageDecor.Slot.Tint, Garage.Data.Decor.Tint); }
+        internal static string FormatHomeFormAndSize() { return GarageDecor.NameOf(GarageDecor.Slot.Style, Garage.Data.Decor.Style) + " · " + GarageDecor.NameOf(GarageDecor.Slot.Tint, Garage.Data.Decor.Tint); }
         /// <summary>
         /// One detail line per bot level, from the lowest level upward; the order must match the
         /// level index.
@@ -280,19 +279,18 @@ namespace Cyviro
         /// Records value only when the item is owned. Kinds marked PerCar are skipped unless a car
         /// is in scope; other kinds are kept with or without a car.
         /// </summary>
-        private void KeepIfOwned(int kind, PauseMenu.Item item, int value, ref PrototypeHud.KeepScope a)
+        private void Wear(int kind, PauseMenu.Item item, int value, StyleKind[] kinds, string car)
         {
             if (Owned(item))
             {
-                if (a.car != null || !a.kinds[kind].PerCar) { a.kinds[kind].Keep(value, a.car); }
+                if (car != null || !kinds[kind].PerCar) { kinds[kind].Keep(value, car); }
             }
         }
-        private struct KeepScope { public CarBuild car; public BuildStatePicker.Tally[] kinds; }
         /// <summary>
         /// Counts real time, so the wait still ends when Time.timeScale is zero, for example while
         /// paused. It yields at least one frame unless seconds is zero or negative.
         /// </summary>
-        internal static IEnumerator WaitUnscaled(float seconds)
+        internal static IEnumerator Wait(float seconds)
 		{
 			float until = Time.realtimeSinceStartup + seconds;
 			while (Time.realtimeSinceStartup < until) { yield return null; }
@@ -301,19 +299,11 @@ namespace Cyviro
 		/// Waits for the end of the frame so the frame is fully rendered before Still runs, then
 		/// yields one more frame.
 		/// </summary>
-		internal static IEnumerator CaptureAfterFrame(string name)
+		internal static IEnumerator Shot(string name)
 		{
 			yield return new WaitForEndOfFrame();
 			Still(name);
 			yield return null;
-		}
-		/// <summary>
-		/// Same real-time wait as WaitUnscaled, ignoring Time.timeScale.
-		/// </summary>
-		internal static IEnumerator HoldUnscaled(float seconds)
-		{
-			float until = Time.realtimeSinceStartup + seconds;
-			while (Time.realtimeSinceStartup < until) { yield return null; }
 		}
 		/// <summary>
 		/// Compares strings by reference, not by content: two equal strings built separately are

@@ -49,7 +49,7 @@ namespace Cyviro
 		}
 
 		/// <summary>Walks the menus screen by screen, saving a shot of each, then quits.</summary>
-		IEnumerator CaptureMenuShots()
+		IEnumerator MenuShots()
 		{
 			// The folder is created before any wait, so every later shot has somewhere to land.
 			Directory.CreateDirectory(MenuShotsFolder);
@@ -69,9 +69,9 @@ namespace Cyviro
 				yield return Wait(0.8f);
 				yield return Shot("mode-" + ModeWord(PickModes[mode]).ToLowerInvariant());
 			}
-			// Play is pressed on the Flag card's index, so GameMode.Flag must remain in PickModes
+			// Play is pressed on the Flag card's index, so GameMode.FreeForAll must remain in PickModes
 			// for the tour to reach the lobby.
-			ModePlayClicked(Array.IndexOf(PickModes, GameMode.Flag));
+			ModePlayClicked(Array.IndexOf(PickModes, GameMode.FreeForAll));
 			yield return Wait(2f);
 			yield return Shot("lobby");
 			LobbyReadyClicked();

@@ -320,7 +320,7 @@ namespace Cyviro
                                                  Loc.Upper(Name(assister)))
                 : Loc.Upper(Name(scorer.Value));
             // In the golden-goal phase the title changes. The score line stays the same.
-            var title = session.Phase == MatchPhase.Golden ? Loc.T("GOLDEN GOAL!") : Loc.T("GOAL!");
+            var title = session.Phase == MatchPhase.SuddenDeath ? Loc.T("GOLDEN GOAL!") : Loc.T("GOAL!");
             ShowCallout(title, who, true, $"{how} · {score}");
             Flash(who, .35f);
         }
@@ -345,8 +345,8 @@ namespace Cyviro
                 : winner == null ? Loc.F("DRAW · {0}", score) : Loc.F("{0} WINS · {1}", BallTeam(winner.Value), score));
             resultsColor = winner == null ? Color.white : winner == 0 ? BallCyan : BallMagenta;
             resultsMood = winner == null
-                ? ResultsViewController.Mood.Draw
-                : winner == mine ? ResultsViewController.Mood.Win : ResultsViewController.Mood.Lose;
+                ? ResultsViewController.Mood.Drawn
+                : winner == mine ? ResultsViewController.Mood.Won : ResultsViewController.Mood.Lost;
 
             // The scoreboard, the winning team first, then by team and by points.
             var ids = session.Participants.Select(p => p.ParticipantId)
@@ -427,6 +427,19 @@ namespace Cyviro
             return pad ? padBallKeys : keyBallKeys;
         }
 
+        /// <summary>The same card as one line for the controls strip, kept until the card is rebuilt.</summary>
+        public static string BallControls(bool pad)
+        {
+            var keys = BallKeys(pad);
+            string line = pad ? padBallControls : keyBallControls;
+            if (line != null)
+                return line;
+            line = string.Join("   ", keys.Select(k => k.Key + " " + k.Action));
+            if (pad) padBallControls = line;
+            else keyBallControls = line;
+            return line;
+        }
+
         private string HomeName()
         {
             var here = arena.Catalog != null
@@ -444,12 +457,12 @@ namespace Cyviro
             // wide 15-mile view is only used for moving an existing home.
             if (Home.Chosen && !firstTime)
             {
-                view.Open(showCatalog: true, expanded: true, arena.Catalog,
-                    centerLatitude: Home.Latitude, centerLongitude: Home.Longitude, miles: 15);
+                view.Open(home: true, canLeave: true, arena.Catalog,
+                    latitude: Home.Latitude, longitude: Home.Longitude, zoom: 15);
             }
             else
             {
-                view.Open(showCatalog: true, expanded: !firstTime, arena.Catalog, miles: 2.8f);
+                view.Open(home: true, canLeave: !firstTime, arena.Catalog, zoom: 2.8f);
             }
 
             pickingHome = true;

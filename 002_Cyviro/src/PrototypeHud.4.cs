@@ -502,7 +502,7 @@ namespace Cyviro
 
 		static string ModeWord(GameMode mode) => mode switch
 		{
-			GameMode.Zombie => Loc.N("ZOMBIE"),
+			GameMode.Zombies => Loc.N("ZOMBIE"),
 			GameMode.Sprint => Loc.N("SPRINT"),
 			_ => Loc.N("FLAG"),
 		};
@@ -512,7 +512,7 @@ namespace Cyviro
 			if (lobbyStage == null)
 				return;
 
-			LobbyStage.Bay bay = empty ? LobbyStage.Bay.Empty : ready ? LobbyStage.Bay.Ready : LobbyStage.Bay.Waiting;
+			LobbyStage.Bay bay = empty ? LobbyStage.Bay.Searching : ready ? LobbyStage.Bay.Ready : LobbyStage.Bay.Seated;
 			if (empty)
 			{
 				lobbyStage.SetSeat(seat, null, 0, PaintFinish.Default, CarPattern.None, CarDecal.None, default, RimFinish.Stock, default, bay);

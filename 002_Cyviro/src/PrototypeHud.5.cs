@@ -215,8 +215,8 @@ namespace Cyviro
                 // Edge-only markers draw nothing when their target is already on screen.
                 if (edgeOnly) return;
                 measure.text = Plain(label);
-                float width = Mathf.Max(style.CalcSize(measure).x + BallKeysSeconds, MarkerMargin);
-                float plate = primary ? FooterHeight : BallKeysSeconds;
+                float width = Mathf.Max(style.CalcSize(measure).x + 20f, MarkerMargin);
+                float plate = primary ? 24f : 20f;
                 Rect plateRect = new Rect(point.x - width * 0.5f,
                     point.y - size / 2f - plate - 3f, width, plate);
                 MicroPill(plateRect, color, 0.92f);
@@ -270,14 +270,14 @@ namespace Cyviro
                     if (!h.Contains(point)) continue;
                     // Moves the point past the far side of the panel, away from whichever half of
                     // the screen the panel sits on. Later panels in the list can move it again.
-                    point.x = h.center.x < screenWidth / 2f ? h.xMax + BallKeysSeconds : h.xMin - BallKeysSeconds;
+                    point.x = h.center.x < screenWidth / 2f ? h.xMax + 20f : h.xMin - 20f;
                 }
                 return point;
             }
 
             // With no UI Toolkit HUD, only the kill-feed area is avoided.
             Rect feedRect = new Rect(screenWidth - FeedWidth - 30f, 0f, 340f, 430f);
-            if (feedRect.Contains(point)) point.x = feedRect.xMin - BallKeysSeconds;
+            if (feedRect.Contains(point)) point.x = feedRect.xMin - 20f;
             return point;
         }
 
@@ -298,7 +298,7 @@ namespace Cyviro
                 measure.text = Plain(popup.Text);
                 Vector2 ink = style.CalcSize(measure);
                 Rect plateRect = new Rect(point.x - ink.x * 0.5f - 10f, point.y - 14f,
-                    ink.x + BallKeysSeconds, ink.y + 4f);
+                    ink.x + 20f, ink.y + 4f);
                 MicroPill(plateRect, popup.Color, alpha * 0.9f);
                 Shadowed(new Rect(plateRect.x, plateRect.y + 2f, plateRect.width, plateRect.height),
                     popup.Text, style, popup.Color, alpha, MapEase);
@@ -332,7 +332,7 @@ namespace Cyviro
                 view = arena.ChaseCamera.GetComponent<Camera>();
             // World-anchored elements need a camera and are hidden once the match is over or while
             // paused.
-            if (view != null && session.Phase != MatchPhase.Finished && !paused)
+            if (view != null && session.Phase != MatchPhase.MatchEnded && !paused)
             {
                 DrawTags(session);
                 DrawHealthBars();
@@ -409,7 +409,7 @@ namespace Cyviro
             if (!paused && hudViewController == null)
             {
                 bool counting = session.Phase == MatchPhase.Countdown
-                    || (session.Phase == MatchPhase.Racing && session.Elapsed < 1d);
+                    || (session.Phase == MatchPhase.Playing && session.Elapsed < 1d);
                 if (counting)
                 {
                     bool inCountdown = session.Phase == MatchPhase.Countdown;
@@ -437,7 +437,7 @@ namespace Cyviro
                 }
             }
 
-            if (session.Phase == MatchPhase.Finished) DrawResults(session);
+            if (session.Phase == MatchPhase.MatchEnded) DrawResults(session);
             DrawRules(session);
             if (hudViewController == null)
                 DrawControls(session);
@@ -460,7 +460,7 @@ namespace Cyviro
                 switch (goal)
                 {
                     case Goal.Flag:
-                        headline.Set(session.Flag == FlagPhase.Loose
+                        headline.Set(session.Flag == FlagPhase.Dropped
                             ? Loc.F("GRAB THE DROPPED FLAG · {0}", route) : Loc.F("RACE TO THE FLAG · {0}", route));
                         break;
                     case Goal.Deliver:
@@ -487,11 +487,11 @@ namespace Cyviro
                             ? (arena.Racing != null ? Loc.T("GET READY")
                                 : arena.Hunting != null ? Loc.T("GET READY · THE DEAD ARE OUT")
                                 : Loc.T("GET READY · RACE TO THE FLAG"))
-                            : session.Phase == MatchPhase.Racing && arena.Hunting != null
+                            : session.Phase == MatchPhase.Playing && arena.Hunting != null
                             ? Loc.T("RUN DOWN THE DEAD · CHAIN THEM FOR MORE")
-                            : session.Phase == MatchPhase.Intermission ? Loc.T("FLAG DELIVERED · NEXT FLAG SOON")
+                            : session.Phase == MatchPhase.CapturePause ? Loc.T("FLAG DELIVERED · NEXT FLAG SOON")
                             : session.Phase == MatchPhase.SuddenDeath ? Loc.T("SUDDEN DEATH · NEXT SCORE WINS")
-                            : session.Phase == MatchPhase.Finished ? Loc.T("MATCH OVER") : "");
+                            : session.Phase == MatchPhase.MatchEnded ? Loc.T("MATCH OVER") : "");
                         break;
                 }
             }
@@ -529,7 +529,7 @@ namespace Cyviro
 
             // Intermission, sudden death and a live flag override the goal's hint line and plate
             // color.
-            if (session.Phase == MatchPhase.Intermission)
+            if (session.Phase == MatchPhase.CapturePause)
             {
                 extra = Loc.T("Flag secured · Next deployment commencing");
                 plateColor = ZoneColor;
@@ -564,14 +564,14 @@ namespace Cyviro
             }
             // An underline tinted with the goal color.
             GUI.color = plateColor;
-            GUI.DrawTexture(new Rect(plateRect.x + 10f, plateRect.yMax - 2f, plateRect.width - BallKeysSeconds, 2f),
+            GUI.DrawTexture(new Rect(plateRect.x + 10f, plateRect.yMax - 2f, plateRect.width - 20f, 2f),
                 Texture2D.whiteTexture);
             GUI.color = Color.white;
             
-            Shadowed(new Rect(plateRect.x, plateRect.y + 2f, plateWidth, BallKeysSeconds),
+            Shadowed(new Rect(plateRect.x, plateRect.y + 2f, plateWidth, 20f),
                 headline.Text, bannerDetail, plateColor, 1f, MapEase);
             if (extra != null)
-                Shadowed(new Rect(plateRect.x, plateRect.y + BallKeysSeconds, plateWidth, 18f),
+                Shadowed(new Rect(plateRect.x, plateRect.y + 20f, plateWidth, 18f),
                     extra, small, Color.white, 1f, MapEase);
 
             // Heat badge: visible in deliver / chase / protect, nowhere else.

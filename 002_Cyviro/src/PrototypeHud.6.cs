@@ -15,23 +15,23 @@ namespace Cyviro
         {
             switch (rules.Mode)
             {
-                case GameMode.Derby:
+                case GameMode.Wreck:
                     return new[] { Loc.T("<b>Wreck</b> the others: every hit does damage by how hard it lands."), Loc.T("Damage you deal scores, a final blow <b>+25</b>; double in the <b>hot zone</b>."), Loc.T("Wrecked, you are back in 5 s. Pickups bring armour, repairs and mines."), Loc.F("Most points in <b>{0:0} minutes</b> wins.", rules.Duration / 60.0) };
-                case GameMode.SurvivalDerby:
+                case GameMode.LastCarRunning:
                     return new[] { Loc.T("Wreck the others and <b>keep running</b>: the last car left wins."), Loc.T("The area closes round the <b>hot zone</b>: outside the red line you lose health."), Loc.T("A wrecked car comes back as a <b>ghost</b>, out of the fight."), Loc.T("Every wreck scores a point for each car still running.") };
-                case GameMode.KingOfTheHill:
-                case GameMode.Konquest:
+                case GameMode.Throwdown:
+                case GameMode.ThrowdownCity:
                     return new[] { Loc.T("<b>Throw them off</b> the floating island: push, ram, pulse. Nothing breaks."), Loc.T("It <b>melts from its edge</b>: when a ring turns red, get inside it."), Loc.F("A fall brings you back <b>once</b>; the second is out. Throwing a car off: <b>+{0}</b>.", 3), Loc.T("Every car out: +1 to each still up. The <b>last car on the island</b> wins.") };
+                case GameMode.Sprint:
                 case GameMode.Circuit:
-                case GameMode.Rally:
-                    return new[] { rules.Mode == GameMode.Circuit ? Loc.T("Race to the finish through every <b>checkpoint</b>, in order.") : Loc.T("Race the <b>laps</b> through every checkpoint, in order."), Loc.T("Follow the <b>magenta</b> beacon and arrows; the finish is <b>gold</b>."), Loc.F("Hit a car at <b>{0:0.#} m/s</b> or more to steal its boost.", rules.StealSpeed), Loc.T("First home wins.") };
+                    return new[] { rules.Mode == GameMode.Sprint ? Loc.T("Race to the finish through every <b>checkpoint</b>, in order.") : Loc.T("Race the <b>laps</b> through every checkpoint, in order."), Loc.T("Follow the <b>magenta</b> beacon and arrows; the finish is <b>gold</b>."), Loc.F("Hit a car at <b>{0:0.#} m/s</b> or more to steal its boost.", rules.StealSpeed), Loc.T("First home wins.") };
                 case GameMode.Drift:
                     return new[] { Loc.T("Drift the course alone for <b>points</b>: faster and wider scores more."), Loc.T("An unbroken drift raises the multiplier, up to <b>x5</b>."), Loc.T("Drive straight a moment to bank it; a wall or a car loses it."), Loc.T("Points a metre of course earn the <b>medal</b>.") };
                 case GameMode.Drag:
                     return new[] { Loc.T("One on one down the strip: gas on <b>GO</b>, not before."), pad ? Loc.T("Shift up with <b>the right shoulder</b> just before the redline.") : Loc.F("Shift up with <b>{0}</b> just before the redline.", "Space"), Loc.T("A quick start and well-timed shifts are worth metres."), Loc.T("First over the line wins.") };
-                case GameMode.Bounty:
+                case GameMode.Hitball:
                     return BallBriefing(rules, pad);
-                case GameMode.Uprising:
+                case GameMode.Zombies:
                     return new[] { Loc.F("Run down the <b>walking dead</b> for points: <b>{0:0} minutes</b>. Most points wins.", rules.Duration / 60.0), Loc.T("Kills within 3 s chain: every five raise the multiplier, up to <b>x5</b>."), Loc.T("Grabbers cling: turn hard or boost. Orange <b>bombers</b> run at you and blow up: run them down first."), Loc.T("Gold <b>brutes</b> and the magenta <b>behemoth</b> bounce you back: boost into them.") };
                 default:
                     return new[] { Loc.T("Race to the <b>yellow flag</b> and drive through it."), Loc.T("Carry it to the <b>green drop zone</b>: that is a capture."), rules.Mode == GameMode.Teams ? Loc.F("The other team is after it. Hit its car at <b>{0:0.#} m/s</b> or more and the flag is yours.", rules.StealSpeed) : Loc.F("Everyone else is after it. Hit its car at <b>{0:0.#} m/s</b> or more and the flag is yours.", rules.StealSpeed), rules.ScoreLimit > 0 ? Loc.F("First to <b>{0}</b> captures wins. Hit the one who robbed you to take it back.", rules.ScoreLimit) : Loc.T("Most captures when time runs out wins.") };
@@ -47,7 +47,7 @@ namespace Cyviro
             // Returns early unless a match is in play, a non-teammate rival holds the flag and the
             // local slot is a human player; the stored flag is read only once all that holds, and
             // the assignment caches it so later frames stop at the first check.
-            if (ramTipSeen || !(arena.Session is { InPlay: true } m && m.CarrierId is int carrier && carrier != LocalPlayer && !m.AreTeammates(LocalPlayer, carrier) && arena.Vehicles != null) || m.Participants.Count <= LocalPlayer || m.Participants[LocalPlayer].Controller != ControllerType.Player || (ramTipSeen = Preferences.Flag("Cyviro.SeenRamTip", false)))
+            if (ramTipSeen || !(arena.Session is { InPlay: true } m && m.CarrierId is int carrier && carrier != LocalPlayer && !m.AreTeammates(LocalPlayer, carrier) && arena.Vehicles != null) || m.Participants.Count <= LocalPlayer || m.Participants[LocalPlayer].Controller != ControllerType.LocalHuman || (ramTipSeen = Preferences.Flag("Cyviro.SeenRamTip", false)))
                 return;
             var gap = arena.Vehicles[m.CarrierId.Value].transform.position - arena.Vehicles[LocalPlayer].transform.position;
             // Compared squared to avoid a square root: 35 m becomes 1225.
@@ -74,7 +74,7 @@ namespace Cyviro
                 return "";
             // The threshold is scaled by the local player's steal multiplier, so the shown number
             // already includes any bonus.
-            var stealSpeed = s.Rules.StealSpeed * s.Multiplier(LocalPlayer, Stat.Steal);
+            var stealSpeed = s.Rules.StealSpeed * s.Multiplier(LocalPlayer, Stat.StealThreshold);
             var mine = arena.Vehicles[LocalPlayer].Motor.Body; var theirs = arena.Vehicles[carrier].Motor.Body;
             var gap = theirs.position - mine.position;
             // Beyond 60 m a live closing speed means little, so the far branch shows the threshold
@@ -202,7 +202,7 @@ namespace Cyviro
             var carry = arena.Ball != null;
             var pad = PlayerDevice.Pad;
             // While paused the bottom 24 px are kept free, so everything anchored here moves up.
-            var pausedBottom = paused ? screenHeight - 24f : screenHeight;
+            var pausedBottom = paused ? screenHeight - FooterHeight : screenHeight;
             // The full strip shows when asked for, or while paused if the menu ends at least 62 px
             // above the bottom and so leaves room; otherwise only the small hint pill.
             bool minimal = showControls || (paused && menuBottom < pausedBottom - 62f);
@@ -332,7 +332,7 @@ namespace Cyviro
 
         bool UpdateOffered { get => arena.Updates != null && Updater.Offers(arena.Updates.State); }
 
-        bool MoveOffered { get => arena.Updates != null && (arena.Updates.MoveOffered || arena.Updates.Moving != MoveState.Idle); }
+        bool MoveOffered { get => arena.Updates != null && (arena.Updates.MoveOffered || arena.Updates.Moving != Updater.MoveStage.None); }
 
         /// <summary>
         /// Builds the UIToolkit overlay: the version line in the top-right corner and the cruise hint

@@ -764,7 +764,7 @@ namespace Cyviro
             // gives up after 60 seconds so the stills still run.
             float until = Time.realtimeSinceStartup + 60f;
             // Wait for the match to be running, keeping the game unpaused meanwhile
-            while (Time.realtimeSinceStartup < until && (LoadingScreen.Up || arena.Session == null || arena.Session.Phase != MatchPhase.Running))
+            while (Time.realtimeSinceStartup < until && (LoadingScreen.Up || arena.Session == null || arena.Session.Phase != MatchPhase.Playing))
             {
                 // The game is unpaused only once loading is over, so the loading screen is never
                 // unpaused under itself.

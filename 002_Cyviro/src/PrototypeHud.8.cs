@@ -188,7 +188,7 @@ namespace Cyviro
                     // or waiting player.
                     return Next(niftyLink != null && niftyLink.Link != null && niftyLink.Link.IsHost && niftyLink.Joined + niftyLink.Waiting > 0 ? Loc.T("Start for everyone") : Loc.T("Start"), true);
                 case PauseMenu.Item.Resume:
-                    return arena.Session.Phase == MatchPhase.Ended ? Loc.T("Back to the results") : Loc.T("Resume");
+                    return arena.Session.Phase == MatchPhase.MatchEnded ? Loc.T("Back to the results") : Loc.T("Resume");
                 case PauseMenu.Item.Restart:
                     if (NetSession.IsJoiner) return Loc.T("The host starts the next match");
                     if (menu.Pending) return Next(Loc.T("Start new match"), true);
@@ -206,7 +206,7 @@ namespace Cyviro
                 case PauseMenu.Item.Drive: return Next(menu.Drive < offeredCars.Count ? offeredCars[menu.Drive].Name.ToUpperInvariant() : "", menu.DriveChanged);
                 case PauseMenu.Item.Bay: return Loc.F("Slot {0}", menu.Bay + 1);
                 case PauseMenu.Item.GarageSize:
-                    return Loc.T(GarageData.Sizes[menu.GarageSize].Label) + " · " + Loc.F("{0, plural, one {# slot} other {# slots}}", GarageData.Sizes[menu.GarageSize].Slots);
+                    return Loc.T(GarageData.Sizes[menu.GarageSize].Name) + " · " + Loc.F("{0, plural, one {# slot} other {# slots}}", GarageData.Sizes[menu.GarageSize].Bays);
                 case PauseMenu.Item.Paint:
                     string[] offered = menu.Drive < offeredCars.Count ? offeredCars[menu.Drive].Paints : null;
                     return Next(offered != null && menu.Paint < offered.Length ? Loc.T(offered[menu.Paint]) : Loc.T("Its own"), menu.PaintChanged);
@@ -222,14 +222,14 @@ namespace Cyviro
                     // "4 v 3".
                     if (menu.Mode == GameMode.Teams) mode = Loc.F("Teams, {0} v {1}", (menu.Cars + 1) / 2, menu.Cars / 2);
                     else if (menu.Mode == GameMode.Wreck) mode = Loc.T("Wreck: damage scores");
-                    else if (menu.Mode == GameMode.WreckSolo) mode = Loc.T("Wreck: last car running");
-                    else if (menu.Mode == GameMode.ThrowdownIsland) mode = Loc.T("Throwdown: the toy island");
+                    else if (menu.Mode == GameMode.LastCarRunning) mode = Loc.T("Wreck: last car running");
+                    else if (menu.Mode == GameMode.Throwdown) mode = Loc.T("Throwdown: the toy island");
                     else if (menu.Mode == GameMode.ThrowdownCity) mode = Loc.T("Throwdown: the melting city");
                     else if (menu.Mode == GameMode.Sprint) mode = Loc.T("Sprint: A to B");
                     else if (menu.Mode == GameMode.Circuit) mode = Loc.F("Circuit: {0, plural, one {# lap} other {# laps}}", RacePlan.Laps);
                     else if (menu.Mode == GameMode.Drift) mode = Loc.T("Drift: alone, for points");
                     else if (menu.Mode == GameMode.Drag) mode = Loc.T("Drag: one on one");
-                    else if (menu.Mode == GameMode.Hitzom) mode = Loc.T("Hitzom: run down the dead");
+                    else if (menu.Mode == GameMode.Zombies) mode = Loc.T("Hitzom: run down the dead");
                     else if (menu.Mode == GameMode.Hitball) mode = Loc.F("Hitball: football, {0} v {1}", PrototypeArena.CarsFor(GameMode.Hitball, menu.Cars) / 2, PrototypeArena.CarsFor(GameMode.Hitball, menu.Cars) / 2);
                     else mode = Loc.T("Free-for-all");
                     // Team and ball labels depend on the car count, so a changed count also tints
@@ -256,7 +256,7 @@ namespace Cyviro
                     return "Bots: " + level;
                 case PauseMenu.Item.Home: return HomeName();
                 case PauseMenu.Item.Multiplayer:
-                    if (MatchRules.IsRace(menu.Mode) || menu.Mode == GameMode.Hitzom || MatchRules.IsBall(menu.Mode))
+                    if (MatchRules.IsRace(menu.Mode) || menu.Mode == GameMode.Zombies || MatchRules.IsBall(menu.Mode))
                         return Loc.T("Soon: solo for now");
                     return Loc.F("{0, plural, one {# player} other {# players}} · bots after {1:0} s", QuickMatchSeats(menu.Mode), 30f);
                 case PauseMenu.Item.Private:

@@ -137,18 +137,18 @@ namespace Cyviro
             {
                 foreach (Walker walker in arena.Horde.Walkers)
                 {
-                    if (walker.Alive && walker.State != WalkerState.Falling && walker.Kind != WalkerKind.Boss)
+                    if (walker.Alive && walker.State != WalkerState.Latched && walker.Kind != WalkerKind.Behemoth)
                     {
                         Nullable<Vector2> m = Pin(map, new Vector3(walker.X, walker.Height, walker.Z), false);
                         if (m != null)
                         {
                             Vector2 point = Place(m.Value, rect);
-                            bool gunslinger = walker.Kind == WalkerKind.Marshal || walker.Kind == WalkerKind.Gunslinger;
-                            GUI.color = walker.Kind == WalkerKind.Gunslinger
+                            bool gunslinger = walker.Kind == WalkerKind.Brute || walker.Kind == WalkerKind.Bomber;
+                            GUI.color = walker.Kind == WalkerKind.Bomber
                                 ? new Color(1f, FlashSeconds, 0.08f)
-                                : walker.State == WalkerState.Down
+                                : walker.State == WalkerState.Rushing
                                     ? new Color(1f, 0.2f, PopupStack)
-                                : walker.Kind == WalkerKind.Marshal
+                                : walker.Kind == WalkerKind.Brute
                                     ? new Color(1f, 0.72f, 0f)
                                     : new Color(FlashSeconds, 1f, 0.35f, 0.85f);
                             float size = gunslinger ? 4.5f : 3f;
@@ -584,7 +584,7 @@ namespace Cyviro
             GUI.DrawTexture(new Rect(point.x - size / 2f, point.y - size / 2f, size, size), dot);
             if (label != null)
             {
-                Shadowed(new Rect(point.x + size / 2f + 1f, point.y - 9f, BallKeysSeconds, 18f), label, telemetrySub, color, 1f, 1f);
+                Shadowed(new Rect(point.x + size / 2f + 1f, point.y - 9f, 20f, 18f), label, telemetrySub, color, 1f, 1f);
             }
         }
 

@@ -1,11 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using Cyviro.Audio;
 using Cyviro.Core;
 using Cyviro.Net;
-using Cyviro.Race;
-using Cyviro.Sim;
 using Cyviro.World;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -135,7 +132,7 @@ namespace Cyviro
         void RouteAnswered(RaceRoute route)
         {
             // The lap count set in the editor, for the lap mode
-            if (worldMap != null && menu.Mode == GameMode.Tag) RacePlan.Laps = worldMap.RouteLaps;
+            if (worldMap != null && menu.Mode == GameMode.Circuit) RacePlan.Laps = worldMap.RouteLaps;
             if (route != null && routePlaceKey != null)
             {
                 RacePlan.Keep(routePlaceKey, menu.Mode, route);
@@ -158,7 +155,7 @@ namespace Cyviro
             // a drag's time and reaction, else the GAP between finishes (the best lap for a lap race).
             resultColumns = drift != null ? new[] { Loc.T("POINTS"), Loc.T("BEST CHAIN"), Loc.T("MEDAL") }
                           : mode == GameMode.Drag ? new[] { Loc.T("TIME"), Loc.T("REACTION"), Loc.T("TOP SPEED") }
-                                                  : new[] { Loc.T("TIME"), mode == GameMode.Tag ? Loc.T("BEST LAP") : Loc.T("GAP"), Loc.T("BOOST STOLEN") };
+                                                  : new[] { Loc.T("TIME"), mode == GameMode.Circuit ? Loc.T("BEST LAP") : Loc.T("GAP"), Loc.T("BOOST STOLEN") };
             var order = tally.Order().ToList();
             // GAP is measured against the winner, not each row: against the row above would advance by
             // a rounded tenth every place.
@@ -189,7 +186,7 @@ namespace Cyviro
                 }
                 else
                 {
-                    a = mode == GameMode.Tag ? PrototypeArena.RaceTime(tally.BestLap(slot))
+                    a = mode == GameMode.Circuit ? PrototypeArena.RaceTime(tally.BestLap(slot))
                         : done && p > 0 && !double.IsNaN(leader) ? string.Format("+{0:0.0} S", tally.FinishTime(slot) - leader) : "-";
                     b = string.Format("{0:0.0} S", tally.Stolen(slot));
                 }
@@ -200,7 +197,7 @@ namespace Cyviro
             var medal = drift != null ? DriftScore.Medal(drift.Total, tally.Route.Length) : 0;
             resultsTitle.Set(drift != null ? PrototypeArena.MedalName(medal) : place == 1 ? Loc.T("YOU WIN") : Loc.F("{0} PLACE", PrototypeArena.PlaceName(place)));
             resultsColor = (drift != null ? medal > 0 : place == 1) ? NeonCyan : NeonMagenta;
-            resultsMood = (drift != null ? medal > 0 : place == 1) ? ResultsViewController.Mood.Happy : ResultsViewController.Mood.Sad;
+            resultsMood = (drift != null ? medal > 0 : place == 1) ? ResultsViewController.Mood.Won : ResultsViewController.Mood.Lost;
 
             accolades.Clear();
             if (drift == null && mode != GameMode.Drag)
@@ -212,7 +209,7 @@ namespace Cyviro
                 var fastest = order.OrderBy(tally.BestLap).First();
                 // A best lap is infinite while no lap has been completed, so the award is left out
                 // rather than showing an infinite time.
-                if (mode == GameMode.Tag && !double.IsInfinity(tally.BestLap(fastest))) accolades.Add(new Accolade { Title = Loc.T("FASTEST LAP"), Winner = Name(fastest), Detail = PrototypeArena.RaceTime(tally.BestLap(fastest)), Color = NeonCyan });
+                if (mode == GameMode.Circuit && !double.IsInfinity(tally.BestLap(fastest))) accolades.Add(new Accolade { Title = Loc.T("FASTEST LAP"), Winner = Name(fastest), Detail = PrototypeArena.RaceTime(tally.BestLap(fastest)), Color = NeonCyan });
             }
             // The record goes to the front, ahead of the other accolades.
             if (arena.NewRecord) accolades.Insert(0, new Accolade { Title = Loc.T("NEW RECORD"), Winner = Name(LocalPlayer), Color = PrototypeArena.FinishColor,

@@ -1,9 +1,6 @@
 using System;
-using Cyviro.Audio;
-using Cyviro.Bot;
 using Cyviro.Core;
 using Cyviro.Net;
-using Cyviro.Sim;
 using Cyviro.World;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -19,8 +16,8 @@ namespace Cyviro
         void DrawPowerUpStack(MatchSession session)
         {
             if (arena.Pickups == null) return;
-            var left = FooterHeight;
-            var top = screenHeight - 96f - BallKeysSeconds;
+            var left = 24f;
+            var top = screenHeight - 96f - 20f;
             var held = session.HeldPowerUp(LocalPlayer);
             // Null when the local slot has no vehicle yet, as when spectating or between rosters;
             // the OFFLINE branch below covers that case.
@@ -50,7 +47,7 @@ namespace Cyviro
             {
                 // Nothing in the hand: say so, and keep the button in view — the slot is where it
                 // will be the moment a pickup lands.
-                Shadowed(new Rect(left + 6f, top + 32f, 84f, BallKeysSeconds), Loc.T("EMPTY"), telemetryLabel, CyberMuted, 0.65f, 1f);
+                Shadowed(new Rect(left + 6f, top + 32f, 84f, 20f), Loc.T("EMPTY"), telemetryLabel, CyberMuted, 0.65f, 1f);
                 var ready = new Rect(left + 12f, top + 96f - 28f, 72f, 18f);
                 MicroPill(ready, default, 0.5f);
                 Shadowed(ready, Loc.T("NO ITEM"), telemetrySub, CyberSub, 0.65f);
@@ -102,7 +99,7 @@ namespace Cyviro
             {
                 // No vehicle for you (spectating, or the round is between rosters): say that
                 // outright — don't park a "0%" button that can never fill.
-                Shadowed(new Rect(modLeft + 6f, top + 32f, 84f, BallKeysSeconds), Loc.T("OFFLINE"), telemetryLabel, CyberMuted, 0.65f, 1f);
+                Shadowed(new Rect(modLeft + 6f, top + 32f, 84f, 20f), Loc.T("OFFLINE"), telemetryLabel, CyberMuted, 0.65f, 1f);
             }
 
             // ---- any debuff on you, stacked above ----
@@ -139,9 +136,9 @@ namespace Cyviro
         /// <summary>What a mode is played in, for a sentence — "racing" is not "capture the flag".</summary>
         static string ModeInWords(GameMode mode) => mode switch
         {
-            GameMode.Race    => Loc.T("last car running"),
-            GameMode.Brawl   => Loc.T("demolition"),
-            GameMode.Flag    => Loc.T("flag capture · teams"),
+            GameMode.LastCarRunning    => Loc.T("last car running"),
+            GameMode.Wreck   => Loc.T("demolition"),
+            GameMode.Teams    => Loc.T("flag capture · teams"),
             _                => Loc.T("flag capture"),
         };
 
@@ -182,7 +179,7 @@ namespace Cyviro
                 if (day != null) ArenaCatalog.SessionChoice = day.Label;
                 // The wait is drawn between 2 and 4 seconds, so clients asking at the same moment
                 // do not all time out together.
-                NetSession.QuickMatch(menu.Mode, day != null ? day.Title : ChosenPlaceTitle(), TimeSpan.FromSeconds(2.0 + 2.0 * patience.NextDouble()), versus: true);
+                NetSession.QuickMatch(menu.Mode, day != null ? day.Title : ChosenPlaceTitle(), TimeSpan.FromSeconds(2.0 + 2.0 * patience.NextDouble()), open: true);
             }
             menu.SelectOnline(1);
             onlineWas = 1;
@@ -279,7 +276,7 @@ namespace Cyviro
             // changed without a change to the key.
             if (key.Equals(quickKey) && quickNames.Count == seats + 1) {
                 // Same state: the rows repaint as they are.
-                settingsViewController.Refresh(quickNames, quickValues, quickFocus, PlayerDevice.Pad, quickNote, iconNames: quickIcons);
+                settingsViewController.Refresh(quickNames, quickValues, quickFocus, PlayerDevice.Pad, quickNote, rowIcons: quickIcons);
                 return;
             }
             quickKey = key;
@@ -304,11 +301,11 @@ namespace Cyviro
             // The room's own notice first, else what the room is doing now.
             quickNote = NetSession.Notice ?? (net.Connecting ? Loc.F("Finding a {0} room online", ModeInWords(net.QuickMode)) + dots
                 : starts >= 0f ? Loc.F("Full: starting in {0}", Mathf.CeilToInt(starts))
-                : bots >= 0f ? Loc.F("{0} of {1} in · bots take the empty seats in {2}:{3:00}", filled, seats, Mathf.FloorToInt(bots / PressureRange), Mathf.FloorToInt(bots % PressureRange))
+                : bots >= 0f ? Loc.F("{0} of {1} in · bots take the empty seats in {2}:{3:00}", filled, seats, Mathf.FloorToInt(bots / 60f), Mathf.FloorToInt(bots % 60f))
                 : Loc.F("{0} of {1} in · waiting for the room", filled, seats) + dots);
             settingsViewController.Refresh(
                 quickNames, quickValues, quickFocus, PlayerDevice.Pad, quickNote,
-                iconNames: quickIcons);
+                rowIcons: quickIcons);
         }
     }
 }

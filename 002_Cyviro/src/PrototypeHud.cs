@@ -19,7 +19,7 @@ namespace Cyviro
         float calloutUntil;
         float calloutBorn;
         bool calloutBig;
-        (string, Color, string)? waitingCallout;
+        (string head, Color color, string sub)? waitingCallout;
         Color flashColor;
         float flashUntil;
         float flashStrength;
@@ -145,8 +145,8 @@ namespace Cyviro
         float nextOnlineLook;
         bool editingName;
 
-        (int kind, int action, int points, int taken, int participantId,
-            bool wrecked, int combo, (string name, int year) route) quickKey;
+        (int filled, int seats, int beat, int bots, int starts,
+            bool connecting, int focus, string notice, int language) quickKey;
         string quickNote;
         int quickFocus;
         int quickFilled;
@@ -156,7 +156,7 @@ namespace Cyviro
         int ratingWritten;
         Vector2Int ratingStick;
         bool awarded;
-        (int place, int moving, float seconds, bool beat, int cars, string dates)? career;
+        (int Earned, int Level, float Fill, bool Up, int ToNext, string Note)? career;
         (string jam, float bestRaw, string dates, string pull)? season;
         long seasonBefore;
         int sentPeople;
@@ -269,7 +269,7 @@ namespace Cyviro
                 for (int i = 0; i < powerUp.Effects.Count; i++)
                 {
                     EffectDefinition effect = powerUp.Effects[i];
-                    if ((effect.Tags & EffectTags.Shield) != 0)
+                    if ((effect.Tags & EffectTags.BlocksSteal) != 0)
                     {
                         guards = true;
                         if (effect.Duration > longest) longest = effect.Duration;
@@ -287,21 +287,21 @@ namespace Cyviro
                 for (int i = 0; i < powerUp.ReachEffects.Count; i++)
                 {
                     EffectDefinition effect = powerUp.ReachEffects[i];
-                    if ((effect.Tags & EffectTags.Disable) != 0) shutsDown = true;
-                    if ((effect.Tags & EffectTags.SpinOut) != 0) spinsOut = true;
+                    if ((effect.Tags & EffectTags.PoweredDown) != 0) shutsDown = true;
+                    if ((effect.Tags & EffectTags.Spinning) != 0) spinsOut = true;
                 }
             }
 
             // Behind-throws are handled before the Reach check, so they still get a line when
             // Reach is zero or less. A reached of 0 gives "Dropped behind you".
-            if (powerUp.Throws == PowerUpThrow.Behind)
+            if (powerUp.Throws == PowerUpThrow.Trap)
             {
                 if (reached != 0)
                     return Loc.F("{0, plural, one {# car spun out} other {# cars spun out}}", new object[]{reached});
                 return Loc.T("Dropped behind you");
             }
             // A homing throw with no car reached falls through to the reach-based lines below.
-            if (powerUp.Throws == PowerUpThrow.Homing && reached > 0)
+            if (powerUp.Throws == PowerUpThrow.Seeker && reached > 0)
                 return Loc.T("Spun them out");
             // With no positive reach and no shield, there is no useful line, and callers fall back
             // to their own text.
@@ -378,7 +378,7 @@ namespace Cyviro
                     Feed(Loc.F("{0} {1} active", new object[]{SystemMark(NeonCyan), Paint(Loc.T("Flag"), FlagColor)}));
                     return;
 
-                case MatchEventKind.FlagTaken:
+                case MatchEventKind.FlagAcquired:
                     // The feed line is written for every car. The callout below is chosen by
                     // whether the taker is you, an ally or a rival.
                     Feed(Loc.F("{0} {1} acquired flag", new object[]{SystemMark(NeonCyan), Who(who)}));
@@ -409,13 +409,13 @@ namespace Cyviro
                     Callout(Loc.F("{0} STOLE THE FLAG", new object[]{Name(who)}), FlagColor, false, Loc.F("from {0}", new object[]{Name(other)}));
                     return;
 
-                case MatchEventKind.ShieldBlocked:
+                case MatchEventKind.StealBlocked:
                 {
                     Feed(Loc.F("{0} {1} shield blocked {2}", new object[]{SystemMark(ShieldColor), Who(who), Who(other)}));
                     // The remaining time is read now, after the block, and rounded up. At 0 the
                     // text says the shield is gone instead of showing "0s".
                     int left = who.HasValue
-                        ? Mathf.CeilToInt((float)arena.Session.EffectRemaining(who.Value, EffectTags.Shield)) : 0;
+                        ? Mathf.CeilToInt((float)arena.Session.EffectRemaining(who.Value, EffectTags.BlocksSteal)) : 0;
                     if (mine)
                     {
                         Callout(Loc.T("YOUR SHIELD HELD"), ShieldColor, true,
@@ -440,7 +440,7 @@ namespace Cyviro
                         mine ? LossColor : FlagColor, mine, null);
                     return;
 
-                case MatchEventKind.FlagDelivered:
+                case MatchEventKind.FlagCaptured:
                     // A missing participant id falls back to 0 for the score lookup. The name
                     // still goes through Who.
                     Feed(Loc.F("{0} {1} delivered (+{2})", new object[]{SystemMark(ZoneColor), Who(who), arena.Session.ScoreFor(who.GetValueOrDefault())}));
@@ -456,7 +456,7 @@ namespace Cyviro
                         Ally(who) ? ZoneColor : LossColor, false, null);
                     return;
 
-                case MatchEventKind.PowerUpPicked:
+                case MatchEventKind.PowerUpCollected:
                 {
                     // Pickups by other cars are not announced at all.
                     if (!mine) return;
@@ -482,7 +482,7 @@ namespace Cyviro
                     return;
                 }
 
-                case MatchEventKind.PowerUpUsed:
+                case MatchEventKind.PowerUpActivated:
                 {
                     PowerUpDefinition used = arena.PowerUpById(e.Detail);
                     if (!mine)
@@ -509,7 +509,7 @@ namespace Cyviro
                     }
                     // Homing always replaces any earlier aim text with the lock-on target, or with
                     // a note that there is nothing to lock on to.
-                    if (used != null && used.Throws == PowerUpThrow.Homing)
+                    if (used != null && used.Throws == PowerUpThrow.Seeker)
                     {
                         int? target = arena.Throws?.LockedOn(LocalPlayer);
                         aim = target.HasValue
@@ -541,12 +541,12 @@ namespace Cyviro
                         for (int i = 0; i < hitWith.ReachEffects.Count; i++)
                         {
                             EffectDefinition effect = hitWith.ReachEffects[i];
-                            if ((effect.Tags & EffectTags.Disable) != 0)
+                            if ((effect.Tags & EffectTags.PoweredDown) != 0)
                             {
                                 shutDown = true;
                                 if (effect.Duration > downFor) downFor = effect.Duration;
                             }
-                            if ((effect.Tags & EffectTags.SpinOut) != 0) spunOut = true;
+                            if ((effect.Tags & EffectTags.Spinning) != 0) spunOut = true;
                         }
                     }
                     // In hit events, who is the car that was hit and other is the thrower, so the
@@ -577,7 +577,7 @@ namespace Cyviro
                     return;
                 }
 
-                case MatchEventKind.Reflected:
+                case MatchEventKind.PowerUpReflected:
                 {
                     // A Detail of "Mirror" means a ram was reflected, not a power-up.
                     string what = e.Detail == "Mirror" ? Loc.T("ram") : PowerUpWord(e.Detail);
@@ -592,7 +592,7 @@ namespace Cyviro
                     return;
                 }
 
-                case MatchEventKind.ShieldAbsorbed:
+                case MatchEventKind.PowerUpAbsorbed:
                 {
                     Color shield = PowerUpColor("Shield");
                     string what = PowerUpWord(e.Detail);
@@ -604,7 +604,7 @@ namespace Cyviro
                     return;
                 }
 
-                case MatchEventKind.Dodged:
+                case MatchEventKind.PowerUpDodged:
                 {
                     Color tint = PowerUpColor(e.Detail);
                     string what = PowerUpWord(e.Detail);

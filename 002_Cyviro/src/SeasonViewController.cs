@@ -640,7 +640,7 @@ namespace Cyviro
             float signLevel = signFlicker != null ? signFlicker.Level(0, now, false) : 1f;   // opens lit
             sign.style.opacity = Mathf.Lerp(0.12f, 1f, signLevel);
             signGlow.style.opacity = signLevel;
-            levelRing.SetLevel(0, ringFlicker != null ? ringFlicker.Level(0, now) : 1f);
+            levelRing.SetLevel(0, ringFlicker != null ? ringFlicker.Level(0, now, true) : 1f);
             levelRing.Render(now);
             TickStrip(now, step);
         }
@@ -667,7 +667,7 @@ namespace Cyviro
                 : Loc.F("{0} / {1} XP · {2} TO LEVEL {3}", Number(xp), Number(cap), Number((reached + 1L) * 1200L - xp), reached + 1);
             int daysLeft = Math.Max(0, (int)Math.Ceiling((Ranked.SeasonEnd(season) - DateTime.UtcNow).TotalDays));
             this.daysLeft.text = Loc.F("{0, plural, one {# DAY LEFT} other {# DAYS LEFT}}", daysLeft);
-            bool offline = PlayerProgress.Now is PlayerProgress.State.Local or PlayerProgress.State.Offline;
+            bool offline = PlayerProgress.Now is PlayerProgress.State.Off or PlayerProgress.State.Offline;
             note.text = offline ? Loc.T("OFFLINE · YOUR LAST SEASON PROGRESS")
                 : Loc.T("XP FROM ONLINE MATCHES AND WEEKLY CHALLENGES");
             note.EnableInClassList("note-offline", offline);

@@ -10,7 +10,7 @@ public sealed class NeonMesa : DesignedPlace
 	public override string Name => "Neon Mesa, Cyviro";
 
 	public override GeoPoint Origin => new(36.000, -30.000);
-	public override (double Width, double Depth) Half => (515, 495);
+	public override (double X, double Z) Half => (515, 495);
 
 	/// <summary>Edges of the outer circuit and the cut taken off its corners.</summary>
 	private const double West = -430, East = 430, North = 400, South = -370, Chamfer = 40;
@@ -162,7 +162,7 @@ public sealed class NeonMesa : DesignedPlace
 
 			// Squares 28 m across at radius 128, halfway in angle between the Mesa Steps; each is
 			// skipped unless Clear accepts it.
-			if (Clear(x - Floor, z - Floor, x + Floor, z + Floor))
+			if (Clear(x - Floor, z - Floor, x + Floor, z + Floor, 4d))
 				Building(x - Floor, z - Floor, x + Floor, z + Floor, 85);
 		}
 

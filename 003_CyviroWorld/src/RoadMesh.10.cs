@@ -426,16 +426,13 @@ public sealed partial class RoadMesh {
       return RoadSurface.Asphalt;
     }
     float mark = piece.Marks[vertex].Item1;
-    // The mark is read in bands around whole numbers: up to 0.5 is asphalt, up to 2.5 concrete, up
-    // to 3.5 paving, and above that sett.
+    // The mark is read in bands around whole numbers: above 3.5 sett, above 2.5 paving (the stone
+    // marks 4 and 3). Below that it is asphalt: 1 only flags an unmarked street or junction.
     if (mark > 3.5f) {
       return RoadSurface.Sett;
     }
     if (mark > 2.5f) {
       return RoadSurface.Paving;
-    }
-    if (mark > 0.5f) {
-      return RoadSurface.Concrete;
     }
     return RoadSurface.Asphalt;
   }

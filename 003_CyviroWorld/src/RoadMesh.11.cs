@@ -506,8 +506,8 @@ namespace Cyviro.World
             // With no cuttings there is nothing to remove from asphalt or sidewalk.
             if (cuttings.Count == 0)
                 return;
-            CutOut(asphalt, owners);
-            CutOut(sidewalk, null);
+            SubtractCuttings(asphalt, owners);
+            SubtractCuttings(sidewalk, null);
         }
 
         private float UnderHeight(Point64 p, List<(Path64, Rect64, int)> near)

@@ -184,7 +184,7 @@ public sealed partial class RoadMesh
             // nearest wins. A link with no developed segment keeps MaxValue, so it can only win
             // when nothing nearer has been found.
             for (int i = 0; i + 1 < link.Line.Count; i++)
-                if (link.Segments[i] == RoadNetwork.Developed)
+                if (link.Segments[i] == RoadStructure.Surface)
                     dist = Math.Min(dist, RoadNetwork.Distance(x, z,
                         link.Line[i].X, link.Line[i].Z, link.Line[i + 1].X, link.Line[i + 1].Z, out _));
             if (dist >= best) continue;
@@ -237,12 +237,12 @@ public sealed partial class RoadMesh
                 // Ribbons of the same owner, and ribbons of owners that join each other, meet at
                 // grade and are never cut.
                 if (a == b || joined.Contains((a, b))) continue;
-                var boxA = asphalt[i].box;
-                var boxB = asphalt[j].box;
+                var boxA = asphalt[i].Sq;
+                var boxB = asphalt[j].Sq;
                 if (boxA.left > boxB.right + gap || boxB.left > boxA.right + gap
                     || boxA.top > boxB.bottom + gap || boxB.top > boxA.bottom + gap) continue;
-                var crossing = Clipper.Intersect(new Paths64 { asphalt[i].piece },
-                    Clipper.InflatePaths(new Paths64 { asphalt[j].piece }, gap,
+                var crossing = Clipper.Intersect(new Paths64 { asphalt[i].Poly },
+                    Clipper.InflatePaths(new Paths64 { asphalt[j].Poly }, gap,
                     JoinType.Miter, EndType.Polygon), FillRule.NonZero);
                 if (crossing.Count == 0) continue;
                 double gap2 = 0;
@@ -274,7 +274,7 @@ public sealed partial class RoadMesh
             for (int k = 0; k < asphalt.Count; k++)
             {
                 if (k == upper || owners[k] == owners[upper]) continue;
-                var box = asphalt[k].box;
+                var box = asphalt[k].Sq;
                 if (box.left > bounds.right + gap || bounds.left > box.right + gap
                     || box.top > bounds.bottom + gap || bounds.top > box.bottom + gap) continue;
                 Paths64 covers;
@@ -282,7 +282,7 @@ public sealed partial class RoadMesh
                 // if the upper road sits on average more than 0.3 m above it there.
                 if (k != lower)
                 {
-                    covers = Clipper.Intersect(new Paths64 { asphalt[k].piece },
+                    covers = Clipper.Intersect(new Paths64 { asphalt[k].Poly },
                         crossing, FillRule.NonZero);
                     if (covers.Count == 0) continue;
                     double drift = 0;
@@ -302,13 +302,13 @@ public sealed partial class RoadMesh
                 apart.Add(owners[k]);
                 apart.Add(owners[upper]);
                 if (!rides.TryGetValue(k, out var riders)) rides[k] = riders = [];
-                riders.Add(asphalt[upper].piece);
+                riders.Add(asphalt[upper].Poly);
             }
         }
         foreach (var (ix, rider) in rides)
         {
             var crossing = Clipper.InflatePaths(rider, gap, JoinType.Miter, EndType.Polygon);
-            var source = new Paths64 { asphalt[ix].piece };
+            var source = new Paths64 { asphalt[ix].Poly };
             var severed = Clipper.Intersect(source, crossing, FillRule.NonZero);
             cutAway.AddRange(severed.Where(p => p.Count >= 3)
                 .Select(p => (p, Clipper.GetBounds(p))));
@@ -321,7 +321,7 @@ public sealed partial class RoadMesh
         }
         // Iterates backwards so that removals keep the remaining indices valid.
         for (int i = asphalt.Count - 1; i >= 0; i--)
-            if (asphalt[i].piece.Count < 3) { asphalt.RemoveAt(i); owners.RemoveAt(i); }
+            if (asphalt[i].Poly.Count < 3) { asphalt.RemoveAt(i); owners.RemoveAt(i); }
     }
 
     private List<(Path64 ring, Rect64 box)> Houses()

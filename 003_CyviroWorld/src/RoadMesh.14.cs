@@ -9,39 +9,6 @@ using Cyviro.Core;
 /// </summary>
 public sealed partial class RoadMesh
 {
-    /// <summary>
-    /// Files every edge of every outline under each seam cell its bounding box overlaps, so one
-    /// edge can appear in several cells. The last point wraps to the first, which treats each path
-    /// as closed.
-    /// </summary>
-    private static void AddSeams(Paths64 paths, bool isRoad, ref ek state)
-    {
-        foreach (Path64 path in paths)
-        {
-            for (int index = 0; index < path.Count; index++)
-            {
-                Point64 from = path[index];
-                Point64 to = path[(index + 1) % path.Count];
-                for (int cx = SeamCell(Math.Min(from.X, to.X)); cx <= SeamCell(Math.Max(from.X, to.X)); cx++)
-                {
-                    for (int cz = SeamCell(Math.Min(from.Y, to.Y)); cz <= SeamCell(Math.Max(from.Y, to.Y)); cz++)
-                    {
-                        // Cell lists are created on first use, so only cells some edge reaches
-                        // hold a key.
-                        if (!state.seams.TryGetValue((cx, cz), out List<(Point64, Point64, bool)>? list))
-                        {
-                            state.seams[(cx, cz)] = list = [];
-                        }
-
-                        // Each entry keeps its endpoints and whether it came from a road outline,
-                        // so both kinds can share one cell.
-                        list.Add((from, to, isRoad));
-                    }
-                }
-            }
-        }
-    }
-
     internal static double Cross((double X, double Z) o, (double X, double Y) a, (double X, double Z) b) => ((a.X - o.X) * (b.Z - o.Z)) - ((a.Y - o.Z) * (b.X - o.X));
     private void SubtractCuttings(
         List<(Path64 Polygon, Rect64 Box)> pieces,

@@ -75,7 +75,7 @@ namespace Cyviro.World
             if (end != from)
                 sides.Reverse();
             var broke = sides.FindIndex(f => network.Links.Exists(other => other.Layer == 0 && !ReferenceEquals(other, link)
-                && RoadNetwork.Distance(f.x, f.z, other.Line[0].X, other.Line[0].Z, other.Line[other.Line.Count - 1].X, other.Line[other.Line.Count - 1].Z, out _) < 0.1 && Math.Abs(f.y - network.UnderSurface(other, link)) < 0.05));
+                && RoadNetwork.Distance(f.Item2, f.Item3, other.Line[0].X, other.Line[0].Z, other.Line[other.Line.Count - 1].X, other.Line[other.Line.Count - 1].Z, out _) < 0.1 && Math.Abs(network.UnderAt(link, f.Item2, f.Item3) - network.UnderSurface(other, link)) < 0.05));
             if (broke >= 0)
                 sides.RemoveRange(broke, sides.Count - broke);
             if (end != from)

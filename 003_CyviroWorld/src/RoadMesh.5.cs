@@ -30,7 +30,7 @@ public sealed partial class RoadMesh
         // path. The cache is only valid while those sets are unchanged.
         if (between.TryGetValue(path, out bool known)) return known;
         Rect64 bounds = Clipper.GetBounds(path);
-        Paths64 grown = Clipper.InflatePaths(new() { path }, Pocket, JoinType.Miter, EndType.Polygon);
+        Paths64 grown = Clipper.InflatePaths(new Paths64 { path }, Pocket, JoinType.Miter, EndType.Polygon);
         // A gap counts as between when, grown by Pocket, it reaches both the asphalt and the walk.
         bool inside = On(asphalt, grown, bounds) && On(sidewalk, grown, bounds);
         between[path] = inside;
@@ -89,9 +89,9 @@ public sealed partial class RoadMesh
                         Piece t = face ? chunk.Wall
                             : !(oc || bc || cc) && laid ? chunk.Sidewalk
                             : laid ? chunk.Asphalt : chunk.Wall;
-                        t.Triangles.Add(t.Vertex(o, ho, slot: Slot.Road));
-                        t.Triangles.Add(t.Vertex(b, hb, slot: Slot.Road));
-                        t.Triangles.Add(t.Vertex(c, hc, slot: Slot.Road));
+                        t.Triangles.Add(t.Vertex(o, ho, level: 0));
+                        t.Triangles.Add(t.Vertex(b, hb, level: 0));
+                        t.Triangles.Add(t.Vertex(c, hc, level: 0));
                         double area = Math.Abs(cross) / 2 / 1e6;
                         // The area is converted from squared clipper units to square metres, which
                         // implies 1000 units per metre. This matches the two-metre seam cells of

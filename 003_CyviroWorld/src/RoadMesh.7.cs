@@ -490,7 +490,7 @@ namespace Cyviro.World
         {
             var link = arm.Link;
             // An end whose end segment is not level leaves the ground.
-            if (link.Segments[arm.AtStart ? 0 : link.Segments.Count - 1] != RoadSeg.Level) return true;
+            if (link.Segments[arm.AtStart ? 0 : link.Segments.Count - 1] != RoadStructure.Surface) return true;
             var ramp = RampOf(link);
             // An end also leaves the ground when the ramp begins or ends within 1 cm of it.
             return ramp is { } r && (arm.AtStart ? r.Item1 <= 0.01 : r.Item2 >= link.Length - 0.01);

@@ -269,7 +269,7 @@ public sealed partial class RoadMesh
             // Segments[i] covers Line[i] to Line[i+1], so Line must hold one point more than
             // Segments.
             var length = RoadNetwork.Flat(link.Line[i], link.Line[i + 1]);
-            if (link.Segments[i] == RoadNetwork.Segment.Ground)
+            if (link.Segments[i] == RoadStructure.Surface)
             {
                 if (open < 0) open = along;
             }

@@ -170,9 +170,9 @@ public sealed partial class RoadMesh
         var covers = new List<(Paths64 edge, int owner)>();
         for (int i = 0; i < asphalt.Count; i++)
         {
-            if (!Touch(asphalt[i].bounds, ahead)) continue;
+            if (!Touch(asphalt[i].Sq, ahead)) continue;
             // Each asphalt piece within a metre, grown by 30 cm, with the owner it is paved for.
-            covers.Add((Clipper.InflatePaths(new Paths64 { asphalt[i].piece },
+            covers.Add((Clipper.InflatePaths(new Paths64 { asphalt[i].Poly },
                 0.3 * Scale, JoinType.Miter, EndType.Polygon, 2, arcTolerance: 0), owners[i]));
         }
         if (covers.Count == 0) return false;
@@ -333,7 +333,7 @@ public sealed partial class RoadMesh
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var paved = new List<(Path64 piece, Rect64 bounds)>(asphalt);
-        paved.AddRange(deckJoins.ConvertAll(join => (join.piece, join.bounds)));
+        paved.AddRange(deckJoins.ConvertAll(join => (join.Item1, join.Item2)));
         // Deck join points take their set height and owner -2, points elsewhere owned by a link or
         // junction take that owner, and unowned points take -1; plate areas, when there are any,
         // get a weight of 0.02 against 1 elsewhere.
@@ -348,7 +348,7 @@ public sealed partial class RoadMesh
         // read it, so those must be called after it for the same square.
         List<(Path64 piece, Rect64 bounds, int owner)> near = null!;
         below = under.Count == 0 ? null : Solve(
-            square => { near = under.FindAll(piece => Touch(piece.bounds, square)); var u = new Paths64(); foreach (var (piece, _, _) in near) u.Add(piece); return u.Count == 0 ? u : Clipper.Union(u, FillRule.NonZero); },
+            square => { near = under.FindAll(piece => Touch(piece.Sq, square)); var u = new Paths64(); foreach (var (piece, _, _) in near) u.Add(piece); return u.Count == 0 ? u : Clipper.Union(u, FillRule.NonZero); },
             square => { },
             p => Coupled(p, near, out _),
             p => -1,

@@ -537,7 +537,7 @@ namespace Cyviro.World
                     foreach ((Link link, int k, double start) in cell)
                     {
                         // Only plain segments of layer-0 links count.
-                        if (ReferenceEquals(link, except) || link.Layer != 0 || link.Segments[k] != RoadSurface.Unknown) continue;
+                        if (ReferenceEquals(link, except) || link.Layer != 0 || link.Segments[k] != RoadStructure.Surface) continue;
                         Point3 p = link.Line[k], q = link.Line[k + 1];
                         double dist = Distance(x, z, p.X, p.Z, q.X, q.Z, out _);
                         if (dist <= link.Width / 2 + 0.1 && dist < best)
@@ -586,7 +586,7 @@ namespace Cyviro.World
             double along = Along(best, bestSegment, bestStart, x, z, out double fx, out double fz);
             float lean = LevelAt(best, along);
             // Only plain segments add the lean across the road.
-            return best.Segments[bestSegment] != RoadSurface.Unknown ? lean : lean + Lean(best, along, x, z, fx, fz);
+            return best.Segments[bestSegment] != RoadStructure.Surface ? lean : lean + Lean(best, along, x, z, fx, fz);
         }
 
         /// <summary>The link's level at a point, from its nearest segment, with the lean across the road.</summary>
@@ -613,7 +613,7 @@ namespace Cyviro.World
                 Point3 a = link.Line[k], b = link.Line[k + 1];
                 double dist = Distance(x, z, a.X, a.Z, b.X, b.Z, out _);
                 // Only plain segments are candidates; with none, segment 0 is used.
-                if (link.Segments[k] == RoadSurface.Unknown && dist < best) { best = dist; bestStart = start; bestK = k; }
+                if (link.Segments[k] == RoadStructure.Surface && dist < best) { best = dist; bestStart = start; bestK = k; }
                 start += Flat(a, b);
             }
             double along = Along(link, bestK, bestStart, x, z, out double fx, out double fz);

@@ -500,9 +500,9 @@ public sealed partial class RoadNetwork
         {
             Node node = Nodes[i];
             node.Id = i;
-            node.Kind = node.Ends.Count >= 3 ? NodeKind.Junction : node.Ends.Count == 1 ? NodeKind.Dead
+            node.Kind = node.Ends.Count >= 3 ? NodeKind.Junction : node.Ends.Count == 1 ? NodeKind.End
                 : node.Ends[0].Link != node.Ends[1].Link && Turn(node.Ends[0], node.Ends[1]) >= 20
-                    ? NodeKind.Junction : NodeKind.Through;
+                    ? NodeKind.Junction : NodeKind.Join;
         }
     }
 

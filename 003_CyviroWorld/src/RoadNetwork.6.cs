@@ -235,7 +235,7 @@ public sealed partial class RoadNetwork
 
     #endregion
 
-    public readonly List<(Point3, Point3)> RunsOn = new List<(Point3, Point3)>();
+    public readonly List<(Point3 From, Point3 To)> RunsOn = new List<(Point3 From, Point3 To)>();
     readonly List<string> coveredRuns = new List<string>();
     public readonly List<(int, int, float, float, float)> CoveredUnder = new List<(int, int, float, float, float)>();
     public readonly SortedDictionary<string, float> Gates = new SortedDictionary<string, float>(StringComparer.Ordinal);

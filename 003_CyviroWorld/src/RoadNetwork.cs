@@ -427,11 +427,11 @@ namespace Cyviro.World
 			// The boulevard takes a's place in the list, so the ways' order is kept.
 			ways[ways.IndexOf(a)] = boulevard;
 			ways.Remove(b);
-			first = middle[0];
-			last = middle[middle.Count - 1];
-			firstOpen = trench > 0 && OpenPast(middle, true, trenches);
-			lastOpen = trench > 0 && OpenPast(middle, false, trenches);
-			met = new HashSet<(long, long)>();
+			var first = middle[0];
+			var last = middle[middle.Count - 1];
+			bool firstOpen = trench > 0 && OpenPast(middle, true, trenches);
+			bool lastOpen = trench > 0 && OpenPast(middle, false, trenches);
+			var met = new HashSet<(long, long)>();
 			foreach (var way in ways)
 				if (!ReferenceEquals(way, boulevard))
 					foreach (var n in way.Points) met.Add(Key(n));
@@ -516,6 +516,44 @@ namespace Cyviro.World
 				+ string.Format("the run past b's ends {0:0.0} and {1:0.0} m, from ({2:0},{3:0}) to ({4:0},{5:0})",
 					Past(a.Points[from], b.Points), Past(a.Points[to], b.Points),
 					middle[0].X, middle[0].Z, middle[middle.Count - 1].X, middle[middle.Count - 1].Z));
+
+			// The lower ways of a's name that may run between its halves.
+			bool IsTrench(Way w) => w.Layer < a.Layer && SameName(w, a);
+
+			// Keeps the given points of a or b as a way of their own. Each end next to the run
+			// joins the boulevard's nearer end; where the boulevard's line runs on into an open
+			// trench there, the end is left free and paired with the boulevard's end instead. A
+			// short stub meeting no other way is left out.
+			void Anchor(Way way, List<int> indices)
+			{
+				if (indices.Count == 0) return;
+				var points = new List<Point3>();
+				var segments = new List<RoadStructure>();
+				foreach (var i in indices)
+				{
+					if (points.Count > 0) segments.Add(way.Segments[i - 1]);
+					points.Add(way.Points[i]);
+				}
+				if (!points.Exists(p => met.Contains(Key(p))) && LengthOf(points) < gap * 2) return;
+				foreach (bool atStart in new[] { true, false })
+				{
+					int end = atStart ? indices[0] : indices[indices.Count - 1];
+					// Only an end with a point of the way beyond it lay on the run.
+					if (atStart ? end == 0 : end == way.Points.Count - 1) continue;
+					var tip = atStart ? points[0] : points[points.Count - 1];
+					bool toFirst = Flat(tip, first) <= Flat(tip, last);
+					var onto = toFirst ? first : last;
+					if (toFirst ? firstOpen : lastOpen)
+					{
+						RunsOn.Add((onto, tip));
+						continue;
+					}
+					var segment = way.Segments[atStart ? end - 1 : end];
+					if (atStart) { points.Insert(0, onto); segments.Insert(0, segment); }
+					else { points.Add(onto); segments.Add(segment); }
+				}
+				if (points.Count >= 2) ways.Add(way.Copy(points, segments));
+			}
 		}
 
 		/// Whether the middle line, carried a little past one of its ends, lands in the open

@@ -933,7 +933,7 @@ namespace Cyviro.WorldMap
                 if (RemoveUnder()) return;
 
             // Backspace and Ctrl/Cmd+Z undo.
-            if (EditingRoute && routeKind != GameMode.Dragrace
+            if (EditingRoute && routeKind != GameMode.Drag
                 && (Pressed(keyboard?.backspaceKey) || (Pressed(keyboard?.zKey) && (keyboard.ctrlKey.isPressed || keyboard.leftMetaKey.isPressed || keyboard.rightMetaKey.isPressed))))
             { Undo(); return; }
             // During a build, only back, which cancels it, and the route keys above still act.
@@ -1176,9 +1176,9 @@ namespace Cyviro.WorldMap
                 Line(("STICK", Loc.T("MOVE")), ("LT RT", Loc.T("ZOOM")), (EditingRoute || !SteamDeck.Running ? null : "Y", Loc.T("FIND A PLACE")), ("▲▼", Loc.T("CHOOSE")), ("A", Loc.T("SELECT")), (back != null ? "B" : null, back));
                 return;
             }
-            Line(("W A S D", Loc.T("MOVE")), ("Q E", Loc.T("ZOOM")), (EditingRoute ? null : "F", Loc.T("FIND A PLACE")), ("▲▼", Loc.T("CHOOSE")), ("ENTER", Loc.T("SELECT")), (EditingRoute && routeKind != GameMode.Dragrace ? "BACKSPACE" : null, Loc.T("UNDO")), (back != null ? "ESC" : null, back));
+            Line(("W A S D", Loc.T("MOVE")), ("Q E", Loc.T("ZOOM")), (EditingRoute ? null : "F", Loc.T("FIND A PLACE")), ("▲▼", Loc.T("CHOOSE")), ("ENTER", Loc.T("SELECT")), (EditingRoute && routeKind != GameMode.Drag ? "BACKSPACE" : null, Loc.T("UNDO")), (back != null ? "ESC" : null, back));
 
-            var mouse = new Label(!EditingRoute ? Loc.T("MOUSE  ·  DRAG MOVES  ·  WHEEL ZOOMS  ·  CLICK GOES THERE  ·  DOUBLE CLICK ZOOMS IN") : routeKind == GameMode.Drift ? Loc.T("MOUSE  ·  DRAG PAINTS  ·  RIGHT DRAG MOVES THE MAP  ·  WHEEL ZOOMS") : routeKind == GameMode.Dragrace ? Loc.T("MOUSE  ·  CLICK THE LINE, THEN THE WAY  ·  DRAG MOVES THE MAP  ·  WHEEL ZOOMS") : Loc.T("MOUSE  ·  CLICK ADDS A POINT  ·  DRAG A POINT OR THE LINE  ·  RIGHT CLICK REMOVES  ·  WHEEL ZOOMS")) { pickingMode = PickingMode.Ignore };
+            var mouse = new Label(!EditingRoute ? Loc.T("MOUSE  ·  DRAG MOVES  ·  WHEEL ZOOMS  ·  CLICK GOES THERE  ·  DOUBLE CLICK ZOOMS IN") : routeKind == GameMode.Drift ? Loc.T("MOUSE  ·  DRAG PAINTS  ·  RIGHT DRAG MOVES THE MAP  ·  WHEEL ZOOMS") : routeKind == GameMode.Drag ? Loc.T("MOUSE  ·  CLICK THE LINE, THEN THE WAY  ·  DRAG MOVES THE MAP  ·  WHEEL ZOOMS") : Loc.T("MOUSE  ·  CLICK ADDS A POINT  ·  DRAG A POINT OR THE LINE  ·  RIGHT CLICK REMOVES  ·  WHEEL ZOOMS")) { pickingMode = PickingMode.Ignore };
             mouse.AddToClassList("map-keys-mouse");
             mouse.AddToClassList("f-b");
             keysBox.Add(mouse);
@@ -1193,7 +1193,7 @@ namespace Cyviro.WorldMap
                 chips.Add(TouchUi.Chip("SEARCH", Key.Enter, true));
                 chips.Add(TouchUi.Chip("STOP TYPING", Key.Escape, false));
             }
-            else if (EditingRoute && routeKind != GameMode.Dragrace)
+            else if (EditingRoute && routeKind != GameMode.Drag)
             {
                 chips.Add(TouchUi.Chip("UNDO", Key.Backspace, false));
                 // Drift points are painted, not held, so there is no point to remove.
@@ -1202,7 +1202,7 @@ namespace Cyviro.WorldMap
             }
             if (chips.childCount > 0) keysBox.Add(chips);
 
-            var words = new Label(!EditingRoute ? "DRAG MOVES  ·  PINCH ZOOMS  ·  TAP GOES THERE  ·  DOUBLE TAP ZOOMS IN" : routeKind == GameMode.Drift ? "DRAG PAINTS  ·  TWO FINGERS MOVE AND ZOOM THE MAP" : routeKind == GameMode.Dragrace ? "TAP THE LINE, THEN THE WAY  ·  DRAG MOVES THE MAP  ·  PINCH ZOOMS" : "TAP ADDS A POINT  ·  DRAG A POINT OR THE LINE  ·  TWO FINGERS MOVE AND ZOOM THE MAP") { pickingMode = PickingMode.Ignore };
+            var words = new Label(!EditingRoute ? "DRAG MOVES  ·  PINCH ZOOMS  ·  TAP GOES THERE  ·  DOUBLE TAP ZOOMS IN" : routeKind == GameMode.Drift ? "DRAG PAINTS  ·  TWO FINGERS MOVE AND ZOOM THE MAP" : routeKind == GameMode.Drag ? "TAP THE LINE, THEN THE WAY  ·  DRAG MOVES THE MAP  ·  PINCH ZOOMS" : "TAP ADDS A POINT  ·  DRAG A POINT OR THE LINE  ·  TWO FINGERS MOVE AND ZOOM THE MAP") { pickingMode = PickingMode.Ignore };
             words.AddToClassList("map-keys-mouse");
             words.AddToClassList("f-b");
             keysBox.Add(words);
@@ -1353,8 +1353,8 @@ namespace Cyviro.WorldMap
                 layer.Lat[i] = geo.Latitude;
                 layer.Lon[i] = geo.Longitude;
             }
-            layer.Colour = kind == GameMode.Dragrace ? DragGold : SprintPink;
-            layer.Handles = kind == GameMode.Streetslip || kind == GameMode.Metrodrift;
+            layer.Colour = kind == GameMode.Drag ? DragGold : SprintPink;
+            layer.Handles = kind == GameMode.Sprint || kind == GameMode.Circuit;
             layer.style.display = DisplayStyle.Flex;
             Take(current);
             history.Clear();
@@ -1379,7 +1379,7 @@ namespace Cyviro.WorldMap
             shownLevel = (Level)(-1);
 
             kicker.text = Loc.F("STREET RACE · {0}", KindName(kind));
-            title.text = kind == GameMode.Dragrace ? Loc.T("PICK YOUR STRIP") : kind == GameMode.Drift ? Loc.T("PAINT YOUR COURSE") : Loc.T("DRAW YOUR ROUTE");
+            title.text = kind == GameMode.Drag ? Loc.T("PICK YOUR STRIP") : kind == GameMode.Drift ? Loc.T("PAINT YOUR COURSE") : Loc.T("DRAW YOUR ROUTE");
             headerFlicker.Ignite(Time.unscaledTime, 0.05f);
             SetVisible(true);
         }
@@ -1433,7 +1433,7 @@ namespace Cyviro.WorldMap
                 // The preview is shown only for a reachable next point. It needs a last point, a
                 // different node, and no point under the pointer. When on the line it also needs
                 // the cross, because there a mouse drag would insert rather than append.
-                layer.Preview = routeKind != GameMode.Dragrace && node >= 0 && last >= 0 && node != last && under.point < 0 && (!under.line || layer.Cross) ? Leg(last, node) : null;
+                layer.Preview = routeKind != GameMode.Drag && node >= 0 && last >= 0 && node != last && under.point < 0 && (!under.line || layer.Cross) ? Leg(last, node) : null;
                 layer.Changed();
             }
             layer.Repaint();
@@ -1465,7 +1465,7 @@ namespace Cyviro.WorldMap
         void RouteRows()
         {
             rowsNow.Clear();
-            if (routeKind == GameMode.Dragrace)
+            if (routeKind == GameMode.Drag)
             {
                 // Two decisions: where the start stands, and which way the
                 // strip runs from it.
@@ -1492,10 +1492,10 @@ namespace Cyviro.WorldMap
                 }
                 Add(Loc.T("UNDO"), history.Count == 0 ? Loc.T("NOTHING YET") : Loc.T("THE LAST CHANGE"), Undo);
                 if (Movable)
-                    Add(Loc.T("REVERSE"), route == null ? Loc.T("PUT TWO POINTS FIRST") : routeKind == GameMode.Metrodrift ? Loc.T("LAP IT THE OTHER WAY") : Loc.T("FROM THE FINISH TO THE START"), Reverse);
+                    Add(Loc.T("REVERSE"), route == null ? Loc.T("PUT TWO POINTS FIRST") : routeKind == GameMode.Circuit ? Loc.T("LAP IT THE OTHER WAY") : Loc.T("FROM THE FINISH TO THE START"), Reverse);
                 Add(Loc.T("CLEAR"), Loc.T("START AGAIN"), Clear);
                 Add(Loc.T("THE GAME'S ROUTES"), gameRoute >= 0 ? Loc.F("NUMBER {0} OF {1}", gameRoute + 1, 6) : Loc.T("START FROM ONE"), NextGameRoute);
-                if (routeKind == GameMode.Metrodrift)
+                if (routeKind == GameMode.Circuit)
                     Add(Loc.T("LAPS"), string.Format("{0}", laps), () => { laps = laps >= 9 ? 1 : laps + 1; });
             }
             Add(Loc.T("RACE THIS ROUTE"), routeProblem ?? RouteSummary(), Race);
@@ -1525,12 +1525,12 @@ namespace Cyviro.WorldMap
         {
             var km = string.Format("{0:0.0} KM", route.Length / 1000f);
             // A drag strip reports only its length in metres.
-            if (routeKind == GameMode.Dragrace) return Loc.F("{0:0} M · STRAIGHT", route.Length);
+            if (routeKind == GameMode.Drag) return Loc.F("{0:0} M · STRAIGHT", route.Length);
             var stops = route.Checkpoints.Length;
             // Turns are stored in degrees and reported in right angles, rounded half away from
             // zero. For example, 315° becomes 4 turns.
             var turns = (int)Math.Round(route.Turns / 90f, MidpointRounding.AwayFromZero);
-            return routeKind == GameMode.Metrodrift
+            return routeKind == GameMode.Circuit
                 ? Loc.F("{0} A LAP · {1, plural, one {# LAP} other {# LAPS}}", km, laps)
                 : Loc.F("{0} · {1, plural, one {# CHECKPOINT} other {# CHECKPOINTS}} · {2, plural, one {# TURN} other {# TURNS}}", km, stops, turns);
         }
@@ -1552,12 +1552,12 @@ namespace Cyviro.WorldMap
                 if (!crossed) return Loc.T("DRAG TO MOVE IT · RIGHT CLICK REMOVES IT");
                 return pad ? Loc.F("{0} PICKS IT UP · {1} REMOVES IT", "A", "X") : Loc.F("{0} PICKS IT UP · {1} REMOVES IT", "ENTER", "DELETE");
             }
-            if (under.line && routeKind == GameMode.Dragrace && !crossed)
+            if (under.line && routeKind == GameMode.Drag && !crossed)
                 return Loc.T("DRAG OUT FROM THE LINE TO POINT THE STRIP");
             if (under.line && !crossed)
                 return Loc.T("DRAG THE LINE ONTO ANOTHER STREET TO GO THAT WAY");
 
-            if (routeKind != GameMode.Dragrace)
+            if (routeKind != GameMode.Drag)
             {
                 if (routeKind != GameMode.Drift) return pad ? Loc.F("{0} PUTS A POINT AT THE CROSS", "A") : layer.Points.Count == 0 ? Loc.T("CLICK A STREET TO PUT THE START") : Loc.T("CLICK A STREET TO PUT THE NEXT POINT");
                 return pad ? Loc.F("HOLD {0} TO PAINT AT THE CROSS", "A") : Loc.T("DRAG ALONG THE STREETS TO PAINT · RIGHT DRAG MOVES THE MAP");
@@ -1638,7 +1638,7 @@ namespace Cyviro.WorldMap
             gameRoute = (gameRoute + 1) % 6;
             var made = RacePlan.Made(layer.Graph, routeKind, routeSeed, gameRoute, routeHeart);
             var was = gameRoute;
-            if (routeKind != GameMode.Dragrace) Remember();
+            if (routeKind != GameMode.Drag) Remember();
             held = lineLeg = -1;
             Take(made);
             // gameRoute is restored after Take, so the row keeps showing which of the six routes
@@ -1759,7 +1759,7 @@ namespace Cyviro.WorldMap
             // Only an unmoved left click lays a point, or, for a drag strip, places the line or
             // aims it.
             if (e.button != 0 || pointerMoved) return false;
-            if (routeKind == GameMode.Dragrace)
+            if (routeKind == GameMode.Drag)
                 AimDrag(dragStart < 0, e.localPosition);
             else
             {
@@ -1773,7 +1773,7 @@ namespace Cyviro.WorldMap
         /// <summary>
         /// Only sprints and circuits have points that can be picked up, moved, inserted or removed.
         /// </summary>
-        bool Movable => routeKind == GameMode.Streetslip || routeKind == GameMode.Metrodrift;
+        bool Movable => routeKind == GameMode.Sprint || routeKind == GameMode.Circuit;
 
         /// <summary>The shortest course between two points, searched once per pair.</summary>
         int[] Leg(int from, int to)
@@ -1808,9 +1808,9 @@ namespace Cyviro.WorldMap
         {
             switch (kind)
             {
-                case GameMode.Dragrace: return Loc.T("DRAG");
+                case GameMode.Drag: return Loc.T("DRAG");
                 case GameMode.Drift: return Loc.T("DRIFT");
-                case GameMode.Metrodrift: return Loc.T("CIRCUIT");
+                case GameMode.Circuit: return Loc.T("CIRCUIT");
             }
             return Loc.T("SPRINT");
         }
@@ -1822,7 +1822,7 @@ namespace Cyviro.WorldMap
             dragStart = -1;
             if (from != null)
             {
-                if (routeKind == GameMode.Dragrace)
+                if (routeKind == GameMode.Drag)
                 {
                     // Only the start is kept; the way it runs is the player's.
                     dragStart = from.Nodes[0];
@@ -1842,8 +1842,8 @@ namespace Cyviro.WorldMap
         void Rebuild()
         {
             // A drag strip is set by aiming, not routed through points.
-            if (routeKind != GameMode.Dragrace)
-                route = RaceRoute.Through(layer.Graph, layer.Points, routeKind == GameMode.Metrodrift, RacePlan.Spacing(routeKind), Leg);
+            if (routeKind != GameMode.Drag)
+                route = RaceRoute.Through(layer.Graph, layer.Points, routeKind == GameMode.Circuit, RacePlan.Spacing(routeKind), Leg);
             Measure();
         }
 
@@ -1852,7 +1852,7 @@ namespace Cyviro.WorldMap
             layer.Route = route;
             layer.Hover = -2;
             layer.Changed();
-            routeProblem = route == null ? routeKind == GameMode.Dragrace ? Loc.T("PUT THE LINE, THEN POINT IT") : layer.Points.Count == 0 ? Loc.T("PUT THE START") : Loc.T("ONE MORE POINT") : RaceRoute.Problem(route, routeKind);
+            routeProblem = route == null ? routeKind == GameMode.Drag ? Loc.T("PUT THE LINE, THEN POINT IT") : layer.Points.Count == 0 ? Loc.T("PUT THE START") : Loc.T("ONE MORE POINT") : RaceRoute.Problem(route, routeKind);
         }
 
         void Remember()
@@ -1954,7 +1954,7 @@ namespace Cyviro.WorldMap
             if (held >= 0 || layer.Points.Count < 2) return;
             Remember();
             // A lap keeps its start and runs the other way round.
-            var first = routeKind == GameMode.Metrodrift ? 1 : 0;
+            var first = routeKind == GameMode.Circuit ? 1 : 0;
             layer.Points.Reverse(first, layer.Points.Count - first);
             gameRoute = -1;
             PrototypeHud.PlayUi(ProceduralSounds.UiSelect, 0.4f);
@@ -1998,7 +1998,7 @@ namespace Cyviro.WorldMap
             lineLeg = -1;
             // Grabbing within PointReach of the strip's line starts aiming. It takes the capture
             // so the drag does not pan the map.
-            if (routeKind == GameMode.Dragrace && e.button == 0 && dragStart >= 0
+            if (routeKind == GameMode.Drag && e.button == 0 && dragStart >= 0
                 && (layer.At(dragStart) - (Vector2)e.localPosition).magnitude < PointReach)
             {
                 aiming = true;
@@ -2110,7 +2110,7 @@ namespace Cyviro.WorldMap
 
         (int point, bool line) Under(Vector2 at)
         {
-            if (routeKind == GameMode.Dragrace)
+            if (routeKind == GameMode.Drag)
                 return (-1, dragStart >= 0 && (layer.At(dragStart) - at).magnitude < PointReach);
             if (!Movable) return (-1, false);
             // A held point stays the one under the pointer, even when the pointer moves off it
