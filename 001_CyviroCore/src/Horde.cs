@@ -86,7 +86,7 @@ namespace Cyviro.Core {
             PlaceHives(Math.Max(0, hives));
             for (int i = 0; i < Walkers.Length; i++) {
                 Walkers[i].Car = Walkers[i].Slot = -1;
-                if (i < start && pods.Count > 0) Spawn(i, KindFor(0f), Pod(false));
+                if (i < start && pods.Count > 0) Spawn(i, KindFor(0f), PodFor(false));
             }
         }
 
@@ -142,7 +142,7 @@ namespace Cyviro.Core {
                 if (slot >= 0) {
                     bosses++;
                     Boss = slot;
-                    Spawn(slot, WalkerKind.Behemoth, Pod(true));
+                    Spawn(slot, WalkerKind.Behemoth, PodFor(true));
                     Tell(events, HordeEventKind.Emerged, slot, -1);
                     alive++;
                 }
@@ -151,7 +151,7 @@ namespace Cyviro.Core {
             // A few a tick, so a wave seeps in rather than pops.
             for (int i = 0, hatched = 0; i < Walkers.Length && alive < wanted && hatched < 3; i++)
                 if (!Walkers[i].Alive && Walkers[i].Ready <= 0f) {
-                    Spawn(i, KindFor(progress), Pod(true));
+                    Spawn(i, KindFor(progress), PodFor(true));
                     alive++;
                     hatched++;
                 }
@@ -486,7 +486,7 @@ namespace Cyviro.Core {
 
         /// <summary>A pod clear of the cars: a random one at the start, later the one of a few
         /// tried that lies nearest Near metres from the focus car.</summary>
-        private Pod Pod(bool nearFocus) {
+        private Pod PodFor(bool nearFocus) {
             Pod best = pods[random.Next(pods.Count)];
             float score = float.MaxValue;
             for (int tries = 0; tries < 8; tries++) {

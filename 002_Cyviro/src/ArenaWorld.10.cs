@@ -25,7 +25,7 @@ namespace Cyviro
             foreach (ArenaBuilding building in arena.Buildings)
             {
                 float rise = building.Top - building.Base;
-                if (building.Kind == BuildingKind.Wall || rise < minRise) continue;
+                if (building.Kind == BuildingKind.Infill || rise < minRise) continue;
                 IReadOnlyList<Point2> footprint = building.Footprint;
                 // The wall most nearly facing the spot, weighted by its
                 // length and its nearness.

@@ -219,10 +219,10 @@ public static partial class ArenaWorld
 		if (city == City.Other || facade.Glass || facade.Blank) return null;
 		var building = arena.Buildings[index];
 		var kind = building.Kind;
-		var civic = kind == BuildingKind.Plaza || kind == BuildingKind.Courtyard || kind == BuildingKind.Stoa;
+		var civic = kind == BuildingKind.Civic;
 
 		// Only civic kinds qualify, plus towers in Paris or on Pera facades.
-		if (!civic && !((city == City.Paris || facade.Pera) && kind == BuildingKind.Tower)) return null;
+		if (!civic && !((city == City.Paris || facade.Pera) && kind == BuildingKind.Office)) return null;
 		// Unseeded buildings get a seed from their index, so the random roll stays fixed between
 		// runs.
 		var seed = building.Seed != 0 ? building.Seed : index * 7919;
@@ -573,7 +573,7 @@ public static partial class ArenaWorld
 		}
 		if (mapped)
 		{
-			var marks = MapSpots(arena, streets, PointKind.Light, setback);
+			var marks = MapSpots(arena, streets, PointKind.Lamp, setback);
 			// Generated posts within half a spacing of a mapped point make room for it before the
 			// mapped points are added.
 			MakeRoom(spots, spot => spot.foot, spots.Count, marks, spacing * 0.5f);

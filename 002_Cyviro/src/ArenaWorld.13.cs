@@ -162,7 +162,7 @@ namespace Cyviro
             }
             if (mapped)
             {
-                var mounts = MapSpots(arena, grid, PointKind.AccidentRear, sidewalk > 0 ? sidewalk - 0.6f : 1.8f);
+                var mounts = MapSpots(arena, grid, PointKind.Tree, sidewalk > 0 ? sidewalk - 0.6f : 1.8f);
                 MakeRoom(spots, (spot) => spot.At, street, mounts, spacing * 0.5f);
                 spots.AddRange(mounts.Select((spot) => (spot.At,
                     Hash(Mathf.RoundToInt(spot.At.x * 10f) * 7919 + Mathf.RoundToInt(spot.At.z * 10f), 4127))));
@@ -188,7 +188,7 @@ namespace Cyviro
             switch (AreaAt(arena, x, z))
             {
                 case AreaKind.Garden: return 0f;
-                case AreaKind.Estate: return 0f;
+                case AreaKind.Grass: return 0f;
                 case AreaKind.Park: return Mathf.Min(1f, openShare * 6f);
                 // Square is the one case left uncapped, so it can exceed 1 and then always passes
                 // the share test.
@@ -320,12 +320,12 @@ namespace Cyviro
             int seed = building.Seed != 0 ? building.Seed : index * 7919;
             var kind = building.Kind;
             float height = building.Top - building.Base;
-            if (crowns || kind == BuildingKind.Industrial || kind == BuildingKind.Station || kind == BuildingKind.Tower
-                || kind == BuildingKind.Church || kind == BuildingKind.Landmark
+            if (crowns || kind == BuildingKind.Industrial || kind == BuildingKind.Civic || kind == BuildingKind.Office
+                || kind == BuildingKind.Religious
                 || Carries(arena, index) || Setback(arena, index) != null) return null;
             float area = Area(building.Footprint);
             if (area < 30f || area > RoofLargest) return null;
-            bool low = kind == BuildingKind.House || kind == BuildingKind.Terrace || kind == BuildingKind.Block;
+            bool low = kind == BuildingKind.House || kind == BuildingKind.Residential;
             float pick = Hash(seed, 811);
             RoofStyle style = RoofStyle.Flat;
             float surface = 0f, pitch = 0f;

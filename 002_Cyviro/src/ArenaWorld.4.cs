@@ -269,7 +269,7 @@ namespace Cyviro
         /// one, picked for three seeds out of five; null for any other.</summary>
         private static List<Point2> Setback(ArenaBuilding building, int identity)
         {
-            if (building.Kind == BuildingKind.RoadBridge)
+            if (building.Kind == BuildingKind.Shelter)
                 return null;
             // The level count decides when it is known; otherwise a height above 45 is used.
             var tall = building.Levels > 0 ? building.Levels >= 10 : building.Top - building.Base > 45f;
@@ -338,7 +338,7 @@ namespace Cyviro
         /// whether any plate was drawn.</summary>
         private static bool Crown(Part part, IReadOnlyList<Point2> roof, float top, float height, int identity, BuildingKind kind)
         {
-            if (height < 30f || kind == BuildingKind.RoadBridge || kind == BuildingKind.Residence
+            if (height < 30f || kind == BuildingKind.Shelter || kind == BuildingKind.House
                 || Area(roof) < 150f)
                 return false;
             for (var index = 0; index < roof.Count; index++)
@@ -399,7 +399,7 @@ namespace Cyviro
         private static List<(Point2[], float)> RooftopBoxes(IReadOnlyList<Point2> roof, int identity, BuildingKind kind)
         {
             var boxes = new List<(Point2[], float)>();
-            if (kind == BuildingKind.RoadInterior || kind == BuildingKind.Residence || kind == BuildingKind.RoadBridge
+            if (kind == BuildingKind.Shelter || kind == BuildingKind.House
                 || Area(roof) < SquareWide) return boxes;
             // Seeding from the identity places the same boxes on every load.
             var random = new System.Random(identity);

@@ -319,7 +319,7 @@ namespace Cyviro
                 var kind = building.Kind;
                 // Only retail, commercial and recreation buildings carry roof props. Buildings
                 // that carry something else are skipped.
-                if (kind is not (BuildingKind.Retail or BuildingKind.Commercial or BuildingKind.Recreation) || Carries(arena, i)) continue;
+                if (kind is not (BuildingKind.Commercial or BuildingKind.Civic) || Carries(arena, i)) continue;
                 // Buildings without a seed fall back to their index, so the same building always
                 // rolls the same pieces.
                 var seed = building.Seed != 0 ? building.Seed : i * 7919;
@@ -488,7 +488,7 @@ namespace Cyviro
         // takes it, picked by a hash of the building and the wall alone so the choice never moves.
         private static bool Renovated(ArenaBuilding building, int identity, int wall, float length)
             => length >= 10 && building.Top - building.Base >= 8
-                && building.Kind is not (BuildingKind.Recreation or BuildingKind.Terminal or BuildingKind.Stadium or BuildingKind.Sports)
+                && building.Kind is not BuildingKind.Civic
                 && (((uint)(identity * 73856093 ^ wall * 19349663)
                 % 1000) < 33);
 
@@ -550,6 +550,6 @@ namespace Cyviro
         }
 
         // Which building kinds have storefronts.
-        private static bool Storefronts(BuildingKind kind) => kind is BuildingKind.Commercial or BuildingKind.Retail or BuildingKind.Restaurant or BuildingKind.Cafe;
+        private static bool Storefronts(BuildingKind kind) => kind is BuildingKind.Commercial;
     }
 }

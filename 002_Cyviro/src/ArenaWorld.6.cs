@@ -24,8 +24,7 @@ namespace Cyviro
                 var outline = building.Footprint;
                 if (Storefronts(building.Kind) && building.Top - building.Base > 5.2f && podiums[index] < 0)
                 {
-                    float chance = building.Kind == BuildingKind.Commercial ? 0.55f : building.Kind == BuildingKind.ResidentialModern ? 0.35f
-                                 : building.Kind == BuildingKind.MiddleEastMixed ? 0.2f : 0.12f;
+                    float chance = building.Kind == BuildingKind.Commercial ? 0.55f : building.Kind == BuildingKind.Residential ? 0.35f : 0.12f;
                     float signs = building.Kind == BuildingKind.Commercial ? 0.30f : 0.12f;
                     int tier = rng.Next(3);
                     for (int i = 0; i < outline.Count; i++)
@@ -95,7 +94,7 @@ namespace Cyviro
                         }
                     }
                 }
-                if (building.Kind is not (BuildingKind.ResidentialDetached or BuildingKind.PublicService or BuildingKind.Religious or BuildingKind.ParkPavilion)
+                if (building.Kind is not (BuildingKind.House or BuildingKind.Civic or BuildingKind.Religious or BuildingKind.Shelter)
                     && !Carries(arena, index))
                 {
                     var roof = PlanRoof(arena, index, city, crowns);
@@ -115,7 +114,7 @@ namespace Cyviro
                     float x0 = float.MaxValue, x1 = float.MinValue, z0 = float.MaxValue, z1 = float.MinValue;
                     foreach (var p in span) { x0 = Mathf.Min(x0, p.X); x1 = Mathf.Max(x1, p.X); z0 = Mathf.Min(z0, p.Z); z1 = Mathf.Max(z1, p.Z); }
                     var along = new Vector3(span[1].X - span[0].X, 0, span[1].Z - span[0].Z).normalized;
-                    bool residential = building.Kind == BuildingKind.ResidentialTraditional || building.Kind == BuildingKind.ResidentialModern;
+                    bool residential = building.Kind == BuildingKind.Residential;
                     // The first roll decides whether any are placed at all. Residential buildings
                     // get at most one, and others up to three by plot size.
                     int capped = plot < Fabric || rng.NextSingle() > (residential ? 0.2f : 0.7f) ? 0
@@ -157,8 +156,8 @@ namespace Cyviro
             if (Limestone.Contains(identity))
                 return (1, 0);
             var kind = building.Kind;
-            bool housing = kind == BuildingKind.ResidentialTraditional || kind == BuildingKind.ResidentialDetached || kind == BuildingKind.ResidentialModern;
-            int trim = kind == BuildingKind.ResidentialDetached ? 1 : 0;
+            bool housing = kind == BuildingKind.Residential || kind == BuildingKind.House;
+            int trim = kind == BuildingKind.House ? 1 : 0;
             // One hash per building keeps the pick stable. Istanbul's masonry era draws a second,
             // separate hash for the plaster choice.
             float roll = Hash(identity, 5303);
@@ -179,7 +178,7 @@ namespace Cyviro
                     if (era == Era.Masonry)
                     {
                         bool plastered = kind == BuildingKind.Commercial ? false
-                                       : kind == BuildingKind.ResidentialDetached ? true
+                                       : kind == BuildingKind.House ? true
                                        : Hash(identity, 5333) < 0.15f;
                         return (roll < 0.3f ? 7 : 8, plastered ? 1 : 0);
                     }
@@ -198,8 +197,8 @@ namespace Cyviro
             // Any ground other than storefronts always counts. Storefronts count only for these
             // kinds.
             return facade.Ground != Shopfronts
-                || building.Kind == BuildingKind.ResidentialModern || building.Kind == BuildingKind.ResidentialTraditional
-                || building.Kind == BuildingKind.Commercial || building.Kind == BuildingKind.MiddleEastMixed;
+                || building.Kind == BuildingKind.Residential
+                || building.Kind == BuildingKind.Commercial;
         }
 
         public static int StreetCells(Facade facade, float length)
@@ -255,7 +254,7 @@ namespace Cyviro
             var streets = new SegmentGrid(arena.Roads, 32);
             for (int index = 0; index < arena.Buildings.Count; index++)
             {
-                if (arena.Buildings[index].Kind == BuildingKind.ParkPavilion)
+                if (arena.Buildings[index].Kind == BuildingKind.Shelter)
                     continue;
                 var facade = FacadeOf(arena, index, style, city);
                 var doors = Doors(arena, index, facade, streets, sidewalk);
@@ -400,7 +399,7 @@ namespace Cyviro
             for (int index = 0; index < arena.Buildings.Count; index++)
             {
                 var building = arena.Buildings[index];
-                if (building.Kind == BuildingKind.ParkPavilion || Setback(arena, index) is not null)
+                if (building.Kind == BuildingKind.Shelter || Setback(arena, index) is not null)
                     continue;
                 var facade = FacadeOf(arena, index, style, city);
                 // Facades of this material take no flights, matching Entrances, which builds no

@@ -141,8 +141,8 @@ namespace Cyviro
             return (outside, shared);
         }
 
-        private static bool HomeOrShop(BuildingKind kind) => kind is BuildingKind.House or BuildingKind.Shop
-            or BuildingKind.Apartments or BuildingKind.Government;
+        private static bool HomeOrShop(BuildingKind kind) => kind is BuildingKind.House or BuildingKind.Commercial
+            or BuildingKind.Residential or BuildingKind.Civic;
 
         /// <summary>
         /// The distance from a point on a wall to another wall, when that wall runs roughly opposite to this
@@ -181,7 +181,7 @@ namespace Cyviro
             if (rows < 2) return Era.City;
             // Tall or large buildings skip the roll: civic ones are City, the rest Postwar.
             if (rows >= 9f || Area(building.Footprint) / (scale * scale) > LargestOld)
-                return kind == BuildingKind.Government ? Era.City : Era.Postwar;
+                return kind == BuildingKind.Civic ? Era.City : Era.Postwar;
 
             // The same fallback seed as FacadeOf and FacadeSpots, so a building without a seed
             // still rolls the same way each time.
@@ -211,12 +211,12 @@ namespace Cyviro
             var kind = building.Kind;
             bool office = kind == BuildingKind.Office;
             float scaleCap = office ? CatchDrop
-                : kind is BuildingKind.Apartments or BuildingKind.Government ? style.TowerHeight * 2f
+                : kind is BuildingKind.Residential or BuildingKind.Civic ? style.TowerHeight * 2f
                 : float.MaxValue;
             // A glass front needs both a building taller than the cap and a roll under 0.85 for
             // offices or 0.65 otherwise; other kinds have no cap and never turn glass.
             bool modern = rows > scaleCap && h < (office ? 0.85f : 0.65f);
-            bool blank = kind is BuildingKind.Industrial or BuildingKind.Parking or BuildingKind.Warehouse;
+            bool blank = kind is BuildingKind.Industrial or BuildingKind.Shelter;
 
             var (floor, bay, store) = era switch
             {
@@ -234,7 +234,7 @@ namespace Cyviro
             // && binds tighter than ||: a glass, blank or ruined front is never dressed, and a
             // front in no named city is dressed only when its identity is listed in Limestone.
             if (city == City.Other && !Limestone.Contains(identity) || modern || blank
-                || kind == BuildingKind.Ruin)
+                || kind == BuildingKind.Infill)
                 return basic;
             var (materials, curation) = Dress(building, identity, city, basic.Rows(rows), era);
             return new Facade(basic.FloorHeight, basic.Bay, basic.Pier, basic.StoreHeight, modern, blank,
@@ -286,7 +286,7 @@ namespace Cyviro
             // Nothing is trimmed on glass, blank or ruined fronts, or on buildings lower than a
             // shopfront and one floor.
             if (facade.Glass || facade.Blank || height < facade.StoreHeight + facade.FloorHeight
-                || building.Kind == BuildingKind.Ruin) return;
+                || building.Kind == BuildingKind.Infill) return;
 
             // Party walls take no trim.
             var parties = PartyWalls(arena);
@@ -442,8 +442,7 @@ namespace Cyviro
             {
                 var building = arena.Buildings[b];
                 var kind = building.Kind;
-                if (kind is BuildingKind.Warehouse or BuildingKind.Parking
-                    or BuildingKind.Industrial or BuildingKind.Ruin) continue;
+                if (kind is BuildingKind.Industrial or BuildingKind.Shelter or BuildingKind.Infill) continue;
                 int seed = building.Seed != 0 ? building.Seed : b * 7919;
 
                 var facade = FacadeOf(arena, b, style, city);
@@ -452,7 +451,7 @@ namespace Cyviro
                 // Seeded from the building, so props fall in the same spots on every build; every
                 // roll below comes from this one sequence in a fixed order.
                 var random = new System.Random(seed ^ 0x7F4A7C15);
-                bool homes = kind is BuildingKind.House or BuildingKind.Shop or BuildingKind.Apartments;
+                bool homes = kind is BuildingKind.House or BuildingKind.Commercial or BuildingKind.Residential;
                 float Next() => (float)random.NextDouble();
                 float Rise(Vector3 at)
                     => Mathf.Max(0, arena.Terrain.Sample(at.x, at.z) - building.Base);
@@ -467,7 +466,7 @@ namespace Cyviro
                 // tower takes rows from the first above the podium.
                 int lowRows = setback != null ? Mathf.Min(rows, facade.Rows(PodiumHeight)) : rows;
                 int firstUp = Mathf.Max(first, facade.FirstClear(PodiumHeight));
-                bool ground = facade.Ground == 0 && kind != BuildingKind.Shop && kind != BuildingKind.Worship
+                bool ground = facade.Ground == 0 && kind != BuildingKind.Commercial && kind != BuildingKind.Religious
                     && Podiums(arena)[b] < 0;
                 float stoop = ground && setback == null ? 0.1f : 0f;
                 // A building open at street level gets lanterns and never needs doors.
@@ -521,7 +520,7 @@ namespace Cyviro
                         {
                             // Civic buildings get a lantern at 35% of the shopfront joins, others
                             // at 18%.
-                            if (Next() > (kind == BuildingKind.Government ? 0.35f : 0.18f)) continue;
+                            if (Next() > (kind == BuildingKind.Civic ? 0.35f : 0.18f)) continue;
                             float offset = facade.Pier + shop * facade.ShopWidth(length);
                             var lamp = start + along * offset;
                             if (!AtStreetLevel(roads, lamp + Vector3.up * Rise(lamp), outward, sidewalk)) continue;

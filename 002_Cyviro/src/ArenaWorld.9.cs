@@ -319,7 +319,7 @@ namespace Cyviro
             // Min keeps the eaves from ever raising a building that is already lower.
             float eaves = Mathf.Min(building.Top, building.Base + SquareEaves * arena.WorldScale);
             arena.Buildings[index] = new ArenaBuilding(building.Base, eaves, building.Footprint,
-                Mathf.Min(building.Levels, 7f), building.Seed, BuildingKind.Gate);
+                Mathf.Min(building.Levels, 7f), building.Seed, BuildingKind.Civic);
         }
 
         static GateSite SiteOf(IReadOnlyList<Cyviro.World.Point2> outline)

@@ -119,7 +119,8 @@ public class CoreCareerTests
         Assert.Equal(Ranked.Tiers[Ranked.TierFor(a.Lp)], a.Tier);
         Assert.Equal(Ranked.PlacementMatches, Ranked.Standing(records["a"], "flag", Ranked.SeasonEnd(0)).Placing);
         Assert.Throws<ArgumentException>(() => Ranked.Apply(new RankedReport { MatchId = "q", Queue = "Bad Queue" }, records, Spring));
-        Assert.Equal((Ranked.MinWin, -Ranked.MinWin), (Ranked.LpChange(1, 4, 1000, 0), Ranked.LpChange(4, 4, 0, 2000)));
+        // The pull toward what the rating is worth is capped, so a win still gains and a last place loses.
+        Assert.Equal((25 - Ranked.Pull, -25 + Ranked.Pull), (Ranked.LpChange(1, 4, 1000, 0), Ranked.LpChange(4, 4, 0, 2000)));
         Assert.Equal((2, 3), (Ranked.TierFor(899), Ranked.TierFor(900)));
         // Seasons are calendar quarters from FirstSeason.
         Assert.Equal(0, Ranked.SeasonFor(new DateTime(2026, 12, 13, 0, 0, 0, DateTimeKind.Utc)));
