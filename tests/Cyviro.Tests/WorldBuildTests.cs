@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -45,9 +46,9 @@ internal static class WorldTown
             return corners.Append(corners[0]).ToArray();
         }
         int centre = Node(0, 0), north = Node(0, 100), south = Node(0, -100);
-        Way(new[] { Node(-150, 0), centre, Node(150, 0) }, "highway", "residential", "name", "Main Street");
-        Way(new[] { Node(0, -150), south, Node(0, -20, "highway", "traffic_signals"), centre, north, Node(0, 150) }, "highway", "residential", "name", "Cross Street");
-        Way(new[] { Node(-150, 100), north }, "highway", "living_street", "name", "Quiet Lane");
+        Way(new[] { Node(-150, 0), centre, Node(150, 0) }, "highway", "secondary", "name", "Main Street", "surface", "asphalt");
+        Way(new[] { Node(0, -150), south, Node(0, -20, "highway", "traffic_signals"), centre, north, Node(0, 150) }, "highway", "tertiary", "name", "Cross Street");
+        Way(new[] { Node(-150, 100), north }, "highway", "living_street", "name", "Quiet Lane", "surface", "asphalt");
         Way(new[] { south, Node(150, -100) }, "highway", "residential", "name", "Old Lane", "surface", "sett");
         Way(Ring(40, 30, 60, 50), "building", "house");
         Way(Ring(-120, 30, -40, 80), "leisure", "park");
@@ -58,6 +59,14 @@ internal static class WorldTown
     }
 
     public static OsmData Osm() => OsmXml.Read(new StringReader(Xml()));
+
+    /// <summary>The town built once, with its network and mesh, for the tests that only read them.</summary>
+    public static readonly Lazy<(ArenaData Arena, RoadNetwork Network, RoadMesh Mesh)> Meshed = new(() =>
+    {
+        var arena = Build();
+        var (network, mesh) = RoadMesh.BuildChosen(arena);
+        return (arena, network, mesh);
+    });
 
     public static ArenaData Build()
     {
