@@ -80,8 +80,8 @@ end
 
     [Theory]
     [InlineData("50 1 0 0", "50 x 0 0", "Arena line 12: Invalid number 'x'.")]
-    [InlineData("50 1 0 B", "50 1 0 Q", "Arena line 22: Unknown road structure 'Q'.")]
-    [InlineData("crossing 0 signals", "crossing 0 blinking", "Arena line 50: Malformed walkway.")]
+    [InlineData("50 1 0 B", "50 1 0 Q", "Arena line 21: Unknown road structure 'Q'.")]
+    [InlineData("crossing 0 signals", "crossing 0 blinking", "Arena line 42: Malformed walkway.")]
     public void NamesTheBadLine(string good, string bad, string message)
     {
         var error = Assert.Throws<FormatException>(() => ArenaFormat.Read(new StringReader(Place.Replace(good, bad))));

@@ -20,7 +20,8 @@ public class WorldMeshTests
         Assert.Equal(3f, east - west, 1);
         var main = arena.Roads.First(road => road.Name == "Main Street");
         Assert.Equal(arena.Terrain.Sample(main.Points[1].X, main.Points[1].Z), mesh.LevelOn(main, 1, 0f), 0);
-        Assert.Equal(RoadSurface.Sett, mesh.SurfaceAt(75, mesh.LevelOn(main, 1, 0f) + 1, -100));
+        Assert.True(mesh.HeightAt(75, -100, 0, out float old));
+        Assert.Equal(RoadSurface.Sett, mesh.SurfaceAt(75, old, -100));
         mesh.BuildFeet(arena);
         Assert.False(float.IsNaN(Assert.Single(mesh.BuildingFeet)));
         mesh.BuildLines(0.3f, 0.1f, 0.02f);
@@ -45,8 +46,8 @@ public class WorldMeshTests
 
         Assert.Equal(16, mesh.Grounds.Count);
         // Away from the streets the ground follows the terrain.
-        Assert.True(mesh.LevelAt(40, 10, 80, out float ground));
-        Assert.Equal(arena.Terrain.Sample(40, 80), ground, 1);
+        Assert.True(mesh.LevelAt(40, 10, 40, out float ground));
+        Assert.Equal(arena.Terrain.Sample(40, 40), ground, 1);
     }
 
     [Fact]
