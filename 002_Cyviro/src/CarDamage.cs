@@ -340,7 +340,7 @@ namespace Cyviro
             int caught = Mathf.Min(session.RecordedEvents - seenEvents, session.History.Count);
             for (int i = session.History.Count - caught; i < session.History.Count; i++)
             {
-                if (session.History[i].Kind == MatchEventKind.Scored && !actor.Remote)
+                if (session.History[i].Kind == MatchEventKind.FlagCaptured && !actor.Remote)
                 {
                     Wear.Repair();
                 }

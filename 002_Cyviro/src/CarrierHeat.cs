@@ -90,7 +90,7 @@ namespace Cyviro
             for (int i = history.Count - append; i < history.Count; i++)
             {
                 MatchEvent ev = history[i];
-                if (ev.Kind == MatchEventKind.FlagDelivered && ev.ParticipantId.HasValue)
+                if (ev.Kind == MatchEventKind.FlagCaptured && ev.ParticipantId.HasValue)
                     CashInGetaway(ev.ParticipantId.Value);
             }
             // Stored after the loop so a delivery is cashed in once, and before the carrier check

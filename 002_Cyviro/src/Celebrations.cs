@@ -167,7 +167,7 @@ namespace Cyviro
             for (int i = history.Count - append; i < history.Count; i++)
             {
                 MatchEvent ev = history[i];
-                if (ev.Kind == MatchEventKind.FlagDelivered && ev.ParticipantId.HasValue) Drop(ev.ParticipantId.Value);
+                if (ev.Kind == MatchEventKind.FlagCaptured && ev.ParticipantId.HasValue) Drop(ev.ParticipantId.Value);
                 else if (ev.Kind == MatchEventKind.MatchEnded && !ended) Ended();
             }
             seenEvents = session.RecordedEvents;

@@ -354,7 +354,7 @@ namespace Cyviro
                 // The orbit left the eye facing as it pleased, so re-seat it.
                 lookedBack = true;
             }
-            if (Arena != null && Arena.Session != null && Arena.Session.Phase == MatchPhase.Ended)
+            if (Arena != null && Arena.Session != null && Arena.Session.Phase == MatchPhase.MatchEnded)
             {
                 // With no winning actor, the orbit circles the followed car instead.
                 Transform winner = Arena.WinningActor != null ? Arena.WinningActor.transform : Target;

@@ -168,8 +168,8 @@ namespace Cyviro {
             MatchPhase phase = actor.Arena.Session.Phase;
             // The pointer is locked only while the mouse steers a running, focused race;
             // a pause, the menu keys and the results free it.
-            Hold(MouseSteering && Time.timeScale != 0f && !KeysToMenu && Application.isFocused && phase != MatchPhase.Ended);
-            ChaseCamera.LookBack = Time.timeScale != 0f && Application.isFocused && phase != MatchPhase.Ended
+            Hold(MouseSteering && Time.timeScale != 0f && !KeysToMenu && Application.isFocused && phase != MatchPhase.MatchEnded);
+            ChaseCamera.LookBack = Time.timeScale != 0f && Application.isFocused && phase != MatchPhase.MatchEnded
                 && lookBack.IsPressed();
 
             if (Time.timeScale == 0f || KeysToMenu) {
@@ -199,9 +199,10 @@ namespace Cyviro {
                 Ball(phase, input, bothPedals);
                 return;
             }
-            bool catchMode = actor.Arena.Session.Rules.Mode == GameMode.Catch;
-            // Catch is a driving game only - no handbrake.
-            actor.Motor.Commands = phase is MatchPhase.Countdown or MatchPhase.Ended ? default : new VehicleCommands {
+            bool catchMode = actor.Arena.Session.Rules.Mode == GameMode.Drag;
+            // The drag is a driving game only - no handbrake. A car the race holds (finished, or
+            // waiting at the drag start) gets no commands either.
+            actor.Motor.Commands = phase is MatchPhase.Countdown or MatchPhase.MatchEnded || actor.Arena.RaceHeld(actor) ? default : new VehicleCommands {
                 Throttle = input.y,
                 Steering = input.x,
                 Boost = boost.IsPressed(),
@@ -230,7 +231,7 @@ namespace Cyviro {
             if (jump.IsPressed()) {
                 LastInput = Time.unscaledTime;
             }
-            actor.Motor.Commands = phase is MatchPhase.Countdown or MatchPhase.Ended ? default : new VehicleCommands {
+            actor.Motor.Commands = phase is MatchPhase.Countdown or MatchPhase.MatchEnded ? default : new VehicleCommands {
                 Throttle = input.y,
                 Steering = input.x,
                 Boost = ballBoost.IsPressed(),
@@ -257,7 +258,7 @@ namespace Cyviro {
             if (charging != null) {
                 // A charge is dropped without firing if the power-up was used, lost or swapped, or
                 // the match ended.
-                if (held != charging || phase is MatchPhase.Ended) {
+                if (held != charging || phase is MatchPhase.MatchEnded) {
                     charging = null;
                     return;
                 }

@@ -240,7 +240,7 @@ namespace Cyviro
             }
             else if (hum != null && hum.isPlaying) hum.Stop();
 
-            float seconds;
+            float seconds = 0f;
             Vector3 spot;
             bool incoming = arena.Throws != null && arena.Session.InPlay
                          && arena.Throws.Incoming(LocalPlayer, out spot, out seconds);
@@ -262,13 +262,13 @@ namespace Cyviro
             if (!e.ParticipantId.HasValue) return;
             bool on = e.ParticipantId == LocalPlayer || e.OtherParticipantId == LocalPlayer;
             Vector3 spot = CarAt(e.ParticipantId);
-            AudioClip cue = e.Kind == Cyviro.Core.MatchEventKind.RamReflected ? ProceduralSounds.Reflect
-                          : e.Kind == Cyviro.Core.MatchEventKind.RamStopped ? ProceduralSounds.ShieldBlock : ProceduralSounds.NearMiss;
+            AudioClip cue = e.Kind == Cyviro.Core.MatchEventKind.PowerUpReflected ? ProceduralSounds.Reflect
+                          : e.Kind == Cyviro.Core.MatchEventKind.PowerUpAbsorbed ? ProceduralSounds.ShieldBlock : ProceduralSounds.NearMiss;
             PlayCueAt(spot, cue, on ? 1f : 0.6f);
-            if (e.Kind != Cyviro.Core.MatchEventKind.NearMiss)
+            if (e.Kind != Cyviro.Core.MatchEventKind.PowerUpDodged)
                 BurstAt(spot, 5f, arena.EntryFor(arena.PowerUpById(
-                    e.Kind == Cyviro.Core.MatchEventKind.RamReflected ? "Mirror" : "Shield"))?.Color);
-            if (on) Shake(e.Kind == Cyviro.Core.MatchEventKind.NearMiss ? 0.15f : 0.3f);
+                    e.Kind == Cyviro.Core.MatchEventKind.PowerUpReflected ? "Mirror" : "Shield"))?.Color);
+            if (on) Shake(e.Kind == Cyviro.Core.MatchEventKind.PowerUpDodged ? 0.15f : 0.3f);
         }
 
         /// <summary>Which sting a pickup deserves, matched to what it actually does.</summary>
@@ -397,7 +397,7 @@ namespace Cyviro
             Warn();
 
             Cyviro.Core.MatchSession session = arena.Session;
-            bool shielded = session.Has(LocalPlayer, Cyviro.Core.EffectTags.Shielded);
+            bool shielded = session.Has(LocalPlayer, Cyviro.Core.EffectTags.BlocksSteal);
             if (wasShielded && !shielded) Cue(ProceduralSounds.ShieldDown, 0.7f);
             wasShielded = shielded;
 
@@ -528,11 +528,11 @@ namespace Cyviro
             Particles(e);
             switch (e.Kind)
             {
-                case Cyviro.Core.MatchEventKind.Engaged:
+                case Cyviro.Core.MatchEventKind.MatchStarted:
                     // Go, but only after a countdown was heard.
                     if (lastCount >= 0) { Cue(ProceduralSounds.CountdownGo, 0.6f); PlayAnnouncer(ProceduralSounds.AnnouncerGo, 1f); }
                     break;
-                case Cyviro.Core.MatchEventKind.FlagTaken:
+                case Cyviro.Core.MatchEventKind.FlagAcquired:
                     Cue(ProceduralSounds.RadioChirp, 0.35f);
                     Cue(e.ParticipantId == LocalPlayer ? ProceduralSounds.FlagTaken : ProceduralSounds.OthersTraded, e.ParticipantId == LocalPlayer ? 0.7f : 0.35f);
                     if (e.ParticipantId == LocalPlayer) PlayAnnouncer(ProceduralSounds.AnnouncerFlagSecured);
@@ -570,7 +570,7 @@ namespace Cyviro
                         PlayAnnouncer(ProceduralSounds.AnnouncerDenied);
                     Burst(CarAt(e.ParticipantId), Shield, 8f);
                     break;
-                case Cyviro.Core.MatchEventKind.TouchdownScored:
+                case Cyviro.Core.MatchEventKind.FlagCaptured:
                     Cue(ProceduralSounds.RadioChirp, 0.3f);
                     Cue(Mine(e.ParticipantId) ? ProceduralSounds.Delivered : ProceduralSounds.OthersScored, 0.75f);
                     if (Mine(e.ParticipantId)) PlayAnnouncer(ProceduralSounds.AnnouncerDelivered);
@@ -584,7 +584,7 @@ namespace Cyviro
                             arena.ChaseCamera.Punch(arena.Vehicles[LocalPlayer].transform.forward, 0.5f);
                     }
                     break;
-                case Cyviro.Core.MatchEventKind.BallScored:
+                case Cyviro.Core.MatchEventKind.GoalScored:
                     // For a ball goal, the event's Value carries the scoring team.
                     bool mine = (int)e.Value == arena.Session.TeamOf(LocalPlayer);
                     Cue(ProceduralSounds.RadioChirp, 0.3f);
@@ -602,15 +602,15 @@ namespace Cyviro
                     && !(arena != null && arena.PowerUpById(e.Detail)?.RefillsBoost == true): // nitrous does not announce itself
                     Cue(ProceduralSounds.PowerUpReady, 0.5f);
                     break;
-                case Cyviro.Core.MatchEventKind.PowerUpSpent:
+                case Cyviro.Core.MatchEventKind.PowerUpActivated:
                     GoesOff(e.ParticipantId, e.Detail);
                     break;
-                case Cyviro.Core.MatchEventKind.PowerUpUsed when e.ParticipantId == LocalPlayer:
+                case Cyviro.Core.MatchEventKind.PowerUpHit when e.ParticipantId == LocalPlayer:
                     Shake(0.6f);
                     break;
-                case Cyviro.Core.MatchEventKind.RamReflected:
-                case Cyviro.Core.MatchEventKind.RamStopped:
-                case Cyviro.Core.MatchEventKind.NearMiss:
+                case Cyviro.Core.MatchEventKind.PowerUpReflected:
+                case Cyviro.Core.MatchEventKind.PowerUpAbsorbed:
+                case Cyviro.Core.MatchEventKind.PowerUpDodged:
                     Defended(e);
                     break;
             }
@@ -628,7 +628,7 @@ namespace Cyviro
                     Fx.Play(MatchFx.Kind.Pickup, CarAt(e.ParticipantId) + Vector3.up,
                             arena.EntryFor(arena.PowerUpById(e.Detail))?.Color);
                     break;
-                case Cyviro.Core.MatchEventKind.PowerUpUsed:
+                case Cyviro.Core.MatchEventKind.PowerUpHit:
                     // Seeker and Slick show a stun marker on the car for the item's reach duration.
                     if ((e.Detail == "Seeker" || e.Detail == "Slick") && e.ParticipantId.HasValue && e.ParticipantId.Value < arena.Vehicles.Count)
                     {

@@ -111,7 +111,7 @@ namespace Cyviro
                 PrototypeArena.MatchLogAsked ||
                 (PrototypeArena.PlayerLaunch &&
                  arena.Session.Participants.Count > arena.LocalParticipant &&
-                 arena.Session.Participants[arena.LocalParticipant].Controller == ControllerType.Human);
+                 arena.Session.Participants[arena.LocalParticipant].Controller == ControllerType.LocalHuman);
         }
 
         private void Start()
@@ -140,7 +140,7 @@ namespace Cyviro
                 Traffic = arena.Traffic != null && arena.Traffic.On,
                 PowerUps = arena.PowerUps != null,
                 MatchLength = (float)arena.Session.Rules.Duration,
-                Human = arena.Session.Participants[you].Controller == ControllerType.Human,
+                Human = arena.Session.Participants[you].Controller == ControllerType.LocalHuman,
             };
             VehicleTuning tuning = arena.TuningFor(you);
             record.TurnInertia = tuning.TurnInertia;
@@ -358,12 +358,12 @@ namespace Cyviro
             MatchSession s = arena.Session;
             // Only a steal carries a drop distance, measured from the thief's position; other
             // events pass zero.
-            tally.Follow(e, e.Kind == MatchEventKind.Stolen
+            tally.Follow(e, e.Kind == MatchEventKind.FlagStolen
                 ? arena.DropDistance(arena.Vehicles[e.ParticipantId.GetValueOrDefault()].Motor.Body.position) : 0d);
 
             // holder still names the victim here; it is moved to the thief further down, so this
             // must run first.
-            if (e.Kind == MatchEventKind.Stolen && holder.HasValue)
+            if (e.Kind == MatchEventKind.FlagStolen && holder.HasValue)
             {
                 VehicleMotor thief = arena.Vehicles[e.ParticipantId.GetValueOrDefault()].Motor;
                 VehicleMotor victim = arena.Vehicles[holder.Value].Motor;
@@ -376,7 +376,7 @@ namespace Cyviro
                     Vector3.Angle(Vector3.ProjectOnPlane(thief.Body.rotation * Vector3.forward, Vector3.up),
                                   Vector3.ProjectOnPlane(victim.Body.rotation * Vector3.forward, Vector3.up)));
             }
-            if (e.Kind == MatchEventKind.Delivered)
+            if (e.Kind == MatchEventKind.FlagCaptured)
             {
                 // Route length from the flag's nearest node to the destination's; along is used
                 // even if the route search returns false.
@@ -391,39 +391,39 @@ namespace Cyviro
                 // A carry ends on capture, drop, match end, or when the flag is stolen from you;
                 // it must close before a new carry opens on the same event.
                 if (carrying != null
-                    && (e.Kind == MatchEventKind.Captured || e.Kind == MatchEventKind.Dropped
-                        || e.Kind == MatchEventKind.Finished
-                        || (e.Kind == MatchEventKind.Stolen && e.OtherParticipantId == you)))
-                    EndCarry(at, e.Kind == MatchEventKind.Captured ? "captured"
-                        : e.Kind == MatchEventKind.Dropped ? "dropped"
-                        : e.Kind == MatchEventKind.Finished ? "match over"
+                    && (e.Kind == MatchEventKind.FlagCaptured || e.Kind == MatchEventKind.FlagDropped
+                        || e.Kind == MatchEventKind.MatchEnded
+                        || (e.Kind == MatchEventKind.FlagStolen && e.OtherParticipantId == you)))
+                    EndCarry(at, e.Kind == MatchEventKind.FlagCaptured ? "captured"
+                        : e.Kind == MatchEventKind.FlagDropped ? "dropped"
+                        : e.Kind == MatchEventKind.MatchEnded ? "match over"
                         : "stolen by " + Name(e.ParticipantId));
-                if (e.ParticipantId == you && (e.Kind == MatchEventKind.PickedUp || e.Kind == MatchEventKind.Stolen))
+                if (e.ParticipantId == you && (e.Kind == MatchEventKind.FlagAcquired || e.Kind == MatchEventKind.FlagStolen))
                 {
                     carrying = new Carry
                     {
                         From = at,
-                        Began = e.Kind == MatchEventKind.PickedUp ? "pickup"
+                        Began = e.Kind == MatchEventKind.FlagAcquired ? "pickup"
                             : "stole from " + Name(e.OtherParticipantId),
                     };
                     // Resets the per-carry pressure counters so the ratio in EndCarry covers only
                     // this carry.
                     carryingSamples = carryingPressed = 0;
                 }
-                if (e.ParticipantId == you && e.Kind == MatchEventKind.Captured) record.YourCaptures++;
-                if (e.ParticipantId == you && e.Kind == MatchEventKind.Stolen) record.YourSteals++;
-                if (e.OtherParticipantId == you && e.Kind == MatchEventKind.Stolen) record.StolenFromYou++;
-                if (e.ParticipantId == you && e.Kind == MatchEventKind.RamShielded) record.ShieldSaves++;
+                if (e.ParticipantId == you && e.Kind == MatchEventKind.FlagCaptured) record.YourCaptures++;
+                if (e.ParticipantId == you && e.Kind == MatchEventKind.FlagStolen) record.YourSteals++;
+                if (e.OtherParticipantId == you && e.Kind == MatchEventKind.FlagStolen) record.StolenFromYou++;
+                if (e.ParticipantId == you && e.Kind == MatchEventKind.StealBlocked) record.ShieldSaves++;
             }
 
             // Sole possession only while someone holds the flag. A steal passes
             // it straight to the thief — no loose moment in between.
-            if (e.Kind == MatchEventKind.PickedUp || e.Kind == MatchEventKind.Stolen) holder = e.ParticipantId;
-            else if (e.Kind == MatchEventKind.Dropped || e.Kind == MatchEventKind.Captured || e.Kind == MatchEventKind.Finished)
+            if (e.Kind == MatchEventKind.FlagAcquired || e.Kind == MatchEventKind.FlagStolen) holder = e.ParticipantId;
+            else if (e.Kind == MatchEventKind.FlagDropped || e.Kind == MatchEventKind.FlagCaptured || e.Kind == MatchEventKind.MatchEnded)
                 holder = null;
             // Nothing after the result: anything the losing car does when its
             // slowdown ends belongs to a replay, not to this match.
-            if (e.Kind == MatchEventKind.Finished) Finish("finished");
+            if (e.Kind == MatchEventKind.MatchEnded) Finish("finished");
         }
 
         private void EndCarry(float at, string how)
@@ -439,14 +439,14 @@ namespace Cyviro
 
         private void OnHitResolved(HitReport hit)
         {
-            if (hit.Outcome.Result == HitResult.ImmuneToFlagSteal) tally.ImmuneHits++;
+            if (hit.Outcome.Result == HitResult.Immune) tally.ImmuneHits++;
         }
 
         private void OnHitReported(HitReport hit)
         {
             // Only your own accepted hits count, and none after the match is over.
             if (finished || !record.Human || hit.Attacker.ParticipantId != you
-                || hit.Outcome.Result == HitResult.Rejected)
+                || hit.Outcome.Result == HitResult.Ignored)
                 return;
             if (!hit.VictimCarried)
             {

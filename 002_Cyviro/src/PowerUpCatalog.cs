@@ -81,30 +81,30 @@ namespace Cyviro
                         copy.BotUse = PowerUpUse.Ramming;
                         break;
                     case "Pulse":
-                        copy.BotUse = PowerUpUse.Crowded;
+                        copy.BotUse = PowerUpUse.ChasersInReach;
                         break;
                     case "Slick":
-                        copy.BotUse = PowerUpUse.Pursued;
+                        copy.BotUse = PowerUpUse.ChaserBehind;
                         break;
                     case "Disrupter":
-                        copy.BotUse = PowerUpUse.Crowded;
+                        copy.BotUse = PowerUpUse.ChasersInReach;
                         break;
-                    // The copied Shield entry is renamed to Armour and keeps only the Shielded
-                    // tag, so it no longer carries BlocksAttack.
+                    // The copied Shield entry is renamed to Armour and keeps only the BlocksSteal
+                    // tag, so it no longer carries Absorbs.
                     case "Shield":
                         copy.Id = Armour;
                         copy.Summary = Loc.N("NO DAMAGE FOR {seconds} S");
-                        copy.Tags = EffectTags.Shielded;
-                        copy.BotUse = PowerUpUse.Damaged | PowerUpUse.Defending;
+                        copy.Tags = EffectTags.BlocksSteal;
+                        copy.BotUse = PowerUpUse.Damaged | PowerUpUse.Targeted;
                         break;
                     case Mirror:
-                        copy.BotUse = PowerUpUse.Threatened | PowerUpUse.Defending;
+                        copy.BotUse = PowerUpUse.Threatened | PowerUpUse.Targeted;
                         break;
                     case Decoy:
-                        copy.BotUse = PowerUpUse.Defending;
+                        copy.BotUse = PowerUpUse.Targeted;
                         break;
                     case Anchor:
-                        copy.BotUse = PowerUpUse.Ramming | PowerUpUse.Defending;
+                        copy.BotUse = PowerUpUse.Ramming | PowerUpUse.Targeted;
                         break;
                     case "Boost Refill":
                         break;
@@ -128,13 +128,13 @@ namespace Cyviro
             {
                 Id = Mine,
                 Summary = Loc.N("A MINE BEHIND YOU"),
-                Throws = PowerUpThrow.Drop,
+                Throws = PowerUpThrow.Trap,
                 ReachDuration = 1.2f,
-                ReachTags = EffectTags.SpunOut,
+                ReachTags = EffectTags.Spinning,
                 ReachGuard = 1.5f,
                 ThrowSeconds = 25f,
                 TrapRadius = 3f,
-                BotUse = PowerUpUse.Pursued,
+                BotUse = PowerUpUse.ChaserBehind,
                 Shape = PrimitiveType.Sphere,
                 Color = new Color(1f, 0.15f, 0.1f),
                 Model = Symbol(Mine)
@@ -144,7 +144,7 @@ namespace Cyviro
                 Id = Magnet,
                 Summary = Loc.N("PULLS CARS WITHIN {reach} M INTO YOU"),
                 Reach = 40f,
-                BotUse = PowerUpUse.Crowded,
+                BotUse = PowerUpUse.ChasersInReach,
                 Shape = PrimitiveType.Capsule,
                 Color = new Color(0.75f, 0.35f, 1f),
                 Model = Symbol(Magnet)
@@ -182,22 +182,22 @@ namespace Cyviro
                         copy.Weight = 3f;
                         copy.Reach = 22f;
                         copy.Push = 20f;
-                        copy.BotUse = PowerUpUse.Crowded | PowerUpUse.Defending;
+                        copy.BotUse = PowerUpUse.ChasersInReach | PowerUpUse.Targeted;
                         break;
                     case "Thrusters":
                         copy.Weight = 3f;
-                        copy.BotUse = PowerUpUse.Defending;
+                        copy.BotUse = PowerUpUse.Targeted;
                         break;
                     case Anchor:
                         copy.Weight = 2f;
-                        copy.BotUse = PowerUpUse.Ramming | PowerUpUse.Defending;
+                        copy.BotUse = PowerUpUse.Ramming | PowerUpUse.Targeted;
                         break;
                     case "Rammer":
                         copy.Summary = Loc.N("A LUNGE · THE NEXT HIT THROWS HARDER");
                         copy.BotUse = PowerUpUse.Ramming;
                         break;
                     case "Slick":
-                        copy.BotUse = PowerUpUse.Pursued;
+                        copy.BotUse = PowerUpUse.ChaserBehind;
                         break;
                     case "Seeker":
                     case "Boost Refill":
@@ -272,7 +272,7 @@ namespace Cyviro
                     Summary = Loc.N("FASTER FOR {seconds} S"),
                     Duration = 6f,
                     Stacking = StackMode.Refresh,
-                    BotUse = PowerUpUse.Carrying | PowerUpUse.Chasing | PowerUpUse.Fleeing,
+                    BotUse = PowerUpUse.Escaping | PowerUpUse.Chasing,
                     Modifiers = new[]
                     {
                         new StatModifier(Stat.TopSpeed, 1.3f),
@@ -287,8 +287,8 @@ namespace Cyviro
                     Summary = Loc.N("NO STEALS FOR {seconds} S · STOPS ONE ATTACK"),
                     Duration = 8f,
                     Stacking = StackMode.Refresh,
-                    Tags = EffectTags.Shielded | EffectTags.BlocksAttack,
-                    BotUse = PowerUpUse.Threatened | PowerUpUse.Defending,
+                    Tags = EffectTags.BlocksSteal | EffectTags.Absorbs,
+                    BotUse = PowerUpUse.Threatened | PowerUpUse.Targeted,
                     Shape = PrimitiveType.Sphere,
                     Color = new Color(0.35f, 0.75f, 1f)
                 },
@@ -299,13 +299,13 @@ namespace Cyviro
                     Duration = 15f,
                     Charges = 1,
                     Stacking = StackMode.Refresh,
-                    Tags = EffectTags.Ramming,
+                    Tags = EffectTags.SpentOnHit,
                     Dash = 7f,
                     BotUse = PowerUpUse.Ramming,
                     Modifiers = new[]
                     {
                         new StatModifier(Stat.StealThreshold, 0.35f),
-                        new StatModifier(Stat.ImpactForce, 2.2f)
+                        new StatModifier(Stat.Impact, 2.2f)
                     },
                     Shape = PrimitiveType.Cube,
                     Color = new Color(1f, 0.25f, 0.3f)
@@ -327,10 +327,10 @@ namespace Cyviro
                     Summary = Loc.N("CUTS POWER WITHIN {reach} M FOR {hit} S"),
                     Reach = 35f,
                     ReachDuration = 5f,
-                    ReachTags = EffectTags.Disrupted,
+                    ReachTags = EffectTags.PoweredDown,
                     ReachGuard = 3f,
                     WindUp = 0.4f,
-                    BotUse = PowerUpUse.Crowded | PowerUpUse.NearFlag,
+                    BotUse = PowerUpUse.ChasersInReach | PowerUpUse.CarrierInReach,
                     Shape = PrimitiveType.Sphere,
                     Color = new Color(0.62f, 0.4f, 1f)
                 },
@@ -343,7 +343,7 @@ namespace Cyviro
                     ChargeSeconds = 1f,
                     ChargeTap = 0.65f,
                     ChargeFull = 1.15f,
-                    BotUse = PowerUpUse.Crowded | PowerUpUse.NearFlag,
+                    BotUse = PowerUpUse.ChasersInReach | PowerUpUse.CarrierInReach,
                     Shape = PrimitiveType.Cylinder,
                     Color = new Color(1f, 0.3f, 0.8f)
                 },
@@ -351,15 +351,15 @@ namespace Cyviro
                 {
                     Id = "Seeker",
                     Summary = Loc.N("HOMING SHOT AT THE CAR AHEAD"),
-                    Throws = PowerUpThrow.Homing,
+                    Throws = PowerUpThrow.Seeker,
                     ReachDuration = 2f,
-                    ReachTags = EffectTags.SpunOut,
+                    ReachTags = EffectTags.Spinning,
                     ReachGuard = 1.5f,
                     ThrowSpeed = 60f,
                     ThrowSeconds = 4f,
                     SeekRange = 180f,
                     SeekTurn = 160f,
-                    BotUse = PowerUpUse.TargetAhead,
+                    BotUse = PowerUpUse.CarrierAhead,
                     Shape = PrimitiveType.Capsule,
                     Color = new Color(0.15f, 0.9f, 0.85f)
                 },
@@ -367,14 +367,14 @@ namespace Cyviro
                 {
                     Id = "Slick",
                     Summary = Loc.N("A STRIP OF OIL BEHIND YOU SPINS CARS OUT"),
-                    Throws = PowerUpThrow.Drop,
+                    Throws = PowerUpThrow.Trap,
                     ReachDuration = 2f,
-                    ReachTags = EffectTags.SpunOut,
+                    ReachTags = EffectTags.Spinning,
                     ReachGuard = 1.5f,
                     ThrowSeconds = 30f,
                     TrapRadius = 2.8f,
                     StripSeconds = 2f,
-                    BotUse = PowerUpUse.Pursued,
+                    BotUse = PowerUpUse.ChaserBehind,
                     Shape = PrimitiveType.Cylinder,
                     Color = new Color(1f, 0.62f, 0.18f)
                 },
@@ -384,7 +384,7 @@ namespace Cyviro
                     Summary = Loc.N("LEAP, FLY AND FLIP FOR {seconds} S"),
                     Duration = 12f,
                     Stacking = StackMode.Refresh,
-                    BotUse = PowerUpUse.Fleeing | PowerUpUse.Defending,
+                    BotUse = PowerUpUse.Escaping | PowerUpUse.Targeted,
                     Shape = PrimitiveType.Cylinder,
                     Color = new Color(0.85f, 0.95f, 1f)
                 },
@@ -395,8 +395,8 @@ namespace Cyviro
                     Duration = 6f,
                     Charges = 1,
                     Stacking = StackMode.Refresh,
-                    Tags = EffectTags.Reflect,
-                    BotUse = PowerUpUse.Threatened | PowerUpUse.Defending,
+                    Tags = EffectTags.Reflects,
+                    BotUse = PowerUpUse.Threatened | PowerUpUse.Targeted,
                     Shape = PrimitiveType.Sphere,
                     Color = new Color(0.6f, 1f, 0.85f)
                 },
@@ -406,8 +406,8 @@ namespace Cyviro
                     Summary = Loc.N("A GHOST DRIVES ON · YOU VANISH FOR {seconds} S"),
                     Duration = 4f,
                     Stacking = StackMode.Refresh,
-                    Tags = EffectTags.Hidden,
-                    BotUse = PowerUpUse.Fleeing,
+                    Tags = EffectTags.Ghost,
+                    BotUse = PowerUpUse.Escaping,
                     Shape = PrimitiveType.Capsule,
                     Color = new Color(0.45f, 0.55f, 1f)
                 },
@@ -417,9 +417,9 @@ namespace Cyviro
                     Summary = Loc.N("THREE TIMES HEAVIER FOR {seconds} S"),
                     Duration = 5f,
                     Stacking = StackMode.Refresh,
-                    Tags = EffectTags.Heavy,
+                    Tags = EffectTags.Anchored,
                     Modifiers = new[] { new StatModifier(Stat.Acceleration, 0.85f) },
-                    BotUse = PowerUpUse.Ramming | PowerUpUse.Defending,
+                    BotUse = PowerUpUse.Ramming | PowerUpUse.Targeted,
                     Shape = PrimitiveType.Cube,
                     Color = new Color(1f, 0.88f, 0.3f)
                 }

@@ -46,15 +46,15 @@ internal static class WorldTown
             return corners.Append(corners[0]).ToArray();
         }
         int centre = Node(0, 0), north = Node(0, 100), south = Node(0, -100);
-        Way(new[] { Node(-150, 0), centre, Node(150, 0) }, "highway", "secondary", "name", "Main Street", "surface", "asphalt");
-        Way(new[] { Node(0, -150), south, Node(0, -20, "highway", "traffic_signals"), centre, north, Node(0, 150) }, "highway", "tertiary", "name", "Cross Street");
-        Way(new[] { Node(-150, 100), north }, "highway", "living_street", "name", "Quiet Lane", "surface", "asphalt");
-        Way(new[] { south, Node(150, -100) }, "highway", "residential", "name", "Old Lane", "surface", "sett");
+        Way(new[] { Node(-185, 0), centre, Node(185, 0) }, "highway", "secondary", "name", "Main Street", "surface", "asphalt");
+        Way(new[] { Node(0, -185), south, Node(0, -20, "highway", "traffic_signals"), centre, north, Node(0, 185) }, "highway", "tertiary", "name", "Cross Street");
+        Way(new[] { Node(-185, 100), north }, "highway", "living_street", "name", "Quiet Lane", "surface", "asphalt");
+        Way(new[] { south, Node(185, -100) }, "highway", "residential", "name", "Old Lane", "surface", "sett");
         Way(Ring(40, 30, 60, 50), "building", "house");
         Way(Ring(-120, 30, -40, 80), "leisure", "park");
         Node(-80, 50, "natural", "tree");
         Way(new[] { Node(-8, 20), Node(8, 20) }, "highway", "footway", "footway", "crossing", "crossing", "traffic_signals");
-        Way(new[] { Node(-150, -50), Node(150, -50) }, "railway", "tram", "gauge", "1000;1435");
+        Way(new[] { Node(-185, -50), Node(185, -50) }, "railway", "tram", "gauge", "1000;1435");
         return xml.Append("</osm>").ToString();
     }
 

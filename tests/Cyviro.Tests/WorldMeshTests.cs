@@ -22,6 +22,11 @@ public class WorldMeshTests
         Assert.Equal(arena.Terrain.Sample(main.Points[1].X, main.Points[1].Z), mesh.LevelOn(main, 1, 0f), 0);
         Assert.True(mesh.HeightAt(75, -100, 0, out float old));
         Assert.Equal(RoadSurface.Sett, mesh.SurfaceAt(75, old, -100));
+        mesh.BuildGround(arena.Terrain, -64, -64, 64, 64);
+        Assert.Equal(16, mesh.Grounds.Count);
+        // Away from the streets the ground follows the terrain.
+        Assert.True(mesh.LevelAt(40, 10, 40, out float ground));
+        Assert.Equal(arena.Terrain.Sample(40, 40), ground, 1);
         mesh.BuildFeet(arena);
         Assert.False(float.IsNaN(Assert.Single(mesh.BuildingFeet)));
         mesh.BuildLines(0.3f, 0.1f, 0.02f);
@@ -36,18 +41,6 @@ public class WorldMeshTests
         Assert.Equal(mesh.Chunks.Sum(c => c.Asphalt.Triangles.Count), kept.Chunks.Sum(c => c.Asphalt.Triangles.Count));
         Assert.True(kept.LevelAt(75, east, 0, out float level));
         Assert.Equal(east, level, 1);
-    }
-
-    [Fact]
-    public void LaysGroundUnderTheArena()
-    {
-        var (arena, _, mesh) = WorldTown.Meshed.Value;
-        mesh.BuildGround(arena.Terrain, -64, -64, 64, 64);
-
-        Assert.Equal(16, mesh.Grounds.Count);
-        // Away from the streets the ground follows the terrain.
-        Assert.True(mesh.LevelAt(40, 10, 40, out float ground));
-        Assert.Equal(arena.Terrain.Sample(40, 40), ground, 1);
     }
 
     [Fact]

@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using System.Linq;
+using Cyviro.World;
+using Xunit;
+
+namespace Cyviro.Tests;
+
+public class WorldStreetTests
+{
+    [Fact]
+    public void LevelsTheStreetsAndTheGroundOnce()
+    {
+        var arena = WorldTown.Build();
+        var alignment = RoadAlignment.Apply(arena);
+        Assert.Same(alignment, RoadAlignment.Apply(arena));
+        var main = arena.Roads.First(road => road.Name == "Main Street");
+        float level = StreetProfile.For(arena).HeightAt(main, 1, 0f);
+        Assert.Equal(main.Points[1].Y, level, 0);
+
+        StreetGround.Flatten(arena);
+        Assert.Equal(level, main.Points[1].Y, 2);
+        // The ground beside the street is held to it.
+        Assert.Equal(level, arena.Terrain.Sample(main.Points[1].X, main.Points[1].Z + 8), 0);
+        StreetLevels.Apply(arena, (_, _, _) => 50f);
+        Assert.Equal(level, main.Points[1].Y, 2);
+    }
+
+    [Fact]
+    public void BringsTunnelsUpToTheGround()
+    {
+        var arena = new ArenaData { Terrain = new HeightField(-50, -50, 10, 11, 11, new float[121]) };
+        arena.Roads.Add(new ArenaRoad("residential", "Low Road", -1, 8,
+            new[] { new Point3(-40, -6, 0), new Point3(0, -6, 0), new Point3(40, -6, 0) },
+            new[] { RoadStructure.Tunnel, RoadStructure.Tunnel }));
+        PlainMap.Apply(arena);
+
+        var road = Assert.Single(arena.Roads);
+        Assert.Equal(0, road.Layer);
+        Assert.All(road.Segments, segment => Assert.Equal(RoadStructure.Surface, segment));
+        Assert.All(road.Points, point => Assert.Equal(0f, point.Y));
+    }
+}
