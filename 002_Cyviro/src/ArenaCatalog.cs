@@ -145,7 +145,7 @@ namespace Cyviro
         {
             get
             {
-                var chosen = SessionChoice ?? Preferences.Text("Cyviro.Arena", Home.Default.City);
+                var chosen = SessionChoice ?? Preferences.Text("Cyviro.Arena", Home.Default.Place);
                 // Saved choices are matched by exact label, unlike the launch argument, which also
                 // accepts size names and ignores case.
                 var index = Array.FindIndex(Arenas, entry => entry.Label == chosen);

@@ -12,6 +12,10 @@ namespace Cyviro
         public float Glow;
         public int Channel;
 
+        /// <summary>The light channels a lit paint glows on: the strips lit along the ribs, masts
+        /// and bands; the strip printed round the brim; and the lamps.</summary>
+        public const int Box = 0, Strip = 1, Lamp = 2;
+
         /// <summary>
         /// Fields left out of the initialiser stay zero, so Glow is 0 and Channel is 0.
         /// </summary>

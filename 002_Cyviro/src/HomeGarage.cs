@@ -448,6 +448,17 @@ namespace Cyviro
         Renderer pitPart, pitMask;
         bool liftLocked, liftClosing;
 
+        /// <summary>The cruising car is home: from where it stands it slides onto its bay's lift,
+        /// then sinks under the floor. Once per visit; without a car there is nothing to take.</summary>
+        public void TakeDown()
+        {
+            if (liftBegan >= 0f || car == null) return;
+            liftFrom = new Pose(car.transform.position, car.transform.rotation);
+            liftTo = Parking;
+            liftLocked = liftClosing = false;
+            liftBegan = Time.unscaledTime;
+        }
+
         /// <summary>Move the car down under the uprights. Position only: the chassis is never
         /// told it moved, so this is free and cannot feed back into the drivetrain.</summary>
         void Lifting()
@@ -523,7 +534,7 @@ namespace Cyviro
         /// <summary>How to drive a car out of its bay: the route across the forecourt, the lane
         /// it joins, and roughly where the road edge is (so it is not met with a penalty
         /// mid-lane). The lot knows all of this.</summary>
-        public (Vector3[] via, float lane, float road) WayOut { get; private set; }
+        public (Vector3[], float, float) WayOut { get; private set; }
 
         public int DrivenBay { get; private set; }
         /// <summary>

@@ -224,7 +224,7 @@ namespace Cyviro
             int clip;
             float seconds;
             Vector4 frame;
-            if (w.State == WalkerState.Climbing)
+            if (w.State == WalkerState.Latched)
             {
                 // A climb opens on its leap clip; after that the body hangs by a clip its grip and
                 // seed choose — a weak grip hops, the rest hang, shimmy, bang or bite.
@@ -255,22 +255,22 @@ namespace Cyviro
                 heading = shownHeading[id];
                 // A freshly spawned ogre first plays its stand-up, then its chest thump, timed
                 // from its arrival.
-                if (w.Kind == WalkerKind.Ogre && Time.time - bornAt[id] < crowd.Clips[rise].Seconds + crowd.Clips[thump].Seconds)
+                if (w.Kind == WalkerKind.Behemoth && Time.time - bornAt[id] < crowd.Clips[rise].Seconds + crowd.Clips[thump].Seconds)
                 {
                     float ogreAge = Time.time - bornAt[id];
                     (clip, seconds) = ogreAge < crowd.Clips[rise].Seconds
                         ? (rise, ogreAge) : (thump, ogreAge - crowd.Clips[rise].Seconds);
                 }
-                else if (w.State == WalkerState.Staggering || w.State == WalkerState.Fallen || w.Kind == WalkerKind.Wailer)
+                else if (w.State == WalkerState.Rushing || w.State == WalkerState.Fleeing || w.Kind == WalkerKind.Runner)
                     (clip, seconds) = (seed < 0.5f ? run : sprint, Stepped(seed < 0.5f ? run : sprint, w.Gait, scale));
-                else if (w.Kind == WalkerKind.Ogre && w.Since < crowd.Clips[stomp].Seconds)
+                else if (w.Kind == WalkerKind.Behemoth && w.Since < crowd.Clips[stomp].Seconds)
                     (clip, seconds) = (stomp, w.Since);
                 else if (w.Kind == WalkerKind.Brute && w.Since < crowd.Clips[roar].Seconds)
                     (clip, seconds) = (roar, w.Since);
                 else
                 {
-                    clip = w.Kind == WalkerKind.Ogre ? slowWalk
-                        : w.Kind == WalkerKind.Groaner && seed > 0.9f ? crawl
+                    clip = w.Kind == WalkerKind.Behemoth ? slowWalk
+                        : w.Kind == WalkerKind.Shambler && seed > 0.9f ? crawl
                         : seed < 0.3f ? slowWalk : seed < 0.6f ? walk : lurch;
                     seconds = Stepped(clip, w.Gait, scale);
                 }
@@ -295,7 +295,7 @@ namespace Cyviro
             posedAt[id] = posed;
             posedFrame[id] = frame;
             posedAs[id] = character;
-            float fuse = w.Kind == WalkerKind.Jumper && w.State == WalkerState.Staggering && w.Ready > 0
+            float fuse = w.Kind == WalkerKind.Bomber && w.State == WalkerState.Rushing && w.Ready > 0
                 ? 1f - w.Ready / 0.9f : 0f;
             if (fuse > 0)
             {
@@ -520,7 +520,7 @@ namespace Cyviro
         /// <summary>The figure's measure at a seed: ogres tower, brutes stand broad, the rest are the
         /// standard figure; the seed varies every one 0.9–1.1.</summary>
         public static Vector3 Size(WalkerKind kind, float seed)
-            => (0.9f + 0.2f * seed) * (kind == WalkerKind.Ogre ? new Vector3(2.9f, 2.5f, 2.7f)
+            => (0.9f + 0.2f * seed) * (kind == WalkerKind.Behemoth ? new Vector3(2.9f, 2.5f, 2.7f)
                 : kind == WalkerKind.Brute ? new Vector3(1.45f, 1.22f, 1.35f) : Vector3.one);
 
         /// <summary>A walker's variation seed in [0,0.98) — stable from its index.</summary>
@@ -614,7 +614,7 @@ namespace Cyviro
                     var w = all[i];
                     Vector3 at, roof = default, road = default;
                     float heading = w.Heading;
-                    if (w.State == WalkerState.Climbing && w.Car >= 0 && w.Car < cars.Count)
+                    if (w.State == WalkerState.Latched && w.Car >= 0 && w.Car < cars.Count)
                     {
                         // A climber rides its slot on the car: the body at the slot's height, the
                         // roof above it and the road below, facing out from the car's side.
@@ -638,9 +638,9 @@ namespace Cyviro
                     }
                     // These are the box shader's pose codes: 0 walking, 1 fallen, 2 staggering, 3
                     // climbing.
-                    int clip = w.State == WalkerState.Climbing ? 3
-                        : w.State == WalkerState.Staggering ? 2
-                        : w.State == WalkerState.Fallen ? 1 : 0;
+                    int clip = w.State == WalkerState.Latched ? 3
+                        : w.State == WalkerState.Rushing ? 2
+                        : w.State == WalkerState.Fleeing ? 1 : 0;
                     if (crowded)
                         StageWalker(count++, in w, i, at, heading,
                             (int)w.Kind >= 3 ? Mathf.Clamp01(1f - w.Since * 2f) : 0f, eye, roof, road);

@@ -634,7 +634,7 @@ namespace Cyviro
                 // once faded out, it stops while a chosen song plays or the match is over
                 if (songSource.isPlaying && songSource.volume <= 0f &&
                     (Elsewhere ||
-                     (arena != null && arena.Session != null && arena.Session.Phase == MatchPhase.MatchOver)))
+                     (arena != null && arena.Session != null && arena.Session.Phase == MatchPhase.MatchEnded)))
                     songSource.Stop();
             }
             if (roamSource != null) roamSource.volume = Mathf.MoveTowards(roamSource.volume, targetRoam, fadeRate);
@@ -683,7 +683,7 @@ namespace Cyviro
                 else if (lastCarrierId != null)
                 {
                     // The carrier is gone: delivered, by the flag's state or the phase; otherwise dropped
-                    if (session.Flag == FlagPhase.Delivered || session.Phase == MatchPhase.Chase)
+                    if (session.Flag == FlagPhase.Captured || session.Phase == MatchPhase.CapturePause)
                     {
                         // Delivered
                         if (stingerFlagDelivered != null)
@@ -790,8 +790,8 @@ namespace Cyviro
                     else { d = 0.35f; b = 0.55f; a = 0.25f; }
                     break;
 
-                case MatchPhase.Roam:
-                case MatchPhase.Chase:
+                case MatchPhase.Playing:
+                case MatchPhase.CapturePause:
                     VehicleActor player = arena.Vehicles != null && arena.LocalParticipant < arena.Vehicles.Count ? arena.Vehicles[arena.LocalParticipant] : null;
                     if (session.CarrierId != null)
                     {
@@ -915,7 +915,7 @@ namespace Cyviro
                     }
                     break;
 
-                case MatchPhase.MatchOver:
+                case MatchPhase.MatchEnded:
                     // The results theme, when the game ships one; otherwise the roam recording
                     // or a quiet ending on the stems.
                     if (calmSource != null && resultSongs.Length > 0) { m = 0.8f; calmWanted = resultSongs; }

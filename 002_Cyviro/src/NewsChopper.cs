@@ -53,7 +53,7 @@ namespace Cyviro
         {
             var mode = arena.Session.Rules.Mode;
             // In any other mode there is no chopper, and callers get null.
-            if (mode != GameMode.RoadClassic && mode != GameMode.RoadDuel && mode != GameMode.RoadFFA && mode != GameMode.FlagRelay)
+            if (mode != GameMode.Circuit && mode != GameMode.Drag && mode != GameMode.Sprint && mode != GameMode.FreeForAll)
                 return null;
             var model = Resources.Load<GameObject>("CityProps/NewsChopper");
             // Without the model prefab there is no chopper either.
@@ -377,7 +377,7 @@ namespace Cyviro
                 return carrier.Value;
             // -1 means no participant, and Quarry then follows the flag's position with zero
             // velocity.
-            return session.Flag == FlagPhase.Charging || session.Flag == FlagPhase.Loose ? -1 : local;
+            return session.Flag == FlagPhase.Available || session.Flag == FlagPhase.Dropped ? -1 : local;
         }
 
         /// Where the quarry is heading: a point down the race route in a race, otherwise the
@@ -394,7 +394,7 @@ namespace Cyviro
                 // On a looped route the distance wraps past the finish; otherwise it stops at the
                 // route's end.
                 var ahead = route.PointAt(route.Loop ? Mathf.Repeat(raced, route.Length) : Mathf.Min(raced, route.Length));
-                return new Vector3(ahead.X, ahead.Height, ahead.Z);
+                return new Vector3(ahead.x, ahead.height, ahead.z);
             }
             // Below 4 m/s the motion direction is too unsteady, so the search aims toward the
             // destination instead.

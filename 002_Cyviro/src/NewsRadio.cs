@@ -204,7 +204,7 @@ namespace Cyviro
                     case MatchEventKind.FlagSpawned:
                         desk.Report(NewsKind.FlagSpawned, now);
                         break;
-                    case MatchEventKind.FlagTaken:
+                    case MatchEventKind.FlagAcquired:
                         desk.Report(NewsKind.FlagTaken, now, who);
                         break;
                     case MatchEventKind.FlagStolen:
@@ -220,7 +220,7 @@ namespace Cyviro
                     case MatchEventKind.FlagCaptured:
                         desk.Report(NewsKind.FlagCaptured, now, who);
                         break;
-                    case MatchEventKind.SuddenDeath:
+                    case MatchEventKind.SuddenDeathStarted:
                         desk.Report(NewsKind.SuddenDeath, now);
                         break;
                     case MatchEventKind.MatchEnded:

@@ -181,9 +181,9 @@ namespace Cyviro
                 car.Last = position;
                 // The 1.01 margin keeps trails off when the speed multiplier is exactly 1 or
                 // differs only by rounding.
-                bool faster = session.Multiplier(participant, Stat.Speed) > 1.01;
+                bool faster = session.Multiplier(participant, Stat.TopSpeed) > 1.01;
                 car.Left.emitting = car.Right.emitting = faster;
-                bool charging = session.Has(participant, EffectTags.Charging);
+                bool charging = session.Has(participant, EffectTags.SpentOnHit);
                 car.Charge.gameObject.SetActive(charging);
                 if (charging)
                 {
@@ -235,8 +235,8 @@ namespace Cyviro
             // The shell starts 2.8 times as strong and decays with a quarter-second time constant.
             // After 0.25 s the factor is about 1.66, and it tends to 1.
             float flare = 1f + ShellFlare * Mathf.Exp(-(Time.time - car.WornSince) / 0.25f);
-            // Shield and Ghost effects draw the shell in its guarded form.
-            bool guarded = (worn.Definition.Tags & (EffectTags.Shield | EffectTags.Ghost)) != 0;
+            // BlocksSteal (Shield) and Ghost effects draw the shell in its guarded form.
+            bool guarded = (worn.Definition.Tags & (EffectTags.BlocksSteal | EffectTags.Ghost)) != 0;
             car.Shell.Show(entry.Color, ShellStrength * fade * flare, guarded);
         }
 
@@ -400,7 +400,7 @@ namespace Cyviro
                 area.Add(new EffectDefinition(Id, ReachDuration, StackMode.Refresh, group, 0, ReachTags, null));
                 // The guard shares the reach group and outlasts the reach effect by ReachGuard.
                 // With ReachDuration 2 and ReachGuard 3, it lasts 5 s.
-                if (ReachGuard > 0f) area.Add(new EffectDefinition(Id + " guard", ReachDuration + ReachGuard, StackMode.ExtendBounded, group, 0, default(EffectTags), null));
+                if (ReachGuard > 0f) area.Add(new EffectDefinition(Id + " guard", ReachDuration + ReachGuard, StackMode.Add, group, 0, default(EffectTags), null));
             }
             return new PowerUpDefinition(Id, effects, RefillsBoost, shelved ? 0.0 : Weight, BotUse, area, Reach, Push, Throws);
         }

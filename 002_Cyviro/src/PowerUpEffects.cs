@@ -80,9 +80,9 @@ namespace Cyviro
             {
                 foreach (EffectDefinition effect in powerUp.Effects)
                 {
-                    // Every power-up whose effects carry Shielded overwrites the colour, so when
+                    // Every power-up whose effects carry BlocksSteal overwrites the colour, so when
                     // several match, the last one wins.
-                    if ((effect.Tags & EffectTags.Shielded) != 0)
+                    if ((effect.Tags & EffectTags.BlocksSteal) != 0)
                         shieldColor = arena.EntryFor(powerUp)?.Color ?? shieldColor;
                 }
             }
@@ -157,7 +157,7 @@ namespace Cyviro
             for (int i = history.Count - fresh; i < history.Count; i++)
             {
                 MatchEvent e = history[i];
-                if (e.Kind == MatchEventKind.PowerUpUsed && e.ParticipantId is int user)
+                if (e.Kind == MatchEventKind.PowerUpActivated && e.ParticipantId is int user)
                 {
                     // A missing or zero strength value counts as full strength 1.
                     Used(user, e.Detail, e.Value > 0d ? (float)e.Value : 1f);
@@ -177,12 +177,12 @@ namespace Cyviro
             for (int i = 0; i < bubbles.Length; i++)
             {
                 VehicleActor car = arena.Vehicles[i];
-                float left = (float)session.EffectRemaining(car.ParticipantId, EffectTags.Shielded);
+                float left = (float)session.EffectRemaining(car.ParticipantId, EffectTags.BlocksSteal);
                 // An active shield takes priority. The mirror bubble shows only when no shield
                 // time is left, and it draws slightly larger.
                 bool mirrored = left <= 0f;
                 if (mirrored)
-                    left = (float)session.EffectRemaining(car.ParticipantId, EffectTags.Reflect);
+                    left = (float)session.EffectRemaining(car.ParticipantId, EffectTags.Reflects);
 
                 Renderer bubble = bubbles[i];
                 bubble.gameObject.SetActive(left > 0f);
@@ -206,7 +206,7 @@ namespace Cyviro
             for (int i = 0; i < bodies.Length; i++)
             {
                 VehicleActor car = arena.Vehicles[i];
-                if (Time.time >= nextCrawl[i] && session.Has(car.ParticipantId, EffectTags.Disrupted))
+                if (Time.time >= nextCrawl[i] && session.Has(car.ParticipantId, EffectTags.PoweredDown))
                 {
                     arcs.Crawl(car.transform, bodies[i]);
                     nextCrawl[i] = Time.time + arcs.NextCrawl();
@@ -276,7 +276,7 @@ namespace Cyviro
             if (powerUp == null || powerUp.Reach <= 0d) return false;
             foreach (EffectDefinition effect in powerUp.ReachEffects)
             {
-                if ((effect.Tags & EffectTags.Disrupted) != 0)
+                if ((effect.Tags & EffectTags.PoweredDown) != 0)
                     return true;
             }
             return false;

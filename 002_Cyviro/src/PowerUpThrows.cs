@@ -146,7 +146,7 @@ namespace Cyviro
             var body = user.Motor.Body;
             Vector3 forward = Vector3.ProjectOnPlane(body.rotation * Vector3.forward, Vector3.up).normalized;
 
-            if (powerUp.Throws == PowerUpThrow.Seek)
+            if (powerUp.Throws == PowerUpThrow.Seeker)
             {
                 var pick = Target(user, forward, entry.SeekRange, out var bait);
                 // A lock on a decoy, or no pick at all, is stored as null, so LockedOn reports a
@@ -182,7 +182,7 @@ namespace Cyviro
                 seekers.Add(seeker);
                 if (feedback != null) feedback.Thrown(seeker.Position, false);
             }
-            else if (powerUp.Throws == PowerUpThrow.Drop)
+            else if (powerUp.Throws == PowerUpThrow.Trap)
             {
                 var at = Drop(user, powerUp, entry);
 
@@ -392,7 +392,7 @@ namespace Cyviro
                         continue;
 
                     bool reflected = arena.ThrownReach(seeker.User, vehicle, seeker.PowerUp, seeker.Direction, seeker.TurnedBack) == ReachResult.Reflected
-                        || (arena.Session.IsMirror && !seeker.TurnedBack && arena.Session.Has(vehicle.ParticipantId, EffectTags.Mirrored));
+                        || (arena.Session.IsMirror && !seeker.TurnedBack && arena.Session.Has(vehicle.ParticipantId, EffectTags.Reflects));
                     if (reflected)
                     {
                         int thrower = seeker.User;
@@ -455,7 +455,7 @@ namespace Cyviro
                 // shows sparks.
                 if (reach == ReachResult.Hit && trap.Burning > 0f)
                     vehicle.Motor.Knock(Vector3.up * BurnLift);
-                if (reach != ReachResult.None && feedback != null)
+                if (reach != ReachResult.Missed && feedback != null)
                     feedback.Sparks(vehicle.Motor.Body.position - Vector3.up * 0.4f, trap.Burning > 0f ? 1f : 0.4f, default(Vector3), 2f);
             }
 

@@ -67,7 +67,7 @@ namespace Cyviro {
                 var session = arena.Session;
                 // The window is [From, From + For) of match time; an earlier Over still ends the
                 // recording and writes the journal.
-                if (session.Phase == MatchPhase.Over || session.Elapsed >= From + For) {
+                if (session.Phase == MatchPhase.MatchEnded || session.Elapsed >= From + For) {
                     break;
                 }
                 if (session.Elapsed < From) {
@@ -102,8 +102,8 @@ namespace Cyviro {
             // never misses one or repeats it.
             while (seen < history.Count) {
                 var entry = history[seen];
-                if (entry.Kind == MatchEventKind.Carry || entry.Kind == MatchEventKind.CarryEnded || entry.Kind == MatchEventKind.CarrierHit || entry.Kind == MatchEventKind.Delivery
-                    || entry.Kind == MatchEventKind.Jump || entry.Kind == MatchEventKind.MatchEnded) {
+                if (entry.Kind == MatchEventKind.FlagAcquired || entry.Kind == MatchEventKind.FlagDropped || entry.Kind == MatchEventKind.FlagStolen || entry.Kind == MatchEventKind.FlagCaptured
+                    || entry.Kind == MatchEventKind.VehicleRammed || entry.Kind == MatchEventKind.MatchEnded) {
                     var involving1 = entry.ParticipantId == arena.LocalParticipant || entry.OtherParticipantId == arena.LocalParticipant;
                     // Invariant culture keeps the decimal point a dot on any machine, so the
                     // columns parse the same everywhere.

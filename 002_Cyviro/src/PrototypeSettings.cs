@@ -34,8 +34,8 @@ namespace Cyviro {
         /// A mode's match length: the ball's, Wreck's for the Wreck-like modes,
         /// an hour for a race, otherwise <see cref="MatchSeconds"/>.
         /// </summary>
-        public float SecondsFor(GameMode mode) => mode == GameMode.BallBattle ? BallSeconds
-            : mode == GameMode.Wreck || mode == GameMode.Hitzom || MatchRules.IsThrowdown(mode) || mode == GameMode.Turf ? WreckSeconds
+        public float SecondsFor(GameMode mode) => mode == GameMode.Hitball ? BallSeconds
+            : mode == GameMode.Wreck || mode == GameMode.Zombies || MatchRules.IsThrowdown(mode) || mode == GameMode.LastCarRunning ? WreckSeconds
             : MatchRules.IsRace(mode) ? 3600 : MatchSeconds;
 
         /// <summary>
@@ -161,13 +161,13 @@ namespace Cyviro {
                 StealSpeed,
                 1.5f,
                 countdown ?? CountdownSeconds,
-                carrierEffect: new EffectDefinition("Carrier", double.PositiveInfinity, StackMode.RefreshDuration, null, 0, EffectTags.None, new System.Collections.Generic.Dictionary<Stat, double> {
-                    [Stat.SpeedMultiplier] = CarrierSpeedMultiplier,
-                    [Stat.ChargeRecharge] = CarrierRechargeMultiplier,
+                carrierEffect: new EffectDefinition("Carrier", double.PositiveInfinity, StackMode.Refresh, null, 0, EffectTags.None, new System.Collections.Generic.Dictionary<Stat, double> {
+                    [Stat.TopSpeed] = CarrierSpeedMultiplier,
+                    [Stat.BoostRecharge] = CarrierRechargeMultiplier,
                 }),
                 deliveryArmingTime: DeliveryArmingTime,
                 tagBackLock: TagBackLock,
                 deliveryCarry: deliveryCarry ?? DeliveryCarry,
-                liveFlagSeconds: MatchRules.IsRace(mode ?? Mode) ? 0 : liveFlag ?? LiveFlagSeconds);
+                liveFlagOvertime: MatchRules.IsRace(mode ?? Mode) ? 0 : liveFlag ?? LiveFlagSeconds);
     }
 }

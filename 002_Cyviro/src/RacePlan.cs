@@ -39,13 +39,13 @@ namespace Cyviro
         /// <summary>The spacing a route is laid out with, defined per mode.</summary>
         public static float Spacing(GameMode mode)
         {
-            if (mode == GameMode.Mayhem) return 100000f;
-            if (mode == GameMode.Race) return 150f;
+            if (mode == GameMode.Drag) return 100000f;
+            if (mode == GameMode.Drift) return 150f;
             return 200f;
         }
 
         /// <summary>
-        /// One key per place and mode, so a kept Race route never replaces the Life route of the
+        /// One key per place and mode, so a kept Drift route never replaces the Circuit route of the
         /// same place.
         /// </summary>
         private static string Key(string place, GameMode mode) { return "Cyviro.Route." + place + "." + mode; }
@@ -57,13 +57,13 @@ namespace Cyviro
         }
 
         /// <summary>The player's own route for this place and mode, when one is kept, it loops
-        /// exactly when the mode is Life and it has no problem for the mode; otherwise null.</summary>
+        /// exactly when the mode is Circuit and it has no problem for the mode; otherwise null.</summary>
         public static RaceRoute Drawn(RoadGraph graph, string place, GameMode mode)
         {
             RaceRoute saved = RaceRoute.Load(graph, Preferences.Text(Key(place, mode), ""), Spacing(mode));
-            // A kept route is used only when its looping matches the mode, Life needing a loop and
+            // A kept route is used only when its looping matches the mode, Circuit needing a loop and
             // every other mode an open route.
-            return saved != null && saved.Loop == (mode == GameMode.Life) &&
+            return saved != null && saved.Loop == (mode == GameMode.Circuit) &&
                 RaceRoute.Problem(saved, mode) == null ? saved : null;
         }
 
@@ -73,17 +73,17 @@ namespace Cyviro
             Preferences.Set(Key(place, mode), route.Save());
         }
 
-        /// <summary>The route made from the seed and the choice: a strip for Mayhem, a course
-        /// for Race, a circuit for Life and a sprint otherwise.</summary>
+        /// <summary>The route made from the seed and the choice: a strip for Drag, a course
+        /// for Drift, a circuit for Circuit and a sprint otherwise.</summary>
         public static RaceRoute Made(RoadGraph graph, GameMode mode, int seed, int choice, int heart = -1)
         {
             // Each choice shifts the seed by a multiple of 7919, so choices 1 and 2 on seed 10
             // draw from seeds 7929 and 15848 and give different routes.
             seed += choice * 7919;
-            // Mayhem ignores the seed and is laid out from the choice alone.
-            if (mode == GameMode.Mayhem) return RaceRoute.Strip(graph, 400f, choice);
-            if (mode == GameMode.Race) return RaceRoute.Course(graph, seed, 900f, 150f);
-            if (mode == GameMode.Life) return RaceRoute.Circuit(graph, seed, 1500f,
+            // Drag ignores the seed and is laid out from the choice alone.
+            if (mode == GameMode.Drag) return RaceRoute.Strip(graph, 400f, choice);
+            if (mode == GameMode.Drift) return RaceRoute.Course(graph, seed, 900f, 150f);
+            if (mode == GameMode.Circuit) return RaceRoute.Circuit(graph, seed, 1500f,
                 200f, heart);
             return RaceRoute.Sprint(graph, seed, 2000f, 200f, heart);
         }

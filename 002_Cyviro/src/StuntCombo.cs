@@ -131,7 +131,7 @@ namespace Cyviro
             // Bank accumulated combos once the match has concluded
             if (actor.Arena != null && actor.Arena.Session != null)
             {
-                if (actor.Arena.Session.Phase == MatchPhase.Concluded)
+                if (actor.Arena.Session.Phase == MatchPhase.MatchEnded)
                 {
                     BankCombo();
                     return;

@@ -20,15 +20,15 @@ namespace Cyviro
 
         void Update()
         {
-            // A colour with zero alpha does nothing at all. Off is written only once after a frame
+            // A colour with zero alpha does nothing at all. Steady is written only once after a frame
             // that was not Steady: the null block that frame hands the tubes back their material's
             // own colour.
-            if (Colour.a <= 0f || Motion == GlowMotion.Off && steady)
+            if (Colour.a <= 0f || Motion == GlowMotion.Steady && steady)
             {
                 return;
             }
 
-            // Marks a Steady frame, so that a later switch to Off still runs one more frame and
+            // Marks a Steady frame, so that a later switch to Steady still runs one more frame and
             // clears the tubes.
             steady = Motion == GlowMotion.Steady;
             var seconds = Time.time;
@@ -47,7 +47,7 @@ namespace Cyviro
             block.SetVector(BaseColorId, new Vector4(tint.r, tint.g, tint.b, 1f));
             foreach (var tube in Tubes)
             {
-                if (tube != null) tube.SetPropertyBlock(Motion == GlowMotion.Off ? null : block);
+                if (tube != null) tube.SetPropertyBlock(Motion == GlowMotion.Steady ? null : block);
             }
             foreach (var light in Lamps)
             {

@@ -128,7 +128,7 @@ namespace Cyviro
 
             switch (e.Kind)
             {
-                case MatchEventKind.RunStarted:
+                case MatchEventKind.FlagAcquired:
                     if (e.ParticipantId == local)
                     {
                         StartRun();
@@ -148,14 +148,14 @@ namespace Cyviro
                     }
                     break;
 
-                case MatchEventKind.PlayerEliminated:
+                case MatchEventKind.ParticipantLeft:
                     if (e.ParticipantId == local)
                     {
                         CancelRun();
                     }
                     break;
 
-                case MatchEventKind.RunFinished:
+                case MatchEventKind.FlagCaptured:
                     if (e.ParticipantId == local)
                     {
                         CompleteRun();
@@ -163,7 +163,7 @@ namespace Cyviro
                     break;
 
                 // A reset cancels the run for everyone, whatever participant the event names.
-                case MatchEventKind.MatchReset:
+                case MatchEventKind.MatchEnded:
                     CancelRun();
                     break;
             }

@@ -225,7 +225,7 @@ namespace Cyviro
             // The starter runs on the first unpaused update rather than in Start, so a car built
             // while audio is paused still cranks when play resumes.
             if (!startedUp) StartEngine();
-            bool lobby = arena.Session.Phase == MatchPhase.WaitingForPlayers;
+            bool lobby = arena.Session.Phase == MatchPhase.Countdown;
             // Before the start the player revs with the held pedal; other cars blip now and then.
             if (lobby) throttle = human ? motor.HeldThrottle : GridBlip();
             float reading = motor.Speed;
@@ -1590,7 +1590,7 @@ namespace Cyviro
             engineCut = Mathf.MoveTowards(engineCut, cut ? 1f : 0f, dt * (cut ? 1.1f : 4f));
             if (!cut) return;
             float since = Time.time - cutSince;
-            float left = (float)arena.Session.EffectRemaining(participant, EffectTags.PowerCut);
+            float left = (float)arena.Session.EffectRemaining(participant, EffectTags.PoweredDown);
             // For the first 0.8 s darkness rises from 0.3 to 0.85, it holds at 0.93, and in the
             // last 0.6 s it falls from 0.9 to 0.2. The lamps flicker wherever the noise falls
             // below that level.

@@ -5,9 +5,9 @@ using Cyviro.Core;
 namespace Cyviro.World;
 
 /// <summary>
-/// Measures route choice between objectives: how many ways out of the start lead on to the goal
-/// within a fair detour of the shortest route. Writes its measures into the arena's quality
-/// dictionary beside <see cref="ArenaAnalysis"/>'s.
+/// Measures route choice between objectives: how many ways out of the start bring the goal
+/// nearer and lead on to it within a fair detour of the shortest route. Writes its measures
+/// into the arena's quality dictionary beside <see cref="ArenaAnalysis"/>'s.
 /// </summary>
 public static class ChoiceAnalysis
 {
@@ -29,7 +29,8 @@ public static class ChoiceAnalysis
             {
                 if (from == to || float.IsInfinity(toGoal[from])) continue;
                 float limit = toGoal[from] * Detour;
-                int ways = graph.Outgoing(from).Count(e => e.Length + toGoal[e.To] <= limit);
+                // A way counts when it brings the goal nearer and stays within the detour.
+                int ways = graph.Outgoing(from).Count(e => toGoal[e.To] < toGoal[from] && e.Length + toGoal[e.To] <= limit);
                 pairs++;
                 choices += ways;
                 if (ways >= 2) open++;

@@ -57,6 +57,12 @@ public sealed partial class RoadMesh
         mesh.Smoothness();
         mesh.Cover(arena);
         mesh.MeasureSteps();
+        mesh.asphaltArea = mesh.asphalt.Sum(piece => Math.Abs(Clipper.Area(piece.Poly))) / (Scale * Scale);
+        mesh.sidewalkArea = mesh.sidewalk.Sum(piece => Math.Abs(Clipper.Area(piece.Poly))) / (Scale * Scale);
+        mesh.underArea = mesh.under.Sum(piece => Math.Abs(Clipper.Area(piece.Item1))) / (Scale * Scale);
+        mesh.Gates["mesh asphalt m2"] = (float)mesh.asphaltArea;
+        mesh.Gates["mesh sidewalk m2"] = (float)mesh.sidewalkArea;
+        mesh.Gates["mesh off the ground m2"] = (float)mesh.underArea;
         mesh.Gates["mesh raised medians"] = mesh.raisedMedians;
         mesh.Gates["mesh raised median m2"] = (float)mesh.raisedMedianArea;
         mesh.Gates["mesh chunks"] = mesh.Chunks.Count;

@@ -245,7 +245,7 @@ namespace Cyviro.World
                 {
                     // Special segments break the grade chain, so no grade break is counted across
                     // them.
-                    if (link.Segments[Segment(link, along)] != default) { previous = double.NaN; continue; }
+                    if (link.Segments[SegmentAt(link, along)] != default) { previous = double.NaN; continue; }
                     var rise = LevelAt(link, along + 1) - LevelAt(link, along);
                     steepest = Math.Max(steepest, Math.Abs(rise));
                     if (Math.Abs(rise) > 0.205f) tooSteep++;
@@ -285,19 +285,6 @@ namespace Cyviro.World
             Gates["Q2 too steep m"] = tooSteep;
             Gates["Q2 grade breaks over 3% a metre"] = breaks;
             Report.Add($"H1 levels moved the streets up to {profile.Moved:0.0} m off the map's; {profile.TablesCapped} tables tilted back, {profile.TablesShort} streets short of a table");
-        }
-
-        private static int Segment(Link link, double along)
-        {
-            for (var i = 0; i + 1 < link.Line.Count; i++)
-            {
-                var length = Flat(link.Line[i], link.Line[i + 1]);
-                // Past the end, the last segment is returned. An along of 0 or exactly at a joint
-                // maps to the earlier segment.
-                if (along <= length || i + 2 == link.Line.Count) return i;
-                along -= length;
-            }
-            return 0;
         }
 
         private void ReadIslands(ArenaData arena)

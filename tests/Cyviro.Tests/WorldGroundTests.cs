@@ -11,10 +11,12 @@ public class WorldGroundTests
     {
         var arena = WorldTown.Meshed.Value.Arena;
         var cover = new GroundCover(arena, 2.6f);
-        // Inside the park it is green; on Main Street it is street.
-        Assert.True(cover.Sample(cover.Green, -80, 55) > 0.5f);
-        Assert.True(cover.Sample(cover.Street, 75, 0) > 0.5f);
-        Assert.True(cover.Sample(cover.Green, 75, 0) < 0.5f);
+        // Inside the park it is green, and Main Street is street: green counts inward, street
+        // outward from its edge.
+        Assert.True(cover.Sample(cover.Green, -80, 55) > 0);
+        Assert.True(cover.Sample(cover.Street, -80, 55) > 0);
+        Assert.True(cover.Sample(cover.Green, 75, 0) < 0);
+        Assert.True(cover.Sample(cover.Street, 75, 0) < 0);
         // Bays run along the longest side.
         var (angle, _) = GroundCover.BayLayout(new[] { new Point2(0, 0), new Point2(0, 30), new Point2(10, 30), new Point2(10, 0) });
         Assert.Equal((float)System.Math.PI / 2, angle, 3);
@@ -29,8 +31,8 @@ public class WorldGroundTests
 
         Assert.InRange(arena.Quality["quality_score"], 0, 100);
         Assert.Equal(100, arena.Quality["destination_min_m"]);
-        // Between junctions on a plain cross of streets each route is the only fair one.
-        Assert.Equal(0f, arena.Quality["route_choice_share"]);
+        // Between the junctions of one street, without loops, each route is the only one.
+        Assert.Equal((1f, 0f), (arena.Quality["route_choices"], arena.Quality["route_choice_share"]));
     }
 
     [Fact]

@@ -51,4 +51,46 @@ public class WorldMeshTests
         var lane = arena.Roads.First(road => road.Name == "Quiet Lane");
         Assert.Equal(RoadSurface.Asphalt, mesh.SurfaceAt(-75, mesh.LevelOn(lane, 1, 0.5f), 100));
     }
+
+    [Fact]
+    public void JoinsCarriagewaysIntoABoulevardWithARaisedMedian()
+    {
+        var arena = new ArenaData { MinX = -200, MinZ = -200, MaxX = 200, MaxZ = 200 };
+        Point3[] Line(float z, int way) => Enumerable.Range(0, 13).Select(i => new Point3(way * (25 * i - 150), 0, z)).ToArray();
+        arena.Roads.Add(new ArenaRoad("secondary", "Grand Avenue", 0, 7, Line(7, 1), new RoadStructure[12], oneWay: true));
+        arena.Roads.Add(new ArenaRoad("secondary", "Grand Avenue", 0, 7, Line(-7, -1), new RoadStructure[12], oneWay: true));
+        var (network, mesh) = RoadMesh.BuildChosen(arena);
+
+        var avenue = Assert.Single(network.Links);
+        Assert.Equal((false, 7f, 21f), (avenue.OneWay, avenue.Median, avenue.Width));
+        // The median stands a kerb above the carriageways beside it.
+        Assert.Equal(RoadSurface.Asphalt, mesh.SurfaceAt(0, 0, 6));
+        Assert.True(mesh.LevelAt(0, 1, 0, out float median));
+        Assert.Equal(RoadMesh.KerbRise, median, 3);
+    }
+
+    [Fact]
+    public void CoversOpenCutsUnderStreetsAndReplaysTheCover()
+    {
+        static ArenaData Crossing()
+        {
+            var arena = new ArenaData { MinX = -150, MinZ = -150, MaxX = 150, MaxZ = 150 };
+            arena.Roads.Add(new ArenaRoad("residential", "High Street", 0, 10,
+                Enumerable.Range(0, 13).Select(i => new Point3(25 * i - 150, 0, 0)).ToArray(), new RoadStructure[12]));
+            arena.Roads.Add(new ArenaRoad("residential", "Low Road", -1, 8,
+                new[] { new Point3(0, -8, -150), new Point3(0, -8, 150) }, new RoadStructure[1]));
+            return arena;
+        }
+        var built = Crossing();
+        var network = RoadNetwork.Build(built);
+
+        // Where the open cut passes under High Street, 5 m either side of its line, it is covered.
+        var low = built.Roads[1];
+        Assert.Equal(new[] { -150f, -5f, 5f, 150f }, low.Points.Select(p => p.Z));
+        Assert.Equal(new[] { RoadStructure.Surface, RoadStructure.Tunnel, RoadStructure.Surface }, low.Segments);
+        var replayed = Crossing();
+        RoadNetwork.CoverUnder(replayed, network.CoveredUnder);
+        Assert.Equal(low.Points, replayed.Roads[1].Points);
+        Assert.Equal(low.Segments, replayed.Roads[1].Segments);
+    }
 }

@@ -28,9 +28,9 @@ public class WorldStreetTests
     [Fact]
     public void BringsTunnelsUpToTheGround()
     {
-        var arena = new ArenaData { Terrain = new HeightField(-50, -50, 10, 11, 11, new float[121]) };
+        var arena = new ArenaData { MinX = -100, MinZ = -100, MaxX = 100, MaxZ = 100, Terrain = new HeightField(-100, -100, 20, 11, 11, new float[121]) };
         arena.Roads.Add(new ArenaRoad("residential", "Low Road", -1, 8,
-            new[] { new Point3(-40, -6, 0), new Point3(0, -6, 0), new Point3(40, -6, 0) },
+            new[] { new Point3(-100, -6, 0), new Point3(0, -6, 0), new Point3(100, -6, 0) },
             new[] { RoadStructure.Tunnel, RoadStructure.Tunnel }));
         PlainMap.Apply(arena);
 

@@ -216,7 +216,7 @@ namespace Cyviro.Net
         /// <summary>
         /// The kind under which quick capture-the-flag rooms are listed, as built by QuickIndex.
         /// </summary>
-        public static readonly string FlagRooms = QuickIndex(GameMode.CaptureTheFlag);
+        public static readonly string FlagRooms = QuickIndex(GameMode.FreeForAll);
 
         /// <summary>Two copies of the game on one machine use the same build number, so only this tells their rooms apart: development builds
         /// keep to their own rooms, away from release builds'.</summary>

@@ -33,12 +33,12 @@ namespace Cyviro.Net
         {
             switch (mode)
             {
-                case GameMode.Flag:       return "flag";
-                case GameMode.FlagTeams:  return "flag-teams";
-                case GameMode.Demolition: return "demolition";
-                case GameMode.LastCar:    return "lastcar";
+                case GameMode.FreeForAll:     return "flag";
+                case GameMode.Teams:          return "flag-teams";
+                case GameMode.Wreck:          return "demolition";
+                case GameMode.LastCarRunning: return "lastcar";
                 // A null here makes Find throw before any ticket is created.
-                default:                  return null;
+                default:                      return null;
             }
         }
 

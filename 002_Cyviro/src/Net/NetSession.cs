@@ -202,7 +202,7 @@ namespace Cyviro.Net
         public static int SeatsFor(GameMode mode)
         {
             // Team modes take six seats; every other mode takes four.
-            return mode == GameMode.TeamBattle || mode == GameMode.TeamFlag ? 6 : 4;
+            return MatchRules.IsTeamPlay(mode) ? 6 : 4;
         }
 
         /// <summary>
@@ -339,7 +339,7 @@ namespace Cyviro.Net
                 if (!Serves)
                 {
                     // A copy that hosts invisibly has no seat in its own room.
-                    names[0] = Clean(Cyviro.Core.PlayerName.Current);
+                    names[0] = Clean(PlayerName.Current);
                     if (names[0].Length == 0) names[0] = "HOST";
                     ready[0] = Ready;
                     roster[0] = Loadout.ClassOf(PrototypeArena.ArchetypeOverride);
@@ -673,8 +673,8 @@ namespace Cyviro.Net
             string place = arena != null && arena.Catalog != null && arena.Catalog.Arenas.Length > 0
                 ? arena.Catalog.Arenas[arena.Catalog.SelectedIndex].Label : "";
             GameMode mode = QuickSeats > 0
-                ? QuickMode : PrototypeArena.ModeOverride ?? arena?.Settings.Mode ?? GameMode.Flag;
-            if (!MatchRules.PlaysOnline(mode)) mode = GameMode.Flag; // a mode this session does not speak falls back to the game
+                ? QuickMode : PrototypeArena.ModeOverride ?? arena?.Settings.Mode ?? GameMode.FreeForAll;
+            if (!MatchRules.PlaysOnline(mode)) mode = GameMode.FreeForAll; // a mode this session does not speak falls back to the game
             float matchSeconds = PrototypeArena.MatchSecondsOverride
                                  ?? arena?.Settings.SecondsFor(mode) ?? 420f;
 
@@ -744,7 +744,7 @@ namespace Cyviro.Net
             setup = agreed;
             matchStartedAt = Now;
             endedAt = double.PositiveInfinity;
-            Cyviro.Core.PlayerProgress.MatchLoading();
+            PlayerProgress.MatchLoading();
             ArenaCatalog.SessionChoice = string.IsNullOrEmpty(agreed.Place) ? null : agreed.Place;
             Match = null;
             UnityEngine.SceneManagement.SceneManager.LoadScene(UnityEngine.SceneManagement.SceneManager.GetActiveScene().buildIndex);
@@ -872,14 +872,14 @@ namespace Cyviro.Net
             // this copy without a ticket.
             string queue = Read("-netqueue", "CYVIRO_MATCH_QUEUE") ?? "quick";
             string pool = Read("-netpool", "CYVIRO_MATCH_POOL")
-                          ?? NetMatchmaker.PoolFor(GameMode.Flag);
+                          ?? NetMatchmaker.PoolFor(GameMode.FreeForAll);
             GameMode? mode = NetMatchmaker.ModeOf(pool);
             if (mode == null)
                 UnityEngine.Debug.LogWarning($"[Cyviro] The match's pool '{pool}' is not one this build plays: a flag match instead.");
 
             Made = new Matchmade { Id = id, Queue = queue, Pool = pool,
                                    League = MatchQueues.League(queue, pool),
-                                   Mode = mode ?? GameMode.Flag,
+                                   Mode = mode ?? GameMode.FreeForAll,
                                    Players = MatchQueues.SplitPlayers(Read("-netplayers", "CYVIRO_MATCH_PLAYERS")) };
             RankedQueue = Made.League;
             // The ticket decides the mode, whatever the command line says.
@@ -1059,7 +1059,7 @@ namespace Cyviro.Net
             log?.Dispose();
             log = null;
             // This copy's place choice does not leak into whatever the arena is loaded as next.
-            Cyviro.Core.ArenaCatalog.SessionChoice = null;
+            ArenaCatalog.SessionChoice = null;
             UnityEngine.Object.Destroy(gameObject);
         }
 
@@ -1583,8 +1583,8 @@ namespace Cyviro.Net
             if (netplay == "server") ServerReport.CheckKey();
             // A server returns here, so no online or join option below applies to it.
             if (netplay == "server") { Serve(port).OpenMatchmade(); return; }
-            if (onlineStarted && onlineWay == "match") { Matchmake(cli.Value("-netqueue") ?? "quick", PrototypeArena.ModeOverride ?? GameMode.Flag); return; }
-            if (onlineStarted && onlineWay == "room") { QuickMatch(PrototypeArena.ModeOverride ?? GameMode.Flag, CurrentPlace(), netplay == "host" ? System.TimeSpan.Zero : System.TimeSpan.FromSeconds(40), netplay == "host"); return; }
+            if (onlineStarted && onlineWay == "match") { Matchmake(cli.Value("-netqueue") ?? "quick", PrototypeArena.ModeOverride ?? GameMode.FreeForAll); return; }
+            if (onlineStarted && onlineWay == "room") { QuickMatch(PrototypeArena.ModeOverride ?? GameMode.FreeForAll, CurrentPlace(), netplay == "host" ? System.TimeSpan.Zero : System.TimeSpan.FromSeconds(40), netplay == "host"); return; }
             if (onlineStarted)
             {
                 if (onlineWay == "quick" || onlineWay == "list" || onlineWay == "open")

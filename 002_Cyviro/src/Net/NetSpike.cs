@@ -362,9 +362,9 @@ namespace Cyviro.Net
             for (int i = session.History.Count - fresh; i < session.History.Count; i++)
             {
                 var e = session.History[i];
-                if (e.Kind != Cyviro.Core.MatchEventKind.Hit
-                    && e.Kind != Cyviro.Core.MatchEventKind.Collision
-                    && e.Kind != Cyviro.Core.MatchEventKind.LapCompleted) continue;
+                if (e.Kind != Cyviro.Core.MatchEventKind.FlagStolen
+                    && e.Kind != Cyviro.Core.MatchEventKind.VehicleRammed
+                    && e.Kind != Cyviro.Core.MatchEventKind.FlagCaptured) continue;
                 float gap = Apart();
                 Write("event", $"\"run\":{run},\"kind\":\"{e.Kind}\",\"by\":{e.ParticipantId ?? -1},"
                     + $"\"other\":{e.OtherParticipantId ?? -1},\"gap\":{gap:0.00}");

@@ -33,25 +33,27 @@ namespace Cyviro.Net
         /// opens with its kind byte.
         /// </summary>
         public NetWriter Begin(NetKind kind) { Length = 0; Byte((byte)kind); return this; }
-        public void Byte(byte value) { Ensure(1); buffer[Length++] = value; }
+        public NetWriter Byte(byte value) { Ensure(1); buffer[Length++] = value; return this; }
 
-        public void Int(int value)
+        public NetWriter Int(int value)
         {
             Ensure(4);
             BinaryPrimitives.WriteInt32LittleEndian(buffer.AsSpan(Length), value);
             Length += 4;
+            return this;
         }
 
-        public void Float(float value) => Int(BitConverter.SingleToInt32Bits(value));
+        public NetWriter Float(float value) => Int(BitConverter.SingleToInt32Bits(value));
 
-        public void Double(double value)
+        public NetWriter Double(double value)
         {
             Ensure(8);
             BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(Length), BitConverter.DoubleToInt64Bits(value));
             Length += 8;
+            return this;
         }
 
-        public void Vector(Vector3 value) { Float(value.x); Float(value.y); Float(value.z); }
+        public NetWriter Vector(Vector3 value) => Float(value.x).Float(value.y).Float(value.z);
 
         public void Rotation(Quaternion value)
         {
@@ -98,11 +100,12 @@ namespace Cyviro.Net
             UShort(Mathf.FloatToHalf(value.z));
         }
 
-        public void UShort(ushort value)
+        public NetWriter UShort(ushort value)
         {
             Ensure(2);
             BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(Length), value);
             Length += 2;
+            return this;
         }
 
         void Fixed24(float value)
@@ -115,7 +118,7 @@ namespace Cyviro.Net
             buffer[Length++] = (byte)(steps >> 16);
         }
 
-        public void Text(string value)
+        public NetWriter Text(string value)
         {
             var bytes = Encoding.UTF8.GetBytes(value ?? "");
             // The length prefix counts UTF-8 bytes, not characters; null goes out as empty.
@@ -123,6 +126,7 @@ namespace Cyviro.Net
             Ensure(bytes.Length);
             Array.Copy(bytes, 0, buffer, Length, bytes.Length);
             Length += bytes.Length;
+            return this;
         }
 
         void Ensure(int more)

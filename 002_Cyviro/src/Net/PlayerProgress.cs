@@ -118,7 +118,7 @@ namespace Cyviro.Net
 
         /// <summary>An item the season track does not hand out is owned outright; the rest once unlocked.</summary>
         public static bool Owns(string item) =>
-            SeasonTrack.SourceOf(item) == null || Unlocked.Contains(item);
+            SeasonTrack.SourceOf(item, Ranked.SeasonFor(DateTime.UtcNow)) == null || Unlocked.Contains(item);
 
         /// <summary>The cars bought, as the server last said.</summary>
         private static HashSet<string> carsBought = new HashSet<string>();
@@ -187,7 +187,7 @@ namespace Cyviro.Net
         {
             try
             {
-                await NetCloud.SignIn();
+                await NetCloud.SignIn(LaunchOptions.Current.Value("-netprofile"));
                 // Heard ignores a null answer, and a null answer, or a Shop value that is not a
                 // known name, comes back as a null verdict.
                 var standing = await Call(function, args);
@@ -217,7 +217,7 @@ namespace Cyviro.Net
             Became(State.SigningIn);
             try
             {
-                await NetCloud.SignIn();
+                await NetCloud.SignIn(LaunchOptions.Current.Value("-netprofile"));
                 await SteamAccount.Join();
                 var points = Preferences.Number("Cyviro.Points", 0);
                 // The old career is imported only once, and only when it has points. Otherwise the
@@ -329,7 +329,7 @@ namespace Cyviro.Net
             MatchXp result = null;
             try
             {
-                await NetCloud.SignIn();
+                await NetCloud.SignIn(LaunchOptions.Current.Value("-netprofile"));
                 result = await Call("SubmitMatch", new Dictionary<string, object> { ["facts"] = facts });
                 Heard(result);
                 if (!SignedIn) Became(Account());

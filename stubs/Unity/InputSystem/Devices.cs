@@ -19,7 +19,7 @@ namespace UnityEngine.InputSystem
         internal readonly List<InputControl> controls = new List<InputControl>();
         internal bool isAdded;
 
-        protected InputDevice() { owner = this; controlName = GetType().Name; }
+        public InputDevice() { owner = this; controlName = GetType().Name; }
 
         public int deviceId { get; internal set; }
         public bool added => isAdded;

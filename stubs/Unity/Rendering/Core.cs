@@ -229,9 +229,9 @@ namespace UnityEngine.Rendering
         public float blendDistance { get; set; }
         internal VolumeProfile InUse => own ?? sharedProfile;
 
-        void OnEnable() { if (!live.Contains(this)) live.Add(this); }
-        void OnDisable() => live.Remove(this);
-        void OnDestroy() => live.Remove(this);
+        void OnEnable() { if (!live.Exists(v => ReferenceEquals(v, this))) live.Add(this); }
+        void OnDisable() => live.RemoveAll(v => ReferenceEquals(v, this));
+        void OnDestroy() => live.RemoveAll(v => ReferenceEquals(v, this));
     }
 
     public partial class VolumeComponent : UnityEngine.ScriptableObject
@@ -340,7 +340,7 @@ namespace UnityEngine.Rendering
             float top = float.MinValue;
             foreach (var v in Volume.live)
             {
-                if (v == null || v.InUse == null || v.priority < top) continue;
+                if (v == null || ReferenceEquals(v.InUse, null) || v.priority < top) continue;
                 if (v.InUse.TryGet<T>(out var c) && c.active) { best = c; top = v.priority; }
             }
             if (best != null) return best;
@@ -356,6 +356,7 @@ namespace UnityEngine.Rendering
         readonly UnityEngine.RenderTexture texture;
         readonly string handleName;
 
+        public RTHandle() {}
         internal RTHandle(UnityEngine.RenderTextureDescriptor d, string n) { descriptor = d; handleName = n; }
         internal RTHandle(UnityEngine.RenderTexture t) { texture = t; handleName = t != null ? t.name : null; }
 

@@ -233,7 +233,7 @@ namespace UnityEngine.Rendering.Universal
 
     public partial class FilmGrainLookupParameter : VolumeParameter<FilmGrainLookup>
     {
-        public FilmGrainLookupParameter(FilmGrainLookup v, bool o = false) : base(v, o) {}
+        public FilmGrainLookupParameter(FilmGrainLookup v = default, bool o = false) : base(v, o) {}
     }
 
     public partial class LensDistortion : VolumeComponent {}
@@ -271,12 +271,12 @@ namespace UnityEngine.Rendering.Universal
 
     public partial class TonemappingModeParameter : VolumeParameter<TonemappingMode>
     {
-        public TonemappingModeParameter(TonemappingMode v, bool o = false) : base(v, o) {}
+        public TonemappingModeParameter(TonemappingMode v = default, bool o = false) : base(v, o) {}
     }
 
     public partial class DepthOfFieldModeParameter : VolumeParameter<DepthOfFieldMode>
     {
-        public DepthOfFieldModeParameter(DepthOfFieldMode v, bool o = false) : base(v, o) {}
+        public DepthOfFieldModeParameter(DepthOfFieldMode v = default, bool o = false) : base(v, o) {}
     }
 
     public partial class UniversalRenderPipeline : RenderPipeline

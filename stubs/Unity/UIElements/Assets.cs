@@ -286,7 +286,7 @@ namespace UnityEngine.UIElements
                 asset = StyleSheet.FromUss(File.ReadAllText(pathWithoutExtension + ".uss"));
             else if (typeof(PanelSettings).IsAssignableFrom(type) && File.Exists(pathWithoutExtension + ".asset"))
                 asset = PanelSettingsFile.Read(File.ReadAllText(pathWithoutExtension + ".asset"));
-            if (asset != null) asset.name = name;
+            if (!ReferenceEquals(asset, null)) asset.name = name;
             return asset;
         }
     }

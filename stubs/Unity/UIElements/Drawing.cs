@@ -14,6 +14,7 @@ namespace UnityEngine.UIElements
         internal readonly List<MeshWriteData> meshes = new List<MeshWriteData>();
         internal readonly List<string> texts = new List<string>();
 
+        public MeshGenerationContext() {}
         internal MeshGenerationContext(VisualElement e) { owner = e; }
 
         public VisualElement visualElement => owner;
@@ -53,6 +54,7 @@ namespace UnityEngine.UIElements
         readonly ushort[] indices;
         int nextVertex, nextIndex;
 
+        public MeshWriteData() : this(0, 0, null) {}
         internal MeshWriteData(int v, int i, Texture t)
         {
             vertices = new Vertex[Math.Max(0, v)];

@@ -197,19 +197,19 @@ namespace UnityEngine.UIElements
 
     public partial class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
-        public int pointerId { get; set; }
-        public string pointerType { get; set; } = "mouse";
-        public bool isPrimary { get; set; } = true;
-        public int button { get; set; }
-        public int pressedButtons { get; set; }
-        public Vector3 position { get; set; }
-        public Vector3 localPosition { get; set; }
-        public Vector3 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
-        public int clickCount { get; set; }
-        public float pressure { get; set; }
-        public Vector2 tilt { get; set; }
-        public EventModifiers modifiers { get; set; }
+        public int pointerId { get; internal set; }
+        public string pointerType { get; internal set; } = "mouse";
+        public bool isPrimary { get; internal set; } = true;
+        public int button { get; internal set; }
+        public int pressedButtons { get; internal set; }
+        public Vector3 position { get; internal set; }
+        public Vector3 localPosition { get; internal set; }
+        public Vector3 deltaPosition { get; internal set; }
+        public float deltaTime { get; internal set; }
+        public int clickCount { get; internal set; }
+        public float pressure { get; internal set; }
+        public Vector2 tilt { get; internal set; }
+        public EventModifiers modifiers { get; internal set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
         public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
         public bool commandKey => (modifiers & EventModifiers.Command) != 0;
@@ -243,12 +243,12 @@ namespace UnityEngine.UIElements
 
     public partial class MouseEventBase<T> : EventBase<T> where T : MouseEventBase<T>, new()
     {
-        public Vector2 mousePosition { get; set; }
-        public Vector2 localMousePosition { get; set; }
-        public Vector2 mouseDelta { get; set; }
-        public int button { get; set; }
-        public int clickCount { get; set; }
-        public EventModifiers modifiers { get; set; }
+        public Vector2 mousePosition { get; internal set; }
+        public Vector2 localMousePosition { get; internal set; }
+        public Vector2 mouseDelta { get; internal set; }
+        public int button { get; internal set; }
+        public int clickCount { get; internal set; }
+        public EventModifiers modifiers { get; internal set; }
     }
 
     public partial class MouseDownEvent : MouseEventBase<MouseDownEvent> {}
@@ -261,14 +261,14 @@ namespace UnityEngine.UIElements
 
     public partial class WheelEvent : MouseEventBase<WheelEvent>
     {
-        public Vector3 delta { get; set; }
+        public Vector3 delta { get; internal set; }
     }
 
     public partial class KeyboardEventBase<T> : EventBase<T> where T : KeyboardEventBase<T>, new()
     {
-        public KeyCode keyCode { get; set; }
-        public char character { get; set; }
-        public EventModifiers modifiers { get; set; }
+        public KeyCode keyCode { get; internal set; }
+        public char character { get; internal set; }
+        public EventModifiers modifiers { get; internal set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
         public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
         public bool altKey => (modifiers & EventModifiers.Alt) != 0;
@@ -294,8 +294,8 @@ namespace UnityEngine.UIElements
 
     public partial class NavigationMoveEvent : NavigationEventBase<NavigationMoveEvent>
     {
-        public Vector2 move { get; set; }
-        public Direction direction { get; set; }
+        public Vector2 move { get; internal set; }
+        public Direction direction { get; internal set; }
         public enum Direction { None, Left, Up, Right, Down, Next, Previous }
 
         public static NavigationMoveEvent GetPooled(Direction d)
@@ -356,8 +356,8 @@ namespace UnityEngine.UIElements
 
     public partial class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; set; }
-        public T newValue { get; set; }
+        public T previousValue { get; internal set; }
+        public T newValue { get; internal set; }
 
         public static ChangeEvent<T> GetPooled(T previousValue, T newValue)
         {
@@ -370,8 +370,8 @@ namespace UnityEngine.UIElements
 
     public partial class InputEvent : EventBase<InputEvent>
     {
-        public string previousData { get; set; }
-        public string newData { get; set; }
+        public string previousData { get; internal set; }
+        public string newData { get; internal set; }
     }
 
     public partial class TransitionEndEvent : TargetOnlyEvent<TransitionEndEvent> {}

@@ -58,6 +58,7 @@ namespace UnityEngine.UIElements.Experimental
         IVisualElementScheduledItem ticks;
         long startedAt;
 
+        public ValueAnimation() {}
         internal ValueAnimation(VisualElement e, T a, T b, Func<T, T, float, T> m, Action<VisualElement, T> cb)
         {
             element = e; from = a; to = b; mix = m; callback = cb;

@@ -41,15 +41,17 @@ namespace UnityEngine.UIElements
         public ContextType contextType => ContextType.Player;
         public FocusController focusController => focus;
         public PanelSettings panelSettings => settings;
-        internal float SortingOrder => settings != null ? settings.sortingOrder : 0;
+        internal float SortingOrder => Panels.None(settings) ? 0 : settings.sortingOrder;
+
 
         /// <summary>Panel points per screen pixel, from the settings' scale mode.</summary>
         public float scaledPixelsPerPoint
         {
             get
             {
-                if (settings == null) return 1;
-                var screen = Panels.ScreenSize;
+                if (Panels.None(settings)) return 1;
+                var target = settings.targetTexture;
+                var screen = !Panels.None(target) && target.width > 0 ? new Vector2(target.width, target.height) : Panels.ScreenSize;
                 float scale;
                 switch (settings.scaleMode)
                 {
@@ -69,7 +71,16 @@ namespace UnityEngine.UIElements
             }
         }
 
-        internal Vector2 Size => Panels.ScreenSize / scaledPixelsPerPoint;
+        /// <summary>The panel in points: its target texture's size, else the screen's, over the scale.</summary>
+        internal Vector2 Size
+        {
+            get
+            {
+                var target = Panels.None(settings) ? null : settings.targetTexture;
+                var pixels = !Panels.None(target) && target.width > 0 ? new Vector2(target.width, target.height) : Panels.ScreenSize;
+                return pixels / scaledPixelsPerPoint;
+            }
+        }
 
         internal void Forget(VisualElement e)
         {
@@ -124,7 +135,7 @@ namespace UnityEngine.UIElements
                 layoutWanted = false;
                 laidOutSize = size;
                 root.layoutRect = new Rect(0, 0, size.x, size.y);
-                foreach (var c in root.children.ToArray()) c.Arrange(new Rect(0, 0, size.x, size.y));
+                foreach (var c in root.children.ToArray()) c.Arrange(Fill(c, size));
                 var moved = new List<VisualElement>();
                 foreach (var c in root.children) c.CollectMoved(moved);
                 foreach (var e in moved)
@@ -138,6 +149,17 @@ namespace UnityEngine.UIElements
             }
             ResolveStyles(root);
             Repaint(root);
+        }
+
+        /// <summary>A document root covers the panel, less any edges or size set on it.</summary>
+        static Rect Fill(VisualElement e, Vector2 size)
+        {
+            var s = e.inlineStyle;
+            float Edge(StyleLength l, float basis) => ResolvedStyle.Px(l, basis, 0);
+            float left = Edge(s.left, size.x), top = Edge(s.top, size.y);
+            float w = ResolvedStyle.IsSet(s.width) ? s.width.value.Of(size.x) : size.x - left - Edge(s.right, size.x);
+            float h = ResolvedStyle.IsSet(s.height) ? s.height.value.Of(size.y) : size.y - top - Edge(s.bottom, size.y);
+            return new Rect(left, top, Math.Max(0, w), Math.Max(0, h));
         }
 
         void ResolveStyles(VisualElement e)
@@ -185,7 +207,7 @@ namespace UnityEngine.UIElements
             {
                 if (root == null)
                 {
-                    root = new TemplateContainer { name = (gameObject != null ? gameObject.name : "UIDocument") + "-container" };
+                    root = new TemplateContainer { name = (ReferenceEquals(gameObject, null) ? "UIDocument" : gameObject.name) + "-container" };
                     tree?.CloneTree(root);
                     if (!off) Attach();
                 }
@@ -224,14 +246,14 @@ namespace UnityEngine.UIElements
         void Attach()
         {
             Panels.For(settings).Place(root, order);
-            Panels.documents.Remove(this);
+            Panels.documents.RemoveAll(d => ReferenceEquals(d, this));
             Panels.documents.Add(this);
         }
 
         void Detach()
         {
             root?.RemoveFromHierarchy();
-            Panels.documents.Remove(this);
+            Panels.documents.RemoveAll(d => ReferenceEquals(d, this));
         }
 
         void OnEnable()
@@ -312,17 +334,20 @@ namespace UnityEngine.UIElements
     /// </summary>
     public static class Panels
     {
-        static readonly Dictionary<PanelSettings, RuntimePanel> panels = new Dictionary<PanelSettings, RuntimePanel>();
+        static readonly Dictionary<PanelSettings, RuntimePanel> panels = new Dictionary<PanelSettings, RuntimePanel>(ReferenceEqualityComparer.Instance);
         static RuntimePanel loose;
         internal static readonly List<UIDocument> documents = new List<UIDocument>();
         static int updatedFrame = -1;
 
         internal static RuntimePanel For(PanelSettings s)
         {
-            if (s == null) return loose ??= new RuntimePanel(null);
+            if (None(s)) return loose ??= new RuntimePanel(null);
             if (!panels.TryGetValue(s, out var p)) panels[s] = p = new RuntimePanel(s);
             return p;
         }
+
+        /// <summary>No object: a null reference or a destroyed one.</summary>
+        internal static bool None(UnityEngine.Object o) => ReferenceEquals(o, null) || o == null;
 
         /// <summary>The screen in pixels (1920×1080 while the engine reports none).</summary>
         internal static Vector2 ScreenSize => Screen.width > 0 && Screen.height > 0 ? new Vector2(Screen.width, Screen.height) : new Vector2(1920, 1080);
@@ -388,6 +413,24 @@ namespace UnityEngine.UIElements
             if (e.attachedPanel == null) return true;
             using (var click = ClickEvent.GetPooled(e, at, 0, 1)) Events.Dispatch(click, e);
             return true;
+        }
+
+        /// <summary>Clicks where the shown text of that wording sits (a label that ignores the pointer passes the click to what lies under it).</summary>
+        public static bool ClickText(string text)
+        {
+            foreach (RuntimePanel p in All)
+            {
+                var roots = p.visualTree.children;
+                for (int i = roots.Count - 1; i >= 0; i--)
+                {
+                    foreach (var e in roots[i].Query<TextElement>().ToList())
+                    {
+                        if (e.text != text || !e.Shown) continue;
+                        return e.pickingMode == PickingMode.Position ? Click(e) : ClickAt(e.worldBound.center);
+                    }
+                }
+            }
+            return false;
         }
 
         /// <summary>Clicks whatever a pointer at that panel point would hit.</summary>
