@@ -322,6 +322,141 @@ public static class ArenaFormat
         return data;
     }
 
+    /// <summary>Writes an arena in the form Read reads, at the newest format version.</summary>
+    public static void Write(ArenaData data, TextWriter output)
+    {
+        var w = new LineWriter(output);
+        w.Line(Magic, ArenaData.FormatVersion);
+        w.Line("generator", data.GeneratorVersion);
+        w.Text("name", data.Name);
+        w.Line("origin", data.Origin.Latitude.ToString("R", CultureInfo.InvariantCulture),
+            data.Origin.Longitude.ToString("R", CultureInfo.InvariantCulture));
+        w.Line("bounds", F(data.MinX), F(data.MinZ), F(data.MaxX), F(data.MaxZ));
+        w.Line("base", F(data.BaseElevation));
+        w.Line("scale", F4(data.WorldScale));
+        foreach (var source in data.Sources)
+        {
+            w.Text("source", source);
+        }
+        w.Text("attribution", data.Attribution);
+
+        w.Line("nodes", data.Graph.Nodes.Count);
+        foreach (var node in data.Graph.Nodes)
+        {
+            w.Line(F(node.X), F(node.Height), F(node.Z), node.Layer);
+        }
+        w.Line("edges", data.Graph.Edges.Count);
+        foreach (var edge in data.Graph.Edges)
+        {
+            w.Line(edge.From, edge.To, F(edge.Length));
+        }
+
+        w.Line("roads", data.Roads.Count);
+        foreach (var road in data.Roads)
+        {
+            w.Text($"road {Token(road.Kind)} {road.Layer} {F(road.Width)} {road.Points.Count}", road.Name);
+            var line = new System.Text.StringBuilder();
+            for (int p = 0; p < road.Points.Count; p++)
+            {
+                var point = road.Points[p];
+                string code = p < road.Segments.Count
+                    ? road.Segments[p] switch { RoadStructure.Bridge => "B", RoadStructure.Tunnel => "T", _ => "S" }
+                    : "-";
+                line.Append(p == 0 ? "" : " ").Append(F(point.X)).Append(' ').Append(F(point.Y))
+                    .Append(' ').Append(F(point.Z)).Append(' ').Append(code);
+            }
+            w.Raw(line.ToString());
+            if (road.OneWay || road.Lanes != 0)
+            {
+                w.Line("traffic", road.OneWay ? 1 : 0, road.Lanes);
+            }
+            if (road.Surface != RoadSurface.Unknown)
+            {
+                w.Line("surface", Lower(road.Surface));
+            }
+        }
+
+        w.Line("buildings", data.Buildings.Count);
+        foreach (var b in data.Buildings)
+        {
+            w.Raw(Outline(new System.Text.StringBuilder().Append(F(b.Base)).Append(' ').Append(F(b.Top))
+                .Append(' ').Append(F(b.Levels)).Append(' ').Append(b.Seed).Append(' ').Append((int)b.Kind), b.Footprint));
+        }
+        w.Line("islands", data.Islands.Count);
+        foreach (var i in data.Islands)
+        {
+            w.Line(F(i.X), F(i.Z), F(i.Radius), F(i.Height), F4(i.SlopeX), F4(i.SlopeZ));
+        }
+
+        var t = data.Terrain;
+        w.Line("terrain", t.Columns, t.Rows, F(t.CellSize), F(t.OriginX), F(t.OriginZ));
+        for (int row = 0; row < t.Rows; row++)
+        {
+            var values = new string[t.Columns];
+            for (int c = 0; c < t.Columns; c++)
+            {
+                values[c] = F(t.Height(c, row));
+            }
+            w.Raw(string.Join(" ", values));
+        }
+        var holes = new List<int>();
+        for (int cell = 0; cell < t.Holes.Length; cell++)
+        {
+            if (t.Holes[cell]) holes.Add(cell);
+        }
+        WriteList(w, "holes", holes);
+        WriteList(w, "spawns", data.SpawnNodes);
+        WriteList(w, "objectives", data.ObjectiveNodes);
+        w.Line("quality", data.Quality.Count);
+        foreach (var pair in data.Quality)
+        {
+            w.Line(Token(pair.Key), F4(pair.Value));
+        }
+
+        w.Line("areas", data.Areas.Count);
+        foreach (var area in data.Areas)
+        {
+            w.Raw(Outline(new System.Text.StringBuilder(AreaToken(area.Kind)), area.Outline));
+        }
+        w.Line("paths", data.Paths.Count);
+        foreach (var path in data.Paths)
+        {
+            w.Raw(Outline(new System.Text.StringBuilder(F(path.Width)), path.Points));
+        }
+        WriteList(w, "drops", data.DropNodes);
+        w.Line("dressing", data.Dressing.Count);
+        foreach (var prop in data.Dressing)
+        {
+            w.Line(Token(prop.Model), F(prop.X), F(prop.Z), F(prop.Yaw));
+        }
+        w.Line("walkways", data.Walkways.Count);
+        foreach (var walk in data.Walkways)
+        {
+            w.Raw(Outline(new System.Text.StringBuilder($"{Lower(walk.Kind)} {walk.Layer} {Lower(walk.Crossing)}"), walk.Points));
+        }
+        w.Line("marks", data.Marks.Count);
+        foreach (var mark in data.Marks)
+        {
+            w.Line(Lower(mark.Kind), Lower(mark.Control), F(mark.X), F(mark.Z));
+        }
+        w.Line("points", data.Points.Count);
+        foreach (var point in data.Points)
+        {
+            w.Line(Lower(point.Kind), F(point.X), F(point.Z));
+        }
+        w.Line("rails", data.Rails.Count);
+        foreach (var rail in data.Rails)
+        {
+            w.Raw(Outline(new System.Text.StringBuilder($"{rail.Gauge} {rail.Tracks}"), rail.Points));
+        }
+        w.Raw("end");
+    }
+
+    private static void WriteList(LineWriter w, string keyword, IReadOnlyCollection<int> values)
+    {
+        w.Raw(keyword + " " + values.Count + (values.Count > 0 ? " " + string.Join(" ", values) : ""));
+    }
+
     private static string Outline(
         System.Text.StringBuilder line,
         IReadOnlyList<Point2> points)
