@@ -16,8 +16,9 @@ namespace Cyviro
         private UnityEngine.Mesh mesh;
 
         /// <summary>
-        /// Skips walls and anything shorter than minHeight from base to top. Stops adding lights
-        /// once Count reaches 4000, so a later building may get fewer corners or none.
+        /// Skips walls (the infill between buildings) and anything shorter than minHeight from base
+        /// to top. Stops adding lights once Count reaches 4000, so a later building may get fewer
+        /// corners or none.
         /// </summary>
         public void Build(Cyviro.World.ArenaData arena, Material material, float minHeight)
         {
@@ -29,7 +30,7 @@ namespace Cyviro
             var rng = new System.Random(911);
             foreach (Cyviro.World.ArenaBuilding building in arena.Buildings)
             {
-                if (building.Top - building.Base < minHeight || building.Kind == Cyviro.World.BuildingKind.Wall)
+                if (building.Top - building.Base < minHeight || building.Kind == Cyviro.World.BuildingKind.Infill)
                 {
                     continue;
                 }

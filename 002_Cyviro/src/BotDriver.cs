@@ -104,6 +104,10 @@ namespace Cyviro
             if (arena.Racing != null)
             {
                 aim = RaceAim(arena, position, ref want);
+                // Boost down a straight with nothing to slow for.
+                Vector3 ahead = Flat(aim - position);
+                boost = Rank >= (int)Level.Normal && want >= top && motor.BoostEnergy > 0.2f
+                    && ahead.sqrMagnitude > 1f && Vector3.Angle(forward, ahead) < 8f;
             }
             else
             {
@@ -118,7 +122,8 @@ namespace Cyviro
                     Vector3 there = arena.SeenPosition(quarry);
                     float distance = Flat(there - position).magnitude;
                     float lead = Rank >= (int)Level.Hard ? Mathf.Min(distance / Mathf.Max(motor.Speed, 10f), 1.5f) : 0f;
-                    goal = there + quarry.Motor.Body.linearVelocity * lead;
+                    // A body driven elsewhere carries no velocity of its own here.
+                    goal = there + (quarry.Remote ? quarry.Motor.PrePhysicsVelocity : quarry.Motor.Body.linearVelocity) * lead;
                 }
                 aim = GoalAim(arena, position, forward, ref want);
                 boost = Boosting(arena, position, forward, aim);
@@ -208,9 +213,11 @@ namespace Cyviro
                 intent = BotIntent.Intercept;
                 return;
             }
-            // Otherwise it waits where the carrier has to go.
-            goal = arena.DropDistance(position) < arena.DropDistance(holder.Motor.Body.position) || !arena.HasSecondaryDestination
-                ? arena.Destination : arena.DestinationSecondary;
+            // Otherwise it waits at the drop nearer the carrier, where he has to go.
+            Vector3 carried = holder.Motor.Body.position;
+            goal = arena.HasSecondaryDestination
+                   && (arena.DestinationSecondary - carried).sqrMagnitude < (arena.Destination - carried).sqrMagnitude
+                ? arena.DestinationSecondary : arena.Destination;
             intent = BotIntent.Ambush;
         }
 
@@ -218,7 +225,8 @@ namespace Cyviro
         /// as Core's <see cref="Interception"/> finds it.</summary>
         bool Intercept(PrototypeArena arena, Vector3 position, VehicleActor holder)
         {
-            if (!arena.TakeSearchTurn()) return false;
+            // Over the step's search cap, a cut-off already chosen stands.
+            if (!arena.TakeSearchTurn()) return intent == BotIntent.Intercept;
             RoadGraph graph = arena.Graph;
             int from = arena.NearestNode(holder.Motor.Body.position);
             int to = arena.NearestNode(arena.TargetFor(holder.ParticipantId));
@@ -274,7 +282,8 @@ namespace Cyviro
         Vector3 GoalAim(PrototypeArena arena, Vector3 position, Vector3 forward, ref float want)
         {
             float distance = Flat(goal - position).magnitude;
-            if (arena.Throwdown || (distance < Direct && PrototypeArena.InSight(position, goal, 0.8f)))
+            // On the island's open deck anything in sight is driven at straight.
+            if ((arena.Throwdown || distance < Direct) && PrototypeArena.InSight(position, goal, 0.8f))
             {
                 path.Clear();
                 goalNode = -1;
@@ -380,7 +389,7 @@ namespace Cyviro
             float angle = Vector2.Angle(new Vector2(here.dirX, here.dirZ), new Vector2(ahead.dirX, ahead.dirZ));
             want = Mathf.Min(want, CornerSpeed(angle, look));
             // The drift race is run sideways: the handbrake kicks the tail out in the bends.
-            drifting = arena.Session.Rules.Mode == GameMode.Drift && angle > 30f;
+            drifting = arena.Session.Rules.Mode == GameMode.Drift && angle > 30f && actor.Motor.Speed > 12f;
             // The checkpoint itself is raced to, not a point beyond it, when it is close and in sight.
             Vector3 gate = arena.RaceGoal(actor);
             if (Flat(gate - position).magnitude < Reached * 2f) aim = gate;

@@ -61,7 +61,7 @@ namespace Cyviro
                     {
                         // Next() is only drawn when the first two tests pass, so changing their
                         // order shifts the random sequence and every later cable.
-                        if (road.Segments[i] == RoadStructure.Straight && length >= 0.001f && Next() <= roof)
+                        if (road.Segments[i] == RoadStructure.Surface && length >= 0.001f && Next() <= roof)
                         {
                             var middle = Vector3.Lerp(from, to, (next - travelled) / length);
                             var direction = along / length;
@@ -244,7 +244,7 @@ namespace Cyviro
                 var keep = arena.Breakables != null ? new List<(Mesh mesh, int subMesh, int shade)>[batch.Count] : null;
                 meshes.AddRange(PropBatches.Build(transform,
                     batch.ConvertAll(entry => (entry.source, entry.placement)),
-                    material, keep, keepDecor: false, name: "Furniture"));
+                    material, keep, anchored: false, label: "Furniture"));
                 if (keep != null)
                     for (var j = 0; j < batch.Count; j++)
                         arena.Breakables.Add(Kinds[(int)batch[j].piece], batch[j].placement,

@@ -120,8 +120,8 @@ namespace Cyviro
                     for (int i = 0; i < placed.Count; i++)
                     {
                         arena.Breakables.Add(kinds[i], placed[i].Item2, placed[i].Item1, material,
-                            expected[i], haze: stairMiddles[i] != null ? StairHalf : 0f,
-                            stairMiddle: stairMiddles[i]);
+                            expected[i], halfLength: stairMiddles[i] != null ? StairHalf : 0f,
+                            meet: stairMiddles[i]);
                     }
                 }
             }

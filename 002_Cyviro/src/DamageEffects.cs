@@ -111,7 +111,7 @@ namespace Cyviro
         {
             PlaySound(ProceduralSounds.GlassShatter, at, 0.85f, 0.95f + 0.1f * Random());
             if (arena.Feedback != null)
-                arena.Feedback.Fx?.Play(MatchFx.Kind.Glass, at, scale: Mathf.Clamp(count / 8f, 0.5f, 1.5f));
+                arena.Feedback.Fx?.Play(MatchFx.Kind.Glass, at, size: Mathf.Clamp(count / 8f, 0.5f, 1.5f));
         }
 
         /// <summary>Copies a part's mesh out of the car as a free piece that flies away.

@@ -188,11 +188,11 @@ namespace Cyviro
             if (this == null || ending) return;
             ending = true;
             left = 0f;
-            // The frictionless effect ends the moment the ghost does, exactly once per burst.
+            // The owner stops hiding (its Ghost effect ends) the moment the ghost does, exactly once per burst.
             if (arena != null && arena.Session != null && !arena.Session.IsMirror)
-                arena.Session.CancelEffect(Owner, Cyviro.Core.EffectTags.DecoyFrictionless);
+                arena.Session.CancelEffect(Owner, Cyviro.Core.EffectTags.Ghost);
             if (struck && arena != null && arena.TryGetComponent(out MatchFeedback feedback))
-                feedback.Pop(transform.position, colour, surge: true);
+                feedback.Pop(transform.position, colour, onCar: true);
             // A struck ghost goes quickly; an expiring one more slowly.
             CarDissolve.Away(this, struck ? 0.25f : 0.5f, Hot(colour), () => Destroy(gameObject));
         }

@@ -16,7 +16,8 @@ namespace Cyviro
             /// <summary>Share of the spread top speed each forward gear reaches at the limit, lowest first.</summary>
             public readonly float[] Tops;
             public readonly float ShiftSeconds;
-            /// <summary>Shares of the rev limit at which it changes up, and back down.</summary>
+            /// <summary>Shares of the rev limit at which it changes up, and back down: the down
+            /// point lies under where a change up lands, so a box never hunts between two gears.</summary>
             public readonly float UpAt, DownAt;
 
             public Gearbox(float[] tops, float shiftSeconds, float upAt, float downAt)
@@ -31,9 +32,9 @@ namespace Cyviro
             /// ones, an interceptor's five between them.</summary>
             public static Gearbox For(VehicleArchetype style) => style switch
             {
-                VehicleArchetype.Muscle => new Gearbox(new[] { 0.34f, 0.56f, 0.78f, 1f }, 0.24f, 0.86f, 0.42f),
-                VehicleArchetype.Interceptor => new Gearbox(new[] { 0.24f, 0.41f, 0.58f, 0.78f, 1f }, 0.18f, 0.9f, 0.48f),
-                _ => new Gearbox(new[] { 0.19f, 0.32f, 0.46f, 0.61f, 0.79f, 1f }, 0.12f, 0.93f, 0.55f),
+                VehicleArchetype.Muscle => new Gearbox(new[] { 0.34f, 0.56f, 0.78f, 1f }, 0.24f, 0.86f, 0.35f),
+                VehicleArchetype.Interceptor => new Gearbox(new[] { 0.24f, 0.41f, 0.58f, 0.78f, 1f }, 0.18f, 0.9f, 0.4f),
+                _ => new Gearbox(new[] { 0.19f, 0.32f, 0.46f, 0.61f, 0.79f, 1f }, 0.12f, 0.93f, 0.45f),
             };
         }
 

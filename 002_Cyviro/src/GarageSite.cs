@@ -180,8 +180,9 @@ namespace Cyviro
                 if (Overlaps(b.Footprint, footprint)) return null;   // a building on the footway
                 if (!Overlaps(b.Footprint, front)) continue;
                 float area2 = Area(b.Footprint);
-                // Large buildings, churches and stations block the lot instead of being removed.
-                if (area2 > LargestRemoved || b.Kind == BuildingKind.Church || b.Kind == BuildingKind.Station) return null;
+                // Large buildings, and religious and civic ones (churches, stations), block the lot
+                // instead of being removed.
+                if (area2 > LargestRemoved || b.Kind == BuildingKind.Religious || b.Kind == BuildingKind.Civic) return null;
                 gone.Add(i); gonePlan += area2;
             }
 
@@ -360,7 +361,7 @@ namespace Cyviro
         /// <summary>True where every segment in the range is plain roadway.</summary>
         private static bool Surface(ArenaRoad road, int from, int to)
         {
-            for (int i = from; i <= to; i++) if (road.Segments[i] != RoadStructure.Roadway) return false;
+            for (int i = from; i <= to; i++) if (road.Segments[i] != RoadStructure.Surface) return false;
             return true;
         }
 

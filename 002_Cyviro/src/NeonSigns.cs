@@ -235,7 +235,7 @@ namespace Cyviro
                     {
                         // Only ground segments take signs, and a segment too short to divide by is
                         // skipped, but the spacing still advances so the loop always ends.
-                        if (road.Segments[m] == RoadStructure.Ground && !(length < 0.001f))
+                        if (road.Segments[m] == RoadStructure.Surface && !(length < 0.001f))
                         {
                             Vector3 spot = Vector3.Lerp(from, to, (next - travelled) / length);
                             Vector3 along = step / length;

@@ -59,7 +59,7 @@ namespace Cyviro
             if (car == null || car.Motor == null || car.Motor.Body == null) return;
             Vector3 velocity = car.Motor.Body.linearVelocity;
             // The first step has nothing to compare with, and a recovery moves the body on purpose.
-            if (seen && Time.time - car.LastRecovery > 0.5f)
+            if (seen && arena.Clock - car.LastRecovery > 0.5f)
                 Shake((velocity - lastVelocity).magnitude, 1f, 0.7f);
             lastVelocity = velocity;
             seen = true;

@@ -65,7 +65,7 @@ namespace Cyviro {
             while (true) {
                 yield return end;
                 var session = arena.Session;
-                // The window is [From, From + For) of match time; an earlier Over still ends the
+                // The window is [From, From + For) of match time; an earlier match end still ends the
                 // recording and writes the journal.
                 if (session.Phase == MatchPhase.MatchEnded || session.Elapsed >= From + For) {
                     break;

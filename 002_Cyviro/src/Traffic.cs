@@ -207,8 +207,6 @@ namespace Cyviro
             if (junctions.TryGetValue(node, out Junction known)) return known;
             var point = arena.Graph.Nodes[node];
             JunctionPlan.TryFind(arena.Arena, point.X, point.Z, out Junction found);
-            // Only a real crossing, three arms or more, holds a car at its line.
-            if (found != null && found.Arms.Count < 3) found = null;
             junctions[node] = found;
             return found;
         }

@@ -141,7 +141,7 @@ namespace Cyviro
             // The distance is measured from the car's front bumper to the stop line. Once the car
             // is more than 1 m past the line, the junction no longer holds it.
             float line = distance - arm.StopLine - halfSize.z;
-            if (rule == ArmRule.Free || line < -1f) return Waiting(false);
+            if (rule == ArmRule.Go || line < -1f) return Waiting(false);
             if (rule == ArmRule.Stop)
             {
                 // After a car has made its stop here, the stop sign releases it until it stops at
@@ -161,15 +161,15 @@ namespace Cyviro
             }
             if (rule != ArmRule.Signal)
             {
-                // A yield or roundabout arm stops the car only close to the line, only while
-                // crossing traffic is present, and only until LongestWait has passed.
+                // A yield or open arm stops the car only close to the line, only while crossing
+                // traffic is present, and only until LongestWait has passed.
                 if (line < Near && traffic.Crossed(junction, Body) && Waited() < LongestWait) return Stopping(line);
                 // While still far from the line, the wait timer is kept at zero so time spent
                 // approaching never counts as waiting.
                 if (line >= Near) Waiting(false);
-                // A roundabout caps entry speed at sqrt(16 + 6 × distance). That is 4 m/s at the
-                // line and 8 m/s 8 m out.
-                return rule == ArmRule.Roundabout ? (float)Math.Sqrt(16 + 6 * Math.Max(0, line)) : float.PositiveInfinity;
+                // A yield arm, as every road into a roundabout is, caps entry speed at
+                // sqrt(16 + 6 × distance). That is 4 m/s at the line and 8 m/s 8 m out.
+                return rule == ArmRule.Yield ? (float)Math.Sqrt(16 + 6 * Math.Max(0, line)) : float.PositiveInfinity;
             }
             // Signal: go on green, and on amber when it is too late to stop at the line.
             Waiting(false);

@@ -89,7 +89,7 @@ namespace Cyviro
             {
                 if (!junction.Signalled)
                     continue;
-                for (int i = 0; i < junction.Arms.Length; i++)
+                for (int i = 0; i < junction.Arms.Count; i++)
                 {
                     var arm = junction.Arms[i];
                     if (arm.Rule != ArmRule.Signal)

@@ -132,7 +132,7 @@ namespace Cyviro
                     var point = centre + right * (across[j] * scale);
                     // A column must hit the road, and after the first station it must not jump 1.5
                     // m or more from the previous middle height.
-                    whole = model.LevelAt(point.x, home, point.y, ref level[j])
+                    whole = model.LevelAt(point.x, home, point.y, out level[j])
                         && (float.IsNaN(previous) || Mathf.Abs(level[j] - previous) < 1.5f);
                 }
                 if (!whole)

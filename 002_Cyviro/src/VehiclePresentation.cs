@@ -11,7 +11,7 @@ namespace Cyviro
     /// skid marks, sparks, and the arcade callouts for the local player.
     /// </summary>
     [RequireComponent(typeof(VehicleMotor))]
-    public sealed class VehiclePresentation : MonoBehaviour
+    public sealed class VehiclePresentation : MonoBehaviour, IManualGears
     {
         AudioSource turboWhine, boost, skid, skidWet, knock, blowOff, wind, scrape;
         float boostLevel, skidLevel, scrapeLevel, lastScrapeTime = -10f, lastScrapeSpeed, nextScrapeSpark;
@@ -161,6 +161,14 @@ namespace Cyviro
         // The engine: recorded loops driven by a simulated gearbox, plus what a turbo or a
         // blower adds on top of them.
         Drivetrain drivetrain;
+
+        // The gearbox, shifted by hand where a mode asks for it (the drag race finds it on the car).
+        bool IManualGears.Manual { get => drivetrain != null && drivetrain.Manual; set { if (drivetrain != null) drivetrain.Manual = value; } }
+        float IManualGears.Revs => drivetrain?.Revs ?? 0f;
+        int IManualGears.Gear => drivetrain?.Gear ?? 1;
+        int IManualGears.Gears => drivetrain?.Gears ?? 1;
+        bool IManualGears.Shifting => drivetrain != null && drivetrain.Shifting;
+        void IManualGears.ShiftUp() => drivetrain?.ShiftUp();
         EngineSound engineSound;
         EngineSound.Bank bank;
         AudioSource exhaustPops, starter, spoolVoice, flutterVoice, blowerOn, blowerOff, overrunVoice, shiftVoice;

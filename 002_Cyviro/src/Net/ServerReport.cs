@@ -305,7 +305,7 @@ namespace Cyviro.Net
                     League(ref word, ranked, note);
                 }
 
-                net.Send(peer, word.Write(writer), reliable: true);
+                net.Send(peer, word.Write(writer), reliably: true);
             }
         }
 

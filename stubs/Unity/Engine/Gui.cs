@@ -88,6 +88,8 @@ namespace UnityEngine
         public static void Label(Rect r, string t, GUIStyle s) { }
         public static void Label(Rect r, GUIContent t, GUIStyle s) { }
         public static bool Button(Rect r, string t) => false;
+        public static bool Button(Rect r, string t, GUIStyle s) => false;
+        public static void Box(Rect r, GUIContent t, GUIStyle s) { }
         public static void Box(Rect r, string t) { }
         public static void DrawTexture(Rect r, Texture t) { }
         public static void DrawTexture(Rect r, Texture t, ScaleMode s) { }

@@ -45,6 +45,7 @@ namespace UnityEngine
         public static float GetGlobalFloat(int n) => globals.Take(n, 0f);
         public static float GetGlobalFloat(string n) => GetGlobalFloat(PropertyToID(n));
         public static void SetGlobalFloat(int n, float v) => globals.Put(n, v);
+        public static void SetGlobalFloat(string n, float v) => SetGlobalFloat(PropertyToID(n), v);
         public static void SetGlobalInt(int n, int v) => globals.Put(n, (float)v);
         public static void SetGlobalInt(string n, int v) => SetGlobalInt(PropertyToID(n), v);
         public static void SetGlobalColor(int n, Color c) => globals.Put(n, (Vector4)c);
@@ -119,6 +120,7 @@ namespace UnityEngine
         public float GetFloat(int n) => props.Take(n, 0f);
         public Vector4 GetVector(int n) => props.Take(n, Vector4.zero);
         public Texture GetTexture(int n) => props.Take<Texture>(n, null);
+        public Texture GetTexture(string n) => GetTexture(Shader.PropertyToID(n));
         public string[] GetTexturePropertyNames() => Array.Empty<string>();
         /// <summary>A stand-in shader declares no property list, so it takes any property.</summary>
         public bool HasProperty(string n) => true;

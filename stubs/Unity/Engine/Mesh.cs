@@ -118,6 +118,7 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetVertices(Vector3[] v) => vertices = v;
         public void SetNormals(List<Vector3> v) => normals = v.ToArray();
+        public void SetNormals(Vector3[] v) => normals = v;
         public void SetTangents(List<Vector4> t) => tangents = t.ToArray();
         public void SetUVs(int c, List<Vector2> v) { if (c == 0) uv = v.ToArray(); else if (c == 1) uv2 = v.ToArray(); }
         public void SetUVs(int c, List<Vector4> v) => SetUVs(c, v.Select(x => new Vector2(x.x, x.y)).ToList());
@@ -125,6 +126,7 @@ namespace UnityEngine
         public void SetColors(List<Color32> v) => colors32 = v.ToArray();
         public void SetTriangles(List<int> t, int s) => SetIndices(t.ToArray(), MeshTopology.Triangles, s);
         public void SetTriangles(int[] t, int s) => SetIndices(t, MeshTopology.Triangles, s);
+        public void SetTriangles(List<int> t, int s, bool calculateBounds) => SetIndices(t.ToArray(), MeshTopology.Triangles, s);
         public void SetIndices(List<int> i, MeshTopology t, int s) => SetIndices(i.ToArray(), t, s);
         public void SetIndices(int[] i, MeshTopology t, int s)
         {

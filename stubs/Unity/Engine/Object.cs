@@ -52,6 +52,13 @@ namespace UnityEngine
             if (t != null) t.SetPositionAndRotation(p, r);
             return copy;
         }
+        public static T Instantiate<T>(T o, Vector3 p, Quaternion r, Transform parent) where T : Object
+        {
+            T copy = Instantiate(o, parent);
+            Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
+            if (t != null) t.SetPositionAndRotation(p, r);
+            return copy;
+        }
         public static Object Instantiate(Object o)
         {
             if (!Alive(o)) throw new ArgumentException("The Object you want to instantiate is null.");

@@ -202,6 +202,7 @@ namespace UnityEngine
         bool created;
         public RenderTexture(int w, int h, int d) : this(w, h, d, RenderTextureFormat.ARGB32) { }
         public RenderTexture(int w, int h, int d, RenderTextureFormat f) { width = w; height = h; depth = d; format = f; }
+        public RenderTexture(int w, int h, int d, RenderTextureFormat f, RenderTextureReadWrite rw) : this(w, h, d, f) { }
         public RenderTexture(RenderTextureDescriptor d) { width = d.width; height = d.height; depth = d.depthBufferBits; antiAliasing = Math.Max(1, d.msaaSamples); }
         public static RenderTexture active { get; set; }
         public new UnityEngine.Experimental.Rendering.GraphicsFormat graphicsFormat { get => base.graphicsFormat; set => base.graphicsFormat = value; }

@@ -204,7 +204,6 @@ namespace UnityEngine.Rendering
 
     public partial class Volume : UnityEngine.MonoBehaviour
     {
-        internal static readonly List<Volume> live = new List<Volume>();
         VolumeProfile own;
 
         /// <summary>The volume's own profile, a copy of the shared one made the first time it is asked for.</summary>
@@ -214,7 +213,7 @@ namespace UnityEngine.Rendering
             {
                 if (own == null && sharedProfile != null)
                 {
-                    own = UnityEngine.ScriptableObject.CreateInstance<VolumeProfile>() ?? new VolumeProfile();
+                    own = UnityEngine.ScriptableObject.CreateInstance<VolumeProfile>();
                     own.components.AddRange(sharedProfile.components);
                 }
                 return own;
@@ -227,11 +226,7 @@ namespace UnityEngine.Rendering
         public float weight { get; set; } = 1;
         public float priority { get; set; }
         public float blendDistance { get; set; }
-        internal VolumeProfile InUse => own ?? sharedProfile;
-
-        void OnEnable() { if (!live.Exists(v => ReferenceEquals(v, this))) live.Add(this); }
-        void OnDisable() => live.RemoveAll(v => ReferenceEquals(v, this));
-        void OnDestroy() => live.RemoveAll(v => ReferenceEquals(v, this));
+        internal VolumeProfile InUse => own != null ? own : sharedProfile;
     }
 
     public partial class VolumeComponent : UnityEngine.ScriptableObject
@@ -338,13 +333,13 @@ namespace UnityEngine.Rendering
         {
             T best = null;
             float top = float.MinValue;
-            foreach (var v in Volume.live)
+            foreach (var v in UnityEngine.Object.FindObjectsByType<Volume>(UnityEngine.FindObjectsSortMode.None))
             {
-                if (v == null || ReferenceEquals(v.InUse, null) || v.priority < top) continue;
+                if (!v.isActiveAndEnabled || v.InUse == null || v.priority < top) continue;
                 if (v.InUse.TryGet<T>(out var c) && c.active) { best = c; top = v.priority; }
             }
             if (best != null) return best;
-            if (!defaults.TryGetValue(typeof(T), out var d)) defaults[typeof(T)] = d = UnityEngine.ScriptableObject.CreateInstance<T>() ?? (T)Activator.CreateInstance(typeof(T), true);
+            if (!defaults.TryGetValue(typeof(T), out var d)) defaults[typeof(T)] = d = UnityEngine.ScriptableObject.CreateInstance<T>();
             return (T)d;
         }
     }

@@ -3,7 +3,7 @@
 // VisualElement subclass named by its full type name) with its name, class, text/label/value,
 // tooltip, picking-mode, focusable and inline style attributes. A StyleSheet is parsed from USS: its
 // rules are kept and their --custom properties answer customStyle. A PanelSettings asset is read
-// from "key: value" lines. UiAssets.Load is how the engine's Resources.Load gets them.
+// from "key: value" lines. UiAssets.Load is how the engine's Resources.Load gets them (once each).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -272,10 +272,14 @@ namespace UnityEngine.UIElements
     /// extension, the file with that type's extension (.uxml, .uss/.tss, .asset) is read; null when
     /// the type is no UI asset or the file is absent.
     /// </summary>
-    public static class UiAssets
+    public static partial class UiAssets
     {
+        /// <summary>Each asset is read once: loading it again gives the same object, as Resources does.</summary>
+        static readonly Dictionary<(Type, string), UnityEngine.Object> loaded = new Dictionary<(Type, string), UnityEngine.Object>();
+
         public static UnityEngine.Object Load(Type type, string pathWithoutExtension)
         {
+            if (loaded.TryGetValue((type, pathWithoutExtension), out var kept) && !Panels.None(kept)) return kept;
             UnityEngine.Object asset = null;
             string name = Path.GetFileName(pathWithoutExtension);
             if (typeof(VisualTreeAsset).IsAssignableFrom(type) && File.Exists(pathWithoutExtension + ".uxml"))
@@ -286,7 +290,9 @@ namespace UnityEngine.UIElements
                 asset = StyleSheet.FromUss(File.ReadAllText(pathWithoutExtension + ".uss"));
             else if (typeof(PanelSettings).IsAssignableFrom(type) && File.Exists(pathWithoutExtension + ".asset"))
                 asset = PanelSettingsFile.Read(File.ReadAllText(pathWithoutExtension + ".asset"));
-            if (!ReferenceEquals(asset, null)) asset.name = name;
+            if (ReferenceEquals(asset, null)) return null;
+            asset.name = name;
+            loaded[(type, pathWithoutExtension)] = asset;
             return asset;
         }
     }

@@ -369,9 +369,9 @@ namespace UnityEngine.UIElements
 
     public partial class TextField : TextInputBaseField<string>
     {
-        public TextField() {}
-        public TextField(string l) { label = l; }
-        public TextField(int m, bool ml, bool pw, char mc) { maxLength = m; multiline = ml; isPasswordField = pw; maskChar = mc; }
+        public TextField() { SetValueWithoutNotify(""); }
+        public TextField(string l) : this() { label = l; }
+        public TextField(int m, bool ml, bool pw, char mc) : this() { maxLength = m; multiline = ml; isPasswordField = pw; maskChar = mc; }
         public bool multiline { get; set; }
 
         internal override string Clean(string v)

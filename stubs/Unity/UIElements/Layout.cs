@@ -95,7 +95,6 @@ namespace UnityEngine.UIElements
 
         internal void Relayout()
         {
-            repaintWanted = true;
             if (attachedPanel != null) attachedPanel.layoutWanted = true;
         }
 

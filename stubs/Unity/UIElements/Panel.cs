@@ -198,7 +198,6 @@ namespace UnityEngine.UIElements
         PanelSettings settings;
         VisualTreeAsset tree;
         float order;
-        bool off;
 
         /// <summary>The document's root, made (with its tree cloned in) the first time it is asked for.</summary>
         public VisualElement rootVisualElement
@@ -209,7 +208,8 @@ namespace UnityEngine.UIElements
                 {
                     root = new TemplateContainer { name = (ReferenceEquals(gameObject, null) ? "UIDocument" : gameObject.name) + "-container" };
                     tree?.CloneTree(root);
-                    if (!off) Attach();
+                    Panels.documents.Add(this);
+                    Place();
                 }
                 return root;
             }
@@ -218,7 +218,7 @@ namespace UnityEngine.UIElements
         public PanelSettings panelSettings
         {
             get => settings;
-            set { settings = value; if (root != null && !off) Attach(); }
+            set { settings = value; if (root != null) Place(); }
         }
 
         /// <summary>Setting a tree on a document that has its root rebuilds the root from it.</summary>
@@ -237,43 +237,26 @@ namespace UnityEngine.UIElements
         public float sortingOrder
         {
             get => order;
-            set { order = value; if (root != null && !off) Attach(); }
+            set { order = value; if (root != null) Place(); }
         }
 
         public UIDocument parentUI => null;
         public IRuntimePanel runtimePanel => root?.attachedPanel;
 
-        void Attach()
+        /// <summary>Shown while the component is alive, enabled and on an active object.</summary>
+        internal bool Live => !Panels.None(this) && isActiveAndEnabled;
+
+        /// <summary>Puts the root on its panel (in sorting order) while the document is live, takes it off otherwise.</summary>
+        internal void Place()
         {
-            Panels.For(settings).Place(root, order);
-            Panels.documents.RemoveAll(d => ReferenceEquals(d, this));
-            Panels.documents.Add(this);
+            if (root == null) return;
+            if (Live) Panels.For(settings).Place(root, order);
+            else root.RemoveFromHierarchy();
         }
 
-        void Detach()
-        {
-            root?.RemoveFromHierarchy();
-            Panels.documents.RemoveAll(d => ReferenceEquals(d, this));
-        }
-
-        void OnEnable()
-        {
-            off = false;
-            if (root != null) Attach();
-        }
-
-        void OnDisable()
-        {
-            off = true;
-            Detach();
-        }
-
-        void OnDestroy()
-        {
-            off = true;
-            Detach();
-        }
-
+        void OnEnable() => Place();
+        void OnDisable() => root?.RemoveFromHierarchy();
+        void OnDestroy() => root?.RemoveFromHierarchy();
         void LateUpdate() => Panels.Update();
     }
 
@@ -376,6 +359,13 @@ namespace UnityEngine.UIElements
         /// <summary>Runs the schedules and updates every panel now.</summary>
         public static void UpdateNow()
         {
+            // A document whose object was switched off or destroyed leaves its panel, and comes back when on again.
+            foreach (var d in documents.ToArray())
+            {
+                bool gone = Panels.None(d);
+                if (gone || d.Live != (d.rootVisualElement.attachedPanel != null)) d.Place();
+                if (gone) documents.Remove(d);
+            }
             Scheduler.Tick();
             foreach (RuntimePanel p in All) p.Update();
         }
@@ -383,6 +373,7 @@ namespace UnityEngine.UIElements
         /// <summary>The first shown element of that name (and type, and class), searching the top document first.</summary>
         public static T Find<T>(string name, string className = null) where T : VisualElement
         {
+            UpdateNow();
             foreach (RuntimePanel p in All)
             {
                 var roots = p.visualTree.children;
