@@ -124,14 +124,14 @@ namespace Cyviro
             }
         }
 
-        /// <summary>The bumper pillars: four round the centre on the diagonals, four out between
-        /// ring and lap, off the roads.</summary>
+        /// <summary>The bumper pillars: four round the centre, four out between ring and lap, each
+        /// between two roads and out of the ramps' run-up.</summary>
         public static IEnumerable<Toy> Pillars()
         {
             for (int d = 0; d < 4; d++)
-                yield return new Toy(At(12f, 45f + d * 90f), 0f, PillarRadius, PillarRadius);
+                yield return new Toy(At(12f, 22.5f + d * 90f), 0f, PillarRadius, PillarRadius);
             for (int d = 0; d < 4; d++)
-                yield return new Toy(At((Ring + Lap) / 2f, 22.5f + d * 90f), 0f, PillarRadius, PillarRadius);
+                yield return new Toy(At((Ring + Lap) / 2f, 67.5f + d * 90f), 0f, PillarRadius, PillarRadius);
         }
 
         /// <summary>The boost pads: four on the ring at the diagonals, pushing counter-clockwise round

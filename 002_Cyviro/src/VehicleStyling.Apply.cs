@@ -54,6 +54,10 @@ namespace Cyviro
             Color paint = arena.ColorOf(id);
             Color accent = Accent(underglow, paint);
             string group = human ? VehicleChoice.Entry?.Group : null;
+            // The presentation gives a model's plain "Paint" slots the arena's shared paint of
+            // the car's colour, which carries no name of its own: that one is hull too.
+            Material flat = arena.PaintMaterial(paint);
+            bool Hull(Material m) => m != null && (PaintBox(m.name).HasValue || m == flat);
 
             var renderers = new List<Renderer>();
             var hulls = new List<Renderer>();
@@ -62,7 +66,7 @@ namespace Cyviro
                 // Plates and tubes an earlier call laid on may still stand till the frame ends.
                 if (part == null || !part.enabled || part.name == "Plate" || part.name == "Underglow") continue;
                 renderers.Add(part);
-                if (Array.Exists(part.sharedMaterials, m => m != null && PaintBox(m.name).HasValue)) hulls.Add(part);
+                if (Array.Exists(part.sharedMaterials, Hull)) hulls.Add(part);
             }
             Bounds body = BodyBox(frame, hulls);
             float gloss = arena.Look != null ? arena.Look.PaintGloss : 0.65f;
@@ -72,7 +76,7 @@ namespace Cyviro
                 Material[] worn = (Material[])own.Clone();
                 for (int m = 0; m < worn.Length; m++)
                 {
-                    if (worn[m] == null || !PaintBox(worn[m].name).HasValue) continue;
+                    if (!Hull(worn[m])) continue;
                     var painted = new Material(worn[m]) { name = worn[m].name };
                     ApplyFinish(painted, finish, gloss);
                     ApplyFrame(painted, part, frame, body);
@@ -285,7 +289,7 @@ namespace Cyviro
                 case PlateStyle.Number:
                     var random = new System.Random(seed);
                     char Letter() => (char)('A' + random.Next(26));
-                    return string.Concat(Letter(), Letter(), " ", random.Next(100, 1000).ToString(), " ", Letter(), Letter());
+                    return string.Concat(Letter(), Letter(), random.Next(100, 1000).ToString(), " ", Letter(), Letter());
                 default: return "";
             }
         }

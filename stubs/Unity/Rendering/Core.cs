@@ -182,7 +182,7 @@ namespace UnityEngine.Rendering
         public T Add<T>(bool o) where T : VolumeComponent
         {
             if (Has<T>()) throw new InvalidOperationException("Component already exists in the volume");
-            var c = CreateInstance<T>() ?? (T)Activator.CreateInstance(typeof(T), true);
+            var c = CreateInstance<T>();
             c.active = true;
             if (o) c.SetAllOverridesTo(true);
             components.Add(c);
@@ -483,7 +483,7 @@ namespace UnityEngine.Rendering
         /// <summary>The project's pipeline: a URP asset with its defaults unless another is set.</summary>
         public static RenderPipelineAsset defaultRenderPipeline
         {
-            get => pipeline ??= UnityEngine.ScriptableObject.CreateInstance<UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset>() ?? new UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset();
+            get => pipeline ??= UnityEngine.ScriptableObject.CreateInstance<UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset>();
             set => pipeline = value;
         }
         public static RenderPipelineAsset currentRenderPipeline => defaultRenderPipeline;

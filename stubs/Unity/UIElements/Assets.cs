@@ -3,7 +3,7 @@
 // VisualElement subclass named by its full type name) with its name, class, text/label/value,
 // tooltip, picking-mode, focusable and inline style attributes. A StyleSheet is parsed from USS: its
 // rules are kept and their --custom properties answer customStyle. A PanelSettings asset is read
-// from "key: value" lines. UiAssets.Load is how the engine's Resources.Load gets them (once each).
+// from "key: value" lines. Each type registers its loader for Resources.Load with StandIn.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,10 +19,12 @@ namespace UnityEngine.UIElements
     {
         XElement document;
 
+        static VisualTreeAsset() => StandIn.AddAssetLoader(typeof(VisualTreeAsset), p => UiAssets.Read(typeof(VisualTreeAsset), p));
+
         /// <summary>A tree from UXML text.</summary>
         public static VisualTreeAsset FromUxml(string uxml)
         {
-            var asset = CreateInstance<VisualTreeAsset>() ?? new VisualTreeAsset();
+            var asset = CreateInstance<VisualTreeAsset>();
             asset.document = XElement.Parse(uxml);
             return asset;
         }
@@ -115,6 +117,8 @@ namespace UnityEngine.UIElements
 
     public partial class StyleSheet : UnityEngine.ScriptableObject
     {
+        static StyleSheet() => StandIn.AddAssetLoader(typeof(StyleSheet), p => UiAssets.Read(typeof(StyleSheet), p));
+
         internal readonly List<(string Selector, Dictionary<string, string> Properties)> rules = new List<(string, Dictionary<string, string>)>();
 
         /// <summary>A sheet from USS text: selectors and their properties, comments dropped.</summary>
@@ -122,7 +126,7 @@ namespace UnityEngine.UIElements
 
         internal static T Read<T>(string uss) where T : StyleSheet, new()
         {
-            var sheet = CreateInstance<T>() ?? new T();
+            var sheet = CreateInstance<T>();
             uss = Regex.Replace(uss ?? "", @"/\*.*?\*/", "", RegexOptions.Singleline);
             foreach (Match m in Regex.Matches(uss, @"([^{}]+)\{([^{}]*)\}"))
             {
@@ -171,6 +175,7 @@ namespace UnityEngine.UIElements
 
     public partial class ThemeStyleSheet : StyleSheet
     {
+        static ThemeStyleSheet() => StandIn.AddAssetLoader(typeof(ThemeStyleSheet), p => UiAssets.Read(typeof(ThemeStyleSheet), p));
     }
 
     /// <summary>Reads USS values and applies "property: value" lists to an inline style.</summary>
@@ -268,18 +273,21 @@ namespace UnityEngine.UIElements
     }
 
     /// <summary>
-    /// How the engine's Resources.Load reads UI assets: given the type asked for and a path without
-    /// extension, the file with that type's extension (.uxml, .uss/.tss, .asset) is read; null when
-    /// the type is no UI asset or the file is absent.
+    /// How Resources.Load reads UI assets (each type registers its loader with StandIn): given the
+    /// type asked for and a path without extension, the file with that type's extension (.uxml,
+    /// .uss/.tss, .asset) is read; null when the type is no UI asset or the file is absent.
     /// </summary>
     public static partial class UiAssets
     {
-        /// <summary>Each asset is read once: loading it again gives the same object, as Resources does.</summary>
-        static readonly Dictionary<(Type, string), UnityEngine.Object> loaded = new Dictionary<(Type, string), UnityEngine.Object>();
+        /// <summary>The asset of that type at a Resources path ("UI/HudOverlay"), or null.</summary>
+        internal static UnityEngine.Object Read(Type type, string resourcePath)
+        {
+            string file = StandIn.ResourceFile(resourcePath, ".uxml", ".uss", ".tss", ".asset");
+            return file == null ? null : Load(type, file.Substring(0, file.Length - Path.GetExtension(file).Length));
+        }
 
         public static UnityEngine.Object Load(Type type, string pathWithoutExtension)
         {
-            if (loaded.TryGetValue((type, pathWithoutExtension), out var kept) && !Panels.None(kept)) return kept;
             UnityEngine.Object asset = null;
             string name = Path.GetFileName(pathWithoutExtension);
             if (typeof(VisualTreeAsset).IsAssignableFrom(type) && File.Exists(pathWithoutExtension + ".uxml"))
@@ -292,7 +300,6 @@ namespace UnityEngine.UIElements
                 asset = PanelSettingsFile.Read(File.ReadAllText(pathWithoutExtension + ".asset"));
             if (ReferenceEquals(asset, null)) return null;
             asset.name = name;
-            loaded[(type, pathWithoutExtension)] = asset;
             return asset;
         }
     }
@@ -302,7 +309,7 @@ namespace UnityEngine.UIElements
     {
         internal static PanelSettings Read(string text)
         {
-            var s = ScriptableObject.CreateInstance<PanelSettings>() ?? new PanelSettings();
+            var s = ScriptableObject.CreateInstance<PanelSettings>();
             foreach (var raw in text.Split('\n'))
             {
                 int colon = raw.IndexOf(':');

@@ -262,6 +262,8 @@ namespace UnityEngine.UIElements
 
     public partial class PanelSettings : UnityEngine.ScriptableObject
     {
+        static PanelSettings() => StandIn.AddAssetLoader(typeof(PanelSettings), p => UiAssets.Read(typeof(PanelSettings), p));
+
         public ThemeStyleSheet themeStyleSheet { get; set; }
         public PanelScaleMode scaleMode { get; set; }
         public Vector2Int referenceResolution { get; set; } = new Vector2Int(1200, 800);
