@@ -6,7 +6,7 @@ namespace Cyviro
     public static class ClutterProps
     {
         /// <summary>Up to this mass, kilograms, a body is pushed out of the way by any car.</summary>
-        public const float Heaviest = 150f;
+        const float Heaviest = 150f;
 
         /// <summary>
         /// Whether a car may drive on through the body: a free, light body that is no car. A fixed

@@ -29,10 +29,10 @@ namespace Cyviro
         public MinFloatParameter focusDistance = new MinFloatParameter(0f, 0f);
 
         /// <summary>The height of the frame the lens throws its image onto (a full-frame sensor), metres.</summary>
-        public const float Sensor = 0.024f;
+        const float Sensor = 0.024f;
 
         /// <summary>The widest a circle of blur is ever drawn, as a share of the screen's height.</summary>
-        public const float LargestBlur = 0.025f;
+        const float LargestBlur = 0.025f;
 
         static readonly int FocusId = Shader.PropertyToID("_FocusDistance");
         static readonly int LensId = Shader.PropertyToID("_FocusLens");
@@ -42,7 +42,7 @@ namespace Cyviro
         static Pass pass;
 
         /// <summary>Whether the lens blurs anything: switched on, focused and allowed some blur.</summary>
-        public bool IsActive() => active && focusDistance.value > 0f && maxBlur.value > 0f;
+        bool IsActive() => active && focusDistance.value > 0f && maxBlur.value > 0f;
 
         /// <summary>
         /// The part of the blur that does not depend on the distance, per screen height: a thin lens

@@ -11,7 +11,7 @@ namespace Cyviro
     public sealed class Rain : MonoBehaviour
     {
         /// <summary>The box of air round the camera, metres.</summary>
-        public static readonly Vector3 Box = new Vector3(36f, 22f, 36f);
+        static readonly Vector3 Box = new Vector3(36f, 22f, 36f);
 
         /// <summary>How long a drop's streak is, in seconds of its fall.</summary>
         const float Streak = 0.035f;

@@ -13,10 +13,10 @@ namespace Cyviro
     public sealed class SkidMarks : MonoBehaviour
     {
         /// <summary>Stretches kept before the oldest goes.</summary>
-        public const int Slots = 4096;
+        const int Slots = 4096;
 
         /// <summary>How long a mark lasts, seconds; the shader fades it over the last third.</summary>
-        public const float Lasts = 40f;
+        const float Lasts = 40f;
 
         readonly Vector3[] vertices = new Vector3[Slots * 4];
         readonly Vector3[] normals = new Vector3[Slots * 4];
@@ -29,9 +29,6 @@ namespace Cyviro
         int next;
         bool dirty;
         Vector3 min = Vector3.positiveInfinity, max = Vector3.negativeInfinity;
-
-        /// <summary>How many stretches are laid now.</summary>
-        public int Count { get; private set; }
 
         public void Initialize(Material material)
         {
@@ -89,7 +86,6 @@ namespace Cyviro
             uv[v + 3] = new Vector2(1f, 0f);
 
             next = (next + 1) % Slots;
-            Count = Mathf.Min(Count + 1, Slots);
             dirty = true;
         }
 

@@ -33,12 +33,6 @@ namespace Cyviro
         float nextSort;
         float spread;
 
-        /// <summary>How many lamps stand.</summary>
-        public int Count => heads.Count;
-
-        /// <summary>How many of them have been put out.</summary>
-        public int Extinguished { get; private set; }
-
         public void Build(PrototypeArena arena, WorldLook look, List<(Vector3 foot, Vector3 arm)> spots,
             Transform camera, ArenaWorld.RoadTops roadTops)
         {
@@ -123,7 +117,6 @@ namespace Cyviro
         {
             if (lamp < 0 || lamp >= fallen.Count || fallen[lamp]) return;
             fallen[lamp] = true;
-            Extinguished++;
             // The pool is sorted again at once, so a light never lingers over a fallen post.
             for (int i = 0; i < shining.Length; i++)
                 if (shining[i] == lamp) { Shine(i, -1); nextSort = 0f; }

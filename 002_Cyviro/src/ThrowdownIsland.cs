@@ -14,11 +14,10 @@ namespace Cyviro
     public static class ThrowdownIsland
     {
         /// <summary>The deck's radius.</summary>
-        public const float Radius = 75f;
+        const float Radius = 75f;
         /// <summary>The ring road's middle, and the outer lap's.</summary>
-        public const float Ring = 40f, Lap = 62f;
-        public const float RoadWidth = 9f;
-        public const int Spokes = 4;
+        const float Ring = 40f, Lap = 62f;
+        const int Spokes = 4;
 
         // Nodes around each ring; a multiple of 8, so spokes and diagonals land on nodes.
         const int AroundRing = 16;

@@ -3,7 +3,8 @@
 // panel, ordered by sortingOrder. The panel's size is the screen's divided by the settings' scale.
 // Panels.Update lays the panels out, sends GeometryChanged/CustomStyleResolved, runs the schedules
 // and calls generateVisualContent for elements marked dirty (nothing is drawn). It runs once a
-// frame: the engine's player loop may call it, and every enabled UIDocument calls it in LateUpdate.
+// frame: every live UIDocument runs it from a coroutine (after Update), and the player loop may
+// call it too.
 // Panels.Find/Click let a run or a test find a shown element by name and click it as a user would.
 using System;
 using System.Collections.Generic;
@@ -250,14 +251,27 @@ namespace UnityEngine.UIElements
         internal void Place()
         {
             if (root == null) return;
-            if (Live) Panels.For(settings).Place(root, order);
-            else root.RemoveFromHierarchy();
+            if (!Live) { root.RemoveFromHierarchy(); return; }
+            Panels.For(settings).Place(root, order);
+            // A live document keeps the panels updating once a frame, after the scripts' Update.
+            if (Time.frameCount - tickedFrame > 1) { tickedFrame = Time.frameCount; StartCoroutine(Ticks()); }
+        }
+
+        int tickedFrame = -10;
+
+        System.Collections.IEnumerator Ticks()
+        {
+            while (Live)
+            {
+                yield return null;
+                tickedFrame = Time.frameCount;
+                Panels.Update();
+            }
         }
 
         void OnEnable() => Place();
         void OnDisable() => root?.RemoveFromHierarchy();
         void OnDestroy() => root?.RemoveFromHierarchy();
-        void LateUpdate() => Panels.Update();
     }
 
     public partial class PanelSettings : UnityEngine.ScriptableObject
