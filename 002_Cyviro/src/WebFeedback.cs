@@ -17,7 +17,8 @@ namespace Cyviro
     /// </summary>
     public static class Beta
     {
-        public const string Api = "https://feedback.example/api/";
+        /// <summary>Where reports go; CYVIRO_FEEDBACK_API stands in for it where set.</summary>
+        public static readonly string Api = Environment.GetEnvironmentVariable("CYVIRO_FEEDBACK_API") ?? "https://feedback.example/api/";
         /// <summary>The version of the notice that says what sharing play data means.</summary>
         public const int NoticeVersion = 1;
         private const string AnsweredKey = "Cyviro.BetaNotice";

@@ -60,6 +60,9 @@ namespace Cyviro.Net
             return new LanBeacon(socket);
         }
 
+        static readonly IPAddress BroadcastAddress =
+            IPAddress.TryParse(Environment.GetEnvironmentVariable("CYVIRO_BEACON_ADDRESS"), out var given) ? given : IPAddress.Broadcast;
+
         /// <summary>Shouts once a second that the game above is open, for as long as it is.</summary>
         public void Announce(double now, ushort gamePort, string name, string version, string place, int cars, int people)
         {
@@ -69,8 +72,9 @@ namespace Cyviro.Net
             nextAnnounce = now + 1;
             var datagram = Encoding.UTF8.GetBytes(string.Join("|", Magic, Clean(version), gamePort,
                 Clean(name), Clean(place), cars, people, id));
-            // To the local network's broadcast address, and to this machine's own loopback for games opened on it.
-            foreach (var address in new[] { IPAddress.Broadcast, IPAddress.Loopback })
+            // To the local network's broadcast address (CYVIRO_BEACON_ADDRESS stands in for it where set),
+            // and to this machine's own loopback for games opened on it.
+            foreach (var address in new[] { BroadcastAddress, IPAddress.Loopback })
             try
             {
                 // A send that fails, as on a machine with no network, is ignored so that the

@@ -28,8 +28,10 @@ namespace Cyviro.Net
         const string SecretVariable = "CYVIRO_SERVICE_SECRET";
         const string EnvironmentVariable = "CYVIRO_ENVIRONMENT_ID";
 
-        const string TokenExchange = "https://services.api.unity.com/auth/v2/token-exchange";
-        const string CloudCode = "https://cloud-code.services.api.unity.com/v1/projects/";
+        // CYVIRO_SERVICE_URL, where set, serves both in place of Unity's hosts.
+        static readonly string Services = Environment.GetEnvironmentVariable("CYVIRO_SERVICE_URL")?.TrimEnd('/');
+        static readonly string TokenExchange = (Services ?? "https://services.api.unity.com") + "/auth/v2/token-exchange";
+        static readonly string CloudCode = (Services ?? "https://cloud-code.services.api.unity.com") + "/v1/projects/";
 
         /// <summary>
         /// Each single request gives up after this many seconds, so one attempt can take twice this

@@ -96,7 +96,7 @@ namespace Cyviro.WorldMap
             this.maxMemoryTiles = Math.Max(16, maxMemoryTiles);
             // A default online tier exists only when no folder is given; callers that pass a
             // folder stay offline unless they pass a tier themselves.
-            this.online = online ?? (folder == null ? new OnlineTiles(null, null) : null);
+            this.online = online ?? (folder == null ? new OnlineTiles(null, RuntimeArenaBuilder.MapServer == null ? null : RuntimeArenaBuilder.MapServer + "/v1/tile/{0}/{1}/{2}") : null);
             folder ??= Path.Combine(Application.streamingAssetsPath, MapsFolder);
             try
             {

@@ -25,7 +25,8 @@ namespace UnityEngine
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Bounds bounds => Shape()?.bounds ?? new Bounds(transform.position, Vector3.zero);
 
-        internal override void Attached() => PhysicsWorld.colliders.Add(this);
+        internal int seen;
+        internal override void Attached() { PhysicsWorld.colliders.Add(this); Broad.Added(this); }
         internal override void Detached() => PhysicsWorld.colliders.Remove(this);
 
         /// <summary>Takes part in physics now: enabled, alive and in an active GameObject.</summary>

@@ -536,12 +536,14 @@ namespace UnityEngine
                 if (raw.sqrMagnitude < 1e-8f) continue;
                 Vector3 axis = raw.normalized;
                 float minA = Project(pa, axis, out float maxA), minB = Project(pb, axis, out float maxB);
-                float overlap = Mathf.Min(maxA, maxB) - Mathf.Max(minA, minB);
+                // Pushing the first set along +axis takes maxB - minA, along -axis maxA - minB.
+                float up = maxB - minA, down = maxA - minB;
+                float overlap = Mathf.Min(up, down);
                 if (overlap <= 0) return false;
                 if (overlap < depth - 1e-5f)
                 {
                     depth = overlap;
-                    normal = Vector3.Dot(from - to, axis) >= 0 ? axis : -axis;
+                    normal = Mathf.Abs(up - down) < 1e-5f ? (Vector3.Dot(from - to, axis) >= 0 ? axis : -axis) : up < down ? axis : -axis;
                 }
             }
             return true;

@@ -64,7 +64,7 @@ namespace UnityEngine
         {
             var hits = new List<RaycastHit>();
             RaycastHit best = default; bool any = false;
-            foreach (Collider c in colliders)
+            foreach (Collider c in Broad.Near(Broad.Along(o, d, max, 0.01f)))
             {
                 if (!Accepts(c, mask, q) || !RayAgainst(c, o, d, max, out RaycastHit h)) continue;
                 if (all) hits.Add(h);
@@ -77,7 +77,7 @@ namespace UnityEngine
         internal static List<Collider> Overlap(Shape shape, int mask, QueryTriggerInteraction q)
         {
             var found = new List<Collider>();
-            foreach (Collider c in colliders)
+            foreach (Collider c in Broad.Near(shape.bounds))
             {
                 if (!Accepts(c, mask, q)) continue;
                 Shape s = c.Shape();
@@ -101,7 +101,7 @@ namespace UnityEngine
             Bounds swept = start.bounds; swept.Encapsulate(end.bounds);
             float step = Mathf.Max(size * 0.5f, 0.02f);
             var points = new List<Vector3>();
-            foreach (Collider c in colliders)
+            foreach (Collider c in Broad.Near(swept))
             {
                 if (!Accepts(c, mask, q) || skip != null && skip(c)) continue;
                 Shape s = c.Shape();
@@ -251,36 +251,41 @@ namespace UnityEngine
             Report(contacts);
         }
 
+        static bool Solid(Collider c, out Rigidbody body)
+        {
+            body = null;
+            if (!c.Live || c.isTrigger || c is WheelCollider) return false;
+            body = c.attachedRigidbody;
+            return body == null || body.detectCollisions && body.Live;
+        }
+
         static List<Contact> FindContacts(Rigidbody[] live)
         {
             var contacts = new List<Contact>();
-            var all = new List<(Collider c, Shape s, Rigidbody body)>();
-            foreach (Collider c in colliders)
-            {
-                if (!c.Live || c.isTrigger || c is WheelCollider) continue;
-                Rigidbody body = c.attachedRigidbody;
-                if (body != null && (!body.detectCollisions || !body.Live)) continue;
-                Shape s = c.Shape();
-                if (s != null) all.Add((c, s, body));
-            }
             var points = new List<Vector3>();
-            for (int i = 0; i < all.Count; i++)
+            foreach (Rigidbody a in live)
             {
-                var (ca, sa, a) = all[i];
-                if (a == null || a.isKinematic) continue;
-                foreach (var (cb, sb, b) in all)
+                if (a.isKinematic || !a.detectCollisions) continue;
+                foreach (Collider ca in a.GetComponentsInChildren<Collider>())
                 {
-                    if (b == a || ReferenceEquals(ca, cb)) continue;
-                    if (b != null && !b.isKinematic && b.id < a.id) continue; // each pair of moving bodies once
-                    if (sa.kind == ShapeKind.Mesh && sb.kind == ShapeKind.Mesh) continue;
-                    if (!sa.bounds.Intersects(sb.bounds) || Ignored(ca, cb)) continue;
-                    if (!sa.Contact(sb, out Vector3 n, out float depth, points) || points.Count == 0) continue;
-                    PhysicsMaterial ma = ca.sharedMaterial, mb = cb.sharedMaterial;
-                    float friction = Combine(ma?.dynamicFriction ?? 0.6f, mb?.dynamicFriction ?? 0.6f, ma?.frictionCombine ?? 0, mb?.frictionCombine ?? 0);
-                    float bounce = Combine(ma?.bounciness ?? 0f, mb?.bounciness ?? 0f, ma?.bounceCombine ?? 0, mb?.bounceCombine ?? 0);
-                    foreach (Vector3 p in points)
+                    if (!Solid(ca, out Rigidbody owner) || owner != a) continue;
+                    Shape sa = ca.Shape();
+                    if (sa == null) continue;
+                    foreach (Collider cb in Broad.Near(sa.bounds))
                     {
-                        contacts.Add(new Contact { ca = ca, cb = cb, a = a, b = b, point = p, normal = n, depth = depth, friction = friction, bounce = bounce });
+                        if (ReferenceEquals(ca, cb) || !Solid(cb, out Rigidbody b) || b == a) continue;
+                        if (b != null && !b.isKinematic && b.id < a.id) continue; // each pair of moving bodies once
+                        Shape sb = cb.Shape();
+                        if (sb == null || sa.kind == ShapeKind.Mesh && sb.kind == ShapeKind.Mesh) continue;
+                        if (!sa.bounds.Intersects(sb.bounds) || Ignored(ca, cb)) continue;
+                        if (!sa.Contact(sb, out Vector3 n, out float depth, points) || points.Count == 0) continue;
+                        PhysicsMaterial ma = ca.sharedMaterial, mb = cb.sharedMaterial;
+                        float friction = Combine(ma?.dynamicFriction ?? 0.6f, mb?.dynamicFriction ?? 0.6f, ma?.frictionCombine ?? 0, mb?.frictionCombine ?? 0);
+                        float bounce = Combine(ma?.bounciness ?? 0f, mb?.bounciness ?? 0f, ma?.bounceCombine ?? 0, mb?.bounceCombine ?? 0);
+                        foreach (Vector3 p in points)
+                        {
+                            contacts.Add(new Contact { ca = ca, cb = cb, a = a, b = b, point = p, normal = n, depth = depth, friction = friction, bounce = bounce });
+                        }
                     }
                 }
             }

@@ -1,0 +1,105 @@
+// The start: does what Unity's player did for the game, on the stand-in engine. It sets the folders, lays out the
+// one scene (the arena object and its key light) in code, runs the [RuntimeInitializeOnLoadMethod] methods around
+// the scene load, then the player loop until Application.Quit. The game reads its flags from the command line.
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+
+namespace Cyviro.Player
+{
+    public static class Program
+    {
+        static PrototypeSettings settings;
+        static VehicleTuning tuning;
+        static Material surface;
+        static ArenaCatalog catalog;
+        static WorldLook[] looks;
+        static PowerUpCatalog powerUps;
+
+        /// <summary>
+        /// Host flags, besides the game's own: -datafolder DIR (else $CYVIRO_DATA, else the temp dir's cyviro)
+        /// holds persistentDataPath and the prefs; -resources DIR is the Resources folder (else 002_Cyviro/Resources
+        /// found above the program or the working folder); -batchmode runs as a batch run.
+        /// </summary>
+        public static int Main(string[] args)
+        {
+            if (args.Contains("-help"))
+            {
+                Console.WriteLine("Cyviro: dotnet run --project player -- [flags]");
+                foreach (var (flag, meaning) in LaunchOptions.Flags) Console.WriteLine($"  {flag,-14} {meaning}");
+                Console.WriteLine("The start's own: -datafolder DIR, -resources DIR, -batchmode, -help");
+                return 0;
+            }
+            StandIn.ResourcesFolder = Value(args, "-resources") ?? FindResources()
+                ?? throw new DirectoryNotFoundException("002_Cyviro/Resources not found; give it with -resources DIR.");
+            StandIn.DataFolder = Value(args, "-datafolder") ?? Environment.GetEnvironmentVariable("CYVIRO_DATA")
+                ?? Path.Combine(Path.GetTempPath(), "cyviro");
+            StandIn.BatchMode = args.Contains("-batchmode");
+
+            // The project's assets, made once as Unity loads them once; each scene load refers to the same ones.
+            settings = Asset<PrototypeSettings>("PrototypeSettings");
+            tuning = Asset<VehicleTuning>("VehicleTuning");
+            surface = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Surface" };
+            catalog = Asset<ArenaCatalog>("ArenaCatalog");
+            // The foundation grid first (an entry with no arena), then the places.
+            catalog.Arenas = Directory.GetFiles(Path.Combine(StandIn.ResourcesFolder, "Places"), "*.txt")
+                .OrderBy(f => f, StringComparer.Ordinal)
+                .Select(f => new ArenaEntry { Arena = Resources.Load<TextAsset>("Places/" + Path.GetFileNameWithoutExtension(f)) })
+                .Prepend(new ArenaEntry()).ToArray();
+            looks = new[] { Asset<WorldLook>("CityNight") };
+            powerUps = Asset<PowerUpCatalog>("PowerUpCatalog");
+
+            StandIn.SetScene(LayOutScene);
+            StandIn.Boot(typeof(PrototypeArena).Assembly);
+            return StandIn.RunUntilQuit();
+        }
+
+        /// <summary>The scene: the arena with its Inspector fields, and its child directional light.</summary>
+        static void LayOutScene()
+        {
+            var root = new GameObject("Arena");
+            // Inactive while its fields are set, so Awake sees them as a loaded scene's object does.
+            root.SetActive(false);
+            var arena = root.AddComponent<PrototypeArena>();
+            arena.Settings = settings;
+            arena.VehicleTuning = tuning;
+            arena.VehicleTunings = new VehicleTuning[0];
+            arena.SurfaceMaterial = surface;
+            arena.Catalog = catalog;
+            arena.Looks = looks;
+            arena.PowerUps = powerUps;
+            var key = new GameObject("Directional Light").AddComponent<Light>();
+            key.type = LightType.Directional;
+            key.transform.SetParent(root.transform, false);
+            key.transform.localRotation = Quaternion.Euler(50f, -30f, 0f);
+            root.SetActive(true);
+        }
+
+        static T Asset<T>(string name) where T : ScriptableObject
+        {
+            var asset = ScriptableObject.CreateInstance<T>();
+            asset.name = name;
+            return asset;
+        }
+
+        static string Value(string[] args, string flag)
+        {
+            int i = Array.IndexOf(args, flag);
+            return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
+        }
+
+        static string FindResources()
+        {
+            foreach (string start in new[] { AppContext.BaseDirectory, Environment.CurrentDirectory })
+            {
+                for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
+                {
+                    string resources = Path.Combine(dir.FullName, "002_Cyviro", "Resources");
+                    if (Directory.Exists(resources)) return resources;
+                }
+            }
+            return null;
+        }
+    }
+}
