@@ -1,6 +1,7 @@
 // Stand-in for Unity: colliders (box, sphere, capsule, mesh, wheel) giving the plain physics their world shapes,
 // PhysicsMaterial, and the joints (which keep their values).
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -26,8 +27,10 @@ namespace UnityEngine
         public Bounds bounds => Shape()?.bounds ?? new Bounds(transform.position, Vector3.zero);
 
         internal int seen;
+        internal long filedAt = long.MinValue;
+        internal List<long> filed;
         internal override void Attached() { PhysicsWorld.colliders.Add(this); Broad.Added(this); }
-        internal override void Detached() => PhysicsWorld.colliders.Remove(this);
+        internal override void Detached() { PhysicsWorld.colliders.Remove(this); Broad.Removed(this); }
 
         /// <summary>Takes part in physics now: enabled, alive and in an active GameObject.</summary>
         internal bool Live => on && !destroyed && owner != null && owner.activeInHierarchy;

@@ -1,6 +1,7 @@
-// Stand-in for Unity: the physics world's broad phase. Colliders are filed in a grid of 8 m cells over x/z, rebuilt
-// once per physics step (like Unity, where moved transforms reach the physics at the step); colliders on bodies,
-// colliders added since the rebuild and very large ones are always handed out as candidates.
+// Stand-in for Unity: the physics world's broad phase. Colliders are filed in a grid of 8 m cells over x/z, brought up
+// to date once per physics step (like Unity, where moved transforms reach the physics at the step) by refiling only
+// those whose transform or mesh changed; colliders on bodies, colliders added since and very large ones are always
+// handed out as candidates.
 using System;
 using System.Collections.Generic;
 
@@ -11,37 +12,62 @@ namespace UnityEngine
         const float Cell = 8f;
         const int MostCells = 256;
         static readonly Dictionary<long, List<Collider>> cells = new();
-        static readonly List<Collider> always = new();
+        static readonly HashSet<Collider> always = new();
         static readonly List<Collider> added = new();
         static int builtAt = int.MinValue;
+        static bool refile = true;
         static int query;
 
-        public static void Added(Collider c) => added.Add(c);
+        public static void Added(Collider c) { added.Add(c); refile = true; }
+        public static void Removed(Collider c) { Unfile(c); always.Remove(c); added.Remove(c); }
+        /// <summary>A body came or went: every collider is filed again at the next step.</summary>
+        public static void BodiesChanged() { refile = true; foreach (Collider c in PhysicsWorld.colliders) c.filedAt = long.MinValue; }
 
         static long Key(int x, int z) => ((long)x << 32) ^ (uint)z;
 
+        static void Unfile(Collider c)
+        {
+            if (c.filed == null) return;
+            foreach (long k in c.filed) if (cells.TryGetValue(k, out var list)) list.Remove(c);
+            c.filed = null;
+        }
+
+        static void File(Collider c)
+        {
+            long version = c.transform.ChainVersion() * 31 + c.MeshVersion();
+            if (version == c.filedAt) return;
+            c.filedAt = version;
+            Unfile(c);
+            always.Remove(c);
+            if (c.attachedRigidbody != null) { always.Add(c); return; }
+            Shape s = c.Shape();
+            if (s == null) { always.Add(c); return; }
+            Vector3 lo = s.bounds.min, hi = s.bounds.max;
+            if (float.IsInfinity(lo.x) || float.IsNaN(lo.x) || float.IsInfinity(hi.x)) { always.Add(c); return; }
+            int x0 = Mathf.FloorToInt(lo.x / Cell), x1 = Mathf.FloorToInt(hi.x / Cell), z0 = Mathf.FloorToInt(lo.z / Cell), z1 = Mathf.FloorToInt(hi.z / Cell);
+            if ((long)(x1 - x0 + 1) * (z1 - z0 + 1) > MostCells) { always.Add(c); return; }
+            var keys = new List<long>();
+            for (int x = x0; x <= x1; x++)
+                for (int z = z0; z <= z1; z++)
+                {
+                    long k = Key(x, z);
+                    if (!cells.TryGetValue(k, out var list)) cells[k] = list = new List<Collider>();
+                    list.Add(c);
+                    keys.Add(k);
+                }
+            c.filed = keys;
+        }
+
         static void Ensure()
         {
-            if (builtAt == PhysicsWorld.steps) return;
-            builtAt = PhysicsWorld.steps;
-            cells.Clear(); always.Clear(); added.Clear();
-            foreach (Collider c in PhysicsWorld.colliders)
+            if (builtAt == PhysicsWorld.steps && !refile) return;
+            if (builtAt != PhysicsWorld.steps)
             {
-                if (!c.Live) continue;
-                Shape s = c.Shape();
-                if (s == null) continue;
-                if (c.attachedRigidbody != null) { always.Add(c); continue; }
-                Vector3 lo = s.bounds.min, hi = s.bounds.max;
-                int x0 = Mathf.FloorToInt(lo.x / Cell), x1 = Mathf.FloorToInt(hi.x / Cell), z0 = Mathf.FloorToInt(lo.z / Cell), z1 = Mathf.FloorToInt(hi.z / Cell);
-                if ((long)(x1 - x0 + 1) * (z1 - z0 + 1) > MostCells || float.IsInfinity(lo.x) || float.IsNaN(lo.x)) { always.Add(c); continue; }
-                for (int x = x0; x <= x1; x++)
-                    for (int z = z0; z <= z1; z++)
-                    {
-                        long k = Key(x, z);
-                        if (!cells.TryGetValue(k, out var list)) cells[k] = list = new List<Collider>();
-                        list.Add(c);
-                    }
+                foreach (Collider c in PhysicsWorld.colliders) File(c);
+                added.Clear();
             }
+            builtAt = PhysicsWorld.steps;
+            refile = false;
         }
 
         /// <summary>The colliders that may meet a box (each once); callers still test them exactly.</summary>

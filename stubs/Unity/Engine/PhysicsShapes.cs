@@ -381,24 +381,64 @@ namespace UnityEngine
         {
             best = max; triangle = -1; bary = Vector3.zero;
             if (nodes.Count == 0) return false;
-            var stack = new Stack<int>();
-            stack.Push(0);
-            while (stack.Count > 0)
+            float ix = 1f / d.x, iy = 1f / d.y, iz = 1f / d.z;
+            Span<int> stack = stackalloc int[128];
+            int top = 0;
+            stack[top++] = 0;
+            while (top > 0)
             {
-                Node n = nodes[stack.Pop()];
-                if (!Bounds.SlabTest(o, d, n.lo, n.hi, out float near, out _) || near > best) continue;
-                if (n.left >= 0) { stack.Push(n.left); stack.Push(n.right); continue; }
-                for (int i = n.start; i < n.start + n.count; i++)
+                Node n = nodes[stack[--top]];
+                if (!Slab(o, ix, iy, iz, n.lo, n.hi, best)) continue;
+                if (n.left >= 0)
                 {
-                    int t = order[i];
-                    Triangle(t, out Vector3 a, out Vector3 b, out Vector3 c);
-                    if (Geo.RayTriangle(o, d, a, b, c, backfaces, out float dist, out float u, out float v) && dist <= best)
-                    {
-                        best = dist; triangle = t; bary = new Vector3(1 - u - v, u, v);
-                    }
+                    if (top + 2 > stack.Length) { Raycast2(n, o, d, backfaces, ref best, ref triangle, ref bary); continue; }
+                    stack[top++] = n.left; stack[top++] = n.right;
+                    continue;
                 }
+                Leaf(n, o, d, backfaces, ref best, ref triangle, ref bary);
             }
             return triangle >= 0;
+        }
+
+        void Leaf(Node n, Vector3 o, Vector3 d, bool backfaces, ref float best, ref int triangle, ref Vector3 bary)
+        {
+            for (int i = n.start; i < n.start + n.count; i++)
+            {
+                int t = order[i];
+                Triangle(t, out Vector3 a, out Vector3 b, out Vector3 c);
+                if (Geo.RayTriangle(o, d, a, b, c, backfaces, out float dist, out float u, out float v) && dist <= best)
+                {
+                    best = dist; triangle = t; bary = new Vector3(1 - u - v, u, v);
+                }
+            }
+        }
+
+        /// <summary>The rare deep tree: the rest of a branch searched by recursion.</summary>
+        void Raycast2(Node n, Vector3 o, Vector3 d, bool backfaces, ref float best, ref int triangle, ref Vector3 bary)
+        {
+            if (!Slab(o, 1f / d.x, 1f / d.y, 1f / d.z, n.lo, n.hi, best)) return;
+            if (n.left < 0) { Leaf(n, o, d, backfaces, ref best, ref triangle, ref bary); return; }
+            Raycast2(nodes[n.left], o, d, backfaces, ref best, ref triangle, ref bary);
+            Raycast2(nodes[n.right], o, d, backfaces, ref best, ref triangle, ref bary);
+        }
+
+        /// <summary>Ray against a node box with the direction's reciprocals (infinite for zero parts).</summary>
+        static bool Slab(Vector3 o, float ix, float iy, float iz, Vector3 lo, Vector3 hi, float max)
+        {
+            float near = 0f, far = max;
+            if (!Axis(o.x, ix, lo.x, hi.x, ref near, ref far)) return false;
+            if (!Axis(o.y, iy, lo.y, hi.y, ref near, ref far)) return false;
+            return Axis(o.z, iz, lo.z, hi.z, ref near, ref far);
+        }
+
+        static bool Axis(float o, float inv, float lo, float hi, ref float near, ref float far)
+        {
+            if (float.IsInfinity(inv)) return o >= lo && o <= hi;
+            float t0 = (lo - o) * inv, t1 = (hi - o) * inv;
+            if (t0 > t1) (t0, t1) = (t1, t0);
+            if (t0 > near) near = t0;
+            if (t1 < far) far = t1;
+            return near <= far;
         }
     }
 

@@ -24,6 +24,7 @@ namespace UnityEngine
             public float depth, friction, bounce, maxImpulse = float.PositiveInfinity;
             public Vector3 targetVelocity, impulse, relative;
             public float jn;
+            public Vector3 friction3;
             public bool ignored;
         }
 
@@ -340,8 +341,12 @@ namespace UnityEngine
             Vector3 t = slide / speed;
             float kt = Effective(c.a, ra, t) + Effective(c.b, rb, t);
             if (kt <= 0) return;
-            float jt = Mathf.Min(speed / kt, c.friction * c.jn);
-            Vector3 f = -t * jt;
+            // Friction gathers over the iterations and stays within the cone of the normal impulse.
+            Vector3 total = c.friction3 - t * (speed / kt);
+            float most = c.friction * c.jn;
+            if (total.magnitude > most) total = total.normalized * most;
+            Vector3 f = total - c.friction3;
+            c.friction3 = total;
             Apply(c.a, ra, f); Apply(c.b, rb, -f);
             c.impulse += f;
         }

@@ -13,8 +13,8 @@ namespace UnityEngine
         internal Vector3? movePosition;
         internal Quaternion? moveRotation;
 
-        internal override void Attached() => PhysicsWorld.bodies.Add(this);
-        internal override void Detached() => PhysicsWorld.bodies.Remove(this);
+        internal override void Attached() { PhysicsWorld.bodies.Add(this); Broad.BodiesChanged(); }
+        internal override void Detached() { PhysicsWorld.bodies.Remove(this); Broad.BodiesChanged(); }
         internal bool Live => !destroyed && owner != null && owner.activeInHierarchy;
         internal bool Dynamic => !isKinematic && Live;
 

@@ -181,12 +181,12 @@ namespace UnityEngine.InputSystem.Controls
         public IntegerControl touchId => id;
         public TouchPhaseControl phase => stage;
         internal override float Actuation => pressed.Actuation;
-        internal override UnityEngine.InputSystem.LowLevel.TouchState Current => new UnityEngine.InputSystem.LowLevel.TouchState { touchId = id.stored, position = at.ReadValue(), delta = moved.ReadValue(), phase = stage.stored };
+        internal override UnityEngine.InputSystem.LowLevel.TouchState Current => new UnityEngine.InputSystem.LowLevel.TouchState { touchId = id.stored, position = at.Current, delta = moved.Current, phase = stage.stored };
 
         internal override void BeginUpdate()
         {
             moved.BeginUpdate();
-            if (stage.stored == UnityEngine.InputSystem.TouchPhase.Began) stage.stored = UnityEngine.InputSystem.TouchPhase.Stationary;
+            if (stage.stored == UnityEngine.InputSystem.TouchPhase.Began || stage.stored == UnityEngine.InputSystem.TouchPhase.Moved) stage.stored = UnityEngine.InputSystem.TouchPhase.Stationary;
             else if (stage.stored == UnityEngine.InputSystem.TouchPhase.Ended) stage.stored = UnityEngine.InputSystem.TouchPhase.None;
         }
 

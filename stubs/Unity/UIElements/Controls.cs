@@ -188,9 +188,9 @@ namespace UnityEngine.UIElements
                 if (float.IsNaN(v.y)) v.y = 0;
                 if (v == viewport.scroll) return;
                 viewport.scroll = v;
-                vertical.SetValueQuietly(v.y);
-                horizontal.SetValueQuietly(v.x);
                 Relayout();
+                vertical.Follow(v.y);
+                horizontal.Follow(v.x);
             }
         }
 
@@ -253,7 +253,14 @@ namespace UnityEngine.UIElements
             }
         }
 
-        internal void SetValueQuietly(float v) { at = v; bar.SetValueWithoutNotify(v); }
+        /// <summary>Takes the scroll view's offset as its value, telling valueChanged when it moved.</summary>
+        internal void Follow(float v)
+        {
+            if (v == at) return;
+            at = v;
+            bar.SetValueWithoutNotify(v);
+            valueChanged?.Invoke(v);
+        }
         public float highValue { get => high; set { high = value; bar.highValue = value; if (at > high) this.value = high; } }
         public float lowValue { get => low; set { low = value; bar.lowValue = value; if (at < low) this.value = low; } }
         public Slider slider => bar;

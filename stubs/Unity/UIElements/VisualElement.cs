@@ -130,10 +130,10 @@ namespace UnityEngine.UIElements
             Relayout();
         }
 
-        /// <summary>True when <paramref name="c"/> is this element or lies anywhere under it.</summary>
+        /// <summary>True when <paramref name="c"/> lies anywhere under this element.</summary>
         public bool Contains(VisualElement c)
         {
-            for (var e = c; e != null; e = e.hierarchyParent) if (e == this) return true;
+            for (var e = c?.hierarchyParent; e != null; e = e.hierarchyParent) if (e == this) return true;
             return false;
         }
 
@@ -155,8 +155,17 @@ namespace UnityEngine.UIElements
         internal void InsertChild(int i, VisualElement c)
         {
             if (c == null) throw new ArgumentNullException(nameof(c));
-            if (c.Contains(this)) throw new InvalidOperationException("An element can't be added under itself.");
-            if (c.hierarchyParent == this && children.IndexOf(c) < i) i--;
+            if (c == this || c.Contains(this)) throw new InvalidOperationException("An element can't be added under itself.");
+            if (c.hierarchyParent == this)
+            {
+                // A move among its siblings: the element stays on its panel.
+                int at = children.IndexOf(c);
+                children.RemoveAt(at);
+                if (at < i) i--;
+                children.Insert(Math.Max(0, Math.Min(i, children.Count)), c);
+                Relayout();
+                return;
+            }
             c.hierarchyParent?.RemoveChild(c);
             children.Insert(Math.Max(0, Math.Min(i, children.Count)), c);
             c.hierarchyParent = this;
