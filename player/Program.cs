@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 namespace Cyviro.Player
@@ -89,6 +90,7 @@ namespace Cyviro.Player
             return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
         }
 
+        /// <summary>002_Cyviro/Resources above the program or the working folder, else where it was built from.</summary>
         static string FindResources()
         {
             foreach (string start in new[] { AppContext.BaseDirectory, Environment.CurrentDirectory })
@@ -99,7 +101,9 @@ namespace Cyviro.Player
                     if (Directory.Exists(resources)) return resources;
                 }
             }
-            return null;
+            string built = typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+                .FirstOrDefault(a => a.Key == "Resources")?.Value;
+            return built != null && Directory.Exists(built) ? Path.GetFullPath(built) : null;
         }
     }
 }

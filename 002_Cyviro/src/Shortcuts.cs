@@ -34,6 +34,8 @@ static bool read, held;
 [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
 static void Begin()
  {
+  // Windows' own settings: elsewhere there is no user32 to ask.
+  if(!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))return;
   sticky.Size = toggle.Size                    = (uint)Marshal.SizeOf(typeof(Keys));
   filter.Size                                  = (uint)Marshal.SizeOf(typeof(FilterKeys));
 

@@ -74,10 +74,17 @@ namespace UnityEngine
 
         internal static void RaiseQuitting() { quitting?.Invoke(); PlayerPrefs.Save(); }
         internal static void RaiseFocus(bool focus) { isFocused = focus; focusChanged?.Invoke(focus); }
+        [ThreadStatic] static bool logging;
         internal static void RaiseLog(string message, string stack, LogType type)
         {
-            logMessageReceived?.Invoke(message, stack, type);
-            logMessageReceivedThreaded?.Invoke(message, stack, type);
+            if (logging) return; // a handler that logs does not call itself again
+            logging = true;
+            try
+            {
+                logMessageReceived?.Invoke(message, stack, type);
+                logMessageReceivedThreaded?.Invoke(message, stack, type);
+            }
+            finally { logging = false; }
         }
     }
 
@@ -86,13 +93,13 @@ namespace UnityEngine
         static readonly object gate = new();
         public static bool isDebugBuild => false;
 
-        static void Write(LogType type, string message, string stack = "")
+        static void Write(LogType type, string message, string stack = "", string shown = null)
         {
             lock (gate)
             {
                 TextWriter w = type == LogType.Log ? Console.Out : Console.Error;
                 string tag = type switch { LogType.Warning => "Warning: ", LogType.Error => "Error: ", LogType.Exception => "Exception: ", LogType.Assert => "Assert: ", _ => "" };
-                w.WriteLine(tag + message);
+                w.WriteLine(tag + (shown ?? message));
             }
             Application.RaiseLog(message, stack, type);
         }
@@ -103,8 +110,8 @@ namespace UnityEngine
         public static void LogWarning(object m, Object c) => LogWarning(m);
         public static void LogError(object m) => Write(LogType.Error, m?.ToString() ?? "Null");
         public static void LogError(object m, Object c) => LogError(m);
-        public static void LogException(Exception e) => Write(LogType.Exception, e.GetType().Name + ": " + e.Message, e.StackTrace ?? "");
-        public static void LogException(Exception e, Object c) => Write(LogType.Exception, e.ToString(), e.StackTrace ?? "");
+        public static void LogException(Exception e) => Write(LogType.Exception, e.GetType().Name + ": " + e.Message, e.StackTrace ?? "", e.ToString());
+        public static void LogException(Exception e, Object c) => LogException(e);
         public static void LogFormat(string f, params object[] a) => Log(string.Format(CultureInfo.InvariantCulture, f, a));
         public static void LogWarningFormat(string f, params object[] a) => LogWarning(string.Format(CultureInfo.InvariantCulture, f, a));
         public static void LogErrorFormat(string f, params object[] a) => LogError(string.Format(CultureInfo.InvariantCulture, f, a));

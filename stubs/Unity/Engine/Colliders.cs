@@ -30,7 +30,7 @@ namespace UnityEngine
         internal long filedAt = long.MinValue;
         internal List<long> filed;
         internal override void Attached() { PhysicsWorld.colliders.Add(this); Broad.Added(this); }
-        internal override void Detached() { PhysicsWorld.colliders.Remove(this); Broad.Removed(this); }
+        internal override void Detached() => Broad.Removed(this);
 
         /// <summary>Takes part in physics now: enabled, alive and in an active GameObject.</summary>
         internal bool Live => on && !destroyed && owner != null && owner.activeInHierarchy;

@@ -89,6 +89,7 @@ namespace UnityEngine
         public static void Label(Rect r, GUIContent t, GUIStyle s) { }
         public static bool Button(Rect r, string t) => false;
         public static bool Button(Rect r, string t, GUIStyle s) => false;
+        public static bool Button(Rect r, GUIContent t, GUIStyle s) => false;
         public static void Box(Rect r, GUIContent t, GUIStyle s) { }
         public static void Box(Rect r, string t) { }
         public static void DrawTexture(Rect r, Texture t) { }
@@ -140,6 +141,7 @@ namespace UnityEngine
         public static TouchScreenKeyboard Open(string t) => Open(t, TouchScreenKeyboardType.Default);
         public static TouchScreenKeyboard Open(string t, TouchScreenKeyboardType k) => Open(t, k, true, false, false);
         public static TouchScreenKeyboard Open(string t, TouchScreenKeyboardType k, bool a, bool m, bool s) => new() { text = t, active = true };
+        public static TouchScreenKeyboard Open(string t, TouchScreenKeyboardType k, bool a, bool m, bool s, bool alert, string placeholder) => Open(t, k, a, m, s);
         public string text { get; set; } public bool active { get; set; } public Status status => active ? Status.Visible : Status.Done;
         public static bool isSupported => false; public static bool visible => false; public static Rect area => Rect.zero; public static bool hideInput { get; set; }
     }

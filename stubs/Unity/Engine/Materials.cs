@@ -119,6 +119,7 @@ namespace UnityEngine
         public float GetFloat(string n) => GetFloat(Shader.PropertyToID(n));
         public float GetFloat(int n) => props.Take(n, 0f);
         public Vector4 GetVector(int n) => props.Take(n, Vector4.zero);
+        public Vector4 GetVector(string n) => GetVector(Shader.PropertyToID(n));
         public Texture GetTexture(int n) => props.Take<Texture>(n, null);
         public Texture GetTexture(string n) => GetTexture(Shader.PropertyToID(n));
         public string[] GetTexturePropertyNames() => Array.Empty<string>();

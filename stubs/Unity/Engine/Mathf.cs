@@ -52,6 +52,7 @@ namespace UnityEngine
             return output;
         }
         public static float SmoothDampAngle(float a, float b, ref float v, float t) => SmoothDamp(a, a + DeltaAngle(a, b), ref v, t);
+        public static float SmoothDampAngle(float a, float b, ref float v, float t, float m, float dt) => SmoothDamp(a, a + DeltaAngle(a, b), ref v, t, m, dt);
         public static float MoveTowards(float a, float b, float d) => Abs(b - a) <= d ? b : a + MathF.Sign(b - a) * d;
         public static float MoveTowardsAngle(float a, float b, float d)
         {

@@ -117,17 +117,30 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetVertices(Vector3[] v) => vertices = v;
+        public void SetVertices(List<Vector3> inVertices, int start, int length, UnityEngine.Rendering.MeshUpdateFlags flags = default)
+        {
+            // Writes that range of the list over the vertices (growing them as needed).
+            var all = new List<Vector3>(verts);
+            while (all.Count < start + length) all.Add(Vector3.zero);
+            for (int i = 0; i < length; i++) all[start + i] = inVertices[start + i];
+            verts = all.ToArray();
+            RecalculateBounds();
+            Changed();
+        }
         public void SetNormals(List<Vector3> v) => normals = v.ToArray();
         public void SetNormals(Vector3[] v) => normals = v;
         public void SetTangents(List<Vector4> t) => tangents = t.ToArray();
         public void SetUVs(int c, List<Vector2> v) { if (c == 0) uv = v.ToArray(); else if (c == 1) uv2 = v.ToArray(); }
         public void SetUVs(int c, List<Vector4> v) => SetUVs(c, v.Select(x => new Vector2(x.x, x.y)).ToList());
+        public void SetUVs(int c, Vector2[] v) => SetUVs(c, new List<Vector2>(v));
         public void SetColors(List<Color> v) => colors = v.ToArray();
         public void SetColors(List<Color32> v) => colors32 = v.ToArray();
         public void SetTriangles(List<int> t, int s) => SetIndices(t.ToArray(), MeshTopology.Triangles, s);
         public void SetTriangles(int[] t, int s) => SetIndices(t, MeshTopology.Triangles, s);
         public void SetTriangles(List<int> t, int s, bool calculateBounds) => SetIndices(t.ToArray(), MeshTopology.Triangles, s);
         public void SetIndices(List<int> i, MeshTopology t, int s) => SetIndices(i.ToArray(), t, s);
+        public void SetIndices(List<int> i, MeshTopology t, int s, bool calculateBounds, int baseVertex = 0) => SetIndices(i.ToArray(), t, s, calculateBounds, baseVertex);
+        public void SetIndices(int[] i, MeshTopology t, int s, bool calculateBounds, int baseVertex = 0) => SetIndices(baseVertex == 0 ? i : i.Select(x => x + baseVertex).ToArray(), t, s);
         public void SetIndices(int[] i, MeshTopology t, int s)
         {
             if (s >= subs.Count) subMeshCount = s + 1;
@@ -142,6 +155,7 @@ namespace UnityEngine
         public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(verts); }
         public void GetNormals(List<Vector3> v) { v.Clear(); v.AddRange(norms); }
         public void GetUVs(int c, List<Vector2> v) { v.Clear(); v.AddRange(c == 0 ? uv0 : c == 1 ? uv1 : Array.Empty<Vector2>()); }
+        public void GetUVs(int c, List<Vector4> v) { v.Clear(); v.AddRange((c == 0 ? uv0 : c == 1 ? uv1 : Array.Empty<Vector2>()).Select(x => new Vector4(x.x, x.y, 0, 0))); }
         public void GetColors(List<Color> v) { v.Clear(); v.AddRange(cols); }
         public MeshTopology GetTopology(int i) => subs[i].topology;
 
@@ -155,14 +169,16 @@ namespace UnityEngine
         }
         public void SetSubMesh(int i, UnityEngine.Rendering.SubMeshDescriptor d, UnityEngine.Rendering.MeshUpdateFlags f = default) { if (i >= subs.Count) subMeshCount = i + 1; }
 
-        public void CombineMeshes(CombineInstance[] c) => CombineMeshes(c, true, true, false);
-        public void CombineMeshes(CombineInstance[] c, bool merge) => CombineMeshes(c, merge, true, false);
-        public void CombineMeshes(CombineInstance[] c, bool merge, bool useMatrices) => CombineMeshes(c, merge, useMatrices, false);
-        public void CombineMeshes(CombineInstance[] c, bool merge, bool useMatrices, bool lightmaps)
+        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true, false);
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true, false);
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices) => CombineMeshes(combine, mergeSubMeshes, useMatrices, false);
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices, bool hasLightmapData)
         {
             var v = new List<Vector3>(); var n = new List<Vector3>(); var u = new List<Vector2>(); var col = new List<Color>();
             var lists = new List<(List<int> indices, MeshTopology topology)>();
             bool anyNormals = false, anyUV = false, anyColors = false;
+            bool merge = mergeSubMeshes;
+            CombineInstance[] c = combine;
             foreach (CombineInstance ci in c) { if (ci.mesh == null) continue; anyNormals |= ci.mesh.norms.Length > 0; anyUV |= ci.mesh.uv0.Length > 0; anyColors |= ci.mesh.cols.Length > 0; }
             foreach (CombineInstance ci in c)
             {

@@ -45,6 +45,13 @@ namespace UnityEngine
             t?.SetParent(p, false);
             return copy;
         }
+        public static T Instantiate<T>(T o, Transform p, bool worldPositionStays) where T : Object
+        {
+            T copy = Instantiate(o);
+            Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
+            t?.SetParent(p, worldPositionStays);
+            return copy;
+        }
         public static T Instantiate<T>(T o, Vector3 p, Quaternion r) where T : Object
         {
             T copy = Instantiate(o);
@@ -89,6 +96,7 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode m) where T : Object => FindAll<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive i, FindObjectsSortMode m) where T : Object => FindAll<T>(i == FindObjectsInactive.Include).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsInactive i) where T : Object => FindAll<T>(i == FindObjectsInactive.Include).ToArray();
 
         internal static IEnumerable<T> FindAll<T>(bool inactive) where T : Object
         {

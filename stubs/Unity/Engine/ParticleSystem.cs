@@ -64,7 +64,11 @@ namespace UnityEngine
         public void Pause() { paused = true; }
         public void Emit(int n) { count = Math.Min(count + Math.Max(0, n), main.maxParticles); playing = true; }
         public void Emit(EmitParams p, int n) => Emit(n);
-        public void Simulate(float t) { clock += t; }
+        public void Simulate(float t) => Simulate(t, true, false, true);
+        public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
+        {
+            foreach (var p in Family(withChildren)) { if (restart) { p.clock = 0; p.count = 0; } p.clock += t; p.playing = true; p.paused = true; }
+        }
         public int GetParticles(Particle[] p) => Math.Min(count, p.Length);
         public void SetParticles(Particle[] p, int n) => count = Math.Max(0, n);
 

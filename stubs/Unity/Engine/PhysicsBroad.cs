@@ -1,7 +1,7 @@
 // Stand-in for Unity: the physics world's broad phase. Colliders are filed in a grid of 8 m cells over x/z, brought up
 // to date once per physics step (like Unity, where moved transforms reach the physics at the step) by refiling only
-// those whose transform or mesh changed; colliders on bodies, colliders added since and very large ones are always
-// handed out as candidates.
+// the colliders under transforms that moved; colliders on bodies, colliders added since and very large ones are
+// always handed out as candidates.
 using System;
 using System.Collections.Generic;
 
@@ -14,14 +14,18 @@ namespace UnityEngine
         static readonly Dictionary<long, List<Collider>> cells = new();
         static readonly HashSet<Collider> always = new();
         static readonly List<Collider> added = new();
+        static readonly HashSet<Transform> moved = new();
+        static readonly List<MeshCollider> meshes = new();
         static int builtAt = int.MinValue;
-        static bool refile = true;
+        static bool everything = true;
         static int query;
 
-        public static void Added(Collider c) { added.Add(c); refile = true; }
-        public static void Removed(Collider c) { Unfile(c); always.Remove(c); added.Remove(c); }
+        public static void Added(Collider c) { added.Add(c); if (c is MeshCollider m) meshes.Add(m); }
+        public static void Removed(Collider c) { Unfile(c); always.Remove(c); added.Remove(c); if (c is MeshCollider m) meshes.Remove(m); }
         /// <summary>A body came or went: every collider is filed again at the next step.</summary>
-        public static void BodiesChanged() { refile = true; foreach (Collider c in PhysicsWorld.colliders) c.filedAt = long.MinValue; }
+        public static void BodiesChanged() => everything = true;
+        /// <summary>A transform moved: the colliders under it are filed again at the next step.</summary>
+        public static void Moved(Transform t) { if (PhysicsWorld.colliders.Count > 0) moved.Add(t); }
 
         static long Key(int x, int z) => ((long)x << 32) ^ (uint)z;
 
@@ -60,14 +64,24 @@ namespace UnityEngine
 
         static void Ensure()
         {
-            if (builtAt == PhysicsWorld.steps && !refile) return;
-            if (builtAt != PhysicsWorld.steps)
-            {
-                foreach (Collider c in PhysicsWorld.colliders) File(c);
-                added.Clear();
-            }
+            if (builtAt == PhysicsWorld.steps) return;
             builtAt = PhysicsWorld.steps;
-            refile = false;
+            if (everything)
+            {
+                everything = false;
+                foreach (Collider c in PhysicsWorld.colliders) { c.filedAt = long.MinValue; File(c); }
+            }
+            else
+            {
+                foreach (Transform t in moved)
+                {
+                    if (t) foreach (Collider c in t.GetComponentsInChildren<Collider>(true)) File(c);
+                }
+                foreach (Collider c in added) if (c) File(c);
+                foreach (MeshCollider c in meshes) File(c);
+            }
+            moved.Clear();
+            added.Clear();
         }
 
         /// <summary>The colliders that may meet a box (each once); callers still test them exactly.</summary>

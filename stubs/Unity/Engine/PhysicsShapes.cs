@@ -298,6 +298,7 @@ namespace UnityEngine
         // Nodes: bounds, and either two children or a range of triangle order entries.
         readonly List<Node> nodes = new();
         readonly int[] order;
+        float[] keys;
 
         struct Node { public Vector3 lo, hi; public int left, right, start, count; }
 
@@ -315,7 +316,9 @@ namespace UnityEngine
             for (int i = 0; i < count; i++) order[i] = i;
             var centres = new Vector3[count];
             for (int i = 0; i < count; i++) centres[i] = (verts[tris[i * 3]] + verts[tris[i * 3 + 1]] + verts[tris[i * 3 + 2]]) / 3f;
+            keys = new float[count];
             if (count > 0) Build(0, count, centres);
+            keys = null;
             bounds = count == 0 ? new Bounds() : Box(nodes[0]);
         }
 
@@ -344,7 +347,8 @@ namespace UnityEngine
             if (count <= 8) return index;
             Vector3 span = chi - clo;
             int axis = span.x > span.y && span.x > span.z ? 0 : span.y > span.z ? 1 : 2;
-            Array.Sort(order, start, count, Comparer<int>.Create((p, q) => centres[p][axis].CompareTo(centres[q][axis])));
+            for (int i = start; i < start + count; i++) keys[i] = axis == 0 ? centres[order[i]].x : axis == 1 ? centres[order[i]].y : centres[order[i]].z;
+            Array.Sort(keys, order, start, count);
             int half = count / 2;
             node.left = Build(start, half, centres);
             node.right = Build(start + half, count - half, centres);

@@ -177,7 +177,22 @@ namespace UnityEngine
             return v;
         }
 
-        static Vector3 PointVelocity(Rigidbody b, Vector3 p) => b == null ? Vector3.zero : b.GetPointVelocity(p);
+        static Vector3 PointVelocity(Rigidbody b, Vector3 p) => b == null ? Vector3.zero : b.linearVelocity + Vector3.Cross(b.angularVelocity, p - b.solveCom);
+
+        /// <summary>Fixes each body's centre of mass and inertia for the step, so the solver need not work them out again.</summary>
+        static void Freeze(Rigidbody b)
+        {
+            b.solveCom = b.worldCenterOfMass;
+            b.solveAxes = b.transform.rotation * b.inertiaTensorRotation;
+            Vector3 i = b.inertiaTensor;
+            b.solveInverse = b.isKinematic ? Vector3.zero : new Vector3(1f / Mathf.Max(i.x, 1e-6f), 1f / Mathf.Max(i.y, 1e-6f), 1f / Mathf.Max(i.z, 1e-6f));
+        }
+
+        static Vector3 InverseInertia(Rigidbody b, Vector3 v)
+        {
+            Vector3 local = Quaternion.Inverse(b.solveAxes) * v;
+            return b.solveAxes * Vector3.Scale(local, b.solveInverse);
+        }
 
         public static void Step(float dt)
         {
@@ -216,7 +231,11 @@ namespace UnityEngine
                 b.movePosition = null; b.moveRotation = null;
             }
 
+            var qsw = System.Diagnostics.Stopwatch.StartNew();
+            foreach (Rigidbody b in live) Freeze(b);
+            PlayerLoop.Add("[p.freeze]", qsw.Elapsed.TotalMilliseconds); qsw.Restart();
             List<Contact> contacts = FindContacts(live);
+            PlayerLoop.Add("[p.find]", qsw.Elapsed.TotalMilliseconds); qsw.Restart(); PlayerLoop.Add("[p.count]", contacts.Count); if (steps % 100 == 0 && Environment.GetEnvironmentVariable("ENGINE_PROFILE") != null) foreach (var g in contacts.GroupBy(c => c.a.name + " | " + c.ca.GetType().Name + " vs " + c.cb.name + " " + c.cb.GetType().Name)) Console.Error.WriteLine($"CONTACT step{steps} {g.Count()} {g.Key} depth={g.Max(c => c.depth):F3} n={g.First().normal}"); PlayerLoop.Add("[p.bodies]", live.Length);
             Modify(contacts);
             contacts.RemoveAll(c => c.ignored);
 
@@ -248,8 +267,10 @@ namespace UnityEngine
                 b.transform.SetPositionAndRotation(com + shift - r * local, r);
                 moved[b] = shift;
             }
+            PlayerLoop.Add("[p.solve+integrate]", qsw.Elapsed.TotalMilliseconds); qsw.Restart();
             PushOut(contacts, moved, dt);
             Report(contacts);
+            PlayerLoop.Add("[p.report]", qsw.Elapsed.TotalMilliseconds);
         }
 
         static bool Solid(Collider c, out Rigidbody body)
@@ -307,20 +328,20 @@ namespace UnityEngine
         static float Effective(Rigidbody body, Vector3 r, Vector3 n)
         {
             if (body == null || body.isKinematic) return 0f;
-            return 1f / body.mass + Vector3.Dot(n, Vector3.Cross(body.InverseInertia(Vector3.Cross(r, n)), r));
+            return 1f / body.mass + Vector3.Dot(n, Vector3.Cross(InverseInertia(body, Vector3.Cross(r, n)), r));
         }
 
         static void Apply(Rigidbody body, Vector3 r, Vector3 impulse)
         {
             if (body == null || body.isKinematic) return;
             body.linearVelocity = Frozen(body.linearVelocity + impulse / body.mass, body.constraints, 0);
-            Vector3 w = Frozen(body.angularVelocity + body.InverseInertia(Vector3.Cross(r, impulse)), body.constraints, 3);
+            Vector3 w = Frozen(body.angularVelocity + InverseInertia(body, Vector3.Cross(r, impulse)), body.constraints, 3);
             body.angularVelocity = w.magnitude > body.maxAngularVelocity ? w.normalized * body.maxAngularVelocity : w;
         }
 
         static void Solve(Contact c)
         {
-            Vector3 ra = c.point - c.a.worldCenterOfMass, rb = c.b != null ? c.point - c.b.worldCenterOfMass : Vector3.zero;
+            Vector3 ra = c.point - c.a.solveCom, rb = c.b != null ? c.point - c.b.solveCom : Vector3.zero;
             Vector3 rel = PointVelocity(c.a, c.point) - PointVelocity(c.b, c.point) - c.targetVelocity;
             float vn = Vector3.Dot(rel, c.normal);
             float k = Effective(c.a, ra, c.normal) + Effective(c.b, rb, c.normal);

@@ -300,6 +300,13 @@ namespace UnityEngine
     }
     public enum CubemapFace
     {
+        Unknown=-1,
+        PositiveX=0,
+        NegativeX=1,
+        PositiveY=2,
+        NegativeY=3,
+        PositiveZ=4,
+        NegativeZ=5,
     }
     public enum GradientMode
     {

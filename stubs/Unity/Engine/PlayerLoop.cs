@@ -40,10 +40,11 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>A method of that name with no parameters or with one, declared on the script or a base below the engine's.</summary>
+        /// <summary>A method of that name with no parameters or with one, declared on the script or a base above MonoBehaviour/ScriptableObject.</summary>
         MethodInfo Find(string name)
         {
-            for (Type t = type; t != null && t.Assembly != typeof(Messages).Assembly; t = t.BaseType)
+            for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component)
+                && t != typeof(ScriptableObject) && t != typeof(Object) && t != typeof(object); t = t.BaseType)
             {
                 foreach (MethodInfo m in t.GetMethods(Flags))
                 {
@@ -86,9 +87,18 @@ namespace UnityEngine
         public static long NextSequence() => ++sequence;
 
         /// <summary>Calls a message, logging what it throws as Unity does; an IEnumerator result runs as a coroutine.</summary>
+        public static readonly Dictionary<string, double> Prof = new();
+        static readonly bool profiling = Environment.GetEnvironmentVariable("ENGINE_PROFILE") != null;
+        public static void Add(string k, double ms) { Prof.TryGetValue(k, out double v); Prof[k] = v + ms; }
         public static object Call(object target, MethodInfo m, object arg = null)
         {
             if (m == null) return null;
+            var sw = profiling ? System.Diagnostics.Stopwatch.StartNew() : null;
+            try { return CallRaw(target, m, arg); }
+            finally { if (sw != null) Add(target?.GetType().Name + "." + m.Name, sw.Elapsed.TotalMilliseconds); }
+        }
+        static object CallRaw(object target, MethodInfo m, object arg)
+        {
             try
             {
                 object result = m.Invoke(target, m.GetParameters().Length == 0 ? null : new[] { arg });
@@ -192,7 +202,6 @@ namespace UnityEngine
             go.transform.Detached();
             go.transform.destroyed = true;
             go.destroyed = true;
-            GameObject.all.Remove(go);
         }
 
         static void DestroyComponent(Component c, bool alone)
@@ -204,7 +213,6 @@ namespace UnityEngine
                 StopCoroutines(mb, null);
                 CancelInvoke(mb, null);
                 if (mb.awoken) Call(mb, Messages.For(mb.GetType()).OnDestroy);
-                scripts.Remove(mb);
                 orderDirty = true;
             }
             c.destroyed = true;
@@ -309,6 +317,7 @@ namespace UnityEngine
         {
             if (orderDirty)
             {
+                scripts.RemoveAll(s => s.destroyed);
                 ordered = scripts.OrderBy(s => s.order).ThenBy(s => s.sequence).ToArray();
                 orderDirty = false;
             }
@@ -354,6 +363,7 @@ namespace UnityEngine
         public static void Frame(float dt)
         {
             Time.BeginFrame(dt);
+            StandIn.RaiseBeforeFrame();
             QueueLateStarts();
             RunStarts();
 
@@ -363,7 +373,9 @@ namespace UnityEngine
                 Time.BeginFixedStep();
                 RunStarts();
                 Each(m => m.FixedUpdate);
+                var psw = System.Diagnostics.Stopwatch.StartNew();
                 if (Physics.simulationMode == SimulationMode.FixedUpdate) PhysicsWorld.Step(Time.fixedDeltaTime);
+                Add("[physics]", psw.Elapsed.TotalMilliseconds);
                 ResumeCoroutines(co => co.waitingOn is WaitForFixedUpdate);
                 Time.EndFixedStep();
             }
@@ -371,7 +383,9 @@ namespace UnityEngine
             RunStarts();
             if (Physics.simulationMode == SimulationMode.Update) PhysicsWorld.Step(Time.deltaTime);
             Each(m => m.Update);
+            var csw = System.Diagnostics.Stopwatch.StartNew();
             ResumeCoroutines(AfterUpdate);
+            Add("[coroutines]", csw.Elapsed.TotalMilliseconds);
             RunInvocations();
             Each(m => m.LateUpdate);
             Event.BeginRepaint();
@@ -396,11 +410,14 @@ namespace UnityEngine
                 foreach (var (target, _) in due) DestroyNow(target);
             }
             destroyQueue.RemoveAll(d => !Object.Alive(d.target));
+            GameObject.all.RemoveAll(g => g.destroyed);
+            PhysicsWorld.colliders.RemoveAll(c => c.destroyed);
         }
 
         /// <summary>Tells every script the application is quitting (OnApplicationQuit), then raises Application.quitting.</summary>
         public static void Quit()
         {
+            if (profiling) foreach (var kv in Prof.OrderByDescending(k => k.Value).Take(40)) Console.Error.WriteLine($"PROF {kv.Value,10:F0} ms {kv.Key}");
             foreach (MonoBehaviour mb in Ordered())
             {
                 if (!mb.destroyed) Call(mb, Messages.For(mb.GetType()).OnApplicationQuit);

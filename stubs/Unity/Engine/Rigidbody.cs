@@ -11,6 +11,8 @@ namespace UnityEngine
         Quaternion inertiaRotation = Quaternion.identity;
         internal Vector3 force, torque, velocityChange, spinChange;
         internal Vector3? movePosition;
+        internal Vector3 solveCom, solveInverse;
+        internal Quaternion solveAxes = Quaternion.identity;
         internal Quaternion? moveRotation;
 
         internal override void Attached() { PhysicsWorld.bodies.Add(this); Broad.BodiesChanged(); }

@@ -38,6 +38,10 @@ namespace UnityEngine
         public static readonly List<string> OpenedUrls = new();
 
         internal static Action sceneSetUp;
+
+        /// <summary>Raised at the start of every frame, after Time has advanced and before any script runs (input devices update here).</summary>
+        public static event Action BeforeFrame;
+        internal static void RaiseBeforeFrame() => BeforeFrame?.Invoke();
         internal static readonly Dictionary<string, Object> assets = new();
         internal static readonly List<(Type type, Func<string, Object> load)> loaders = new();
 

@@ -24,11 +24,11 @@ namespace UnityEngine
         Color[] pixels;
         TextureFormat kind;
 
-        public Texture2D(int w, int h) : this(w, h, TextureFormat.RGBA32, true) { }
-        public Texture2D(int w, int h, TextureFormat f, bool m) : this(w, h, f, m, false) { }
-        public Texture2D(int w, int h, TextureFormat f, bool m, bool l)
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            width = Math.Max(1, w); height = Math.Max(1, h); kind = f; mipmapCount = m ? 1 + (int)Math.Log2(Math.Max(width, height)) : 1;
+            this.width = Math.Max(1, width); this.height = Math.Max(1, height); kind = textureFormat; mipmapCount = mipChain ? 1 + (int)Math.Log2(Math.Max(this.width, this.height)) : 1;
             pixels = new Color[width * height];
         }
         internal override void OnCloned() => pixels = (Color[])pixels.Clone();
@@ -57,7 +57,7 @@ namespace UnityEngine
             Color a = Color.LerpUnclamped(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx), b = Color.LerpUnclamped(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx);
             return Color.LerpUnclamped(a, b, fy);
         }
-        public void Apply() { } public void Apply(bool m) { } public void Apply(bool m, bool r) { }
+        public void Apply() { } public void Apply(bool updateMipmaps) { } public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         /// <summary>Nothing is rendered, so what is read back is clear black.</summary>
         public void ReadPixels(Rect r, int x, int y)
         {
@@ -68,6 +68,7 @@ namespace UnityEngine
         {
             for (int i = 0; i < pixels.Length && i * 4 + 3 < d.Length; i++) pixels[i] = new Color32(d[i * 4], d[i * 4 + 1], d[i * 4 + 2], d[i * 4 + 3]);
         }
+        public void SetPixelData<T>(T[] d, int m, int sourceDataStartIndex) => SetPixelData(d[sourceDataStartIndex..], m);
         public void SetPixelData<T>(T[] d, int m)
         {
             if (d is Color32[] c32) SetPixels32(c32);
@@ -195,7 +196,20 @@ namespace UnityEngine
     }
 
     public partial class Texture3D : Texture { }
-    public partial class Cubemap : Texture { }
+    /// <summary>Six faces of pixels, kept like Texture2D's.</summary>
+    public partial class Cubemap : Texture
+    {
+        readonly Color[][] faces = new Color[6][];
+        public Cubemap(int width, TextureFormat textureFormat, bool mipChain)
+        {
+            this.width = height = Math.Max(1, width);
+            for (int i = 0; i < 6; i++) faces[i] = new Color[this.width * this.width];
+        }
+        public void SetPixels(Color[] colors, CubemapFace face) => Array.Copy(colors, faces[(int)face], Math.Min(colors.Length, faces[(int)face].Length));
+        public Color[] GetPixels(CubemapFace face) => (Color[])faces[(int)face].Clone();
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+    }
 
     public partial class RenderTexture : Texture
     {
@@ -224,13 +238,16 @@ namespace UnityEngine
         public void GenerateMips() { }
         public void DiscardContents() { }
         public static RenderTexture GetTemporary(int w, int h, int d) => new(w, h, d);
+        public static RenderTexture GetTemporary(int w, int h, int d, RenderTextureFormat f, RenderTextureReadWrite rw) => new(w, h, d, f);
         public static void ReleaseTemporary(RenderTexture r) => r?.Release();
     }
 
     public partial struct RenderTextureDescriptor
     {
         public RenderTextureDescriptor(int w, int h) : this(w, h, RenderTextureFormat.ARGB32, 0) { }
-        public RenderTextureDescriptor(int w, int h, RenderTextureFormat f, int d) { width = w; height = h; colorFormat = f; depthBufferBits = d; msaaSamples = 1; }
+        public RenderTextureDescriptor(int w, int h, RenderTextureFormat f, int d) : this() { width = w; height = h; colorFormat = f; depthBufferBits = d; msaaSamples = 1; }
+        public RenderTextureDescriptor(int w, int h, UnityEngine.Experimental.Rendering.GraphicsFormat f, int d) : this() { width = w; height = h; graphicsFormat = f; depthBufferBits = d; msaaSamples = 1; }
+        public UnityEngine.Experimental.Rendering.GraphicsFormat graphicsFormat { get; set; }
         public int width { get; set; } public int height { get; set; } public int depthBufferBits { get; set; } public int msaaSamples { get; set; }
         public RenderTextureFormat colorFormat { get; set; }
     }

@@ -1,11 +1,13 @@
-// Stand-in for Unity: Time, advanced by the player loop with the frame time the start gives (or captureDeltaTime).
+// Stand-in for Unity: Time, advanced by the player loop with the frame time the start gives (or captureDeltaTime);
+// realtimeSinceStartup is the wall clock.
 using System;
 
 namespace UnityEngine
 {
     public static partial class Time
     {
-        static double now, unscaledNow, fixedNow, levelLoadedAt, realNow;
+        static double now, unscaledNow, fixedNow, levelLoadedAt;
+        static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         static float delta, unscaledDelta, smoothDelta = 1f / 60f;
         static int frames;
         static bool inFixed;
@@ -32,9 +34,9 @@ namespace UnityEngine
         public static bool inFixedTimeStep => inFixed;
         public static int frameCount => frames;
         public static float smoothDeltaTime => smoothDelta;
-        /// <summary>Real time here is the loop's own clock (the sum of frame times), so runs repeat exactly.</summary>
-        public static float realtimeSinceStartup => (float)realNow;
-        public static double realtimeSinceStartupAsDouble => realNow;
+        /// <summary>The wall clock, as in Unity (waits on it last real seconds); game and unscaled time follow the fixed frame time.</summary>
+        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
+        public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
         public static float timeSinceLevelLoad => (float)(now - levelLoadedAt);
 
         internal static void BeginFrame(float dt)
@@ -42,7 +44,6 @@ namespace UnityEngine
             float step = captureDeltaTime > 0 ? captureDeltaTime : dt;
             unscaledDelta = step;
             unscaledNow += step;
-            realNow += step;
             delta = Math.Min(step, maximumDeltaTime) * timeScale;
             now += delta;
             smoothDelta += (delta - smoothDelta) * 0.2f;

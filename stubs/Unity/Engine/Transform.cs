@@ -18,7 +18,7 @@ namespace UnityEngine
         public Vector3 localScale { get => localScl; set { localScl = value; Moved(); } }
         public bool hasChanged { get; set; }
         internal int version;
-        void Moved() { hasChanged = true; version++; }
+        void Moved() { hasChanged = true; version++; Broad.Moved(this); }
         /// <summary>Changes whenever this transform or a parent moves (the physics caches world shapes by it).</summary>
         internal long ChainVersion() { long v = 0; for (Transform t = this; t != null; t = t.parentRaw) v += t.version + ((long)t.id << 20); return v; }
 
