@@ -2,9 +2,11 @@
 // one scene (the arena object and its key light) in code, runs the [RuntimeInitializeOnLoadMethod] methods around
 // the scene load, then the player loop until Application.Quit. The game reads its flags from the command line.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using UnityEngine;
 
 namespace Cyviro.Player
@@ -48,12 +50,30 @@ namespace Cyviro.Player
                 .OrderBy(f => f, StringComparer.Ordinal)
                 .Select(f => new ArenaEntry { Arena = Resources.Load<TextAsset>("Places/" + Path.GetFileNameWithoutExtension(f)) })
                 .Prepend(new ArenaEntry()).ToArray();
-            looks = new[] { Asset<WorldLook>("CityNight") };
+            // The city's look, and one with the walking dead on its streets, which a Hitzom match plays in.
+            var hitzom = Asset<WorldLook>("Hitzom");
+            hitzom.Walkers = 80;
+            looks = new[] { Asset<WorldLook>("CityNight"), hitzom };
             powerUps = Asset<PowerUpCatalog>("PowerUpCatalog");
 
             StandIn.SetScene(LayOutScene);
             StandIn.Boot(typeof(PrototypeArena).Assembly);
-            return StandIn.RunUntilQuit();
+            // The player loop on the clock: each frame's time is what the frame before took, as a player's is, and
+            // a frame is held to a 60 Hz display's at the shortest.
+            // Ctrl+C closes the game as closing its window would.
+            Console.CancelKeyPress += (_, e) => { e.Cancel = true; Application.Quit(); };
+            StandIn.Paced = false;
+            var clock = Stopwatch.StartNew();
+            while (!StandIn.QuitRequested)
+            {
+                clock.Restart();
+                StandIn.Frame();
+                double took = clock.Elapsed.TotalSeconds, shortest = 1.0 / 60.0;
+                if (took < shortest) Thread.Sleep(TimeSpan.FromSeconds(shortest - took));
+                StandIn.FrameTime = (float)Math.Max(shortest, took);
+            }
+            StandIn.Quit();
+            return StandIn.ExitCode;
         }
 
         /// <summary>The scene: the arena with its Inspector fields, and its child directional light.</summary>

@@ -22,8 +22,12 @@ namespace UnityEngine
 
         public static void Added(Collider c) { added.Add(c); if (c is MeshCollider m) meshes.Add(m); }
         public static void Removed(Collider c) { Unfile(c); always.Remove(c); added.Remove(c); if (c is MeshCollider m) meshes.Remove(m); }
-        /// <summary>A body came or went: every collider is filed again at the next step.</summary>
-        public static void BodiesChanged() => everything = true;
+        /// <summary>A body came or went: the colliders under it are filed again at the next step.</summary>
+        public static void BodyChanged(Rigidbody body)
+        {
+            foreach (Collider c in body.GetComponentsInChildren<Collider>(true)) c.filedAt = long.MinValue;
+            moved.Add(body.transform);
+        }
         /// <summary>A transform moved: the colliders under it are filed again at the next step.</summary>
         public static void Moved(Transform t) { if (PhysicsWorld.colliders.Count > 0) moved.Add(t); }
 

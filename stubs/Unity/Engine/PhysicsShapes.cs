@@ -564,7 +564,7 @@ namespace UnityEngine
             return true;
         }
 
-        static float Project(Vector3[] pts, Vector3 axis, out float max)
+        static float Project(ReadOnlySpan<Vector3> pts, Vector3 axis, out float max)
         {
             float min = float.PositiveInfinity; max = float.NegativeInfinity;
             foreach (Vector3 p in pts) { float d = Vector3.Dot(p, axis); if (d < min) min = d; if (d > max) max = d; }
@@ -572,7 +572,7 @@ namespace UnityEngine
         }
 
         /// <summary>Separating axes between two point sets; the normal pushes the first out of the second.</summary>
-        static bool Separate(Vector3[] pa, Vector3[] pb, List<Vector3> axes, Vector3 from, Vector3 to, out Vector3 normal, out float depth)
+        static bool Separate(ReadOnlySpan<Vector3> pa, ReadOnlySpan<Vector3> pb, ReadOnlySpan<Vector3> axes, Vector3 from, Vector3 to, out Vector3 normal, out float depth)
         {
             normal = Vector3.up; depth = float.PositiveInfinity;
             foreach (Vector3 raw in axes)
@@ -596,8 +596,9 @@ namespace UnityEngine
         public static bool BoxBox(Shape s, Shape o, out Vector3 normal, out float depth, List<Vector3> points)
         {
             Vector3[] ca = s.Corners(), cb = o.Corners();
-            var axes = new List<Vector3> { s.ax, s.ay, s.az, o.ax, o.ay, o.az };
-            foreach (Vector3 x in new[] { s.ax, s.ay, s.az }) foreach (Vector3 y in new[] { o.ax, o.ay, o.az }) axes.Add(Vector3.Cross(x, y));
+            Span<Vector3> axes = stackalloc Vector3[15];
+            axes[0] = s.ax; axes[1] = s.ay; axes[2] = s.az; axes[3] = o.ax; axes[4] = o.ay; axes[5] = o.az;
+            for (int i = 0; i < 3; i++) for (int j = 0; j < 3; j++) axes[6 + i * 3 + j] = Vector3.Cross(axes[i], axes[3 + j]);
             if (!Separate(ca, cb, axes, s.center, o.center, out normal, out depth)) return false;
             if (points == null) return true;
             foreach (Vector3 c in ca) if (Inside(o, c, 0.01f)) points.Add(c);
@@ -614,17 +615,35 @@ namespace UnityEngine
 
         public static bool BoxTriangle(Shape box, Vector3[] corners, Vector3 a, Vector3 b, Vector3 c, out Vector3 normal, out float depth)
         {
+            normal = Vector3.zero; depth = 0;
             Vector3 face = Vector3.Cross(b - a, c - a);
-            var axes = new List<Vector3> { face, box.ax, box.ay, box.az };
-            Vector3[] edges = { b - a, c - b, a - c };
-            foreach (Vector3 x in new[] { box.ax, box.ay, box.az }) foreach (Vector3 e in edges) axes.Add(Vector3.Cross(x, e));
-            Vector3[] tri = { a, b, c };
+            float size = face.magnitude;
+            if (size < 1e-12f) return false;
+            Vector3 up = face / size;
+            // The box must reach across the triangle's plane; most triangles near a box fail here.
+            float at = Vector3.Dot(a, up), lowest = float.PositiveInfinity, highest = float.NegativeInfinity;
+            foreach (Vector3 corner in corners)
+            {
+                float d = Vector3.Dot(corner, up) - at;
+                if (d < lowest) lowest = d;
+                if (d > highest) highest = d;
+            }
+            if (lowest >= 0 || highest <= 0) return false;
+            Span<Vector3> axes = stackalloc Vector3[13];
+            axes[0] = up; axes[1] = box.ax; axes[2] = box.ay; axes[3] = box.az;
+            Vector3 e0 = b - a, e1 = c - b, e2 = a - c;
+            for (int i = 0; i < 3; i++)
+            {
+                axes[4 + i * 3] = Vector3.Cross(axes[1 + i], e0);
+                axes[5 + i * 3] = Vector3.Cross(axes[1 + i], e1);
+                axes[6 + i * 3] = Vector3.Cross(axes[1 + i], e2);
+            }
+            Span<Vector3> tri = stackalloc Vector3[3];
+            tri[0] = a; tri[1] = b; tri[2] = c;
             if (!Separate(corners, tri, axes, box.center, (a + b + c) / 3f, out normal, out depth)) return false;
             // A face normal within the surface side is preferred, so boxes rest on the road rather than sliding off edges.
-            Vector3 up = face.normalized;
             if (Vector3.Dot(box.center - a, up) < 0) up = -up;
-            float minA = Project(corners, up, out _), faceAt = Vector3.Dot(a, up);
-            float faceDepth = faceAt - minA;
+            float faceDepth = Vector3.Dot(a, up) - Project(corners, up, out _);
             if (faceDepth > 0 && faceDepth < depth + 0.05f) { normal = up; depth = faceDepth; }
             return true;
         }

@@ -23,8 +23,8 @@ namespace UnityEngine
             public Vector3 point, normal; // the normal pushes a away from b
             public float depth, friction, bounce, maxImpulse = float.PositiveInfinity;
             public Vector3 targetVelocity, impulse, relative;
-            public float jn;
-            public Vector3 friction3;
+            public float jn, kn;
+            public Vector3 friction3, ra, rb;
             public bool ignored;
         }
 
@@ -186,18 +186,18 @@ namespace UnityEngine
             b.solveAxes = b.transform.rotation * b.inertiaTensorRotation;
             Vector3 i = b.inertiaTensor;
             b.solveInverse = b.isKinematic ? Vector3.zero : new Vector3(1f / Mathf.Max(i.x, 1e-6f), 1f / Mathf.Max(i.y, 1e-6f), 1f / Mathf.Max(i.z, 1e-6f));
+            Matrix4x4 r = Matrix4x4.Rotate(b.solveAxes);
+            b.solveInertia = r * Matrix4x4.Scale(b.solveInverse) * r.transpose;
+            b.solveInverseMass = b.isKinematic ? 0f : 1f / b.mass;
         }
 
-        static Vector3 InverseInertia(Rigidbody b, Vector3 v)
-        {
-            Vector3 local = Quaternion.Inverse(b.solveAxes) * v;
-            return b.solveAxes * Vector3.Scale(local, b.solveInverse);
-        }
+        static Vector3 InverseInertia(Rigidbody b, Vector3 v) => b.solveInertia.MultiplyVector(v);
 
         public static void Step(float dt)
         {
             steps++;
             if (dt <= 0f) return;
+            var vsw = System.Diagnostics.Stopwatch.StartNew();
             Rigidbody[] live = bodies.Where(b => b.Live).ToArray();
 
             // Velocities from gravity, forces and the changes gathered since the last step.
@@ -232,10 +232,11 @@ namespace UnityEngine
             }
 
             var qsw = System.Diagnostics.Stopwatch.StartNew();
+            PlayerLoop.Add("[p.velocities]", vsw.Elapsed.TotalMilliseconds);
             foreach (Rigidbody b in live) Freeze(b);
             PlayerLoop.Add("[p.freeze]", qsw.Elapsed.TotalMilliseconds); qsw.Restart();
             List<Contact> contacts = FindContacts(live);
-            PlayerLoop.Add("[p.find]", qsw.Elapsed.TotalMilliseconds); qsw.Restart(); PlayerLoop.Add("[p.count]", contacts.Count); if (steps % 100 == 0 && Environment.GetEnvironmentVariable("ENGINE_PROFILE") != null) foreach (var g in contacts.GroupBy(c => c.a.name + " | " + c.ca.GetType().Name + " vs " + c.cb.name + " " + c.cb.GetType().Name)) Console.Error.WriteLine($"CONTACT step{steps} {g.Count()} {g.Key} depth={g.Max(c => c.depth):F3} n={g.First().normal}"); PlayerLoop.Add("[p.bodies]", live.Length);
+            PlayerLoop.Add("[p.find]", qsw.Elapsed.TotalMilliseconds); qsw.Restart(); PlayerLoop.Add("[p.count]", contacts.Count); PlayerLoop.Add("[p.bodies]", live.Length); PlayerLoop.Add("[p.steps]", 1);
             Modify(contacts);
             contacts.RemoveAll(c => c.ignored);
 
@@ -243,8 +244,11 @@ namespace UnityEngine
             foreach (Contact c in contacts)
             {
                 c.relative = PointVelocity(c.a, c.point) - PointVelocity(c.b, c.point);
+                c.ra = c.point - c.a.solveCom;
+                c.rb = c.b != null ? c.point - c.b.solveCom : Vector3.zero;
+                c.kn = Effective(c.a, c.ra, c.normal) + Effective(c.b, c.rb, c.normal);
             }
-            for (int iteration = 0; iteration < 8; iteration++)
+            for (int iteration = 0; iteration < 6; iteration++)
             {
                 foreach (Contact c in contacts) Solve(c);
             }
@@ -328,23 +332,23 @@ namespace UnityEngine
         static float Effective(Rigidbody body, Vector3 r, Vector3 n)
         {
             if (body == null || body.isKinematic) return 0f;
-            return 1f / body.mass + Vector3.Dot(n, Vector3.Cross(InverseInertia(body, Vector3.Cross(r, n)), r));
+            return body.solveInverseMass + Vector3.Dot(n, Vector3.Cross(InverseInertia(body, Vector3.Cross(r, n)), r));
         }
 
         static void Apply(Rigidbody body, Vector3 r, Vector3 impulse)
         {
             if (body == null || body.isKinematic) return;
-            body.linearVelocity = Frozen(body.linearVelocity + impulse / body.mass, body.constraints, 0);
+            body.linearVelocity = Frozen(body.linearVelocity + impulse * body.solveInverseMass, body.constraints, 0);
             Vector3 w = Frozen(body.angularVelocity + InverseInertia(body, Vector3.Cross(r, impulse)), body.constraints, 3);
             body.angularVelocity = w.magnitude > body.maxAngularVelocity ? w.normalized * body.maxAngularVelocity : w;
         }
 
         static void Solve(Contact c)
         {
-            Vector3 ra = c.point - c.a.solveCom, rb = c.b != null ? c.point - c.b.solveCom : Vector3.zero;
+            Vector3 ra = c.ra, rb = c.rb;
             Vector3 rel = PointVelocity(c.a, c.point) - PointVelocity(c.b, c.point) - c.targetVelocity;
             float vn = Vector3.Dot(rel, c.normal);
-            float k = Effective(c.a, ra, c.normal) + Effective(c.b, rb, c.normal);
+            float k = c.kn;
             if (k <= 0) return;
             float approach = Vector3.Dot(c.relative, c.normal);
             float goal = approach < -Physics.bounceThreshold ? -c.bounce * approach : 0f;

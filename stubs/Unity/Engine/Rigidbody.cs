@@ -13,10 +13,12 @@ namespace UnityEngine
         internal Vector3? movePosition;
         internal Vector3 solveCom, solveInverse;
         internal Quaternion solveAxes = Quaternion.identity;
+        internal Matrix4x4 solveInertia;
+        internal float solveInverseMass;
         internal Quaternion? moveRotation;
 
-        internal override void Attached() { PhysicsWorld.bodies.Add(this); Broad.BodiesChanged(); }
-        internal override void Detached() { PhysicsWorld.bodies.Remove(this); Broad.BodiesChanged(); }
+        internal override void Attached() { PhysicsWorld.bodies.Add(this); Broad.BodyChanged(this); }
+        internal override void Detached() { PhysicsWorld.bodies.Remove(this); Broad.BodyChanged(this); }
         internal bool Live => !destroyed && owner != null && owner.activeInHierarchy;
         internal bool Dynamic => !isKinematic && Live;
 
