@@ -38,8 +38,8 @@ namespace UnityEngine
         public static bool isFocused { get; internal set; } = true;
         public static bool isMobilePlatform => false;
         public static bool isBatchMode => StandIn.BatchMode;
-        public static RuntimePlatform platform =>
-            OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+        public static RuntimePlatform platform => StandIn.Platform ??
+            (OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer);
         public static SystemLanguage systemLanguage => StandIn.Language;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }

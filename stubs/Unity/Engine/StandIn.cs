@@ -23,6 +23,8 @@ namespace UnityEngine
         public static int ScreenWidth { get; set; } = 1920;
         public static int ScreenHeight { get; set; } = 1080;
         public static bool BatchMode { get; set; }
+        /// <summary>The player the stand-in runs as (Application.platform); the host's own system when unset.</summary>
+        public static RuntimePlatform? Platform { get; set; }
         public static string Version { get; set; } = "1.0";
         public static string ProductName { get; set; } = "Cyviro";
         public static string CompanyName { get; set; } = "Cyviro";

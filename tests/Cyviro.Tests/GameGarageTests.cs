@@ -1,0 +1,54 @@
+using Cyviro.Core;
+using Cyviro.Net;
+using UnityEngine;
+using Xunit;
+using static Cyviro.Tests.GameLocal;
+
+namespace Cyviro.Tests;
+
+[Collection("Game")]
+public class GameGarageTests
+{
+    // The shop's buttons: the module refuses what the record cannot pay for and sells what it can.
+    [Fact]
+    public void TheShopRefusesWithoutCreditsAndSellsWithThem()
+    {
+        Fresh();
+        GarageShop.Answer? Upgrade() => Heard<GarageShop.Answer?>(h => PlayerProgress.BuyUpgrade("Luna", Cyviro.Upgrade.Engine, 2, h));
+        Assert.Equal(GarageShop.Answer.NotEnoughCredits, Upgrade());
+        Assert.Equal(GarageShop.Answer.NotEnoughCredits, Heard<GarageShop.Answer?>(h => PlayerProgress.BuyCar("Halley", h)));
+
+        // A won match pays the credits.
+        Heard<MatchXp>(h => PlayerProgress.Submit(new MatchFacts { Id = "paid", Place = 1, Cars = 4, People = 2, Seconds = 300, ActiveSeconds = 300, Won = true }, h));
+        long credits = PlayerProgress.Credits;
+        Assert.Equal(GarageShop.Answer.Bought, Upgrade());
+        Assert.Equal(credits - GarageShop.UpgradePrice("Luna", GarageShop.Part.Engine, 2), PlayerProgress.Credits);
+        Assert.Equal(2, PlayerProgress.LevelsOf("Luna").Engine);
+    }
+
+    // The garage's Drive and Finish rows: the car and its finish are kept with the garage, come back at the next
+    // start (VehicleChoice's start-up) and are what the driver's car wears.
+    [Fact]
+    public void AStyleChosenInTheGarageIsWornAfterARestart()
+    {
+        string data = Fresh();
+        VehicleChoice.Save("Luna", 1);
+        VehicleStyling.Kinds[1].Keep((int)PaintFinish.Matte, "Luna");
+
+        StandIn.DataFolder = data;
+        StandIn.RunInitializers(typeof(Garage).Assembly, RuntimeInitializeLoadType.SubsystemRegistration);
+        Assert.Equal("Luna", VehicleChoice.Id);
+        Assert.Equal(1, VehicleChoice.Paint);
+        Assert.Equal(PaintFinish.Matte, (PaintFinish)Loadout.Worn().Finish);
+    }
+
+    // A season-track finish chosen before it is earned is not worn: the car keeps the starter.
+    [Fact]
+    public void AStyleNotYetEarnedIsNotWorn()
+    {
+        Fresh();
+        VehicleChoice.Save("Luna", 0);
+        VehicleStyling.Kinds[1].Keep((int)PaintFinish.Chrome, "Luna");
+        Assert.Equal(PaintFinish.Default, (PaintFinish)Loadout.Worn().Finish);
+    }
+}
