@@ -58,10 +58,10 @@ namespace Cyviro.Player
 
             StandIn.SetScene(LayOutScene);
             StandIn.Boot(typeof(PrototypeArena).Assembly);
-            // The player loop on the clock: each frame's time is what the frame before took, as a player's is, and
-            // a frame is held to a 60 Hz display's at the shortest.
             // Ctrl+C closes the game as closing its window would.
             Console.CancelKeyPress += (_, e) => { e.Cancel = true; Application.Quit(); };
+            // The player loop on the clock: each frame's time is what the frame before took, as a player's is, and
+            // a frame is held to a 60 Hz display's at the shortest.
             StandIn.Paced = false;
             var clock = Stopwatch.StartNew();
             while (!StandIn.QuitRequested)

@@ -74,7 +74,7 @@ namespace Cyviro
             tops = roadTops;
             view = camera;
             random = new System.Random(seed);
-            leftHand = ArenaWorld.CityOf(owner.Arena) == ArenaWorld.City.London;
+            leftHand = owner.Arena != null && ArenaWorld.CityOf(owner.Arena) == ArenaWorld.City.London;
             var contact = new PhysicsMaterial("Traffic contact") { dynamicFriction = 0.4f, staticFriction = 0.5f, bounciness = 0.1f };
             for (int i = 0; i < ambientCars; i++)
             {

@@ -10,7 +10,7 @@ namespace UnityEngine
         bool on = true;
         Shape cached;
         long cachedAt = long.MinValue;
-        int cachedMesh = -1;
+        int shapeVersion;
 
         public bool enabled { get => on; set => on = value; }
         public bool isTrigger { get; set; }
@@ -29,27 +29,32 @@ namespace UnityEngine
         internal int seen;
         internal long filedAt = long.MinValue;
         internal List<long> filed;
-        internal override void Attached() { PhysicsWorld.colliders.Add(this); Broad.Added(this); }
+        internal override void Attached() { PhysicsWorld.colliders.Add(this); Broad.Added(this); transform.MarkColliders(); }
         internal override void Detached() => Broad.Removed(this);
 
         /// <summary>Takes part in physics now: enabled, alive and in an active GameObject.</summary>
         internal bool Live => on && !destroyed && owner != null && owner.activeInHierarchy;
 
-        /// <summary>The world shape, cached until the transform chain (or the mesh) changes.</summary>
+        /// <summary>Changes whenever the world shape may have: the transform chain, the mesh or the collider's settings.</summary>
+        internal long Version() => (transform.ChainVersion() * 397 ^ MeshVersion()) * 397 ^ shapeVersion;
+
+        /// <summary>The world shape, cached until it may have changed.</summary>
         internal Shape Shape()
         {
-            long at = transform.ChainVersion();
-            int meshVersion = MeshVersion();
-            if (cached != null && at == cachedAt && meshVersion == cachedMesh) return cached;
+            long at = Version();
+            if (cached != null && at == cachedAt) return cached;
             cached = ShapeAt(transform.position, transform.rotation);
-            cachedAt = at; cachedMesh = meshVersion;
+            cachedAt = at;
             return cached;
         }
 
+        /// <summary>The shape as last worked out (the broad phase keeps it current for filed colliders).</summary>
+        internal Shape Cached => cached;
         internal virtual int MeshVersion() => 0;
         /// <summary>The shape as it would be with the transform at that pose (scale kept).</summary>
         internal virtual Shape ShapeAt(Vector3 position, Quaternion rotation) => null;
-        internal void Invalidate() => cachedAt = long.MinValue;
+        /// <summary>A setting of the shape changed: work it out again and file it again in the broad phase.</summary>
+        internal void Invalidate() { shapeVersion++; if (owner != null) Broad.Added(this); }
 
         public Vector3 ClosestPoint(Vector3 p) => Shape()?.ClosestPoint(p) ?? transform.position;
         public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
@@ -64,8 +69,9 @@ namespace UnityEngine
 
     public partial class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
+        Vector3 middle, extent = Vector3.one;
+        public Vector3 center { get => middle; set { middle = value; Invalidate(); } }
+        public Vector3 size { get => extent; set { extent = value; Invalidate(); } }
         internal override Shape ShapeAt(Vector3 position, Quaternion rotation)
         {
             Vector3 s = transform.lossyScale;
@@ -75,8 +81,9 @@ namespace UnityEngine
 
     public partial class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
+        Vector3 middle; float reach = 0.5f;
+        public Vector3 center { get => middle; set { middle = value; Invalidate(); } }
+        public float radius { get => reach; set { reach = value; Invalidate(); } }
         internal override Shape ShapeAt(Vector3 position, Quaternion rotation)
         {
             Vector3 s = transform.lossyScale;
@@ -87,11 +94,12 @@ namespace UnityEngine
 
     public partial class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
+        Vector3 middle; float reach = 0.5f, tall = 2f; int axisIndex = 1;
+        public Vector3 center { get => middle; set { middle = value; Invalidate(); } }
+        public float radius { get => reach; set { reach = value; Invalidate(); } }
+        public float height { get => tall; set { tall = value; Invalidate(); } }
         /// <summary>The axis the capsule runs along: 0 x, 1 y, 2 z.</summary>
-        public int direction { get; set; } = 1;
+        public int direction { get => axisIndex; set { axisIndex = value; Invalidate(); } }
         internal override Shape ShapeAt(Vector3 position, Quaternion rotation)
         {
             Vector3 s = transform.lossyScale;
@@ -108,10 +116,22 @@ namespace UnityEngine
     public partial class MeshCollider : Collider
     {
         Mesh mesh;
-        public Mesh sharedMesh { get => mesh; set { mesh = value; Invalidate(); } }
+        public Mesh sharedMesh
+        {
+            get => mesh;
+            set
+            {
+                mesh?.users.Remove(this);
+                mesh = value;
+                mesh?.users.Add(this);
+                Invalidate();
+            }
+        }
+        internal override void Detached() { base.Detached(); mesh?.users.Remove(this); }
         /// <summary>A convex mesh collider collides as the box around its mesh (it may then move with a body).</summary>
-        public bool convex { get; set; }
-        internal override int MeshVersion() => mesh == null ? -1 : mesh.version * 2 + (convex ? 1 : 0);
+        bool isConvex;
+        public bool convex { get => isConvex; set { isConvex = value; Invalidate(); } }
+        internal override int MeshVersion() => mesh == null ? -1 : mesh.version * 2 + (isConvex ? 1 : 0);
         internal override Shape ShapeAt(Vector3 position, Quaternion rotation)
         {
             if (mesh == null) return null;

@@ -25,9 +25,16 @@ namespace UnityEngine
             uv0 = (Vector2[])uv0.Clone(); uv1 = (Vector2[])uv1.Clone(); cols = (Color[])cols.Clone();
             subs = subs.Select(s => ((int[])s.indices.Clone(), s.topology)).ToList();
             physicsTree = null;
+            users = new HashSet<MeshCollider>();
         }
 
-        void Changed() => version++;
+        /// <summary>The mesh colliders using this mesh; a change files them again in the physics.</summary>
+        internal HashSet<MeshCollider> users = new();
+        void Changed()
+        {
+            version++;
+            foreach (MeshCollider c in users) c.Invalidate();
+        }
         internal MeshTree physicsTree;
         internal int physicsTreeVersion = -1;
 

@@ -1,6 +1,5 @@
-// Stand-in for Unity: the physics world's broad phase. Colliders are filed in a grid of 8 m cells over x/z, brought up
-// to date once per physics step (like Unity, where moved transforms reach the physics at the step) by refiling only
-// the colliders under transforms that moved; colliders on bodies, colliders added since and very large ones are
+// Stand-in for Unity: the physics world's broad phase. Colliders are filed in a grid of 8 m cells over x/z; before a
+// query, the colliders added and those under transforms that moved since are filed again. Very large colliders are
 // always handed out as candidates.
 using System;
 using System.Collections.Generic;
@@ -11,17 +10,15 @@ namespace UnityEngine
     {
         const float Cell = 8f;
         const int MostCells = 256;
-        static readonly Dictionary<long, List<Collider>> cells = new();
+        static readonly Dictionary<long, HashSet<Collider>> cells = new();
         static readonly HashSet<Collider> always = new();
         static readonly List<Collider> added = new();
         static readonly HashSet<Transform> moved = new();
-        static readonly List<MeshCollider> meshes = new();
-        static int builtAt = int.MinValue;
         static bool everything = true;
         static int query;
 
-        public static void Added(Collider c) { added.Add(c); if (c is MeshCollider m) meshes.Add(m); }
-        public static void Removed(Collider c) { Unfile(c); always.Remove(c); added.Remove(c); if (c is MeshCollider m) meshes.Remove(m); }
+        public static void Added(Collider c) => added.Add(c);
+        public static void Removed(Collider c) { Unfile(c); always.Remove(c); added.Remove(c); }
         /// <summary>A body came or went: the colliders under it are filed again at the next step.</summary>
         public static void BodyChanged(Rigidbody body)
         {
@@ -29,7 +26,15 @@ namespace UnityEngine
             moved.Add(body.transform);
         }
         /// <summary>A transform moved: the colliders under it are filed again at the next step.</summary>
-        public static void Moved(Transform t) { if (PhysicsWorld.colliders.Count > 0) moved.Add(t); }
+        public static void Moved(Transform t) { if (t.collidersBelow) moved.Add(t); }
+
+        /// <summary>Files the colliders under a transform, going only down branches that hold colliders.</summary>
+        static void FileBelow(Transform t)
+        {
+            if (!t.collidersBelow) return;
+            foreach (Component c in t.gameObject.components) if (c is Collider collider) File(collider);
+            foreach (Transform child in t.children) FileBelow(child);
+        }
 
         static long Key(int x, int z) => ((long)x << 32) ^ (uint)z;
 
@@ -42,12 +47,11 @@ namespace UnityEngine
 
         static void File(Collider c)
         {
-            long version = c.transform.ChainVersion() * 31 + c.MeshVersion();
+            long version = c.Version();
             if (version == c.filedAt) return;
             c.filedAt = version;
             Unfile(c);
             always.Remove(c);
-            if (c.attachedRigidbody != null) { always.Add(c); return; }
             Shape s = c.Shape();
             if (s == null) { always.Add(c); return; }
             Vector3 lo = s.bounds.min, hi = s.bounds.max;
@@ -59,7 +63,7 @@ namespace UnityEngine
                 for (int z = z0; z <= z1; z++)
                 {
                     long k = Key(x, z);
-                    if (!cells.TryGetValue(k, out var list)) cells[k] = list = new List<Collider>();
+                    if (!cells.TryGetValue(k, out var list)) cells[k] = list = new HashSet<Collider>();
                     list.Add(c);
                     keys.Add(k);
                 }
@@ -68,35 +72,45 @@ namespace UnityEngine
 
         static void Ensure()
         {
-            if (builtAt == PhysicsWorld.steps) return;
-            builtAt = PhysicsWorld.steps;
             if (everything)
             {
                 everything = false;
                 foreach (Collider c in PhysicsWorld.colliders) { c.filedAt = long.MinValue; File(c); }
+                moved.Clear();
+                added.Clear();
             }
-            else
+            if (moved.Count > 0)
             {
                 foreach (Transform t in moved)
                 {
-                    if (t) foreach (Collider c in t.GetComponentsInChildren<Collider>(true)) File(c);
+                    if (t) FileBelow(t);
                 }
-                foreach (Collider c in added) if (c) File(c);
-                foreach (MeshCollider c in meshes) File(c);
+                moved.Clear();
             }
-            moved.Clear();
-            added.Clear();
+            if (added.Count > 0)
+            {
+                foreach (Collider c in added) if (c) File(c);
+                added.Clear();
+            }
         }
 
-        /// <summary>The colliders that may meet a box (each once); callers still test them exactly.</summary>
+        /// <summary>The colliders whose bounds meet a box (each once); callers still test them exactly.</summary>
         public static List<Collider> Near(Bounds b)
         {
             Ensure();
             var found = new List<Collider>();
             int stamp = ++query;
-            void Take(Collider c) { if (c.seen != stamp) { c.seen = stamp; found.Add(c); } }
+            Vector3 qlo = b.min, qhi = b.max;
+            void Take(Collider c)
+            {
+                if (c.seen == stamp) return;
+                c.seen = stamp;
+                Shape s = c.Cached;
+                if (s == null) return;
+                Vector3 lo = s.bounds.min, hi = s.bounds.max;
+                if (lo.x <= qhi.x && hi.x >= qlo.x && lo.y <= qhi.y && hi.y >= qlo.y && lo.z <= qhi.z && hi.z >= qlo.z) found.Add(c);
+            }
             foreach (Collider c in always) Take(c);
-            foreach (Collider c in added) Take(c);
             Vector3 lo = b.min, hi = b.max;
             if (float.IsInfinity(lo.x) || float.IsInfinity(hi.x) || float.IsInfinity(lo.z) || float.IsInfinity(hi.z) || float.IsNaN(lo.x)
                 || (hi.x - lo.x) / Cell * ((hi.z - lo.z) / Cell) > cells.Count)

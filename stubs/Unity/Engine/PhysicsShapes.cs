@@ -77,9 +77,14 @@ namespace UnityEngine
             }
             var found = new List<int>();
             tree.Query(local, found);
+            Vector3 llo = local.min, lhi = local.max;
             foreach (int t in found)
             {
                 tree.Triangle(t, out Vector3 a, out Vector3 b, out Vector3 c);
+                // Each triangle's own box against the query's, before anything costlier.
+                if (Mathf.Max(a.x, Mathf.Max(b.x, c.x)) < llo.x || Mathf.Min(a.x, Mathf.Min(b.x, c.x)) > lhi.x
+                    || Mathf.Max(a.y, Mathf.Max(b.y, c.y)) < llo.y || Mathf.Min(a.y, Mathf.Min(b.y, c.y)) > lhi.y
+                    || Mathf.Max(a.z, Mathf.Max(b.z, c.z)) < llo.z || Mathf.Min(a.z, Mathf.Min(b.z, c.z)) > lhi.z) continue;
                 yield return (toWorld.MultiplyPoint3x4(a), toWorld.MultiplyPoint3x4(b), toWorld.MultiplyPoint3x4(c), t);
             }
         }

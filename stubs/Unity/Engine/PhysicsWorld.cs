@@ -197,7 +197,6 @@ namespace UnityEngine
         {
             steps++;
             if (dt <= 0f) return;
-            var vsw = System.Diagnostics.Stopwatch.StartNew();
             Rigidbody[] live = bodies.Where(b => b.Live).ToArray();
 
             // Velocities from gravity, forces and the changes gathered since the last step.
@@ -231,12 +230,8 @@ namespace UnityEngine
                 b.movePosition = null; b.moveRotation = null;
             }
 
-            var qsw = System.Diagnostics.Stopwatch.StartNew();
-            PlayerLoop.Add("[p.velocities]", vsw.Elapsed.TotalMilliseconds);
             foreach (Rigidbody b in live) Freeze(b);
-            PlayerLoop.Add("[p.freeze]", qsw.Elapsed.TotalMilliseconds); qsw.Restart();
             List<Contact> contacts = FindContacts(live);
-            PlayerLoop.Add("[p.find]", qsw.Elapsed.TotalMilliseconds); qsw.Restart(); PlayerLoop.Add("[p.count]", contacts.Count); PlayerLoop.Add("[p.bodies]", live.Length); PlayerLoop.Add("[p.steps]", 1);
             Modify(contacts);
             contacts.RemoveAll(c => c.ignored);
 
@@ -271,10 +266,8 @@ namespace UnityEngine
                 b.transform.SetPositionAndRotation(com + shift - r * local, r);
                 moved[b] = shift;
             }
-            PlayerLoop.Add("[p.solve+integrate]", qsw.Elapsed.TotalMilliseconds); qsw.Restart();
             PushOut(contacts, moved, dt);
             Report(contacts);
-            PlayerLoop.Add("[p.report]", qsw.Elapsed.TotalMilliseconds);
         }
 
         static bool Solid(Collider c, out Rigidbody body)
@@ -308,7 +301,7 @@ namespace UnityEngine
                         PhysicsMaterial ma = ca.sharedMaterial, mb = cb.sharedMaterial;
                         float friction = Combine(ma?.dynamicFriction ?? 0.6f, mb?.dynamicFriction ?? 0.6f, ma?.frictionCombine ?? 0, mb?.frictionCombine ?? 0);
                         float bounce = Combine(ma?.bounciness ?? 0f, mb?.bounciness ?? 0f, ma?.bounceCombine ?? 0, mb?.bounceCombine ?? 0);
-                        foreach (Vector3 p in points)
+                        foreach (Vector3 p in Spread(points, n))
                         {
                             contacts.Add(new Contact { ca = ca, cb = cb, a = a, b = b, point = p, normal = n, depth = depth, friction = friction, bounce = bounce });
                         }
@@ -316,6 +309,15 @@ namespace UnityEngine
                 }
             }
             return contacts;
+        }
+
+        /// <summary>At most four points of a touching pair: those farthest out across the normal, which hold a resting box as well as all of them.</summary>
+        static IEnumerable<Vector3> Spread(List<Vector3> points, Vector3 n)
+        {
+            if (points.Count <= 4) return points;
+            Vector3 t1 = Vector3.Cross(n, Mathf.Abs(n.y) < 0.9f ? Vector3.up : Vector3.right).normalized, t2 = Vector3.Cross(n, t1);
+            Vector3 Far(Func<Vector3, float> along) { Vector3 best = points[0]; float most = along(best); foreach (Vector3 p in points) { float v = along(p); if (v > most) { most = v; best = p; } } return best; }
+            return new[] { Far(p => Vector3.Dot(p, t1)), Far(p => -Vector3.Dot(p, t1)), Far(p => Vector3.Dot(p, t2)), Far(p => -Vector3.Dot(p, t2)) }.Distinct();
         }
 
         static void Modify(List<Contact> contacts)

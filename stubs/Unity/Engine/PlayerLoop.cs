@@ -87,19 +87,9 @@ namespace UnityEngine
         public static long NextSequence() => ++sequence;
 
         /// <summary>Calls a message, logging what it throws as Unity does; an IEnumerator result runs as a coroutine.</summary>
-        public static readonly Dictionary<string, double> Prof = new();
-        static readonly bool profiling = Environment.GetEnvironmentVariable("ENGINE_PROFILE") != null;
-        public static void Add(string k, double ms) { Prof.TryGetValue(k, out double v); Prof[k] = v + ms; }
         public static object Call(object target, MethodInfo m, object arg = null)
         {
             if (m == null) return null;
-            var sw = profiling ? System.Diagnostics.Stopwatch.StartNew() : null;
-            long before = profiling ? GC.GetAllocatedBytesForCurrentThread() : 0;
-            try { return CallRaw(target, m, arg); }
-            finally { if (sw != null) { Add(target?.GetType().Name + "." + m.Name, sw.Elapsed.TotalMilliseconds); Add("MB " + target?.GetType().Name + "." + m.Name, (GC.GetAllocatedBytesForCurrentThread() - before) / 1e6); } }
-        }
-        static object CallRaw(object target, MethodInfo m, object arg)
-        {
             try
             {
                 object result = m.Invoke(target, m.GetParameters().Length == 0 ? null : new[] { arg });
@@ -363,56 +353,38 @@ namespace UnityEngine
 
         public static void Frame(float dt)
         {
-            var whole = System.Diagnostics.Stopwatch.StartNew();
-            var snap = profiling ? new Dictionary<string, double>(Prof) : null;
-            try { FrameInner(dt); }
-            finally
-            {
-                if (profiling && whole.Elapsed.TotalMilliseconds > 150)
-                {
-                    Console.Error.WriteLine($"SLOW frame {Time.frameCount} {whole.Elapsed.TotalMilliseconds:F0} ms dt={Time.deltaTime} udt={Time.unscaledDeltaTime} scale={Time.timeScale} cap={Time.captureDeltaTime} fixed={Time.fixedDeltaTime}");
-                    foreach (var kv in Prof) { snap.TryGetValue(kv.Key, out double was); if (kv.Value - was > 15 && !kv.Key.StartsWith("[p.count") && !kv.Key.StartsWith("[p.bodies")) Console.Error.WriteLine($"   {kv.Value - was,8:F0} {kv.Key}"); }
-                }
-            }
-        }
-        static void FrameInner(float dt)
-        {
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); Time.BeginFrame(dt); Add("[f.Time.BeginFrame]", fsw.Elapsed.TotalMilliseconds); }
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); StandIn.RaiseBeforeFrame(); Add("[f.StandIn.RaiseBeforeFrame]", fsw.Elapsed.TotalMilliseconds); }
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); QueueLateStarts(); Add("[f.QueueLateStarts]", fsw.Elapsed.TotalMilliseconds); }
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); RunStarts(); Add("[f.RunStarts]", fsw.Elapsed.TotalMilliseconds); }
+            Time.BeginFrame(dt);
+            StandIn.RaiseBeforeFrame();
+            QueueLateStarts();
+            RunStarts();
 
             // Fixed steps catch up with the frame's time.
             while (Time.fixedTimeAsDouble + Time.fixedDeltaTime <= Time.timeAsDouble + 1e-9)
             {
-                { var fsw = System.Diagnostics.Stopwatch.StartNew(); Time.BeginFixedStep(); Add("[f.Time.BeginFixedStep]", fsw.Elapsed.TotalMilliseconds); }
-                { var fsw = System.Diagnostics.Stopwatch.StartNew(); RunStarts(); Add("[f.RunStarts]", fsw.Elapsed.TotalMilliseconds); }
-                { var fsw = System.Diagnostics.Stopwatch.StartNew(); Each(m => m.FixedUpdate); Add("[f.Each]", fsw.Elapsed.TotalMilliseconds); }
-                var psw = System.Diagnostics.Stopwatch.StartNew();
+                Time.BeginFixedStep();
+                RunStarts();
+                Each(m => m.FixedUpdate);
                 if (Physics.simulationMode == SimulationMode.FixedUpdate) PhysicsWorld.Step(Time.fixedDeltaTime);
-                Add("[physics]", psw.Elapsed.TotalMilliseconds);
-                { var fsw = System.Diagnostics.Stopwatch.StartNew(); ResumeCoroutines(co => co.waitingOn is WaitForFixedUpdate); Add("[f.ResumeCoroutines]", fsw.Elapsed.TotalMilliseconds); }
-                { var fsw = System.Diagnostics.Stopwatch.StartNew(); Time.EndFixedStep(); Add("[f.Time.EndFixedStep]", fsw.Elapsed.TotalMilliseconds); }
+                ResumeCoroutines(co => co.waitingOn is WaitForFixedUpdate);
+                Time.EndFixedStep();
             }
 
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); RunStarts(); Add("[f.RunStarts]", fsw.Elapsed.TotalMilliseconds); }
+            RunStarts();
             if (Physics.simulationMode == SimulationMode.Update) PhysicsWorld.Step(Time.deltaTime);
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); Each(m => m.Update); Add("[f.Each]", fsw.Elapsed.TotalMilliseconds); }
-            var csw = System.Diagnostics.Stopwatch.StartNew();
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); ResumeCoroutines(AfterUpdate); Add("[f.ResumeCoroutines]", fsw.Elapsed.TotalMilliseconds); }
-            Add("[coroutines]", csw.Elapsed.TotalMilliseconds);
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); RunInvocations(); Add("[f.RunInvocations]", fsw.Elapsed.TotalMilliseconds); }
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); Each(m => m.LateUpdate); Add("[f.Each]", fsw.Elapsed.TotalMilliseconds); }
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); Event.BeginRepaint(); Add("[f.Event.BeginRepaint]", fsw.Elapsed.TotalMilliseconds); }
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); Each(m => m.OnGUI); Add("[f.Each]", fsw.Elapsed.TotalMilliseconds); }
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); Event.EndRepaint(); Add("[f.Event.EndRepaint]", fsw.Elapsed.TotalMilliseconds); }
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); ResumeCoroutines(co => co.waitingOn is WaitForEndOfFrame); Add("[f.ResumeCoroutines]", fsw.Elapsed.TotalMilliseconds); }
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); FlushDestroys(); Add("[f.FlushDestroys]", fsw.Elapsed.TotalMilliseconds); }
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); UnityEngine.SceneManagement.SceneManager.FinishPendingLoad(); Add("[f.UnityEngine.SceneManagement.SceneManager]", fsw.Elapsed.TotalMilliseconds); }
+            Each(m => m.Update);
+            ResumeCoroutines(AfterUpdate);
+            RunInvocations();
+            Each(m => m.LateUpdate);
+            Event.BeginRepaint();
+            Each(m => m.OnGUI);
+            Event.EndRepaint();
+            ResumeCoroutines(co => co.waitingOn is WaitForEndOfFrame);
+            FlushDestroys();
+            UnityEngine.SceneManagement.SceneManager.FinishPendingLoad();
             long allocated = GC.GetTotalAllocatedBytes();
             StandIn.AllocatedLastFrame = allocated - allocatedBefore;
             allocatedBefore = allocated;
-            { var fsw = System.Diagnostics.Stopwatch.StartNew(); Time.EndFrame(); Add("[f.Time.EndFrame]", fsw.Elapsed.TotalMilliseconds); }
+            Time.EndFrame();
         }
 
         public static void FlushDestroys()
@@ -432,7 +404,6 @@ namespace UnityEngine
         /// <summary>Tells every script the application is quitting (OnApplicationQuit), then raises Application.quitting.</summary>
         public static void Quit()
         {
-            if (profiling) foreach (var kv in Prof.OrderByDescending(k => k.Value).Take(40)) Console.Error.WriteLine($"PROF {kv.Value,10:F0} {kv.Key}");
             foreach (MonoBehaviour mb in Ordered())
             {
                 if (!mb.destroyed) Call(mb, Messages.For(mb.GetType()).OnApplicationQuit);

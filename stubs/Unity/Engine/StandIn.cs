@@ -113,11 +113,11 @@ namespace UnityEngine
         public static void LoadScene() => UnityEngine.SceneManagement.SceneManager.Load();
 
         /// <summary>
-        /// When set (the default), a frame never ends before the wall clock has caught up with the game's unscaled
-        /// time, so light frames run at real speed as in a player held to its frame rate (work the game waits for on
-        /// other threads gets the machine); heavier frames are not slowed. Off: frames run as fast as they can.
+        /// When set, a frame never ends before the wall clock has caught up with the game's unscaled time, so light
+        /// frames run at real speed as in a player held to its frame rate (work the game waits for on other threads
+        /// then gets the machine); heavier frames are not slowed. Off (the default): frames run as fast as they can.
         /// </summary>
-        public static bool Paced { get; set; } = Environment.GetEnvironmentVariable("ENGINE_UNPACED") == null;
+        public static bool Paced { get; set; }
 
         /// <summary>Runs one frame of the player loop.</summary>
         public static void Frame()
@@ -125,7 +125,6 @@ namespace UnityEngine
             PlayerLoop.Frame(FrameTime);
             if (!Paced) return;
             double ahead = Time.unscaledTimeAsDouble - Time.realtimeSinceStartupAsDouble - pacedFrom;
-            if (ahead > 0.1) Console.Error.WriteLine($"PACE ahead={ahead} unscaled={Time.unscaledTimeAsDouble} real={Time.realtimeSinceStartupAsDouble} from={pacedFrom} frame={Time.frameCount} dt={Time.unscaledDeltaTime}");
             if (ahead > 0.001) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
             else if (ahead < -0.25) pacedFrom += ahead; // far behind (a slow frame): start counting again from now
         }

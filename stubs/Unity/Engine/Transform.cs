@@ -18,6 +18,9 @@ namespace UnityEngine
         public Vector3 localScale { get => localScl; set { localScl = value; Moved(); } }
         public bool hasChanged { get; set; }
         internal int version;
+        /// <summary>This transform or one below it holds a collider (set once, never cleared), so the physics tracks its moves.</summary>
+        internal bool collidersBelow;
+        internal void MarkColliders() { for (Transform t = this; t != null && !t.collidersBelow; t = t.parentRaw) t.collidersBelow = true; }
         void Moved() { hasChanged = true; version++; Broad.Moved(this); }
         /// <summary>Changes whenever this transform or a parent moves (the physics caches world shapes by it).</summary>
         internal long ChainVersion() { long v = 0; for (Transform t = this; t != null; t = t.parentRaw) v += t.version + ((long)t.id << 20); return v; }
@@ -55,6 +58,7 @@ namespace UnityEngine
             parentRaw?.children.Remove(this);
             parentRaw = p;
             p?.children.Add(this);
+            if (collidersBelow) p?.MarkColliders();
             if (w)
             {
                 position = pos;
