@@ -353,6 +353,7 @@ namespace UnityEngine
 
         public static void Frame(float dt)
         {
+            using var mainThread = MainThreadContext.Enter();
             Time.BeginFrame(dt);
             StandIn.RaiseBeforeFrame();
             QueueLateStarts();
@@ -372,6 +373,7 @@ namespace UnityEngine
             RunStarts();
             if (Physics.simulationMode == SimulationMode.Update) PhysicsWorld.Step(Time.deltaTime);
             Each(m => m.Update);
+            MainThreadContext.RunPosted();
             ResumeCoroutines(AfterUpdate);
             RunInvocations();
             Each(m => m.LateUpdate);

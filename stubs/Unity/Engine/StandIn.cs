@@ -101,6 +101,7 @@ namespace UnityEngine
         /// BeforeSceneLoad initialisers, the scene set-up, then AfterSceneLoad initialisers.</summary>
         public static void Boot(Assembly game)
         {
+            using var mainThread = MainThreadContext.Enter();
             RunInitializers(game, RuntimeInitializeLoadType.SubsystemRegistration);
             RunInitializers(game, RuntimeInitializeLoadType.AfterAssembliesLoaded);
             RunInitializers(game, RuntimeInitializeLoadType.BeforeSplashScreen);
