@@ -45,8 +45,10 @@ namespace Cyviro.Player
             tuning = Asset<VehicleTuning>("VehicleTuning");
             surface = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Surface" };
             catalog = Asset<ArenaCatalog>("ArenaCatalog");
-            // The foundation grid first (an entry with no arena), then the places.
+            // The foundation grid first (an entry with no arena), then the places. Neon Boulevard is the ball
+            // match's own pitch, which the game loads by its path; it has too few spawns for the other modes.
             catalog.Arenas = Directory.GetFiles(Path.Combine(StandIn.ResourcesFolder, "Places"), "*.txt")
+                .Where(f => Path.GetFileNameWithoutExtension(f) != "HitballBoulevard")
                 .OrderBy(f => f, StringComparer.Ordinal)
                 .Select(f => new ArenaEntry { Arena = Resources.Load<TextAsset>("Places/" + Path.GetFileNameWithoutExtension(f)) })
                 .Prepend(new ArenaEntry()).ToArray();
