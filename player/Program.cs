@@ -39,6 +39,10 @@ namespace Cyviro.Player
             StandIn.DataFolder = Value(args, "-datafolder") ?? Environment.GetEnvironmentVariable("CYVIRO_DATA")
                 ?? Path.Combine(Path.GetTempPath(), "cyviro");
             StandIn.BatchMode = args.Contains("-batchmode");
+            // The game's outside addresses that are settings stay on this machine unless given.
+            foreach (var (name, local) in new[] { ("CYVIRO_FEEDBACK_API", "http://127.0.0.1:9/api/"),
+                ("CYVIRO_SERVICE_URL", "http://127.0.0.1:9"), ("CYVIRO_BEACON_ADDRESS", "127.0.0.1") })
+                Environment.SetEnvironmentVariable(name, Environment.GetEnvironmentVariable(name) ?? local);
 
             // The project's assets, made once as Unity loads them once; each scene load refers to the same ones.
             settings = Asset<PrototypeSettings>("PrototypeSettings");
