@@ -403,7 +403,8 @@ namespace UnityEngine
             PhysicsWorld.colliders.RemoveAll(c => c.destroyed);
         }
 
-        /// <summary>Tells every script the application is quitting (OnApplicationQuit), then raises Application.quitting.</summary>
+        /// <summary>Tells every script the application is quitting (OnApplicationQuit), raises Application.quitting, then
+        /// unloads every object (OnDisable, OnDestroy) as the player does at exit.</summary>
         public static void Quit()
         {
             foreach (MonoBehaviour mb in Ordered())
@@ -411,6 +412,12 @@ namespace UnityEngine
                 if (!mb.destroyed) Call(mb, Messages.For(mb.GetType()).OnApplicationQuit);
             }
             Application.RaiseQuitting();
+            foreach (GameObject go in GameObject.all.ToArray())
+            {
+                if (go && go.transform.parent == null) DestroyNow(go);
+            }
+            FlushDestroys();
+            PlayerPrefs.Save();
         }
 
         public static void Focus(bool focus)

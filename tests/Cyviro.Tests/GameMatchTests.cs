@@ -1,0 +1,78 @@
+using Cyviro.Core;
+using UnityEngine;
+using Xunit;
+
+namespace Cyviro.Tests;
+
+/// <summary>Matches started by the start (player/) with a mode's flags, each in a copy of the game of its own.</summary>
+[Collection("Game")]
+public class GameMatchTests
+{
+    // Kept between runs, as a player's data folder is: a place's road model is built once, then read back.
+    static readonly string Data = Path.Combine(Path.GetTempPath(), "cyviro-game-match");
+    // The catalog's synthetic place: a small grid, quick to build and cross.
+    const string Fixture = "Foundation fixture";
+
+    // A flag match with bots and traffic: a bot drives to the flag and takes it, and the traffic drives.
+    [Fact]
+    public void BotsTakeTheFlagAndTrafficDrives() => GameCopy.Run(typeof(GameMatchTests), nameof(FlagMatch), Data);
+
+    static void FlagMatch(string data)
+    {
+        GameCopy.Play(data, 120, arena => Taken(arena) && Driving(arena), arena =>
+        {
+            Assert.True(Taken(arena), "no bot reached the flag");
+            Assert.True(Driving(arena), "the traffic stood still");
+        }, "-mode", "ffa", "-cars", "4", "-traffic", "on", "-arena", Fixture);
+    }
+
+    static bool Taken(PrototypeArena arena) => arena.Session.History.Any(e => e.Kind == MatchEventKind.FlagAcquired);
+    static bool Driving(PrototypeArena arena) =>
+        arena.Traffic != null && arena.Traffic.Cars.Any(car => car.isActiveAndEnabled && car.Body.linearVelocity.magnitude > 3f);
+
+    // Hitzom on the home place: ArenaWorld builds its streets, the crowd walks them and a bot's car runs some of it down.
+    [Fact]
+    public void ACarRunsDownTheCrowd() => GameCopy.Run(typeof(GameMatchTests), nameof(ZombieMatch), Data);
+
+    static void ZombieMatch(string data)
+    {
+        GameCopy.Play(data, 240, Hit, arena =>
+        {
+            Assert.Contains(arena.GetComponentsInChildren<MeshFilter>(), f => f.name.StartsWith("Road ") && f.name.Contains(',') && f.sharedMesh.vertexCount > 0);
+            Assert.NotEmpty(arena.Horde.Walkers);
+            Assert.True(Hit(arena), "no car hit the crowd");
+        }, "-mode", "zombies", "-cars", "4", "-traffic", "off", "-arena", "NeonMesa");
+    }
+
+    static bool Hit(PrototypeArena arena) => arena.Session.Participants.Any(p => arena.Hunting.PointsOf(p.ParticipantId) > 0);
+
+    // The other modes set up on their places and play: the state each keeps moves on.
+    [Theory]
+    [InlineData("hitball")]
+    [InlineData("wreck")]
+    [InlineData("sprint")]
+    [InlineData("throwdown")]
+    public void AModeSetsUpAndPlays(string mode) => GameCopy.Run(typeof(GameMatchTests), nameof(ModeMatch), Data, mode);
+
+    static void ModeMatch(string data, string mode)
+    {
+        GameCopy.Play(data, 90, arena => Advanced(arena, mode), arena =>
+        {
+            Assert.True(arena.Session.InPlay, mode + ": " + arena.Session.Phase);
+            Assert.True(Advanced(arena, mode), mode + " did not move on");
+        }, "-mode", mode, "-cars", "4", "-match", "60", "-traffic", "off", "-arena", Fixture);
+    }
+
+    static bool Advanced(PrototypeArena arena, string mode)
+    {
+        var bots = arena.Session.Participants.Select(p => p.ParticipantId).Where(id => id != arena.LocalParticipant);
+        return mode switch
+        {
+            "hitball" => arena.Ball != null && arena.Ball.LastTouch >= 0,
+            "wreck" => arena.Wrecking != null && bots.Any(id => arena.Wrecking.DealtBy(id) > 0),
+            "sprint" => arena.Racing != null && bots.Any(arena.Racing.Finished),
+            // The edge melts under the idle local car, which falls and is put back on the island.
+            _ => arena.Melt != null && arena.Vehicles[arena.LocalParticipant].LastRecovery > 0f,
+        };
+    }
+}
