@@ -200,6 +200,8 @@ namespace Cyviro {
                 return;
             }
             bool catchMode = actor.Arena.Session.Rules.Mode == GameMode.Drag;
+            // In the drag the gears are shifted by hand, with the same key (Space, the right shoulder).
+            if (catchMode && airControl.WasPressedThisFrame() && TryGetComponent(out IManualGears gears) && gears.Manual) gears.ShiftUp();
             // The drag is a driving game only - no handbrake. A car the race holds (finished, or
             // waiting at the drag start) gets no commands either.
             actor.Motor.Commands = phase is MatchPhase.Countdown or MatchPhase.MatchEnded || actor.Arena.RaceHeld(actor) ? default : new VehicleCommands {

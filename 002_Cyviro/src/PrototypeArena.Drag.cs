@@ -41,8 +41,8 @@ namespace Cyviro
             VehicleActor car = vehicles[LocalParticipant];
             if (car.Remote) return;
             VehicleMotor motor = car.Motor;
-            // The gearbox is the car's own; it is shifted by hand for the drag.
-            if (gears == null && car.TryGetComponent(out IManualGears box))
+            // The gearbox is the car's own; a player shifts it by hand for the drag (HumanDriver).
+            if (gears == null && car.TryGetComponent(out IManualGears box) && car.TryGetComponent(out HumanDriver _))
             {
                 gears = box;
                 gears.Manual = true;
