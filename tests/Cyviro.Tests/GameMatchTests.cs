@@ -46,6 +46,24 @@ public class GameMatchTests
 
     static bool Hit(PrototypeArena arena) => arena.Session.Participants.Any(p => arena.Hunting.PointsOf(p.ParticipantId) > 0);
 
+    // The drag with a player at the wheel: the gas held from the line, Space shifts up near the redline, and the race
+    // judges the shifts by hand.
+    [Fact]
+    public void APlayerShiftsUpInTheDrag() => GameCopy.Run(typeof(GameMatchTests), nameof(DragMatch), Data);
+
+    static void DragMatch(string data)
+    {
+        GameCopy.Play(data, 60, arena =>
+        {
+            var keys = UnityEngine.InputSystem.Keyboard.current;
+            if (!keys.wKey.isPressed) keys.Press(UnityEngine.InputSystem.Key.W);
+            var gears = arena.Vehicles[arena.LocalParticipant].GetComponent<IManualGears>();
+            if (arena.Session.InPlay && gears.Manual && gears.Revs > 0.85f) keys.Tap(UnityEngine.InputSystem.Key.Space);
+            return arena.DragShifts > 0;
+        }, arena => Assert.True(arena.DragShifts > 0, "no shift was judged"),
+        "-mode", "drag", "-cars", "2", "-traffic", "off", "-arena", Fixture);
+    }
+
     // The other modes set up on their places and play: the state each keeps moves on.
     [Theory]
     [InlineData("hitball")]
