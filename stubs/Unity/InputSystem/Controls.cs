@@ -136,7 +136,8 @@ namespace UnityEngine.InputSystem.Controls
         public void Set(UnityEngine.Vector2 v) => InputSystem.Queue(device, () => Apply(v));
     }
 
-    public partial class StickControl : Vector2Control
+    /// <summary>A two-axis control that also reads as four direction buttons (a stick, a d-pad).</summary>
+    public abstract class DirectionsControl : Vector2Control
     {
         readonly ButtonControl u = new ButtonControl { controlName = "up" }, d = new ButtonControl { controlName = "down" }, l = new ButtonControl { controlName = "left" }, r = new ButtonControl { controlName = "right" };
         public ButtonControl up => u;
@@ -152,21 +153,9 @@ namespace UnityEngine.InputSystem.Controls
         }
     }
 
-    public partial class DpadControl : Vector2Control
-    {
-        readonly ButtonControl u = new ButtonControl { controlName = "up" }, d = new ButtonControl { controlName = "down" }, l = new ButtonControl { controlName = "left" }, r = new ButtonControl { controlName = "right" };
-        public ButtonControl up => u;
-        public ButtonControl down => d;
-        public ButtonControl left => l;
-        public ButtonControl right => r;
-        internal override IEnumerable<UnityEngine.InputSystem.InputControl> Parts => new UnityEngine.InputSystem.InputControl[] { x, y, u, d, l, r };
+    public partial class StickControl : DirectionsControl { }
 
-        internal override void Apply(UnityEngine.Vector2 v)
-        {
-            base.Apply(v);
-            u.Apply(Math.Max(0, v.y)); d.Apply(Math.Max(0, -v.y)); r.Apply(Math.Max(0, v.x)); l.Apply(Math.Max(0, -v.x));
-        }
-    }
+    public partial class DpadControl : DirectionsControl { }
 
     public partial class TouchControl : UnityEngine.InputSystem.InputControl<UnityEngine.InputSystem.LowLevel.TouchState>
     {
