@@ -1,8 +1,8 @@
 // Stand-in for Unity's UI Toolkit (UnityEngine.UIElements): the controls. Text elements keep and
 // measure their text; a Button calls clicked (and its Clickable's handlers) when a click or a
-// submit reaches it; fields keep a value, send ChangeEvent<T> when it changes (while on a panel)
-// and clamp to their range; a Toggle flips on a click; a ScrollView moves its content by its
-// scroll offset, which its scrollers and the mouse wheel drive.
+// submit reaches it (a click on one of its children too); fields keep a value, send ChangeEvent<T>
+// when it changes (while on a panel) and clamp to their range; a Toggle flips on a click; a
+// ScrollView moves its content by its scroll offset, which its scrollers and the mouse wheel drive.
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -97,7 +97,12 @@ namespace UnityEngine.UIElements
     {
         Clickable press = new Clickable();
 
-        public Button() { focusable = true; }
+        public Button()
+        {
+            focusable = true;
+            // A click on a label inside the button bubbles up to it, as Unity's Clickable hears it.
+            RegisterCallback<ClickEvent>(e => { if (e.target != this && enabledInHierarchy) press.Invoke(e); });
+        }
         public Button(Action a) : this() { clicked += a; }
 
         public event Action clicked
