@@ -224,6 +224,7 @@ namespace Cyviro
                     MinDestinationDistance = entry.MinDestinationDistance;
                 }
             }
+            if (Cruising && entry == null && RebuildHome()) return;
             ArenaData custom = Cruising ? (entry == null ? HomeBuilt() : null) : CustomArenaOverride;
 
             WarmLook(online);

@@ -1,9 +1,13 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Cyviro.Core;
 using Cyviro.Net;
 using Cyviro.World;
+using Cyviro.WorldMap;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace Cyviro
 {
@@ -98,6 +102,30 @@ namespace Cyviro
         /// <summary>Home built here when it is no catalog place: the arena the world map built for it, else the
         /// designed default home.</summary>
         ArenaData HomeBuilt() => CustomArenaOverride ?? new NeonMesa().Build();
+
+        /// <summary>Set when the home built from map data could not be built again this run: the designed home stands in.</summary>
+        static bool homeLost;
+
+        /// <summary>After a restart, the home the world map built: built again from the streets kept for it, as the map
+        /// built it, and handed to the reload through the override, as the map hands it. False when there is none to build.</summary>
+        bool RebuildHome()
+        {
+            if (homeLost || CustomArenaOverride != null || Home.Place.Length > 0 || !RuntimeArenaBuilder.IsCached(Home.Latitude, Home.Longitude)) return false;
+            enabled = false;
+            var screen = new GameObject("Loading screen").AddComponent<LoadingScreen>();
+            screen.transform.SetParent(transform);
+            screen.Show(Loc.T("building the city"));
+            string name = string.Format(CultureInfo.InvariantCulture, "Custom ({0:0.0000}, {1:0.0000})", Home.Latitude, Home.Longitude);
+            screen.Place = name;
+            RuntimeArenaBuilder.BuildArenaAsync(Home.Latitude, Home.Longitude, name,
+                (progress, status) => screen.Report(progress, status, RuntimeArenaBuilder.NextMilestone(progress) ?? 1f), result =>
+            {
+                homeLost = !result.Success;
+                CustomArenaOverride = result.Arena;
+                SceneManager.LoadScene(SceneManager.GetActiveScene().buildIndex);
+            }, CancellationToken.None);
+            return true;
+        }
 
         /// <summary>Finds the garage's plot near home and takes down the buildings standing on it, before the
         /// city is raised.</summary>

@@ -5,7 +5,8 @@
 // and calls generateVisualContent for elements marked dirty (nothing is drawn). It runs once a
 // frame: every live UIDocument runs it from a coroutine (after Update), and the player loop may
 // call it too.
-// Panels.Find/Click let a run or a test find a shown element by name and click it as a user would.
+// Panels.Find/Click let a run or a test find a shown element by name and click it as a user would; the mouse's
+// wheel (InputSystem's Mouse.scroll) goes as a WheelEvent to the element under the mouse, once a frame.
 using System;
 using System.Collections.Generic;
 
@@ -370,6 +371,28 @@ namespace UnityEngine.UIElements
             if (frame == updatedFrame && frame != 0) return;
             updatedFrame = frame;
             UpdateNow();
+            Wheel();
+        }
+
+        /// <summary>The mouse wheel as the UI's input module hands it on: a WheelEvent to the element under the pointer,
+        /// its delta in lines (20 scroll units a line, y turned to point down).</summary>
+        static void Wheel()
+        {
+            var mouse = InputSystem.Mouse.current;
+            Vector2 scroll = mouse != null ? mouse.scroll.ReadValue() : default;
+            if (scroll == Vector2.zero) return;
+            foreach (RuntimePanel p in All)
+            {
+                var at = RuntimePanelUtils.ScreenToPanel(p, mouse.position.ReadValue());
+                var hit = p.Pick(at);
+                if (hit == null) continue;
+                using var e = WheelEvent.GetPooled();
+                e.delta = new Vector3(scroll.x, -scroll.y) / 20f;
+                e.mousePosition = at;
+                e.localMousePosition = hit.WorldToLocal(at);
+                Events.Dispatch(e, hit);
+                return;
+            }
         }
 
         /// <summary>Runs the schedules and updates every panel now.</summary>
