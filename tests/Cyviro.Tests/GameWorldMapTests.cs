@@ -20,7 +20,23 @@ public class GameWorldMapTests
     // The map answers the square's streets (a grid of five by five) from a small .osm file and flat ground from
     // Terrarium tiles, both through the local server; the built place then holds a match its bots drive.
     [Fact]
-    public void APlaceBuiltFromMapDataHoldsAMatch()
+    public void APlaceBuiltFromMapDataHoldsAMatch() =>
+        WithMapServer((data, server, _) => GameCopy.Run(typeof(GameWorldMapTests), nameof(BuildAndPlay), data, server));
+
+    // A home picked on the map (its square built there, the streets kept, no catalog place) comes back when the game
+    // starts again with the map server gone: built again from the kept streets, and the cruise runs on it.
+    [Fact]
+    public void AHomePickedFromMapDataComesBackAfterARestart() =>
+        WithMapServer((data, server, stop) =>
+        {
+            GameCopy.Run(typeof(GameWorldMapTests), nameof(PickHome), data, server);
+            stop();
+            GameCopy.Run(typeof(GameWorldMapTests), nameof(CruiseHome), data, server);
+        });
+
+    /// <summary>Serves the grid's streets and flat ground on 127.0.0.1 while run gets the data folder, the server's
+    /// address and a way to stop it.</summary>
+    static void WithMapServer(Action<string, string, Action> run)
     {
         string root = Path.Combine(Path.GetTempPath(), "cyviro-game-worldmap", Guid.NewGuid().ToString("N"));
         string tiles = Path.Combine(root, "files", "terrarium", "15");
@@ -43,11 +59,11 @@ public class GameWorldMapTests
         try
         {
             server.StandardOutput.ReadLine(); // "Serving on ..."
-            GameCopy.Run(typeof(GameWorldMapTests), nameof(BuildAndPlay), Path.Combine(root, "data"), $"http://127.0.0.1:{port}");
+            run(Path.Combine(root, "data"), $"http://127.0.0.1:{port}", () => { server.Kill(); server.WaitForExit(); });
         }
         finally
         {
-            server.Kill();
+            if (!server.HasExited) server.Kill();
             Directory.Delete(root, true);
         }
     }
@@ -76,6 +92,33 @@ public class GameWorldMapTests
             Assert.Contains(played.Vehicles, car => car.ParticipantId != played.LocalParticipant && car.GetComponent<Rigidbody>().linearVelocity.magnitude > 3f);
         }, "-mode", "ffa", "-cars", "3", "-traffic", "off", "-arena", "Foundation fixture", "-mapserver", server);
     }
+
+    static void PickHome(string data, string server)
+    {
+        ArenaBuildResult built = null;
+        bool asked = false;
+        GameCopy.Play(data, 120, arena =>
+        {
+            // As the map's "park my garage here": the square built (its streets kept), then home chosen on it.
+            if (!asked && (asked = true))
+                RuntimeArenaBuilder.BuildArenaAsync(Latitude, Longitude, "Grid Town", null, result =>
+                {
+                    built = result;
+                    if (result.Success) Home.Choose(Latitude, Longitude, "");
+                }, CancellationToken.None);
+            return built != null;
+        }, _ => Assert.True(built?.Success, built?.ErrorMessage ?? "no answer from the map"),
+            "-mode", "ffa", "-cars", "1", "-traffic", "off", "-arena", "Foundation fixture", "-mapserver", server);
+    }
+
+    static void CruiseHome(string data, string server) =>
+        GameCopy.Play(data, 60, arena => true, played =>
+        {
+            Assert.True(PrototypeArena.Cruising);
+            Assert.Same(PrototypeArena.CustomArenaOverride, played.Arena);
+            Assert.Equal(Latitude, played.Arena.Origin.Latitude, 6);
+            Assert.Equal(Longitude, played.Arena.Origin.Longitude, 6);
+        }, "-cruise", "-traffic", "off", "-mapserver", server);
 
     /// <summary>Streets 150 m apart, five each way, crossing in 25 junctions.</summary>
     static string Grid()
