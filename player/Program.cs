@@ -1,6 +1,7 @@
 // The start: does what Unity's player did for the game, on the stand-in engine. It sets the folders, lays out the
-// one scene (the arena object and its key light) in code, runs the [RuntimeInitializeOnLoadMethod] methods around
-// the scene load, then the player loop until Application.Quit. The game reads its flags from the command line.
+// one scene (the arena object and its key light, its assets read from Resources/Scene) in code, runs the
+// [RuntimeInitializeOnLoadMethod] methods around the scene load, then the player loop until Application.Quit.
+// The game reads its flags from the command line.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -44,7 +45,12 @@ namespace Cyviro.Player
                 ("CYVIRO_SERVICE_URL", "http://127.0.0.1:9"), ("CYVIRO_BEACON_ADDRESS", "127.0.0.1") })
                 Environment.SetEnvironmentVariable(name, Environment.GetEnvironmentVariable(name) ?? local);
 
-            // The project's assets, made once as Unity loads them once; each scene load refers to the same ones.
+            // The build's StreamingAssets (the world map's basemap) stand beside its Resources.
+            string streaming = Path.GetFullPath(Path.Combine(StandIn.ResourcesFolder, "..", "StreamingAssets"));
+            if (Directory.Exists(streaming)) StandIn.StreamingAssetsFolder = streaming;
+
+            // The scene's assets from their files in Resources/Scene, loaded once as Unity loads them once; each
+            // scene load refers to the same ones.
             settings = Asset<PrototypeSettings>("PrototypeSettings");
             tuning = Asset<VehicleTuning>("VehicleTuning");
             surface = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Surface" };
@@ -57,9 +63,7 @@ namespace Cyviro.Player
                 .Select(f => new ArenaEntry { Arena = Resources.Load<TextAsset>("Places/" + Path.GetFileNameWithoutExtension(f)) })
                 .Prepend(new ArenaEntry()).ToArray();
             // The city's look, and one with the walking dead on its streets, which a Hitzom match plays in.
-            var hitzom = Asset<WorldLook>("Hitzom");
-            hitzom.Walkers = 80;
-            looks = new[] { Asset<WorldLook>("CityNight"), hitzom };
+            looks = new[] { Asset<WorldLook>("CityNight"), Asset<WorldLook>("Hitzom") };
             powerUps = Asset<PowerUpCatalog>("PowerUpCatalog");
 
             StandIn.SetScene(LayOutScene);
@@ -103,12 +107,8 @@ namespace Cyviro.Player
             root.SetActive(true);
         }
 
-        static T Asset<T>(string name) where T : ScriptableObject
-        {
-            var asset = ScriptableObject.CreateInstance<T>();
-            asset.name = name;
-            return asset;
-        }
+        static T Asset<T>(string name) where T : ScriptableObject =>
+            Resources.Load<T>("Scene/" + name) ?? throw new FileNotFoundException("The scene's asset Resources/Scene/" + name + ".asset is missing.");
 
         static string Value(string[] args, string flag)
         {

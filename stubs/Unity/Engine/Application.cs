@@ -1,4 +1,4 @@
-// Stand-in for Unity: Application (paths under the start's data folder, Quit, events), Debug to the console,
+// Stand-in for Unity: Application (paths under the start's data folder, StreamingAssets where the start sets it, Quit, events), Debug to the console,
 // Screen/Display sized from the start's setting, PlayerPrefs kept in a file, SystemInfo, Cursor.
 using System;
 using System.Collections.Generic;
@@ -23,7 +23,7 @@ namespace UnityEngine
         public static string persistentDataPath => Folder("persistent");
         public static string temporaryCachePath => Folder("cache");
         public static string dataPath => Folder("Data");
-        public static string streamingAssetsPath => Folder("Data", "StreamingAssets");
+        public static string streamingAssetsPath => StandIn.StreamingAssetsFolder ?? Folder("Data", "StreamingAssets");
         public static string version => StandIn.Version;
         public static string productName => StandIn.ProductName;
         public static string companyName => StandIn.CompanyName;

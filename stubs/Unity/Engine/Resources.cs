@@ -1,6 +1,7 @@
 // Stand-in for Unity: Resources.Load/LoadAll/LoadAsync from the Resources folder the start sets. Assets the start
-// registers come first, then loaders registered per type (the UI stand-in registers one for .uxml), then TextAsset
-// from any file; anything else absent (art, audio, prefabs) is null.
+// registers come first, then loaders registered per type (the UI stand-in registers one for .uxml), then a
+// ScriptableObject from its .asset file (its fields as JsonUtility writes them), then TextAsset from any file;
+// anything else absent (art, audio, prefabs) is null.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,6 +38,15 @@ namespace UnityEngine
                 if (!t.IsAssignableFrom(type) && !type.IsAssignableFrom(t)) continue;
                 Object made = load(key);
                 if (made && t.IsInstanceOfType(made)) { if (string.IsNullOrEmpty(made.name)) made.name = Path.GetFileName(key); return made; }
+            }
+            if (typeof(ScriptableObject).IsAssignableFrom(t) && !t.IsAbstract && StandIn.ResourceFile(key, ".asset") is string asset)
+            {
+                // Its fields are read before Awake and OnEnable, as Unity deserialises an asset before they run.
+                var made = (ScriptableObject)Activator.CreateInstance(t, true);
+                JsonUtility.FromJsonOverwrite(File.ReadAllText(asset), made);
+                made.name = Path.GetFileName(key);
+                ScriptableObject.Created(made);
+                return made;
             }
             if (t.IsAssignableFrom(typeof(TextAsset)))
             {

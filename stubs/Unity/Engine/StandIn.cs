@@ -20,6 +20,8 @@ namespace UnityEngine
         }
         /// <summary>The folder Resources.Load reads (002_Cyviro/Resources).</summary>
         public static string ResourcesFolder { get; set; }
+        /// <summary>The build's StreamingAssets folder (Application.streamingAssetsPath); under DataFolder when unset.</summary>
+        public static string StreamingAssetsFolder { get; set; }
         public static int ScreenWidth { get; set; } = 1920;
         public static int ScreenHeight { get; set; } = 1080;
         public static bool BatchMode { get; set; }
