@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Cyviro.Core;
 using Cyviro.Net;
 using UnityEngine;
@@ -16,7 +17,6 @@ public class GameGarageTests
         Fresh();
         GarageShop.Answer? Upgrade() => Heard<GarageShop.Answer?>(h => PlayerProgress.BuyUpgrade("Luna", Cyviro.Upgrade.Engine, 2, h));
         Assert.Equal(GarageShop.Answer.NotEnoughCredits, Upgrade());
-        Assert.Equal(GarageShop.Answer.NotEnoughCredits, Heard<GarageShop.Answer?>(h => PlayerProgress.BuyCar("Halley", h)));
 
         // A won match pays the credits.
         Heard<MatchXp>(h => PlayerProgress.Submit(new MatchFacts { Id = "paid", Place = 1, Cars = 4, People = 2, Seconds = 300, ActiveSeconds = 300, Won = true }, h));
@@ -24,6 +24,25 @@ public class GameGarageTests
         Assert.Equal(GarageShop.Answer.Bought, Upgrade());
         Assert.Equal(credits - GarageShop.UpgradePrice("Luna", GarageShop.Part.Engine, 2), PlayerProgress.Credits);
         Assert.Equal(2, PlayerProgress.LevelsOf("Luna").Engine);
+    }
+
+    // The garage offers the shop's cars (the game's VehicleDatabase); one is refused without the credits, and bought
+    // with the credits on the player's record it is the player's and the credits pay for it.
+    [Fact]
+    public void TheGarageSellsTheShopsCars()
+    {
+        Fresh();
+        Assert.Equal(GarageShop.Cars.Order(), VehicleChoice.Showroom().Select(car => car.Id).Order());
+        GarageShop.Answer? Buy() => Heard<GarageShop.Answer?>(h => PlayerProgress.BuyCar("Halley", h));
+        Assert.Equal(GarageShop.Answer.NotEnoughCredits, Buy());
+        // The credits are given on the record the progress service keeps.
+        string file = Directory.GetFiles(Path.Combine(Environment.GetEnvironmentVariable("STANDIN_SERVICES_DIR"), "cloudcode", "players")).Single();
+        var record = JsonNode.Parse(File.ReadAllText(file));
+        record["Credits"] = 30000;
+        File.WriteAllText(file, record.ToJsonString());
+        Assert.Equal(GarageShop.Answer.Bought, Buy());
+        Assert.Equal(10000, PlayerProgress.Credits);
+        Assert.True(PlayerProgress.OwnsCar(VehicleDatabase.Load().Find("Halley")));
     }
 
     // The garage's Drive and Finish rows: the car and its finish are kept with the garage, come back at the next

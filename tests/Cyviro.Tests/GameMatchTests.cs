@@ -46,8 +46,8 @@ public class GameMatchTests
 
     static bool Hit(PrototypeArena arena) => arena.Session.Participants.Any(p => arena.Hunting.PointsOf(p.ParticipantId) > 0);
 
-    // The drag with a player at the wheel: the gas held from the line, Space shifts up near the redline, and the race
-    // judges the shifts by hand.
+    // The drag with a player at the wheel: the gas held from the line through the 3-2-1 countdown is a jumped start,
+    // Space shifts up near the redline, and the race judges the shifts by hand.
     [Fact]
     public void APlayerShiftsUpInTheDrag() => GameCopy.Run(typeof(GameMatchTests), nameof(DragMatch), Data);
 
@@ -60,8 +60,29 @@ public class GameMatchTests
             var gears = arena.Vehicles[arena.LocalParticipant].GetComponent<IManualGears>();
             if (arena.Session.InPlay && gears.Manual && gears.Revs > 0.85f) keys.Tap(UnityEngine.InputSystem.Key.Space);
             return arena.DragShifts > 0;
-        }, arena => Assert.True(arena.DragShifts > 0, "no shift was judged"),
-        "-mode", "drag", "-cars", "2", "-traffic", "off", "-arena", Fixture);
+        }, arena =>
+        {
+            Assert.True(arena.DragReaction < -1f, "no jumped start: " + arena.DragReaction);
+            Assert.True(arena.DragShifts > 0, "no shift was judged");
+        }, "-mode", "drag", "-cars", "2", "-traffic", "off", "-arena", Fixture);
+    }
+
+    // The cruise (-cruise) at home: the home garage stands on its lot, the car starts in it and the cruise drives it out.
+    [Fact]
+    public void TheCruiseDrivesOutOfTheHomeGarage() => GameCopy.Run(typeof(GameMatchTests), nameof(Cruise), Data);
+
+    static void Cruise(string data)
+    {
+        Vector3? start = null;
+        float Out(PrototypeArena arena) => Vector3.Distance(start ??= arena.Vehicles[arena.LocalParticipant].transform.position,
+            arena.Vehicles[arena.LocalParticipant].transform.position);
+        GameCopy.Play(data, 120, arena => Out(arena) > 30f, arena =>
+        {
+            Assert.NotNull(arena.Garage);
+            Assert.True(Vector3.Distance(start.Value, ((Component)arena.Garage).transform.position) < 8f, "the car did not start in the garage");
+            Assert.NotNull(arena.Vehicles[arena.LocalParticipant].GetComponent<CruiseDriver>());
+            Assert.True(Out(arena) > 30f, "the car did not drive out");
+        }, "-cruise", "-traffic", "off");
     }
 
     // The other modes set up on their places and play: the state each keeps moves on.
