@@ -1,5 +1,6 @@
-// Stand-in for Unity: Application (paths under the start's data folder, StreamingAssets where the start sets it, Quit, events), Debug to the console,
-// Screen/Display sized from the start's setting, PlayerPrefs kept in a file, SystemInfo, Cursor.
+// Stand-in for Unity: Application (paths under the start's data folder, StreamingAssets where the start sets it,
+// Quit, events), Debug to the console, Screen/Display sized from the start's setting, PlayerPrefs kept in a file,
+// SystemInfo, Cursor.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
