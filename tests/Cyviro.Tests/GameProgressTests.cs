@@ -1,5 +1,8 @@
+using System.Reflection;
 using Cyviro.Core;
 using Cyviro.Net;
+using Unity.Services.Authentication;
+using UnityEngine;
 using Xunit;
 using static Cyviro.Tests.GameLocal;
 
@@ -39,5 +42,28 @@ public class GameProgressTests
 
         MatchXp earned = Heard<MatchXp>(h => PlayerProgress.Submit(Won(), h));
         Assert.Equal(Progression.XpFor(6) + earned.Earned + earned.ChallengeXp, earned.Xp);
+    }
+
+    // Launched through Steam on a new machine, the first sign-in is Steam's: the player's account holds the Steam id.
+    [Fact]
+    public void ASteamLaunchSignsInWithSteam()
+    {
+        string data = Fresh();
+        var steam = new[] { ("STANDIN_STEAM", "1"), ("STANDIN_STEAM_DIR", Path.Combine(data, "..", "steam")), ("STANDIN_STEAM_ID", "76561190000000042") };
+        foreach (var (name, value) in steam) Environment.SetEnvironmentVariable(name, value);
+        try { Assert.Equal("Steam 76561190000000042", GameCopy.Run(typeof(GameProgressTests), nameof(SignInThroughSteam), data)); }
+        finally { foreach (var (name, _) in steam) Environment.SetEnvironmentVariable(name, null); }
+    }
+
+    static string SignInThroughSteam(string data)
+    {
+        StandIn.BeforeFrame += () =>
+        {
+            if (Time.unscaledTime > 30 || PlayerProgress.Now is not (PlayerProgress.State.Off or PlayerProgress.State.SigningIn)) Application.Quit();
+        };
+        string[] flags = { "-steam", "-datafolder", data };
+        typeof(LaunchOptions).GetField("current", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new LaunchOptions(flags));
+        Cyviro.Player.Program.Main(flags);
+        return PlayerProgress.Now + " " + AuthenticationService.Instance.PlayerInfo?.GetSteamId();
     }
 }
