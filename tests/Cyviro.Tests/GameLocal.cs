@@ -59,12 +59,18 @@ static class GameLocal
     {
         if (server != null) return;
         Directory.CreateDirectory(Files);
+        server = ServeWith(Port, "--files", Files, "--store", Store);
+    }
+
+    /// <summary>Starts a copy of LocalServers on the port, with these arguments and the services folder set now.</summary>
+    public static Process ServeWith(int port, params string[] args)
+    {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "LocalServers.dll"), "--port", Port.ToString(),
-            "--files", Files, "--store", Store })
+        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "LocalServers.dll"), "--port", port.ToString() }.Concat(args))
             start.ArgumentList.Add(arg);
-        server = Process.Start(start);
-        server.StandardOutput.ReadLine(); // "Serving on ..."
+        var started = Process.Start(start);
+        started.StandardOutput.ReadLine(); // "Serving on ..."
+        return started;
     }
 
     /// <summary>Stops the server (as when the machine is offline); Serve starts it again.</summary>
@@ -76,7 +82,7 @@ static class GameLocal
         server = null;
     }
 
-    static int FreePort()
+    public static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

@@ -36,6 +36,8 @@ namespace Cyviro.Net
         readonly int[] passesHeard = new int[8], killsHeard = new int[8];
         int passesSent, killsSent;
         int wearSent = -1;
+        // Server: each seat's seconds in play and seconds on the move, for the match's report.
+        readonly float[] played = new float[8], moved = new float[8];
 
         static double Now => Time.realtimeSinceStartupAsDouble;
 
@@ -109,6 +111,7 @@ namespace Cyviro.Net
             {
                 ended = true;
                 session.MatchEnded(Summary());
+                if (session.Serves) ServerReport.MatchOver(arena, session, session.ReportId(), played, moved);
             }
         }
 
@@ -116,6 +119,7 @@ namespace Cyviro.Net
 
         void HostStep(double now)
         {
+            if (session.Serves) Clock();
             ForwardEvents();
             if (now >= nextState)
             {
@@ -141,6 +145,18 @@ namespace Cyviro.Net
             {
                 nextTally = now + 1.0 / TalliesPerSecond;
                 SendTallies(-1);
+            }
+        }
+
+        void Clock()
+        {
+            if (!arena.Session.InPlay) return;
+            foreach (VehicleActor car in arena.Vehicles)
+            {
+                if (car.ParticipantId >= played.Length) continue;
+                played[car.ParticipantId] += Time.fixedDeltaTime;
+                Vector3 velocity = car.Remote ? car.Motor.PrePhysicsVelocity : car.Motor.Body.linearVelocity;
+                if (velocity.magnitude > ServerReport.MovingSpeed) moved[car.ParticipantId] += Time.fixedDeltaTime;
             }
         }
 

@@ -1,5 +1,6 @@
-// Stand-in for Unity: Application (paths under the start's data folder, Quit, events), Debug to the console,
-// Screen/Display sized from the start's setting, PlayerPrefs kept in a file, SystemInfo, Cursor.
+// Stand-in for Unity: Application (paths under the start's data folder, Quit, events, the cloud project id from
+// STANDIN_CLOUD_PROJECT_ID), Debug to the console, Screen/Display sized from the start's setting, PlayerPrefs kept in a
+// file, SystemInfo, Cursor.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -31,7 +32,8 @@ namespace UnityEngine
         public static string identifier => StandIn.CompanyName + "." + StandIn.ProductName;
         public static string absoluteURL => "";
         public static string buildGUID => "00000000000000000000000000000000";
-        public static string cloudProjectId => "";
+        /// <summary>The Unity Cloud project the build is linked to: STANDIN_CLOUD_PROJECT_ID, else the stand-in's own.</summary>
+        public static string cloudProjectId => Environment.GetEnvironmentVariable("STANDIN_CLOUD_PROJECT_ID") is string set && set.Length > 0 ? set : "standin-project";
 
         public static bool isPlaying => true;
         public static bool isEditor => false;
