@@ -21,7 +21,7 @@ public class GameServerReportTests
         using var services = ServeWith(web, "--service", "key:secret");
         try
         {
-            string[] place = { "-match", "5", "-traffic", "off", "-arena", "Foundation fixture" };
+            string[] place = { "-mode", "wreck", "-match", "5", "-traffic", "off", "-arena", "Foundation fixture" };
             Task Copy(string name, params string[] flags) => Task.Factory.StartNew(() => GameCopy.Run(typeof(GameServerReportTests),
                 nameof(Play), Path.Combine(root, name), flags.Concat(place).Concat(new[] { "-netlog", Path.Combine(root, name + ".jsonl") }).ToArray()),
                 TaskCreationOptions.LongRunning);
