@@ -137,10 +137,12 @@ namespace Cyviro
             for (var id = 0; id < participants; id++)
             {
                 // A seat is human only when it is the local seat and all of these hold: this is
-                // not the server's copy, bots were not forced, no benchmark is running and no
-                // recording is being made. Every other seat starts as a bot.
+                // not the server's copy, bots were not forced, no benchmark is running, no
+                // recording is being made and a joiner was not told to let a bot drive (-netbot).
+                // Every other seat starts as a bot.
                 var controller = id == LocalParticipant && !serverCopy && !Settings.AllBots
                     && PrototypeBenchmark.Seconds <= 0f && PrototypeRecorder.Folder == null
+                    && !(online != null && NetSession.IsJoiner && NetSession.Current.DrivesWithBot)
                         ? ControllerType.LocalHuman
                         : ControllerType.Bot;
                 if (online != null && (id != LocalParticipant || serverCopy))
