@@ -53,7 +53,8 @@ namespace Cyviro.Net
         {
             if (session == null || session.Link == null || arena.Session == null) { enabled = false; return; }
             host = session.Link.IsHost;
-            local = arena.LocalParticipant;
+            // A server has no car of its own: every seat with a person in it is driven elsewhere.
+            local = session.Serves ? -1 : arena.LocalParticipant;
             foreach (VehicleActor car in arena.Vehicles)
                 if (car.ParticipantId != local
                     && arena.Session.Participants[car.ParticipantId].Controller == ControllerType.RemoteHuman)

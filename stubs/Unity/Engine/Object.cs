@@ -106,7 +106,8 @@ namespace UnityEngine
                 if (go is T g) yield return g;
                 foreach (Component c in go.components.ToArray())
                 {
-                    if (c is T t && Alive(c) && (inactive || c is not Behaviour b || b.enabled)) yield return t;
+                    // As in Unity, a disabled component on an active object is found too.
+                    if (c is T t && Alive(c)) yield return t;
                 }
             }
             if (typeof(ScriptableObject).IsAssignableFrom(typeof(T)) || typeof(T) == typeof(Object))
