@@ -503,11 +503,18 @@ namespace Cyviro
             // would score nobody.
             var last = Wrecking.ToucherOf(id, Session.Elapsed);
             // Layers are restored before Recover so the car lands on the deck colliding normally;
-            // if no spot is found it is put back to falling and the comeback is not spent.
+            // if no spot is found it is put back to falling and the comeback is not spent, unless
+            // no road is left where a car may land (the city island's middle is a park): then the
+            // fall is its last.
             Falling(car, false);
             // Cleared so Recover does not reject this move as too soon after the last one.
             car.LastRecovery = float.NegativeInfinity;
-            if (!Recover(car, ComebackNode(car))) { Falling(car, true); return; }
+            if (!Recover(car, ComebackNode(car)))
+            {
+                Falling(car, true);
+                if (!Enumerable.Range(0, Graph.Nodes.Count).Any(node => Away(NodePosition(node)) <= EdgeNow - 4f)) KnockedOff(car);
+                return;
+            }
             fallsOf[id]++;
             Wrecking.Untouched(id);
             if (last >= 0) Session.AddPoints(last, 3);

@@ -89,10 +89,10 @@ namespace Cyviro
                 hud?.ShowCallout(Loc.T("PERFECT LAUNCH"), ShiftGreen, false, Loc.F("{0:0.000} S", DragReaction));
         }
 
-        /// <summary>A bonus push along the car's heading, m/s.</summary>
+        /// <summary>A bonus push along the car's heading, m/s: speed only, so unlike a knock it sets no slide.</summary>
         static void Push(VehicleMotor motor, float push)
         {
-            if (push > 0f) motor.Knock(motor.Body.rotation * Vector3.forward * push);
+            if (push > 0f) motor.Body.AddForce(motor.Body.rotation * Vector3.forward * push, ForceMode.VelocityChange);
         }
     }
 }

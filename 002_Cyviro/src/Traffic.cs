@@ -75,7 +75,10 @@ namespace Cyviro
             view = camera;
             random = new System.Random(seed);
             leftHand = owner.Arena != null && ArenaWorld.CityOf(owner.Arena) == ArenaWorld.City.London;
-            var contact = new PhysicsMaterial("Traffic contact") { dynamicFriction = 0.4f, staticFriction = 0.5f, bounciness = 0.1f };
+            // The body slides: TrafficCar gives it its speed and holds or bleeds it itself, so, like the players' car
+            // bodies, it has no grip on the road, and Minimum keeps rougher ground from catching it.
+            var contact = new PhysicsMaterial("Traffic contact") { dynamicFriction = 0f, staticFriction = 0f,
+                frictionCombine = PhysicsMaterialCombine.Minimum, bounciness = 0.1f };
             for (int i = 0; i < ambientCars; i++)
             {
                 var body = new GameObject("Traffic car " + (i + 1));
