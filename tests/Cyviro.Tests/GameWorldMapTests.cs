@@ -6,12 +6,14 @@ using System.Text;
 using Cyviro.World;
 using Cyviro.WorldMap;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace Cyviro.Tests;
 
-/// <summary>The world map's "build here": a place built from map data and heights served on 127.0.0.1 (-mapserver).</summary>
+/// <summary>The world map: its wheel, and its "build here": a place built from map data and heights served on 127.0.0.1 (-mapserver).</summary>
 [Collection("Game")]
 public class GameWorldMapTests
 {
@@ -33,6 +35,29 @@ public class GameWorldMapTests
             stop();
             GameCopy.Run(typeof(GameWorldMapTests), nameof(CruiseHome), data, server);
         });
+
+    // The map opened at the start (-worldmap): the mouse wheel turned up at the middle of the screen zooms it in, as its
+    // readout says.
+    [Fact]
+    public void TheWheelOverTheMapZoomsIn() =>
+        GameCopy.Run(typeof(GameWorldMapTests), nameof(Wheel), Path.Combine(Path.GetTempPath(), "cyviro-game-worldmap-wheel"));
+
+    static void Wheel(string data)
+    {
+        string before = null, after = null;
+        float Zoom(string readout) => float.Parse(readout[(readout.LastIndexOf(' ') + 1)..], CultureInfo.InvariantCulture);
+        GameCopy.Play(data, 60, arena =>
+        {
+            string readout = Panels.Find<Label>("map-readout")?.text;
+            if (string.IsNullOrEmpty(readout)) return false;
+            if (before != null) { after = readout; return true; }
+            before = readout;
+            Mouse.current.position.Set(new Vector2(Screen.width / 2f, Screen.height / 2f));
+            Mouse.current.scroll.Set(new Vector2(0, 120));
+            return false;
+        }, _ => Assert.True(Zoom(after) > Zoom(before), $"{before} -> {after}"),
+            "-mode", "ffa", "-cars", "1", "-traffic", "off", "-arena", "Foundation fixture", "-worldmap");
+    }
 
     /// <summary>Serves the grid's streets and flat ground on 127.0.0.1 while run gets the data folder, the server's
     /// address and a way to stop it.</summary>
