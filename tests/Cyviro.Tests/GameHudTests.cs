@@ -30,5 +30,30 @@ public class GameHudTests
         }, "-mode", "ffa", "-cars", "4", "-match", "90", "-traffic", "off", "-arena", "Foundation fixture");
     }
 
+    // At a match's end the results (UI/ResultsOverlay) show the career's XP and the season line, and HOME goes back
+    // to the front door.
+    [Fact]
+    public void TheResultsShowXpAndGoHome() => GameCopy.Run(typeof(GameHudTests), nameof(MatchEnd), Data);
+
+    static void MatchEnd(string data)
+    {
+        string xp = null, season = null;
+        bool clicked = false;
+        GameCopy.Play(data, 150, arena =>
+        {
+            if (xp != null) return Panels.Find("results-root") == null && Panels.Find("menu-root") != null;
+            if (Panels.Find("results-root") == null) return false;
+            (xp, season, clicked) = (Text("results-xp"), Text("results-season-line"), Panels.Click("results-home"));
+            return false;
+        }, arena =>
+        {
+            Assert.Matches(@"^\+[\d,]+ XP$", xp);
+            Assert.False(string.IsNullOrEmpty(season), "no season line");
+            Assert.True(clicked, "no HOME button");
+            Assert.Null(Panels.Find("results-root"));
+            Assert.NotNull(Panels.Find("menu-root"));
+        }, "-mode", "ffa", "-cars", "4", "-match", "20", "-traffic", "off", "-arena", "Foundation fixture");
+    }
+
     static string Text(string name) => Panels.Find<Label>(name)?.text;
 }
