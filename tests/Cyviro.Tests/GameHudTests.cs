@@ -42,7 +42,8 @@ public class GameHudTests
         GameCopy.Play(data, 150, arena =>
         {
             if (xp != null) return Panels.Find("results-root") == null && Panels.Find("menu-root") != null;
-            if (Panels.Find("results-root") == null) return false;
+            // The career lines show once the record's answer is in.
+            if (Panels.Find("results-root") == null || Text("results-xp") == null) return false;
             (xp, season, clicked) = (Text("results-xp"), Text("results-season-line"), Panels.Click("results-home"));
             return false;
         }, arena =>
