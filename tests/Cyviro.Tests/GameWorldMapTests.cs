@@ -143,6 +143,7 @@ public class GameWorldMapTests
             Assert.Same(PrototypeArena.CustomArenaOverride, played.Arena);
             Assert.Equal(Latitude, played.Arena.Origin.Latitude, 6);
             Assert.Equal(Longitude, played.Arena.Origin.Longitude, 6);
+            Assert.NotNull(played.Garage);
         }, "-cruise", "-traffic", "off", "-mapserver", server);
 
     /// <summary>Streets 150 m apart, five each way, crossing in 25 junctions.</summary>
