@@ -15,7 +15,13 @@ namespace Cyviro.Tests;
 /// </summary>
 static class GameLocal
 {
-    public static readonly int Port = FreePort();
+    // Below the range the system hands out for outgoing connections, so none of the game's own requests can take the
+    // port before the server is started on it, minutes later.
+    public static readonly int Port = Enumerable.Range(20000 + System.Random.Shared.Next(10000), 2000).First(port =>
+    {
+        try { var probe = new TcpListener(IPAddress.Loopback, port); probe.Start(); probe.Stop(); return true; }
+        catch (SocketException) { return false; }
+    });
     public static string Url => $"http://127.0.0.1:{Port}/";
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "cyviro-game-tests", Environment.ProcessId.ToString());
     public static string Files => Path.Combine(Root, "files");
