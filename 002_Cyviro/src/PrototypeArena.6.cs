@@ -46,6 +46,9 @@ namespace Cyviro
         };
         #endregion
 
+        // In Throwdown a body may only land at least 4 m inside the shrinking ring.
+        bool MayLand(int candidate) => !Throwdown || Away(NodePosition(candidate)) <= EdgeNow - 4f;
+
         /// <summary>
         /// Puts an actor back on the road: the preferred node first, then every node by distance, on the
         /// first one with ground below it, no other vehicle within 8 m and room for the car. Returns false
@@ -89,14 +92,12 @@ namespace Cyviro
             // tries the closest stretch of road first.
             Array.Sort(distances, nodes);
 
-            // In Throwdown a body may only land at least 4 m inside the shrinking ring.
-            bool mayLand(int candidate) => !Throwdown || Away(NodePosition(candidate)) <= EdgeNow - 4f;
             // The preferred node is tried before the sorted list and comes up again there in its
             // own place.
             IEnumerable<int> order = preferred == null ? nodes : new[] { preferred.Value }.Concat(nodes);
             foreach (int fallback in order)
             {
-                if (!mayLand(fallback))
+                if (!MayLand(fallback))
                 {
                     continue;
                 }

@@ -512,7 +512,7 @@ namespace Cyviro
             if (!Recover(car, ComebackNode(car)))
             {
                 Falling(car, true);
-                if (!Enumerable.Range(0, Graph.Nodes.Count).Any(node => Away(NodePosition(node)) <= EdgeNow - 4f)) KnockedOff(car);
+                if (!Enumerable.Range(0, Graph.Nodes.Count).Any(MayLand)) KnockedOff(car);
                 return;
             }
             fallsOf[id]++;
