@@ -67,21 +67,29 @@ public class GameMatchTests
         }, "-mode", "drag", "-cars", "2", "-traffic", "off", "-arena", Fixture);
     }
 
-    // The cruise (-cruise) at home: the home garage stands on its lot, the car starts in it and the cruise drives it out.
+    // The cruise (-cruise) at home: the home garage stands on its lot, the car starts in it and the cruise drives it out
+    // over the forecourt and the walk under its own power (a recovery would put it on the road at one jump).
     [Fact]
     public void TheCruiseDrivesOutOfTheHomeGarage() => GameCopy.Run(typeof(GameMatchTests), nameof(Cruise), Data);
 
     static void Cruise(string data)
     {
-        Vector3? start = null;
-        float Out(PrototypeArena arena) => Vector3.Distance(start ??= arena.Vehicles[arena.LocalParticipant].transform.position,
-            arena.Vehicles[arena.LocalParticipant].transform.position);
-        GameCopy.Play(data, 120, arena => Out(arena) > 30f, arena =>
+        Vector3? start = null, last = null;
+        float jump = 0f;
+        float Out(PrototypeArena arena)
+        {
+            Vector3 at = arena.Vehicles[arena.LocalParticipant].transform.position;
+            jump = Mathf.Max(jump, Vector3.Distance(last ??= at, at));
+            last = at;
+            return Vector3.Distance(start ??= at, at);
+        }
+        GameCopy.Play(data, 120, arena => arena.Vehicles.Count > arena.LocalParticipant && Out(arena) > 30f, arena =>
         {
             Assert.NotNull(arena.Garage);
             Assert.True(Vector3.Distance(start.Value, ((Component)arena.Garage).transform.position) < 8f, "the car did not start in the garage");
             Assert.NotNull(arena.Vehicles[arena.LocalParticipant].GetComponent<CruiseDriver>());
             Assert.True(Out(arena) > 30f, "the car did not drive out");
+            Assert.True(jump < 5f, $"the car was put on the road ({jump:F1} m at one step), not driven out");
         }, "-cruise", "-traffic", "off");
     }
 

@@ -646,10 +646,13 @@ namespace UnityEngine
             Span<Vector3> tri = stackalloc Vector3[3];
             tri[0] = a; tri[1] = b; tri[2] = c;
             if (!Separate(corners, tri, axes, box.center, (a + b + c) / 3f, out normal, out depth)) return false;
-            // A face normal within the surface side is preferred, so boxes rest on the road rather than sliding off edges.
-            if (Vector3.Dot(box.center - a, up) < 0) up = -up;
+            // A face normal within the surface side is preferred, so boxes rest on the road rather than sliding off edges;
+            // as in Unity's physics, for a box in front of the face an axis more than 45 degrees off it gives way to the
+            // face, so a box run into the rim of a ledge that has no side is pushed up onto it, not held back.
+            bool front = Vector3.Dot(box.center - a, up) >= 0;
+            if (!front) up = -up;
             float faceDepth = Vector3.Dot(a, up) - Project(corners, up, out _);
-            if (faceDepth > 0 && faceDepth < depth + 0.05f) { normal = up; depth = faceDepth; }
+            if (faceDepth > 0 && (faceDepth < depth + 0.05f || front && Mathf.Abs(Vector3.Dot(normal, up)) < 0.7071f)) { normal = up; depth = faceDepth; }
             return true;
         }
     }
