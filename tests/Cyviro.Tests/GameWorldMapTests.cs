@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.Globalization;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Cyviro.World;
 using Cyviro.WorldMap;
@@ -72,10 +70,7 @@ public class GameWorldMapTests
             File.WriteAllBytes(Path.Combine(tiles, x.ToString(), y + ".png"), FlatTile());
         }
         File.WriteAllText(Path.Combine(root, "grid.osm"), Grid());
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = GameLocal.FreePort();
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
         foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "LocalServers.dll"), "--port", port.ToString(),
             "--osm", Path.Combine(root, "grid.osm"), "--files", Path.Combine(root, "files") })
