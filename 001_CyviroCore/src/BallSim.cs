@@ -189,7 +189,7 @@ public sealed class BallSim
 		Vector3 outside = Vector3.Transform(n, turned);
 		Vector3 contact = centre + Vector3.Transform(near, turned);
 		Position += outside * pushed;
-		touchingNow.Add(car.Id);
+		bool fresh = touchingNow.Add(car.Id) && !touching.Contains(car.Id);
 		LastTouch = car.Id;
 		LastTeam  = car.Team;
 
@@ -206,9 +206,9 @@ public sealed class BallSim
 			Velocity += outside * lose;
 			put -= outside * lose * Mass;
 			Grip(outside, carries, CarFriction * lose);
-			// The extra push is only for a car that wasn't touching last tick, so one resting on
-			// the ball doesn't keep launching it.
-			if (!touching.Contains(car.Id)) Velocity += Push(car, centre, turned, meeting.Length());
+			// The extra push is only for a car that wasn't touching last tick or earlier this tick,
+			// so one resting on the ball doesn't keep launching it.
+			if (fresh) Velocity += Push(car, centre, turned, meeting.Length());
 		}
 		if (contacts != null)
 		{
