@@ -832,7 +832,7 @@ namespace Cyviro.Core
             // Only a steal must wait out the arming time and carry distance; a pickup can capture
             // at once.
             deliveryArmedUntil = isSteal ? Elapsed + Rules.DeliveryArmingTime : Elapsed;
-            if (isSteal) carryToArm = Rules.DeliveryCarry;
+            carryToArm = isSteal ? Rules.DeliveryCarry : 0;
             if (Rules.CarrierEffect != null) effects[id].Apply(Rules.CarrierEffect, Elapsed);
         }
         void ClearCarrier()
