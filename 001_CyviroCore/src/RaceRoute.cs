@@ -365,7 +365,10 @@ namespace Cyviro.Core
 
                 var route = new List<int>(graph.FindRoute(start, a, out _));
                 Append(route, graph.FindRoute(a, b, out _));
-                Append(route, graph.FindRoute(b, start, out _));
+                int[] back = graph.FindRoute(b, start, out _);
+                // With no road back to the start the loop cannot close.
+                if (back.Length < 2) continue;
+                Append(route, back);
 
                 // Under four nodes a loop cannot enclose anything; start, a, b and the return to
                 // start are the least.
