@@ -80,7 +80,7 @@ namespace Cyviro
                 width = Mathf.Min(width, high / 0.5625f);
                 // Shibuya screens sit from ground level; elsewhere they start at least nine
                 // metres, or 30% of the rise, above the base.
-                float inset = shibuya ? 0f : baseY + Mathf.Max(9f, (topY - baseY) * 0.3f);
+                float inset = shibuya ? baseY : baseY + Mathf.Max(9f, (topY - baseY) * 0.3f);
                 // Keep the screen's top two metres below the roof, sliding it down when the rise
                 // is short.
                 if (!shibuya && inset + high > topY - 2f) inset = topY - 2f - high;
