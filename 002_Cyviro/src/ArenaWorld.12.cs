@@ -100,10 +100,13 @@ public static partial class ArenaWorld
 			var start = surface.AnchoredStart!;
 			var finish = surface.AnchoredEnd!;
 			// With both ends anchored, the reference height is interpolated from the start anchor
-			// to the end anchor over the segment fraction t; otherwise the flat top is used. Drape
-			// stores each point's height above that reference.
-			var span = start != null && finish != null ? surface.Top - (surface.Top - start.Y) * (1 - t)
-				- ((surface.Top - finish.Y) * t) : surface.Top;
+			// to the end anchor over the fraction of the street's length; otherwise the flat top is
+			// used. Drape stores each point's height above that reference.
+			var total = surface.Along[surface.Along.Length - 1] - surface.Along[0];
+			var share = total > 1e-6f
+				? (Mathf.Lerp(surface.Along[segment], surface.Along[segment + 1], t) - surface.Along[0]) / total : 0f;
+			var span = start != null && finish != null ? surface.Top - (surface.Top - start.Y) * (1 - share)
+				- ((surface.Top - finish.Y) * share) : surface.Top;
 			path.Add(Vector3.Lerp(surface.Path[segment], surface.Path[segment + 1], t));
 			ground.Add(surface.OnGround[segment]);
 			along.Add(Mathf.Lerp(surface.Along[segment], surface.Along[segment + 1], t));
