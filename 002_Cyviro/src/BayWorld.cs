@@ -133,7 +133,7 @@ namespace Cyviro
             {
                 paint.fillColor = bar;
                 // The bar is a 5 px strip at the leading side, leaning with the plate.
-                Outline(0f, 5f, 0f, h);
+                Outline(0f, 5f + lean, 0f, h);
                 paint.Fill();
             }
 
