@@ -91,7 +91,7 @@ namespace Cyviro
                 key.Append(filter.sharedMesh.GetEntityId().ToString()).Append(':');
                 // The key holds the top three rows of the part-to-car matrix, rounded to 0.001, so
                 // equal rigs share one hull and tiny float drift does not fork the cache.
-                for (int i = 0; i < 12; i++) { key.Append(Mathf.Round(toCar[i] * 1000f)).Append(','); }
+                for (int i = 0; i < 12; i++) { key.Append(Mathf.Round(toCar[i / 4, i % 4] * 1000f)).Append(','); }
                 key.Append(';');
             }
             if (hulls.TryGetValue(key.ToString(), out Mesh cached) && cached != null) { return cached; }
