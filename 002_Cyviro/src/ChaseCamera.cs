@@ -363,6 +363,19 @@ namespace Cyviro
                     // The winner orbit turns at 24 degrees per second, on a 6.5 radius at 1.85 up,
                     // looking 0.85 above the winner. It uses unscaled time so a slowed or paused
                     // clock does not stop it.
+                    // The orbit shows the car again if first person had hidden it.
+                    if (hidden != null)
+                    {
+                        hidden.SetSeen(true);
+                        hidden = null;
+                    }
+
+                    if (hiddenBare != null)
+                    {
+                        VehiclePresentation.Show(hiddenBare, true, bareCast);
+                        hiddenBare = null;
+                    }
+
                     victoryOrbitAngle += 24f * Time.unscaledDeltaTime;
                     float angle = victoryOrbitAngle * Mathf.Deg2Rad;
                     Vector3 eye = winner.position + new Vector3(Mathf.Sin(angle) * 6.5f, 1.85f, Mathf.Cos(angle) * 6.5f);
@@ -375,6 +388,10 @@ namespace Cyviro
                     if (view != null)
                     {
                         view.fieldOfView = Mathf.Lerp(view.fieldOfView, 50f, 1f - Mathf.Exp(-3f * Time.unscaledDeltaTime));
+                        if (nearClip >= 0f)
+                        {
+                            view.nearClipPlane = nearClip;
+                        }
                     }
 
                     transform.SetPositionAndRotation(
