@@ -130,7 +130,7 @@ namespace Cyviro
             // After a teleport it moves ahead unless the runner is seen, in which case it starts
             // searching.
             if (fresh && !seen) GoAhead(quarry);
-            else if (fresh) { State = Phase.Lost; unlit = 0; }
+            else if (fresh) { State = Phase.Lost; unlit = 0; Lit = false; }
             switch (State)
             {
                 case Phase.Waiting:
