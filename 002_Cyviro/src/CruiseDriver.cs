@@ -32,7 +32,7 @@ namespace Cyviro
         private float startedAt, stuckFor;
         private Vector3 home;
         private bool beenOut;
-        private System.Random random;
+        private System.Random random = new System.Random(Environment.TickCount);
 
         public void Initialize(ILaunchPad launch)
         {
