@@ -147,7 +147,7 @@ namespace Cyviro
                 else
                 {
                     Quad(around * inner + up, around * outer + up, there * outer + up,
-                        there * inner + up, paint, (float)i / segments, (float)(i + 1) / segments);
+                        there * inner + up, paint, (float)(i + 1) / segments, (float)i / segments);
                 }
             }
         }
