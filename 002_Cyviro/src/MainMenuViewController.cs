@@ -100,7 +100,8 @@ namespace Cyviro
         {
             // An existing UIDocument is reused, so calling this twice does not stack components on
             // the object.
-            uiDocument = GetComponent<UIDocument>() ?? gameObject.AddComponent<UIDocument>();
+            uiDocument = GetComponent<UIDocument>();
+            if (uiDocument == null) uiDocument = gameObject.AddComponent<UIDocument>();
             VisualTreeAsset tree = Resources.Load<VisualTreeAsset>("UI/MainMenuOverlay");
             if (tree != null) uiDocument.visualTreeAsset = tree;
             PanelSettings panel = Resources.Load<PanelSettings>("UI/CyviroPanelSettings");

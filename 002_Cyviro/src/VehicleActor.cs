@@ -36,8 +36,10 @@ namespace Cyviro
 	        ParticipantId = id;
 	        Arena = arena;
 	        Motor = GetComponent<VehicleMotor>();
-	        Overdrive = GetComponent<VehicleOverdrive>() ?? gameObject.AddComponent<VehicleOverdrive>();
-	        Combo = GetComponent<StuntCombo>() ?? gameObject.AddComponent<StuntCombo>();
+	        Overdrive = GetComponent<VehicleOverdrive>();
+	        if (Overdrive == null) Overdrive = gameObject.AddComponent<VehicleOverdrive>();
+	        Combo = GetComponent<StuntCombo>();
+	        if (Combo == null) Combo = gameObject.AddComponent<StuntCombo>();
 	        Combo.Initialize(this);
 	    }
 

@@ -42,7 +42,8 @@ namespace Cyviro
         static void Dress(VehicleActor vehicle, PrototypeArena arena, bool human, UnderglowPreset underglow, PaintFinish finish,
             CarPattern pattern, CarDecal decal, RimFinish rim, GlowMotion motion, PlateStyle plate, CarStance stance)
         {
-            Styled styled = vehicle.GetComponent<Styled>() ?? vehicle.gameObject.AddComponent<Styled>();
+            Styled styled = vehicle.GetComponent<Styled>();
+            if (styled == null) styled = vehicle.gameObject.AddComponent<Styled>();
             // Whatever an earlier call laid on comes off first, so styling twice is styling once.
             styled.Undress();
 
