@@ -295,8 +295,8 @@ namespace Cyviro
                     {
                         var q = first + r * Sides + s;
                         var n = first + r * Sides + (s + 1) % Sides;
-                        triangles.Add(q); triangles.Add(q + Sides); triangles.Add(n + Sides);
-                        triangles.Add(q); triangles.Add(n + Sides); triangles.Add(n);
+                        triangles.Add(q); triangles.Add(n + Sides); triangles.Add(q + Sides);
+                        triangles.Add(q); triangles.Add(n); triangles.Add(n + Sides);
                     }
             }
 
