@@ -226,7 +226,7 @@ namespace Cyviro.Net
         bool Take(int count)
         {
             // Once off, the reader stays off and never advances.
-            if (!Ok || at + count > data.Length) { Ok = false; return false; }
+            if (!Ok || count > data.Length - at) { Ok = false; return false; }
             at += count;
             return true;
         }
