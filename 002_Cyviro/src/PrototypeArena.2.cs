@@ -27,8 +27,14 @@ namespace Cyviro
             if (victimCarried && Session.InPlay
                 && Session.Rules.Mode == GameMode.Teams && !Session.CarrierImmune
                 && Session.AreTeammates(attacker.ParticipantId, victim.ParticipantId)
-                && closingSpeed > 2f && Session.DropFlag(victim.ParticipantId) && Session.TryAcquire(attacker.ParticipantId))
+                && closingSpeed > 2f && Session.DropFlag(victim.ParticipantId))
             {
+                if (!Session.TryAcquire(attacker.ParticipantId))
+                {
+                    // The flag stays on the ground where the carrier lost it.
+                    FlagPosition = NodePosition(NearestNode(victim.Motor.Body.position));
+                    return;
+                }
                 // Both cars get a boost on a hand-off, the receiver more than the passer. Nothing
                 // is sent to ReportHit, so a teammate pass is never scored as a hit.
                 attacker.Motor.AddBoost(0.45f); victim.Motor.AddBoost(0.25f);
