@@ -689,8 +689,9 @@ namespace Cyviro
             if (streetTracker == null || (arena != null && arena.Arena != currentArenaData))
                 InitializeStreets();
             // Returns early when there is no tracker or when the local vehicle index is out of
-            // range. A null vehicle entry at that index is not checked here.
-            if (streetTracker == null || arena.Vehicles == null || arena.Vehicles.Count <= LocalPlayer)
+            // range, or when the vehicle entry at that index is null or destroyed.
+            if (streetTracker == null || arena.Vehicles == null || arena.Vehicles.Count <= LocalPlayer
+                || arena.Vehicles[LocalPlayer] == null)
                 return;
             Transform me = arena.Vehicles[LocalPlayer].transform;
             streetTracker.Update(me.position, me.forward, Time.deltaTime, Time.unscaledTime);
