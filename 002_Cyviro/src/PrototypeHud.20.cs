@@ -213,12 +213,12 @@ namespace Cyviro
                     }
                 }
 
-                // Reads the local vehicle without the null checks above, so it relies on the
-                // session having a vehicle at LocalPlayer.
-                var recovered = arena.Vehicles[LocalPlayer].LastRecovery;
-                if (recovered != lastRecovery)
+                // Reads the local vehicle's last recovery, skipped while the session has no
+                // vehicle at LocalPlayer.
+                var localCar = arena.Vehicles != null && arena.Vehicles.Count > LocalPlayer ? arena.Vehicles[LocalPlayer] : null;
+                if (localCar != null && localCar.LastRecovery != lastRecovery)
                 {
-                    lastRecovery = recovered;
+                    lastRecovery = localCar.LastRecovery;
                     Flash(Color.white, 0.25f);
                     Callout(Loc.T("RECOVERED"), Color.white, false, Loc.T("Back on the road"));
                 }
@@ -226,7 +226,8 @@ namespace Cyviro
 
             if (arena.Session != null
                 && arena.Session.Participants.Count > LocalPlayer
-                && arena.Session.Participants[LocalPlayer].Controller == ControllerType.LocalHuman)
+                && arena.Session.Participants[LocalPlayer].Controller == ControllerType.LocalHuman
+                && arena.Vehicles.Count > LocalPlayer && arena.Vehicles[LocalPlayer] != null)
             {
                 var local = arena.Vehicles[LocalPlayer].Motor;
                 CountPlayTime(local);
