@@ -170,9 +170,10 @@ namespace Cyviro
                 string a, b;
                 if (drift != null)
                 {
-                    var points = string.Format("{0:N0}", drift.Total);
-                    var chain = string.Format("{0:N0}", drift.BestChain);
-                    b = PrototypeArena.MedalName(DriftScore.Medal(drift.Total, tally.Route.Length));
+                    // Only the player's own row has drift data.
+                    var points = mine ? string.Format("{0:N0}", drift.Total) : "-";
+                    var chain = mine ? string.Format("{0:N0}", drift.BestChain) : "-";
+                    b = mine ? PrototypeArena.MedalName(DriftScore.Medal(drift.Total, tally.Route.Length)) : "-";
                     // In drift mode the columns are reused: the time column holds points, a holds
                     // the chain and b holds the medal.
                     a = chain; time = points;
