@@ -166,9 +166,11 @@ namespace Cyviro
       // Off disables the volume as well as setting its mode off.
       var grade = AmbientOcclusion;
       occlusionVolume.Enable.value = grade != Occlusion.Off;
-      occlusionVolume.AmbientOcclusionMode.value = grade == Occlusion.High
+      occlusionVolume.AmbientOcclusionMode.value = grade != Occlusion.Off
         ? AmbientOcclusionMode.GTAO
         : AmbientOcclusionMode.Off;
+      // On samples one slice; High samples two, which costs more speed.
+      occlusionVolume.GTAOSliceCount.value = grade == Occlusion.High ? 2 : 1;
 
       // The blur starts at BlurFrom and is at full at FullAt of the top speed.
       float magnitude = Mathf.Abs(speed);
