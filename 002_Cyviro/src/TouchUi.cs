@@ -44,6 +44,7 @@ namespace Cyviro
             screens.Clear();
             styled.Clear();
             lettersAfter.Clear();
+            enterAfter = false;
             styledOn = false;
             pretend = null;
             typing = null;
@@ -109,6 +110,7 @@ namespace Cyviro
                     {
                         // the characters follow once every key before them is up
                         while (lettersAfter.Count > 0) InputSystem.QueueTextEvent(board, lettersAfter.Dequeue());
+                        if (enterAfter) { enterAfter = false; Press(Key.Enter); }
                     }
                 }
 
@@ -295,7 +297,8 @@ namespace Cyviro
             {
                 Deliver(typing.text);
                 // Done sends the last text and then Enter, queued behind any backspaces.
-                Press(Key.Enter);
+                if (lettersAfter.Count > 0) enterAfter = true;
+                else Press(Key.Enter);
                 typing = null;
                 typingShut = true;
                 return;
@@ -332,7 +335,7 @@ namespace Cyviro
             for (int i = typed.Length - shared; i > 0; i--) Press(Key.Backspace);
             for (int i = shared; i < now.Length; i++)
             {
-                if (waiting.Count > 0 || held) lettersAfter.Enqueue(now[i]);
+                if (waiting.Count > 0 || held || lettersAfter.Count > 0) lettersAfter.Enqueue(now[i]);
                 else InputSystem.QueueTextEvent(board, now[i]);
             }
 
@@ -351,6 +354,9 @@ namespace Cyviro
 
         /// <summary>Characters waiting for the keys queued before them.</summary>
         static readonly Queue<char> lettersAfter = new Queue<char>();
+
+        /// <summary>Whether Enter is pressed once the waiting characters are sent.</summary>
+        static bool enterAfter;
 
         sealed class FittedScreen
         {
