@@ -32,6 +32,10 @@ namespace Cyviro
             var bark = arena.SharedMaterial(new Color(0.06f, 0.045f, 0.035f));
             var leaves = look.Foliage != null ? look.Foliage : arena.SharedMaterial(new Color(0.08f, 0.16f, 0.06f));
             var models = look.Trees;
+            if (models.Length == 0)
+            {
+                return;
+            }
             // Seaside arenas put the grove model first among the trees.
             var grove = Sea.In(arena.Arena) && models.Length > 0 && Resources.Load<GameObject>("CityProps/TreeGrove") != null;
             if (grove)
