@@ -1,4 +1,5 @@
 using Cyviro.Core;
+using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine.UIElements;
@@ -22,7 +23,7 @@ namespace Cyviro {
             public string ShownTip;
         }
 
-        private static readonly List<VisualElement> roots = new List<VisualElement>();
+        private static readonly List<WeakReference<VisualElement>> roots = new List<WeakReference<VisualElement>>();
         /// <summary>
         /// Weak keys let a discarded element and its record be collected without any removal here.
         /// </summary>
@@ -35,8 +36,8 @@ namespace Cyviro {
             }
 
             // A root applied twice is listed once, so Reapply never translates it twice.
-            if (!roots.Contains(root)) {
-                roots.Add(root);
+            if (!roots.Exists(entry => entry.TryGetTarget(out VisualElement listed) && listed == root)) {
+                roots.Add(new WeakReference<VisualElement>(root));
             }
 
             // First pass: every element the screen holds is recorded with its
@@ -49,10 +50,12 @@ namespace Cyviro {
         /// shows on menus that are already built.
         /// </summary>
         public static void Reapply() {
-            // Unity's overloaded null check also drops roots whose native side is gone.
-            roots.RemoveAll(root => root == null);
-            foreach (VisualElement root in roots) {
-                root.Query<VisualElement>().ForEach(element => Translate(element, built: false));
+            // Roots that have been discarded and collected are dropped.
+            roots.RemoveAll(entry => !entry.TryGetTarget(out _));
+            foreach (WeakReference<VisualElement> entry in roots) {
+                if (entry.TryGetTarget(out VisualElement root)) {
+                    root.Query<VisualElement>().ForEach(element => Translate(element, built: false));
+                }
             }
         }
 
