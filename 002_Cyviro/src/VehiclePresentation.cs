@@ -118,6 +118,9 @@ namespace Cyviro
                 : Mathf.Lerp(1.5f, 6f, Mathf.InverseLerp(CrackleFrom, 1f, share)) * requirement
                     * (local ? 1f : 0.5f);
             nextCrackle = Time.time + Random.Range(0.5f, 1.5f) / rate;
+            exhaustPops.pitch = shiftPitch;
+            exhaustPops.PlayOneShot(Any(crackleShort) ?? ProceduralSounds.ExhaustPop,
+                (local ? 0.3f : 0.16f) * requirement * duck);
             // About a third of the pops also show a flame at the pipe for 35 ms.
             if (Random.value < 0.35f) overrunFlameUntil = Time.time + 0.035f;
         }
