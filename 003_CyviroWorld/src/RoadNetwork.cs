@@ -420,7 +420,7 @@ namespace Cyviro.World
 			(boulevard.Width, boulevard.Median) = Spread(wide, gap, narrow, trench);
 			boulevard.Side = (float)wide;
 			boulevard.Wide = (float)narrow;
-			boulevard.Gaps = gaps;
+			boulevard.Gaps = new List<float>(gaps);
 			boulevard.OneWay = false;
 			boulevard.Lanes = Math.Max(a.Lanes, b.Lanes);
 			boulevard.Sources.AddRange(b.Sources);
