@@ -204,11 +204,7 @@ public static class JunctionPlan
         // it was built from.
         if (Plans.TryGetValue(arena, out var existing)) return existing;
 
-        var plan = Build(arena);
-        // Two threads that miss together both build a plan, and the second add would then throw,
-        // since the table refuses a key it holds.
-        Plans.Add(arena, plan);
-        return plan;
+        return Plans.GetValue(arena, Build);
     }
 
     static Plan Build(ArenaData arena)

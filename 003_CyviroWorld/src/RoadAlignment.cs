@@ -53,7 +53,7 @@ public sealed class RoadAlignment
         var made = new RoadAlignment();
         // The result is stored before any work is done, so a repeat call, even one made while this
         // one is still running, returns this same object.
-        Made.Add(arena, made);
+        if (!Made.TryAdd(arena, made) && Made.TryGetValue(arena, out done)) return done;
         // PlainMap runs first, so the road points counted and rounded below are the ones it
         // leaves.
         PlainMap.Apply(arena);

@@ -62,8 +62,7 @@ public sealed class StreetField
 
         // The field is built before it is added, so a constructor that throws leaves nothing
         // cached and the next ask builds again.
-        field = new StreetField(arena);
-        Made.Add(arena, field);
+        field = Made.GetValue(arena, a => new StreetField(a));
 
         return field;
     }

@@ -722,9 +722,7 @@ public sealed class StreetProfile
             // only on the first request.
             if (Made.TryGetValue(arena, out var made)) return made;
             RoadAlignment.Apply(arena);
-            made = new StreetProfile(arena, null);
-            Made.Add(arena, made);
-            return made;
+            return Made.GetValue(arena, a => new StreetProfile(a, null));
         }
 
         public float HeightAt(ArenaRoad road, int segment, float t)
