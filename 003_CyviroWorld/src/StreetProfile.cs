@@ -617,8 +617,8 @@ public sealed class StreetProfile
                                 noted.Add(((float)px, (float)pz, (float)gap, (float)(Need - gap),
                                     (gap < Over ? "(a mouth) " : "") + inner.Name));
                                 if (gap < Over) continue;
-                                // For a structure's ground, the along value stored is the side, 0
-                                // or 1. Elsewhere it is a distance.
+                                // For a structure's ground, the side is already a distance along its
+                                // road: 0 at its start, or just short of its far end.
                                 best[innerChain] = (gap, side);
                             }
                         }
@@ -1135,7 +1135,7 @@ public sealed class StreetProfile
         {
             var centres = new Point3[Count(keys)];
             Centres(keys, junctions, centres);
-            var sums = new double[keys.Count, 5];
+            var sums = new double[centres.Length, 5];
             for (int c = 0; c < all.Count; c++)
             {
                 var samples = all[c].Samples;
