@@ -68,19 +68,16 @@ public class GameMatchTests
     }
 
     // The cruise (-cruise) at home: the home garage stands on its lot, the car starts in it and the cruise drives it out
-    // over the forecourt and the walk under its own power (a recovery would put it on the road at one jump).
+    // over the forecourt and the walk under its own power, with no recovery.
     [Fact]
     public void TheCruiseDrivesOutOfTheHomeGarage() => GameCopy.Run(typeof(GameMatchTests), nameof(Cruise), Data);
 
     static void Cruise(string data)
     {
-        Vector3? start = null, last = null;
-        float jump = 0f;
+        Vector3? start = null;
         float Out(PrototypeArena arena)
         {
             Vector3 at = arena.Vehicles[arena.LocalParticipant].transform.position;
-            jump = Mathf.Max(jump, Vector3.Distance(last ??= at, at));
-            last = at;
             return Vector3.Distance(start ??= at, at);
         }
         GameCopy.Play(data, 120, arena => arena.Vehicles.Count > arena.LocalParticipant && Out(arena) > 30f, arena =>
@@ -89,7 +86,7 @@ public class GameMatchTests
             Assert.True(Vector3.Distance(start.Value, ((Component)arena.Garage).transform.position) < 8f, "the car did not start in the garage");
             Assert.NotNull(arena.Vehicles[arena.LocalParticipant].GetComponent<CruiseDriver>());
             Assert.True(Out(arena) > 30f, "the car did not drive out");
-            Assert.True(jump < 5f, $"the car was put on the road ({jump:F1} m at one step), not driven out");
+            Assert.True(arena.Vehicles[arena.LocalParticipant].LastRecovery < 0f, "the car was put on the road by a recovery, not driven out");
         }, "-cruise", "-traffic", "off");
     }
 
