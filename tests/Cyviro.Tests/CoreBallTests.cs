@@ -39,6 +39,15 @@ public class CoreBallTests
     }
 
     [Fact]
+    public void Ball_CarLandingOnIt_PushesItOnceATick()
+    {
+        // Pinned to the road, the ball meets the car again in each substep; only the first is a fresh push.
+        var ball = new BallSim(Pitch);
+        ball.Step(1f / 60f, new[] { Car(4, 0, new Vector3(0f, 4.8f, 0f), new Vector3(0f, -15f, 0f)) });
+        Assert.InRange(ball.Velocity.Y, 0f, 15f);
+    }
+
+    [Fact]
     public void Pitch_KickoffFacesTheCentre_AndKerbsAreWalls()
     {
         var spots = Pitch.Kickoff(1, 3);
