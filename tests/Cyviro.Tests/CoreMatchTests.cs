@@ -39,6 +39,19 @@ public class CoreMatchTests
     }
 
     [Fact]
+    public void FlagMatch_DroppedStealPickedUpCapturesAtOnce()
+    {
+        var s = Session(new MatchRules(deliveryCarry: 50), cars: 3);
+        s.BeginRound();
+        s.TryAcquire(0);
+        s.Tick(2);
+        Assert.True(s.TrySteal(new VehicleCollisionData(1, 0, 10)));
+        Assert.True(s.DropFlag(1));
+        Assert.True(s.TryAcquire(2));
+        Assert.True(s.TryCapture(2));
+    }
+
+    [Fact]
     public void TimeUp_TieGoesToSuddenDeath_OneBehindCarrierGetsLiveFlag()
     {
         var tied = Session(new MatchRules(duration: 10));
