@@ -39,6 +39,10 @@ public class CoreRaceTests
         var circuit = RaceRoute.Circuit(Grid, 5, 1000f, 200f);
         Assert.True(circuit.Loop);
         Assert.Equal(circuit.Nodes[0], circuit.Nodes[^1]);
+        // A one-way street has no road back to the start, so no loop closes on it.
+        var oneWay = new RoadGraph(Enumerable.Range(0, 30).Select(i => new RoadNode(i * 50f, 0f)),
+            Enumerable.Range(0, 29).Select(i => new RoadEdge(i, i + 1, 50f)));
+        Assert.Null(RaceRoute.Circuit(oneWay, 5, 900f, 200f, 0));
     }
 
     [Fact]
