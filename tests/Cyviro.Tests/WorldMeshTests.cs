@@ -70,6 +70,24 @@ public class WorldMeshTests
     }
 
     [Fact]
+    public void KeepsEachBoulevardStretchToItsOwnGap()
+    {
+        // 16 m apart west of the cross street, 12 m east of it: the west stretch has the wider median.
+        var arena = new ArenaData { MinX = -200, MinZ = -200, MaxX = 200, MaxZ = 200 };
+        Point3[] Line(int way) => Enumerable.Range(0, 13).Select(k => way > 0 ? k : 12 - k)
+            .Select(i => new Point3(25 * i - 150, 0, way * (i < 6 ? 8 : i > 6 ? 6 : 7))).ToArray();
+        arena.Roads.Add(new ArenaRoad("secondary", "Grand Avenue", 0, 7, Line(1), new RoadStructure[12], oneWay: true));
+        arena.Roads.Add(new ArenaRoad("secondary", "Grand Avenue", 0, 7, Line(-1), new RoadStructure[12], oneWay: true));
+        arena.Roads.Add(new ArenaRoad("residential", "Cross Street", 0, 8,
+            new[] { new Point3(0, 0, -60), new Point3(0, 0, -7), new Point3(0, 0, 7), new Point3(0, 0, 60) }, new RoadStructure[3]));
+        var network = RoadNetwork.Build(arena);
+
+        var west = network.Links.Single(link => link.Line.Min(p => p.X) < -100);
+        var east = network.Links.Single(link => link.Line.Max(p => p.X) > 100);
+        Assert.Equal((9f, 5f), (west.Median, east.Median));
+    }
+
+    [Fact]
     public void CoversOpenCutsUnderStreetsAndReplaysTheCover()
     {
         static ArenaData Crossing()
