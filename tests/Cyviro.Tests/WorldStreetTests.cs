@@ -39,4 +39,19 @@ public class WorldStreetTests
         Assert.All(road.Segments, segment => Assert.Equal(RoadStructure.Surface, segment));
         Assert.All(road.Points, point => Assert.Equal(0f, point.Y));
     }
+
+    [Fact]
+    public void LevelsAroundAJunctionUpOnTheDecks()
+    {
+        // The junction where three decks meet has no table, which leaves a gap in the table ids.
+        RoadStructure S = RoadStructure.Surface, B = RoadStructure.Bridge;
+        var arena = new ArenaData { MinX = -200, MinZ = -200, MaxX = 200, MaxZ = 200 };
+        arena.Roads.Add(new ArenaRoad("residential", "West Deck", 0, 8, new[] { new Point3(-150, 0, 0), new Point3(-60, 0, 0), new Point3(0, 8, 0) }, new[] { S, B }));
+        arena.Roads.Add(new ArenaRoad("residential", "East Deck", 0, 8, new[] { new Point3(0, 8, 0), new Point3(60, 0, 0), new Point3(150, 0, 0) }, new[] { B, S }));
+        arena.Roads.Add(new ArenaRoad("residential", "North Deck", 0, 8, new[] { new Point3(0, 8, 0), new Point3(0, 0, 60), new Point3(0, 0, 150) }, new[] { B, S }));
+        arena.Roads.Add(new ArenaRoad("residential", "Low Street", 0, 8, new[] { new Point3(-150, 0, -100), new Point3(0, 0, -100), new Point3(150, 0, -100) }, new[] { S, S }));
+        arena.Roads.Add(new ArenaRoad("residential", "Side Street", 0, 8, new[] { new Point3(0, 0, -100), new Point3(0, 0, -180) }, new[] { S }));
+
+        Assert.Equal(2, RoadNetwork.Build(arena).Junctions.Count);
+    }
 }
