@@ -90,6 +90,21 @@ public class GameMatchTests
         }, "-cruise", "-traffic", "off");
     }
 
+    // A match played in first person ends: the winner orbit shows the car the cabin view hid, at the camera's own near clip.
+    [Fact]
+    public void TheWinnerOrbitShowsTheCarFirstPersonHid() => GameCopy.Run(typeof(GameMatchTests), nameof(FirstPersonEnd), Data);
+
+    static void FirstPersonEnd(string data)
+    {
+        int ended = 0;
+        GameCopy.Play(data, 150, arena => arena.Session.Phase == MatchPhase.MatchEnded && ++ended > 1, arena =>
+        {
+            Assert.Equal(MatchPhase.MatchEnded, arena.Session.Phase);
+            Assert.True(arena.Vehicles[arena.LocalParticipant].GetComponent<VehiclePresentation>().Seen, "the car stayed hidden");
+            Assert.Equal(0.3f, arena.ChaseCamera.GetComponent<Camera>().nearClipPlane);
+        }, "-view", "first", "-mode", "ffa", "-cars", "4", "-match", "20", "-traffic", "off", "-arena", Fixture);
+    }
+
     // The other modes set up on their places and play: the state each keeps moves on.
     [Theory]
     [InlineData("hitball")]
