@@ -58,7 +58,7 @@ namespace Cyviro
         public static ArenaData CustomArenaOverride;
         public static VehicleArchetype? ArchetypeOverride;
         /// <summary>The index into <see cref="Looks"/> asked for; wraps when the list is shorter. The first look until
-        /// another is asked for, as the menu shows it (PrototypeHud.7.cs).</summary>
+        /// another is asked for, as the menu shows it (PrototypeHud.Choices.cs).</summary>
         public static int? LookChoice = 0;
         /// <summary>How many traffic cars the city runs at the highest level; 0 keeps the streets empty.</summary>
         public static int TrafficCars = 36;
