@@ -650,9 +650,9 @@ namespace Cyviro
             float tall = 3.05f;
             for (int i = 1; i < lot.BayCount; i++)
             {
-                var postion = lot.BayOffset(i) - 2.2f;
-                Shell(Box("Column", new Vector3(postion, tall / 2f, -0.2f), new Vector3(0.4f, tall, 0.4f), shellMaterial));
-                accentGlows.Add((Box("Column light", new Vector3(postion, tall / 2f, 0.01f), new Vector3(0.05f, tall - 0.3f, 0.03f), shellMaterial, false).GetComponent<Renderer>(), 2.4f));
+                var offset = lot.BayOffset(i) - 2.2f;
+                Shell(Box("Column", new Vector3(offset, tall / 2f, -0.2f), new Vector3(0.4f, tall, 0.4f), shellMaterial));
+                accentGlows.Add((Box("Column light", new Vector3(offset, tall / 2f, 0.01f), new Vector3(0.05f, tall - 0.3f, 0.03f), shellMaterial, false).GetComponent<Renderer>(), 2.4f));
             }
 
             // Roof line trim right across the front: the thing that reads as a garage from

@@ -526,10 +526,10 @@ namespace Cyviro
             if (entry == null || arena == null) return;
 
             var borrowed = new Dictionary<Renderer, Material[]>();
-            Transform car = cars[seat] = CarShowpiece.Put(entry, stands[seat], borrowed, out var car_on);
+            Transform car = cars[seat] = CarShowpiece.Put(entry, stands[seat], borrowed, out var bounds);
             if (car == null) return;
             // The roof is kept at least 0.8 so a tag never sinks into a low car.
-            roofs[seat] = Mathf.Max(car_on.size.y, .8f);
+            roofs[seat] = Mathf.Max(bounds.size.y, .8f);
 
             CarShowpiece.Paint(arena, car, entry.Id, borrowed, paint, finish, pattern, decal, accent, made[seat], rim);
 
@@ -538,7 +538,7 @@ namespace Cyviro
 
             var under = new Renderer[2];
             var beam = new Light[1];
-            CarShowpiece.Underglow(car, stands[seat], car_on, under, beam, 4.5f);
+            CarShowpiece.Underglow(car, stands[seat], bounds, under, beam, 4.5f);
             CarShowpiece.Light(arena, under, beam, underglow, 13f);
         }
 

@@ -50,7 +50,7 @@ namespace Cyviro
                 float scale = Mathf.Lerp(1f, FlashSeconds, Mathf.InverseLerp(30f, limit, gap));
                 measure.text = label;
                 Vector2 size = tagStyle.CalcSize(measure);
-                Rect label_rect = new Rect(
+                Rect labelRect = new Rect(
                     point.x - size.x / 2f - 8f,
                     point.y - size.y - 1f,
                     size.x + 16f,
@@ -58,8 +58,8 @@ namespace Cyviro
                 Color paint = arena.ColorOf(id);
                 // Allies wear the teal plate.
                 Color glow = ally ? new Color(0.25f, 0.85f, 1f) : paint;
-                MicroPill(label_rect, glow, scale * 0.9f);
-                Shadowed(new Rect(label_rect.x, label_rect.y + 1f, label_rect.width, label_rect.height),
+                MicroPill(labelRect, glow, scale * 0.9f);
+                Shadowed(new Rect(labelRect.x, labelRect.y + 1f, labelRect.width, labelRect.height),
                     label, tagStyle, paint, scale, 1f);
             }
             GUI.color = Color.white;

@@ -533,7 +533,7 @@ namespace Cyviro
 
             Bounds area;
             List<Renderer> reds = new List<Renderer>(), blues = new List<Renderer>();
-            BoxCollider body_collider;
+            BoxCollider bodyCollider;
             if (model != null)
             {
                 GameObject shown = Instantiate(model, transform);
@@ -626,13 +626,13 @@ namespace Cyviro
             Body.mass = MassOf(Profile);
 
             // One box from the shell's rim to its roof, centred so it rests on the road.
-            body_collider = gameObject.AddComponent<BoxCollider>();
+            bodyCollider = gameObject.AddComponent<BoxCollider>();
             // The collider runs from 0.02 m to the roof, so it clears the road. It is slightly
             // narrower and shorter than the shell so neighbouring cars do not snag.
-            body_collider.center = new Vector3(area.center.x, (area.max.y + 0.02f) / 2, area.center.z);
-            body_collider.size = new Vector3(area.size.x * 0.95f, area.max.y - 0.02f, area.size.z * 0.97f);
-            body_collider.sharedMaterial = contact;
-            halfSize = body_collider.size / 2;
+            bodyCollider.center = new Vector3(area.center.x, (area.max.y + 0.02f) / 2, area.center.z);
+            bodyCollider.size = new Vector3(area.size.x * 0.95f, area.max.y - 0.02f, area.size.z * 0.97f);
+            bodyCollider.sharedMaterial = contact;
+            halfSize = bodyCollider.size / 2;
 
             BuildEmergency(reds, blues, area);
 

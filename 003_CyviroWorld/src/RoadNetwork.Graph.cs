@@ -331,12 +331,12 @@ public sealed partial class RoadNetwork
                                 // they meet there already and are not cut again.
                                 var secondKeys = new HashSet<(long, long)>();
                                 foreach (Point3 q in second.Points) { secondKeys.Add(Key(q)); }
-                                bool legalongside = false;
+                                bool legAlongside = false;
                                 foreach (Point3 p in first.Points)
                                 {
-                                    if (secondKeys.Contains(Key(p)) && Flat(p, on) < 1.0) { legalongside = true; }
+                                    if (secondKeys.Contains(Key(p)) && Flat(p, on) < 1.0) { legAlongside = true; }
                                 }
-                                if (legalongside) { continue; }
+                                if (legAlongside) { continue; }
                                 Point3 here = Join(first, i, s, OverlapApart);
                                 Point3 there = Join(second, j, t, OverlapApart);
                                 int at = second.Points.FindIndex(p => Key(p) == Key(there));
