@@ -196,9 +196,9 @@ public static partial class ArenaWorld
                         // spacing stays even.
                         if (!segments.Crossed(point, heading, road, ShoreRail))
                         {
-                            Vector3 arby = side * (Chance() < 0.5f ? 1 : -1);
-                            Place(point + arby * (half + Reach(1.9f)),
-                                                                          -arby, StreetFurniture.Piece.Shelter, 2.2f, road, false);
+                            Vector3 outward = side * (Chance() < 0.5f ? 1 : -1);
+                            Place(point + outward * (half + Reach(1.9f)),
+                                                                          -outward, StreetFurniture.Piece.Shelter, 2.2f, road, false);
                         }
                         nextMain += ShelterSpacing;
                     }
@@ -658,17 +658,17 @@ public static partial class ArenaWorld
             // The first shrub appears 40% of the time, the second 12%.
             if (next() > (bush == 0 ? 0.4f : 0.12f)) continue;
             float inset = bush == 0 ? landing - 0.85f : 1.2f;
-            Vector3 colony = middle + outside * inset + along * ((next() - 0.5f) * 2.4f);
-            float there = cover.Sample(cover.Building, colony.x, colony.z);
-            float would = cover.Sample(cover.Street, colony.x, colony.z);
+            Vector3 spot = middle + outside * inset + along * ((next() - 0.5f) * 2.4f);
+            float there = cover.Sample(cover.Building, spot.x, spot.z);
+            float would = cover.Sample(cover.Street, spot.x, spot.z);
             // A shrub must be at least 0.45 from the building and 0.8 from the street.
             if (there < 0.45f || would < 0.8f) continue;
             // The shrub by the building must stay within 1.6 of it.
             if (bush == 0 && there > 1.6f) continue;
-            if (Crowded(taken, colony, colony, 0.9f)) continue;
+            if (Crowded(taken, spot, spot, 0.9f)) continue;
             string model = next() < 0.65f ? "ShrubRound" : "ShrubFlower";                Vector3 facing = Quaternion.Euler(0f, next() * 360f, 0f) * Vector3.forward;
-                    pieces.Add(new(model, Grounded(arena, colony), facing, Breakables.Kind.Shrub, 0f));
-            Take(taken, colony);
+                    pieces.Add(new(model, Grounded(arena, spot), facing, Breakables.Kind.Shrub, 0f));
+            Take(taken, spot);
         }
     }
 }

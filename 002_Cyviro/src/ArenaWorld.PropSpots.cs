@@ -277,8 +277,8 @@ namespace Cyviro
                         {
                             // The kerb flips every 30 metres of road distance. For example, 0 to
                             // 29 is one side and 30 to 59 is the other.
-                            var staff = Mathf.FloorToInt(gardens / 30) % 2 == 0 ? 1 : -1;
-                            Put("Planter", at + facing * (staff * (half + inner)), facing * (-staff), Breakables.Kind.Block, 1f, road);
+                            var kerb = Mathf.FloorToInt(gardens / 30) % 2 == 0 ? 1 : -1;
+                            Put("Planter", at + facing * (kerb * (half + inner)), facing * (-kerb), Breakables.Kind.Block, 1f, road);
                         }
                         gardens += 30;
                     }

@@ -184,11 +184,11 @@ namespace Cyviro
         Material Paint()
         {
             // The car paint shader, so the ball shares the cars' finish.
-            var carDit = Resources.Load<Shader>("Shaders/CarPaint");
+            var shader = Resources.Load<Shader>("Shaders/CarPaint");
             // Without the car paint shader the ball falls back to a white pitch-surface copy, and
             // none of the car-only properties below are set.
-            paint = carDit != null ? new Material(carDit) { name = "Ball" } : new Material(arena.PitchSurface(Color.white));
-            if (carDit != null)
+            paint = shader != null ? new Material(shader) { name = "Ball" } : new Material(arena.PitchSurface(Color.white));
+            if (shader != null)
             {
                 paint.SetColor(BaseColorId, new Color(0.62f, 0.64f, 0.7f, 1f));
                 paint.SetVector("_PaintRect", new Vector4(0f, 0f, 1f, 1f));   // flat: no stripe, so the lot is the sheen

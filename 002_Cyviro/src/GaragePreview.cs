@@ -1029,7 +1029,7 @@ namespace Cyviro
         bool reflectionsDue;
         bool keptProbes;
         float frozenAge = -1f;
-        readonly List<Light> moons = new();
+        readonly List<Light> suns = new();
         Camera mirror;
         RenderTexture mirrorShot;
 
@@ -1356,14 +1356,14 @@ namespace Cyviro
                 DynamicGI.UpdateEnvironment();
                 // The scene's directional lights go out while the studio is up and
                 // come back afterwards.
-                moons.Clear();
+                suns.Clear();
                 // Only directional lights that are on are switched off and recorded, so lights
                 // that were off before stay off afterwards.
                 foreach (var directional in FindObjectsByType<Light>(FindObjectsInactive.Exclude))
                 {
                     if (directional.type != LightType.Directional || !directional.enabled) continue;
                     directional.enabled = false;
-                    moons.Add(directional);
+                    suns.Add(directional);
                 }
                 if (city != null) city.enabled = false;
                 keptProbes = QualitySettings.realtimeReflectionProbes;
@@ -1379,9 +1379,9 @@ namespace Cyviro
                 QualitySettings.realtimeReflectionProbes = keptProbes;
                 (RenderSettings.fog, RenderSettings.ambientMode, RenderSettings.ambientLight) = kept;
                 DynamicGI.UpdateEnvironment();
-                foreach (var directional in moons)
+                foreach (var directional in suns)
                     if (directional != null) directional.enabled = true;
-                moons.Clear();
+                suns.Clear();
                 if (city != null) city.enabled = true;
                 city = null;
             }
@@ -1551,11 +1551,11 @@ namespace Cyviro
         {
             // The hall hears about every camera, before the check below.
             hall?.ForCamera(camera);
-            var reel = mirror != null && camera == mirror;
+            var mirroring = mirror != null && camera == mirror;
             // Only this garage's cameras. Without the check the lamps and the car
             // would switch on for every camera in the scene.
-            if (camera != view && !reel) return;
-            if (reel) MirrorBegin();
+            if (camera != view && !mirroring) return;
+            if (mirroring) MirrorBegin();
             StreetCars(true);
             Lit(true);
             ApplyMorph();
@@ -1570,9 +1570,9 @@ namespace Cyviro
 
         void End(ScriptableRenderContext context, Camera camera)
         {
-            var reel = mirror != null && camera == mirror;
-            if (camera != view && !reel) return;
-            if (reel) MirrorEnd();
+            var mirroring = mirror != null && camera == mirror;
+            if (camera != view && !mirroring) return;
+            if (mirroring) MirrorEnd();
             Lit(false);
             StreetCars(false);
             celebration?.Hide();

@@ -80,7 +80,7 @@ namespace Cyviro
         readonly List<Renderer>[] strips = new List<Renderer>[Seats];
         readonly Light[] floorLights = new Light[Seats];
         readonly List<Material>[] made = new List<Material>[Seats];
-        readonly List<Light> moons = new List<Light>();
+        readonly List<Light> suns = new List<Light>();
 
         PrototypeArena arena;
         Transform set;
@@ -148,7 +148,7 @@ namespace Cyviro
                 // the city's ambient until something else refreshes it.
                 DynamicGI.UpdateEnvironment();
 
-                moons.Clear();
+                suns.Clear();
                 // Only directional lights that are on now are switched off and remembered, so
                 // hiding the room re-enables exactly these and leaves lights that were already off
                 // alone.
@@ -156,7 +156,7 @@ namespace Cyviro
                 {
                     if (sun.type != LightType.Directional || !sun.enabled) continue;
                     sun.enabled = false;
-                    moons.Add(sun);
+                    suns.Add(sun);
                 }
 
                 if (city != null) city.enabled = false;
@@ -177,8 +177,8 @@ namespace Cyviro
 
                 // A remembered sun may have been destroyed while the room showed, so null ones are
                 // skipped.
-                foreach (var moon in moons) if (moon != null) moon.enabled = true;
-                moons.Clear();
+                foreach (var sun in suns) if (sun != null) sun.enabled = true;
+                suns.Clear();
 
                 if (city != null) city.enabled = true;
                 city = null;

@@ -193,15 +193,15 @@ namespace Cyviro
 
         void Curtain(int team, Color colour, float line, float front)
         {
-            var carDit = Resources.Load<Shader>("Shaders/GoalCurtain");
-            if (carDit == null)
+            var shader = Resources.Load<Shader>("Shaders/GoalCurtain");
+            if (shader == null)
             {
                 return;    // without the shader the outline is the whole of the gate, and still legible
             }
 
             // Stored per goal so Update can drive the _Flare value on it; it stays null when the
             // shader is missing, and Update checks for that.
-            var material = curtains[team] = new Material(carDit) { name = $"Goal plane {team}" };
+            var material = curtains[team] = new Material(shader) { name = $"Goal plane {team}" };
             material.SetVector(BaseColorId, colour.linear * CurtainGlow);
             material.SetFloat(HeightId, CurtainHeight);
             arena.Own(material);

@@ -118,10 +118,10 @@ namespace Cyviro
                 // overrides it.
                 if (launch.Value("-rain") != null) WeatherMode = launch.Says("-rain", "off") ? Weather.Mode.Dry : Weather.Mode.Storm;
                 if (Enum.TryParse(launch.Value("-weather") ?? "", true, out Weather.Mode weatherMode)) WeatherMode = weatherMode;
-                string wynn = launch.Value("-look");
-                if (wynn != null && Looks != null)
+                string lookAsked = launch.Value("-look");
+                if (lookAsked != null && Looks != null)
                 {
-                    string wanted = wynn.Replace("-", "").Replace(" ", "");
+                    string wanted = lookAsked.Replace("-", "").Replace(" ", "");
                     int look = Array.FindIndex(Looks, other => other != null && other.name.IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0);
                     if (look >= 0) LookChoice = look;
                 }
@@ -144,7 +144,7 @@ namespace Cyviro
                     if (Preferences.Has("Cyviro.TrafficLevel")) TrafficLevel = Mathf.Clamp(Preferences.Number("Cyviro.TrafficLevel", 2), 1, 3);
                     else if (SteamDeck.Running) TrafficLevel = 1;
                     if (Preferences.Has("Cyviro.Archetype")) { ArchetypeChoice = (VehicleArchetype)Mathf.Clamp(Preferences.Number("Cyviro.Archetype", (int)VehicleArchetype.Tuner), 0, (int)VehicleArchetype.Interceptor); ArchetypeOverride = ArchetypeChoice; }
-                    if (wynn == null && Looks != null)
+                    if (lookAsked == null && Looks != null)
                     {
                         string saved = Preferences.Text("Cyviro.Look", "");
                         int look = Array.FindIndex(Looks, other => other != null && other.name == saved);

@@ -615,11 +615,11 @@ namespace Cyviro
 
         Material Material(Color color)
         {
-            bool svelto = Look != null && Look.Noir > 0;
+            bool noir = Look != null && Look.Noir > 0;
             // The CitySolid shader is loaded on the first noir request. A failed load is tried
             // again next time.
-            if (svelto && citySolid == null) citySolid = UnityEngine.Resources.Load<Shader>("Shaders/CitySolid");
-            var material = svelto ? new Material(citySolid) : new Material(SurfaceMaterial);
+            if (noir && citySolid == null) citySolid = UnityEngine.Resources.Load<Shader>("Shaders/CitySolid");
+            var material = noir ? new Material(citySolid) : new Material(SurfaceMaterial);
             material.color = color;
             ownedResources.Add(material);
             return material;

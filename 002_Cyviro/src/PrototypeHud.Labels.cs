@@ -169,24 +169,24 @@ namespace Cyviro
                     // reports waiting.
                     if (beacon != null) return JoinedTo(beacon) ? Loc.T("Waiting for the host…") : Next(Loc.T("Join"), true);
                     if (ChosenListing() != null) return Next(Loc.T("Join"), true);
-                    NetSession niftyLink = NetSession.Current;
+                    NetSession session = NetSession.Current;
                     if (menu.Online == 1)
                     {
                         // Online values 1 to 3 pick the online mode; a session that is missing or
                         // not public still offers to go online.
-                        if (niftyLink == null || !niftyLink.Public) return Next(Loc.T("Play online"), true);
-                        if (!niftyLink.Hosts) return Loc.T("Waiting for the host…");
+                        if (session == null || !session.Public) return Next(Loc.T("Play online"), true);
+                        if (!session.Hosts) return Loc.T("Waiting for the host…");
                     }
                     if (menu.Online == 2 && !HostingOnline)
                         return Next(Loc.T("Host online"), true);
                     if (menu.Online == 3)
                     {
-                        if (niftyLink != null && niftyLink.Online && !niftyLink.Hosts) return Loc.T("Waiting for the host…");
+                        if (session != null && session.Online && !session.Hosts) return Loc.T("Waiting for the host…");
                         return Next(Loc.T("Join"), true);
                     }
                     // "Start for everyone" appears only for a link host with at least one joined
                     // or waiting player.
-                    return Next(niftyLink != null && niftyLink.Link != null && niftyLink.Link.IsHost && niftyLink.Joined + niftyLink.Waiting > 0 ? Loc.T("Start for everyone") : Loc.T("Start"), true);
+                    return Next(session != null && session.Link != null && session.Link.IsHost && session.Joined + session.Waiting > 0 ? Loc.T("Start for everyone") : Loc.T("Start"), true);
                 case PauseMenu.Item.Resume:
                     return arena.Session.Phase == MatchPhase.MatchEnded ? Loc.T("Back to the results") : Loc.T("Resume");
                 case PauseMenu.Item.Restart:

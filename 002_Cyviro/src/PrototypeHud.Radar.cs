@@ -29,24 +29,24 @@ namespace Cyviro
             }
 
             Rect rect = new Rect(30f, 30f, MapSize, MapSize);
-            Rect godotFrame = default;
-            bool hasGodotFrame = hudViewController != null
+            Rect radarFrame = default;
+            bool hasRadarFrame = hudViewController != null
                 && hudViewController.IsVisible
-                && hudViewController.TryGetScreenRect("radar-display-frame", out godotFrame);
-            if (hasGodotFrame)
+                && hudViewController.TryGetScreenRect("radar-display-frame", out radarFrame);
+            if (hasRadarFrame)
             {
                 // The radar fills the largest square that fits the frame, in HUD points, less 16
                 // on the side to sit inside the frame's border.
-                float side = Mathf.Min(godotFrame.width, godotFrame.height) / hudScale - 16f;
+                float side = Mathf.Min(radarFrame.width, radarFrame.height) / hudScale - 16f;
                 rect = new Rect(
-                    godotFrame.center.x / hudScale - side / 2f,
-                    godotFrame.center.y / hudScale - side / 2f,
+                    radarFrame.center.x / hudScale - side / 2f,
+                    radarFrame.center.y / hudScale - side / 2f,
                     side,
                     side);
             }
 
             MinimapColours colours = MapColours;
-            if (!hasGodotFrame)
+            if (!hasRadarFrame)
             {
                 GUI.color = colours.Panel;
                 GUI.DrawTexture(new Rect(rect.x - 8f, rect.y - 8f, rect.width + 16f, rect.height + 16f), Texture2D.whiteTexture);
@@ -66,7 +66,7 @@ namespace Cyviro
                 : MinimapView.NorthUp(area);
             DrawStreets(map, rect);
 
-            if (!hasGodotFrame)
+            if (!hasRadarFrame)
             {
                 // The district's name, under the map.
                 Shadowed(
@@ -143,7 +143,7 @@ namespace Cyviro
                         if (m != null)
                         {
                             Vector2 point = Place(m.Value, rect);
-                            bool gunslinger = walker.Kind == WalkerKind.Brute || walker.Kind == WalkerKind.Bomber;
+                            bool big = walker.Kind == WalkerKind.Brute || walker.Kind == WalkerKind.Bomber;
                             GUI.color = walker.Kind == WalkerKind.Bomber
                                 ? new Color(1f, FlashSeconds, 0.08f)
                                 : walker.State == WalkerState.Rushing
@@ -151,7 +151,7 @@ namespace Cyviro
                                 : walker.Kind == WalkerKind.Brute
                                     ? new Color(1f, 0.72f, 0f)
                                     : new Color(FlashSeconds, 1f, 0.35f, 0.85f);
-                            float size = gunslinger ? 4.5f : 3f;
+                            float size = big ? 4.5f : 3f;
                             GUI.DrawTexture(new Rect(point.x - size / 2f, point.y - size / 2f, size, size), Texture2D.whiteTexture);
                         }
                     }

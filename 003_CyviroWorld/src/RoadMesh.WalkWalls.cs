@@ -125,7 +125,7 @@ public sealed partial class RoadMesh
 
     private List<(Paths64 pieces, int owner)>? Owned(Rect64 square)
     {
-        List<(Paths64 pieces, int owner)>? ownships = null;
+        List<(Paths64 pieces, int owner)>? owned = null;
         bool intersects = false;
         for (int i = 0; i < asphalt.Count; i++)
         {
@@ -136,9 +136,9 @@ public sealed partial class RoadMesh
             intersects |= apart.Contains(owners[i]);
             var clipped = Clipper.RectClip(square, path);
             if (clipped.Count == 0) continue;
-            (ownships ??= []).Add((clipped, owners[i]));
+            (owned ??= []).Add((clipped, owners[i]));
         }
-        return intersects ? ownships : null;
+        return intersects ? owned : null;
     }
 
     private bool OwnedHeight(Point64 p, out float height)
