@@ -12,7 +12,6 @@ namespace Cyviro
     /// is drawing near; tension swells through the last stretch and in sudden death. No audio
     /// files are involved: the stems are synthesised by <see cref="ProceduralMusic"/>, so the
     /// whole style is a handful of numbers. The director only ever turns stems up or down.
-    /// gdd §11, #62.
     /// </summary>
     [RequireComponent(typeof(PrototypeArena))]
     public sealed class MusicDirector : MonoBehaviour
@@ -246,7 +245,7 @@ namespace Cyviro
             return true;
         }
 
-        // --- A chosen song, over the adaptive score (GDD "the score", #67) --------------------
+        // --- A chosen song, over the adaptive score (GDD "the score") -------------------------
         // Jukebox's pick or one of the player's own files plays on its own source, above the
         // adaptive score, which keeps being computed underneath. When the song ends, the next
         // one follows; looping is the score's business, not a chosen song's.
@@ -642,7 +641,7 @@ namespace Cyviro
             if (carrierSource != null) carrierSource.volume = Mathf.MoveTowards(carrierSource.volume, targetCarrier, fadeRate);
             CheckCarrierTransitions(master);
 
-            // Overdrive (plan.md "overdrive stem"): when the player's vehicle is in overdrive, the
+            // Overdrive: when the player's vehicle is in overdrive, the
             // music rises subtly via a light pitch up on the stems and back down when it ends.
             var pl = arena != null && arena.Vehicles != null && arena.LocalParticipant < arena.Vehicles.Count ? arena.Vehicles[arena.LocalParticipant] : null;
             // A 6% pitch rise reached at 0.6 per second takes about 0.1 s. It applies to stems and

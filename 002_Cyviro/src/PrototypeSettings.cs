@@ -17,16 +17,16 @@ namespace Cyviro {
         [UnityEngine.Min(1)]
         public float MatchSeconds = 420;
         /// <summary>
-        /// Seconds a Wreck or Hitzom match runs for (docs/MODES-PLAN.md: shorter
-        /// than a flag match's 7 minutes, 3 for the first playable).
+        /// Seconds a Wreck or Hitzom match runs for: shorter than a flag match's
+        /// 7 minutes, 3 for the first playable.
         /// </summary>
         [UnityEngine.Tooltip("A Wreck or Hitzom match's length (docs/MODES-PLAN.md: 3 minutes for the first playable).")]
         [UnityEngine.Min(1)]
         public float WreckSeconds = 180;
 
         /// <summary>
-        /// The ball's match length (docs/BALL-MODE-PLAN.md 2.1: the per-GDD
-        /// 5-minute default while the play is unmeasured).
+        /// The ball's match length: the per-GDD 5-minute default while the play
+        /// is unmeasured.
         /// </summary>
         public const float BallSeconds = 300;
 
@@ -49,8 +49,8 @@ namespace Cyviro {
         public float StealImmunity = 1.5f;
 
         /// <summary>
-        /// Steal immunity as the match defines it (docs/MULTIPLAYER-PLAN.md step 1:
-        /// more pairs to even up across a crowd, automatic from 5 vehicles). At
+        /// Steal immunity as the match defines it (more pairs to even up across a
+        /// crowd, automatic from 5 vehicles). At
         /// most four vehicles, or with count scaling off, it is
         /// <see cref="StealImmunity"/>.
         /// </summary>
@@ -78,7 +78,7 @@ namespace Cyviro {
         /// <summary>
         /// Speed multiplier while carrying (ADR 0002: a handling change, not a timer
         /// — rules §12). 3% for the first playable: small by intent, because the
-        /// flag must not hamper the carrier (docs/FLAG-CAPTURE-PLAN.md 1.4).
+        /// flag must not hamper the carrier.
         /// </summary>
         [UnityEngine.Range(0.5f, 1)]
         public float CarrierSpeedMultiplier = 0.97f;
@@ -125,7 +125,7 @@ namespace Cyviro {
         public float CountdownSeconds;
 
         /// <summary>
-        /// The delivery's carry bar in metres (docs/FLAG-CAPTURE-PLAN.md 1.1): a
+        /// The delivery's carry bar in metres: a
         /// stolen flag scores only after its carrier has carried it this far, so a
         /// car waiting at the drop zone cannot steal and score without moving.
         /// 0 turns the bar off.
@@ -135,7 +135,7 @@ namespace Cyviro {
         public float DeliveryCarry;
 
         /// <summary>
-        /// The live-flag window in seconds (docs/FLAG-CAPTURE-PLAN.md 1.2): the
+        /// The live-flag window in seconds: the
         /// match may run past its clock while a carried flag could still tie it.
         /// 0 ends the match at its clock.
         /// </summary>
