@@ -76,10 +76,10 @@ public sealed partial class RoadMesh
         // so on).
         foreach (Rect64 rect in asphalt.ConvertAll((piece) => piece.Sq).Concat(under.ConvertAll((piece) => piece.Sq)))
         {
-            x0 = System.Math.Min(x0, rect.left / 1000.0);
-            z0 = System.Math.Min(z0, rect.top / 1000.0);
-            x1 = System.Math.Max(x1, rect.right / 1000.0);
-            z1 = System.Math.Max(z1, rect.bottom / 1000.0);
+            x0 = System.Math.Min(x0, rect.left / Scale);
+            z0 = System.Math.Min(z0, rect.top / Scale);
+            x1 = System.Math.Max(x1, rect.right / Scale);
+            z1 = System.Math.Max(z1, rect.bottom / Scale);
         }
         // A 6 m margin matches the apron Make uses when it gathers nearby kerb edges and owners.
         return (x0 - 6.0, z0 - 6.0, x1 + 6.0, z1 + 6.0);
@@ -89,7 +89,7 @@ public sealed partial class RoadMesh
     {
         // Coordinates are stored as integers at 1000 units per metre, e.g. 12.3456 m becomes
         // 12346.
-        return new Rect64((long)System.Math.Round(x0 * 1000.0), (long)System.Math.Round(z0 * 1000.0), (long)System.Math.Round(x1 * 1000.0), (long)System.Math.Round(z1 * 1000.0));
+        return new Rect64((long)System.Math.Round(x0 * Scale), (long)System.Math.Round(z0 * Scale), (long)System.Math.Round(x1 * Scale), (long)System.Math.Round(z1 * Scale));
     }
 
     private static bool Touch(Rect64 a, Rect64 b)
@@ -176,7 +176,7 @@ public sealed partial class RoadMesh
             if (Thin(path64))
             {
                 Rect64 bounds = Clipper.GetBounds(path64);
-                NoteSliver(new Point2((float)((bounds.left + bounds.right) / 2.0 / 1000.0), (float)((bounds.top + bounds.bottom) / 2.0 / 1000.0)));
+                NoteSliver(new Point2((float)((bounds.left + bounds.right) / 2.0 / Scale), (float)((bounds.top + bounds.bottom) / 2.0 / Scale)));
             }
         }
         // Road edges are gathered over the chunk plus a 6 m apron so kerbs and pavement heights at
@@ -385,7 +385,7 @@ public sealed partial class RoadMesh
             List<Point2> points = new List<Point2>(item.Count);
             foreach (Point64 item2 in item)
             {
-                points.Add(new Point2((float)((double)item2.X / 1000.0), (float)((double)item2.Y / 1000.0)));
+                points.Add(new Point2((float)(item2.X / Scale), (float)(item2.Y / Scale)));
             }
             // Negative area means the ring runs the other way; reversing gives the triangulator a
             // consistent winding. Rings under one square unit are skipped as degenerate.
@@ -402,7 +402,7 @@ public sealed partial class RoadMesh
                     // Coordinates go through float metres and back; float precision limits how
                     // exactly large world coordinates survive the round trip to integer
                     // millimetres.
-                    path.Add(new Point64((long)System.Math.Round(points[indices[i + j]].X * 1000.0), (long)System.Math.Round(points[indices[i + j]].Z * 1000.0)));
+                    path.Add(new Point64((long)System.Math.Round(points[indices[i + j]].X * Scale), (long)System.Math.Round(points[indices[i + j]].Z * Scale)));
                 }
                 result.Add(path);
             }
@@ -424,13 +424,13 @@ public sealed partial class RoadMesh
         {
             return height;
         }
-        if (network.Surface((double)p.X / 1000.0, (double)p.Y / 1000.0, out height) || Nearest(p, out height))
+        if (network.Surface(p.X / Scale, p.Y / Scale, out height) || Nearest(p, out height))
         {
             return height;
         }
         // With no height found, the point is recorded in metres and 0 is returned so meshing can
         // go on.
-        Unlevel(new Point2((float)((double)p.X / 1000.0), (float)((double)p.Y / 1000.0)));
+        Unlevel(new Point2((float)(p.X / Scale), (float)(p.Y / Scale)));
         return 0f;
     }
 
@@ -450,7 +450,7 @@ public sealed partial class RoadMesh
             };
             foreach ((double dx, double dz) in offsets)
             {
-                if (network.Surface((double)p.X / 1000.0 + dx, (double)p.Y / 1000.0 + dz, out height))
+                if (network.Surface(p.X / Scale + dx, p.Y / Scale + dz, out height))
                 {
                     return true;
                 }
