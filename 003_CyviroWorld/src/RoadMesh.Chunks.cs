@@ -321,22 +321,22 @@ public sealed partial class RoadMesh
         double triangleArea = 0.0;
         HashSet<(long, long, long, long, long, long)> seen = new HashSet<(long, long, long, long, long, long)>();
         bool holed = Holed(part);
-        foreach (Path64 item in part)
+        foreach (Path64 ring in part)
         {
             // When one ring lies inside another, signed areas are summed so holes subtract;
             // otherwise rings are treated as separate outlines and their absolute areas are added.
-            partArea += (holed ? Clipper.Area(item) : System.Math.Abs(Clipper.Area(item)));
+            partArea += (holed ? Clipper.Area(ring) : System.Math.Abs(Clipper.Area(ring)));
         }
-        foreach (Path64 item2 in triangles)
+        foreach (Path64 triangle in triangles)
         {
-            triangleArea += System.Math.Abs(Clipper.Area(item2));
-            if (item2.Count != 3)
+            triangleArea += System.Math.Abs(Clipper.Area(triangle));
+            if (triangle.Count != 3)
             {
                 return true;
             }
             // Sorting the vertices makes the key independent of vertex order, so the same triangle
             // repeated with a different start or winding is still caught as a duplicate.
-            List<Point64> sorted = new List<Point64>(item2);
+            List<Point64> sorted = new List<Point64>(triangle);
             sorted.Sort((p, q) => (p.X != q.X) ? p.X.CompareTo(q.X) : p.Y.CompareTo(q.Y));
             if (!seen.Add((sorted[0].X, sorted[0].Y, sorted[1].X, sorted[1].Y, sorted[2].X, sorted[2].Y)))
             {
@@ -375,17 +375,17 @@ public sealed partial class RoadMesh
     private static Paths64 Clipped(Paths64 part)
     {
         Paths64 result = new Paths64();
-        foreach (Path64 item in part)
+        foreach (Path64 ring in part)
         {
-            double area = Clipper.Area(item);
+            double area = Clipper.Area(ring);
             if (System.Math.Abs(area) < 1.0)
             {
                 continue;
             }
-            List<Point2> points = new List<Point2>(item.Count);
-            foreach (Point64 item2 in item)
+            List<Point2> points = new List<Point2>(ring.Count);
+            foreach (Point64 point in ring)
             {
-                points.Add(new Point2((float)(item2.X / Scale), (float)(item2.Y / Scale)));
+                points.Add(new Point2((float)(point.X / Scale), (float)(point.Y / Scale)));
             }
             // Negative area means the ring runs the other way; reversing gives the triangulator a
             // consistent winding. Rings under one square unit are skipped as degenerate.

@@ -17,11 +17,11 @@ public sealed partial class RoadMesh {
             yield break;
         }
         if (!Holed(part)) {
-            Paths64 val = Clipped(part);
+            Paths64 clipped = Clipped(part);
             // Depth 4 accepts the clipped result even when Short reports it short, so recursion
             // always ends.
-            if (!Short(part, val) || depth >= 4) {
-                yield return (part, val);
+            if (!Short(part, clipped) || depth >= 4) {
+                yield return (part, clipped);
                 yield break;
             }
         } else if (depth >= 4) {
@@ -39,16 +39,16 @@ public sealed partial class RoadMesh {
             yield break;
         }
         // Integer midpoints, so the four sub-cells share edges and tile the cell without gaps.
-        long num = (cell.left + cell.right) / 2;
-        long num2 = (cell.top + cell.bottom) / 2;
-        Rect64[] array = new Rect64[4]
+        long midX = (cell.left + cell.right) / 2;
+        long midY = (cell.top + cell.bottom) / 2;
+        Rect64[] quarters = new Rect64[4]
         {
-            new Rect64(cell.left, cell.top, num, num2),
-            new Rect64(num, cell.top, cell.right, num2),
-            new Rect64(cell.left, num2, num, cell.bottom),
-            new Rect64(num, num2, cell.right, cell.bottom)
+            new Rect64(cell.left, cell.top, midX, midY),
+            new Rect64(midX, cell.top, cell.right, midY),
+            new Rect64(cell.left, midY, midX, cell.bottom),
+            new Rect64(midX, midY, cell.right, cell.bottom)
         };
-        foreach (Rect64 rect in array) {
+        foreach (Rect64 rect in quarters) {
             Paths64 paths = Clip(rect, part);
             if (paths.Count == 0) {
                 continue;
