@@ -174,12 +174,12 @@ namespace Cyviro
                     {
                         // Local hosting always uses the same port. A second copy on the same
                         // machine fails here with InvalidOperationException.
-                        NetSession.Host(7788);
+                        NetSession.Host(NetLink.DefaultPort);
                     }
                     catch (InvalidOperationException)
                     {
                         this.hostFailed = true;
-                        NetSession.Notice = Loc.F("Cannot host: port {0} is in use, perhaps by another copy", new object[] { 7788 });
+                        NetSession.Notice = Loc.F("Cannot host: port {0} is in use, perhaps by another copy", new object[] { NetLink.DefaultPort });
                     }
                 }
             }

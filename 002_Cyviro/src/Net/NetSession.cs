@@ -56,7 +56,7 @@ namespace Cyviro.Net
         /// <summary>The most people a game takes, the host included.</summary>
         private const int MostPeople = 8;
 
-        private static ushort port = 7788;
+        private static ushort port = NetLink.DefaultPort;
         private static string address = "127.0.0.1";
 
         /// <summary>Matches one dedicated copy hosts before standing down.</summary>

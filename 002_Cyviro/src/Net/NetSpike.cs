@@ -17,7 +17,7 @@ namespace Cyviro.Net
         public static int LocalSlot => IsHost ? 0 : 1;
 
         static string address = "127.0.0.1";
-        static ushort port = 7788;
+        static ushort port = NetLink.DefaultPort;
         static int runs = 16;
         static string logPath;                       // null: UnityEngine.Debug
         static float lagSeconds;
