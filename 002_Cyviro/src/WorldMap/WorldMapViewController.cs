@@ -1496,7 +1496,7 @@ namespace Cyviro.WorldMap
                 Add(Loc.T("CLEAR"), Loc.T("START AGAIN"), Clear);
                 Add(Loc.T("THE GAME'S ROUTES"), gameRoute >= 0 ? Loc.F("NUMBER {0} OF {1}", gameRoute + 1, 6) : Loc.T("START FROM ONE"), NextGameRoute);
                 if (routeKind == GameMode.Circuit)
-                    Add(Loc.T("LAPS"), string.Format("{0}", laps), () => { laps = laps >= 9 ? 1 : laps + 1; });
+                    Add(Loc.T("LAPS"), string.Format("{0}", laps), () => { laps = laps >= RacePlan.MostLaps ? RacePlan.FewestLaps : laps + 1; });
             }
             Add(Loc.T("RACE THIS ROUTE"), routeProblem ?? RouteSummary(), Race);
             // Back keeps the route the caller already had.
