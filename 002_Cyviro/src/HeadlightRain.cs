@@ -138,11 +138,11 @@ namespace Cyviro
             if (!drops.enabled || drops.forceRenderingOff) return;
             // The sheet carries only yaw, so the car's pitch and roll reach the shader through
             // these lamp and beam vectors.
-            block.SetVector(LeftId, (Vector3)transform.InverseTransformPoint(car.TransformPoint(left)));
-            block.SetVector(RightId, (Vector3)transform.InverseTransformPoint(car.TransformPoint(right)));
-            block.SetVector(AxisId, (Vector3)transform.InverseTransformDirection(car.TransformDirection(axis)));
-            block.SetVector(UpId, (Vector3)transform.InverseTransformDirection(car.TransformDirection(up)));
-            block.SetVector(SideId, (Vector3)transform.InverseTransformDirection(car.right));
+            block.SetVector(LeftId, transform.InverseTransformPoint(car.TransformPoint(left)));
+            block.SetVector(RightId, transform.InverseTransformPoint(car.TransformPoint(right)));
+            block.SetVector(AxisId, transform.InverseTransformDirection(car.TransformDirection(axis)));
+            block.SetVector(UpId, transform.InverseTransformDirection(car.TransformDirection(up)));
+            block.SetVector(SideId, transform.InverseTransformDirection(car.right));
             block.SetFloat(TravelId, travel);
             block.SetFloat(SpeedId, speed);
             block.SetFloat(BrightId, Bright);
