@@ -10,7 +10,7 @@ namespace Cyviro.World;
 // junctions, and level everything up.
 public sealed partial class RoadMesh
 {
-    // P4. The gores between two arms of a junction that part from each other: where the two
+    // The gores between two arms of a junction that part from each other: where the two
     // pass close in plan but apart in height, the strip between their kerbs is cut out.
     Paths64 Gores()
     {
@@ -85,7 +85,7 @@ public sealed partial class RoadMesh
         return Clipper.InflatePaths(new Paths64 { line }, link.Width / 2 * Scale, JoinType.Round, EndType.Butt, 2, arcTolerance: 0);
     }
 
-    // P10: a piece is a dead end where the mouths its head meets include one that is not
+    // A piece is a dead end where the mouths its head meets include one that is not
     // flat, and no more than one flat one.
     bool DeadEnd(Path64 piece, List<(Path64 mouth, bool dead, bool flat)> mouths)
     {
@@ -107,7 +107,7 @@ public sealed partial class RoadMesh
         return dead && (!flat || flatMouths < 2);
     }
 
-    // P10: the junction rings less the open pavement. A remnant that is a refuge is paved,
+    // The junction rings less the open pavement. A remnant that is a refuge is paved,
     // dead ends and lone pieces are dropped, and the rest are returned.
     Paths64 JunctionRings(Paths64 open)
     {
@@ -138,15 +138,15 @@ public sealed partial class RoadMesh
         return rings;
     }
 
-    // P10: a remnant is alone when no sidewalk within 30 cm of it is left uncovered by
+    // A remnant is alone when no sidewalk within 30 cm of it is left uncovered by
     // asphalt: nothing walks onto it.
     bool Alone(Path64 remnant)
     {
         var big = Clipper.InflatePaths(new Paths64 { remnant },
             0.3 * Scale, JoinType.Miter, EndType.Polygon, 2, arcTolerance: 0);
         var wb = Clipper.GetBounds(big);
-        var hasAsph = new Paths64();
-        foreach (var (piece, b) in asphalt) if (Touch(b, wb)) hasAsph.Add(piece);
+        var asphaltNear = new Paths64();
+        foreach (var (piece, b) in asphalt) if (Touch(b, wb)) asphaltNear.Add(piece);
         foreach (var (piece, b) in sidewalk)
         {
             if (!Touch(b, wb)) continue;
@@ -154,7 +154,7 @@ public sealed partial class RoadMesh
             if (walk.Count == 0) continue;
             // Up to 0.05 m² of uncovered sidewalk is allowed before the remnant counts as reached
             // on foot.
-            double uncovered = Area(hasAsph.Count > 0 ? Clipper.Difference(walk, hasAsph, FillRule.NonZero) : walk) / 1_000_000;
+            double uncovered = Area(asphaltNear.Count > 0 ? Clipper.Difference(walk, asphaltNear, FillRule.NonZero) : walk) / 1_000_000;
             if (uncovered > 0.05) return false;
         }
         return true;

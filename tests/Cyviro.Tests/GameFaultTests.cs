@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Cyviro.Tests;
 
-/// <summary>Faults seen in play (issue 19), each through a match the start (player/) runs in a copy of the game.</summary>
+/// <summary>Faults seen in play, each through a match the start (player/) runs in a copy of the game.</summary>
 [Collection("Game")]
 public class GameFaultTests
 {
