@@ -18,10 +18,10 @@ namespace Cyviro
         UnityEngine.TextAsset RaceFile(out string title)
         {
             title = "";
-            var cat = arena.Catalog;
-            if (cat == null || cat.Arenas.Length == 0) return null;
-            var i = Mathf.Clamp(menu.Place, 0, cat.Arenas.Length - 1);
-            var entry = cat.Arenas[i];
+            var catalog = arena.Catalog;
+            if (catalog == null || catalog.Arenas.Length == 0) return null;
+            var i = Mathf.Clamp(menu.Place, 0, catalog.Arenas.Length - 1);
+            var entry = catalog.Arenas[i];
             title = entry.Title;
             // If the mode has no fixed car count, the menu's car count is used to choose the arena
             // file.
@@ -96,7 +96,7 @@ namespace Cyviro
             var wanted = RacePlan.Laps + (direction < 0 ? -1 : 1);
             // The laps wrap in both directions: stepping up from 9 gives 1, and stepping down from
             // 1 gives 9.
-            RacePlan.Laps = wanted > 9 ? 1 : wanted < 1 ? 9 : wanted;
+            RacePlan.Laps = wanted > RacePlan.MostLaps ? RacePlan.FewestLaps : wanted < RacePlan.FewestLaps ? RacePlan.MostLaps : wanted;
             menu.Touch();
         }
 
