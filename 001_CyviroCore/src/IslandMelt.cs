@@ -75,7 +75,7 @@ namespace Cyviro.Core {
         /// <summary>During a warning or a cut: the radius being cut to, the
         /// radius being cut from, and the fraction of the warning played,
         /// 0 when it starts and 1 at the cut. Zeros otherwise.</summary>
-        public (double now, double next, double t) WarningAt(double time) {
+        public (double to, double from, double t) WarningAt(double time) {
             for (int pulse = 0; pulse < Pulses; pulse++) {
                 double at = MeltAt(pulse);
                 // Pulses are in time order, so once time is before a warning the later ones cannot

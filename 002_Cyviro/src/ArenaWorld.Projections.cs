@@ -246,12 +246,12 @@ public static partial class ArenaWorld
 		{
 			case City.SanFrancisco:
 				if (!civic || rows > 5 || rows - first < 1 || roll >= 0.8f) return null;
-				var sf = new WallProjection(index, wall, Projection.Bay, first, rows - 1);
+				var bay = new WallProjection(index, wall, Projection.Bay, first, rows - 1);
 				if (bays == 1)
-					sf.Runs.Add((0, 1));
+					bay.Runs.Add((0, 1));
 				else
-					for (int b = 1; b < bays; b += 2) sf.Runs.Add((b, 1));
-				return sf;
+					for (int b = 1; b < bays; b += 2) bay.Runs.Add((b, 1));
+				return bay;
 			case City.Istanbul:
 				// Material 9 walls take full-width slab balconies on every row from the first
 				// clear one.

@@ -162,9 +162,9 @@ namespace Cyviro
             }
             if (mapped)
             {
-                var mounts = MapSpots(arena, grid, PointKind.Tree, sidewalk > 0 ? sidewalk - 0.6f : 1.8f);
-                MakeRoom(spots, (spot) => spot.At, street, mounts, spacing * 0.5f);
-                spots.AddRange(mounts.Select((spot) => (spot.At,
+                var mappedTrees = MapSpots(arena, grid, PointKind.Tree, sidewalk > 0 ? sidewalk - 0.6f : 1.8f);
+                MakeRoom(spots, (spot) => spot.At, street, mappedTrees, spacing * 0.5f);
+                spots.AddRange(mappedTrees.Select((spot) => (spot.At,
                     Hash(Mathf.RoundToInt(spot.At.x * 10f) * 7919 + Mathf.RoundToInt(spot.At.z * 10f), 4127))));
             }
             spots.RemoveAll((spot) => InWater(arena, spot.At));

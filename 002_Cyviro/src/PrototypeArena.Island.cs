@@ -247,21 +247,21 @@ namespace Cyviro
             get
             {
                 if (Melt == null) return float.PositiveInfinity;
-                var (from, _, progress) = Melt.WarningAt(Session.Elapsed);
+                var (to, _, progress) = Melt.WarningAt(Session.Elapsed);
                 // While a pulse is warned, the safe radius is the pulse's target rather than the
                 // current edge, minus 8 as a margin; e.g. a target of 40 gives 40 + 1.5 - 8 =
                 // 33.5.
-                return (progress > 0 ? (float)from + 1.5f : EdgeNow) - 8f;
+                return (progress > 0 ? (float)to + 1.5f : EdgeNow) - 8f;
             }
         }
         private void ShowMelt()
         {
             if (Melt == null) return;
             var now = Session.Elapsed;
-            var (from, to, progress) = Melt.WarningAt(now);
+            var (to, from, progress) = Melt.WarningAt(now);
             // On at the instant the edge moves in, off after 1.5s.
             glow = Melt.RadiusAt(now) < Melt.RadiusAt(now - 0.3) ? 1 : Mathf.MoveTowards(glow, 0, Time.deltaTime / 1.5f);
-            Shader.SetGlobalVector(MeltId, new Vector4(CutNow, (float)from + 1.5f, (float)to + 1.5f, (float)progress));
+            Shader.SetGlobalVector(MeltId, new Vector4(CutNow, (float)to + 1.5f, (float)from + 1.5f, (float)progress));
             Shader.SetGlobalVector(CentreId, new Vector4(islandCentre.x, islandCentre.y, islandCentre.z, glow));
             // The shard ring sits outside this holder, so it stays put as the rock shrinks.
             if (islandRock == null) return;
@@ -427,10 +427,10 @@ namespace Cyviro
         {
             var props = new List<(Object what, float far)>();
             // Every light by type, wherever it is mounted. A vehicle's light is not the map's.
-            foreach (var burner in GetComponentsInChildren<Light>(true))
+            foreach (var lamp in GetComponentsInChildren<Light>(true))
             {
-                if (burner.type == LightType.Directional || burner.GetComponentInParent<VehicleActor>() != null) continue;
-                props.Add((burner, Away(burner.transform.position)));
+                if (lamp.type == LightType.Directional || lamp.GetComponentInParent<VehicleActor>() != null) continue;
+                props.Add((lamp, Away(lamp.transform.position)));
             }
             var furnishings = new[] { "Street lights", "Trees", "Roadside clutter", "Street furniture", "Traffic signals",
                 "Building dressing", "City props", "Facade pieces", "Door stairs", "Aviation lights", "Neon signs", "Sky beams" };

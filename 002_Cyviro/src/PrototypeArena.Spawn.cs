@@ -371,7 +371,7 @@ namespace Cyviro
             // Turns the warning fraction into whole seconds of a four second warning: eta 0.3
             // gives ceil(2.8) = 3.
             int seconds = melt.t > 0 && melt.t < 1 ? Mathf.CeilToInt((float)((1 - melt.t) * 4d)) : 0;
-            bool meltClose = !Wrecking.IsWrecked(id) && melt.t > 0 && Away(vehicles[id].Motor.Body.position) > melt.now + 1.5f;
+            bool meltClose = !Wrecking.IsWrecked(id) && melt.t > 0 && Away(vehicles[id].Motor.Body.position) > melt.to + 1.5f;
             bool lastLife = fallsOf != null && id < fallsOf.Length && fallsOf[id] >= 1;
             // The key changes whenever the shown text would, so the caller can tell when to
             // redraw; wrecked players get negative keys by spectated id, and the language version
