@@ -360,22 +360,11 @@ namespace Cyviro
                 Transform winner = Arena.WinningActor != null ? Arena.WinningActor.transform : Target;
                 if (winner != null)
                 {
+                    // The orbit shows the car again if first person had hidden it.
+                    ShowHiddenCar();
                     // The winner orbit turns at 24 degrees per second, on a 6.5 radius at 1.85 up,
                     // looking 0.85 above the winner. It uses unscaled time so a slowed or paused
                     // clock does not stop it.
-                    // The orbit shows the car again if first person had hidden it.
-                    if (hidden != null)
-                    {
-                        hidden.SetSeen(true);
-                        hidden = null;
-                    }
-
-                    if (hiddenBare != null)
-                    {
-                        VehiclePresentation.Show(hiddenBare, true, bareCast);
-                        hiddenBare = null;
-                    }
-
                     victoryOrbitAngle += 24f * Time.unscaledDeltaTime;
                     float angle = victoryOrbitAngle * Mathf.Deg2Rad;
                     Vector3 eye = winner.position + new Vector3(Mathf.Sin(angle) * 6.5f, 1.85f, Mathf.Cos(angle) * 6.5f);
@@ -746,6 +735,13 @@ namespace Cyviro
             }
 
             // An eye going away restores what it hid.
+            ShowHiddenCar();
+            HyperspeedIntensity = 0f;
+        }
+
+        /// <summary>Shows the car the first-person eye hid again.</summary>
+        private void ShowHiddenCar()
+        {
             if (hidden != null)
             {
                 hidden.SetSeen(true);
@@ -757,8 +753,6 @@ namespace Cyviro
                 VehiclePresentation.Show(hiddenBare, true, bareCast);
                 hiddenBare = null;
             }
-
-            HyperspeedIntensity = 0f;
         }
 
         /// <summary>
