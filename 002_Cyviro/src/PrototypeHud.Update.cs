@@ -80,6 +80,7 @@ namespace Cyviro
             ShowVersion();
             ShowCruiseHint();
             ShowStreetSign();
+            var localVehicle = arena.Vehicles != null && arena.Vehicles.Count > LocalPlayer ? arena.Vehicles[LocalPlayer] : null;
 
             if (hudViewController != null)
             {
@@ -88,7 +89,6 @@ namespace Cyviro
 
                 if (showLiveView && arena.Session != null)
                 {
-                    var localVehicle = arena.Vehicles != null && arena.Vehicles.Count > LocalPlayer ? arena.Vehicles[LocalPlayer] : null;
                     var locationLabel = arena.Arena != null
                         ? arena.Arena.Name
                         : arena.Throwdown
@@ -215,10 +215,9 @@ namespace Cyviro
 
                 // Reads the local vehicle's last recovery, skipped while the session has no
                 // vehicle at LocalPlayer.
-                var localCar = arena.Vehicles != null && arena.Vehicles.Count > LocalPlayer ? arena.Vehicles[LocalPlayer] : null;
-                if (localCar != null && localCar.LastRecovery != lastRecovery)
+                if (localVehicle != null && localVehicle.LastRecovery != lastRecovery)
                 {
-                    lastRecovery = localCar.LastRecovery;
+                    lastRecovery = localVehicle.LastRecovery;
                     Flash(Color.white, 0.25f);
                     Callout(Loc.T("RECOVERED"), Color.white, false, Loc.T("Back on the road"));
                 }
@@ -227,7 +226,7 @@ namespace Cyviro
             if (arena.Session != null
                 && arena.Session.Participants.Count > LocalPlayer
                 && arena.Session.Participants[LocalPlayer].Controller == ControllerType.LocalHuman
-                && arena.Vehicles.Count > LocalPlayer && arena.Vehicles[LocalPlayer] != null)
+                && localVehicle != null)
             {
                 var local = arena.Vehicles[LocalPlayer].Motor;
                 CountPlayTime(local);
