@@ -231,8 +231,17 @@ namespace Cyviro
                     var a = Position(road.Points[p]);
                     var b = Position(road.Points[p + 1]);
                     var length = Flat(b - a).magnitude;
-                    // A curved segment carries nothing and breaks the pole line.
-                    if (road.Segments[p] != RoadStructure.Surface || length < 0.001f) { walked += length; last = null; continue; }
+                    // A curved segment carries nothing and breaks the pole line; the runs' positions
+                    // on it are passed over, not put at the next segment's start.
+                    if (road.Segments[p] != RoadStructure.Surface || length < 0.001f)
+                    {
+                        walked += length; last = null;
+                        while (shore < walked) shore += 50;
+                        while (beyond < walked) beyond += 350;
+                        while (gardens < walked) gardens += 30;
+                        while (bollards < walked) bollards += 10;
+                        continue;
+                    }
                     var along = Flat(b - a) / length;
                     var facing = new Vector3(-along.z, 0, along.x);
                     // Utility poles every fifty metres along one kerb, not across a crossing road.

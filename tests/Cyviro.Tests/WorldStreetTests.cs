@@ -54,4 +54,19 @@ public class WorldStreetTests
 
         Assert.Equal(2, RoadNetwork.Build(arena).Junctions.Count);
     }
+
+    [Fact]
+    public void KeepsTheUtilityPolesFiftyMetresApartPastABridge()
+    {
+        // A side street whose first 200 m are a bridge, then 400 m on the ground.
+        var arena = new ArenaData { MinX = -50, MinZ = -50, MaxX = 650, MaxZ = 50 };
+        arena.Roads.Add(new ArenaRoad("residential", "Pole Street", 0, 8,
+            new[] { new Point3(0, 0, 0), new Point3(200, 0, 0), new Point3(600, 0, 0) },
+            new[] { RoadStructure.Bridge, RoadStructure.Surface }));
+
+        var poles = ArenaWorld.CityPropSpots(arena, 2.6f, new UnityEngine.Vector3[0], ArenaWorld.City.SanFrancisco)
+            .Where(spot => spot.Model == "UtilityPole").Select(spot => spot.Position.x).ToList();
+        Assert.True(poles.Count > 5, poles.Count + " poles");
+        Assert.All(poles, x => Assert.True(Math.Abs(Math.IEEERemainder(x - poles[0], 50)) < 0.01, x + " is off the 50 m line from " + poles[0]));
+    }
 }
