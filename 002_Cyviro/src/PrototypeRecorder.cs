@@ -66,8 +66,9 @@ namespace Cyviro {
                 yield return end;
                 var session = arena.Session;
                 // The window is [From, From + For) of match time; an earlier match end still ends the
-                // recording and writes the journal.
+                // recording and writes the journal, with the events that ended it.
                 if (session.Phase == MatchPhase.MatchEnded || session.Elapsed >= From + For) {
+                    if (session.Phase == MatchPhase.MatchEnded && seen >= 0) Note(session);
                     break;
                 }
                 if (session.Elapsed < From) {

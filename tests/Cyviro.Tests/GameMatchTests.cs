@@ -105,6 +105,18 @@ public class GameMatchTests
         }, "-view", "first", "-mode", "ffa", "-cars", "4", "-match", "20", "-traffic", "off", "-arena", Fixture);
     }
 
+    // A recording whose window the match's end cuts short: the journal ends with the match's end.
+    [Fact]
+    public void ARecordingNotesTheMatchsEnd() => GameCopy.Run(typeof(GameMatchTests), nameof(Recording), Data);
+
+    static void Recording(string data)
+    {
+        string folder = Path.Combine(data, "recording");
+        GameCopy.Play(data, 300, arena => false, arena => { }, "-record", folder, "-recordfrom", "15", "-recordfor", "600",
+            "-recordfps", "10", "-mode", "ffa", "-cars", "2", "-match", "20", "-traffic", "off", "-arena", Fixture);
+        Assert.Contains("MatchEnded", File.ReadAllLines(Path.Combine(folder, "events.txt")).Last());
+    }
+
     // The other modes set up on their places and play: the state each keeps moves on.
     [Theory]
     [InlineData("hitball")]
