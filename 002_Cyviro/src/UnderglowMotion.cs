@@ -20,19 +20,20 @@ namespace Cyviro
 
         void Update()
         {
-            // A colour with zero alpha does nothing at all. Steady is written only once after a frame
-            // that was not Steady: the null block that frame hands the tubes back their material's
-            // own colour.
-            if (Colour.a <= 0f || Motion == GlowMotion.Steady && steady)
+            // A colour with zero alpha is the glow off: like Steady, it is written only once after a
+            // frame that was neither, with no energy, so tubes and lamps go dark. The null block a
+            // Steady frame writes hands the tubes back their material's own colour.
+            bool off = Colour.a <= 0f;
+            if ((off || Motion == GlowMotion.Steady) && steady)
             {
                 return;
             }
 
-            // Marks a Steady frame, so that a later switch to Steady still runs one more frame and
-            // clears the tubes.
-            steady = Motion == GlowMotion.Steady;
+            // Marks a Steady or off frame, so that a later switch to either still runs one more
+            // frame and clears the tubes.
+            steady = off || Motion == GlowMotion.Steady;
             var seconds = Time.time;
-            var (hue, energy) = Motion switch
+            var (hue, energy) = off ? (Colour, 0f) : Motion switch
             {
                 GlowMotion.Pulse => (Colour, 0.25f + 0.75f * Mathf.Pow(.5f + .5f * Mathf.Sin(seconds * 7f), 2f)),
                 GlowMotion.Breathe => (Colour, 0.45f + 0.55f * (.5f + .5f * Mathf.Sin(seconds * 1.7f))),
