@@ -200,6 +200,8 @@ namespace Cyviro
                     tuning.TurnInertia = 1f;
                     tuning.SteeringDegrees = 135f; tuning.TopSpeedSteeringDegrees = 98f;
                     tuning.BoostCapacity = 3f; tuning.BoostRecharge = .55f;
+                    // Boost raises the Tuner's top speed from 52.5 to 71, as the others about 35% over.
+                    tuning.BoostTopSpeed = 71f;
                     break;
                 case VehicleArchetype.Muscle:
                     tuning.Mass = 1750f; tuning.Acceleration = 19f; tuning.TopSpeed = 50f;

@@ -70,4 +70,31 @@ public class GameGarageTests
         VehicleStyling.Kinds[1].Keep((int)PaintFinish.Chrome, "Luna");
         Assert.Equal(PaintFinish.Default, (PaintFinish)Loadout.Worn().Finish);
     }
+
+    // Boosting takes each class past its own top speed, never below it.
+    [Fact]
+    public void EveryClassBoostsPastItsTopSpeed()
+    {
+        foreach (VehicleArchetype archetype in System.Enum.GetValues<VehicleArchetype>())
+        {
+            VehicleTuning tuning = VehicleTuning.CreateArchetype(archetype);
+            Assert.True(tuning.BoostTopSpeed > tuning.TopSpeed, archetype + ": boost " + tuning.BoostTopSpeed + ", top " + tuning.TopSpeed);
+        }
+    }
+
+    // A pulsing underglow turned off in the garage (no colour) goes dark.
+    [Fact]
+    public void APulsingGlowTurnedOffGoesDark() => GameCopy.Run(typeof(GameGarageTests), nameof(GlowOff));
+
+    static void GlowOff()
+    {
+        var lamp = new GameObject("Underglow light", typeof(Light)).GetComponent<Light>();
+        var motion = new GameObject("car").AddComponent<UnderglowMotion>();
+        (motion.Motion, motion.Colour, motion.Lamps) = (GlowMotion.Pulse, Color.magenta, new[] { lamp });
+        StandIn.Frame();
+        Assert.True(lamp.intensity > 0f);
+        motion.Colour = Color.clear;
+        StandIn.Frame();
+        Assert.Equal(0f, lamp.intensity);
+    }
 }
